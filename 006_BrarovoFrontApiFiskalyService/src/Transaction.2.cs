@@ -1,0 +1,3 @@
+namespace Brarovo.Front.Api.FiskalyService
+{
+}

@@ -1,0 +1,239 @@
+using System;
+using System.IO.Compression;
+
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using System.Data;
+using System.Data.SqlClient;
+using Microsoft.Win32;
+
+using Brarovo.Front.Api;
+using Brarovo.Front.Api.Attributes.JetBrains;
+using Brarovo.Front.Api.Devices;
+using Brarovo.Front.Api.Scripts;
+using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.Api.Printing;
+
+using Newtonsoft.Json;
+using System.ComponentModel.DataAnnotations;
+using Brarovo.Front.Api.FiskalyService.ShiftControl;
+
+namespace Brarovo.Front.Api.FiskalyService
+{
+    internal partial class FiskalyService : ICashRegister
+    {
+	/// <summary>
+	/// Yields the report as printer markup elements; the shift summary sections appear only when
+	/// dCashPointClosing is set, and the closing footer only once Closed is set. Being an iterator,
+	/// nothing runs until the caller enumerates it.
+	/// </summary>
+	public IEnumerable<XElement> Print()
+	{
+            yield return new XElement("center",
+                            new XElement("np"),
+                            new XElement("line", new XAttribute("symbols", "-")),
+			    new XElement("f0", "Transaktionen <" + (!z ? "X" :"Z-bericht") + ">"),
+			    !z ? new XElement("np") : new XElement("f0", string.Format("Berichtsnummer <{0}>",CafeSessionNumber)),
+			    new XElement("line", new XAttribute("symbols", "-")));
+
+            yield return new XElement("pair", new XAttribute("left", "Erste Buchung"), new XAttribute("right", Opened.Value.ToString("dd.MM.yyyy HH:mm")));
+	    // An open shift has no last booking yet, so the right column stays empty instead of
+	    // dereferencing Closed.
+	    yield return new XElement("pair", new XAttribute("left", "Letzte Buchung"), new XAttribute("right", Closed == null ?"":  Closed.Value.ToString("dd.MM.yyyy HH:mm")));
+	    yield return new XElement("line", new XAttribute("symbols", "-"));
+	    // Only the first Beleg business case is summed; with no closing data or no such case the
+	    // gross total falls back to 0.
+	    decimal umsatz = dCashPointClosing?.CashStatement.BusinessCases.FirstOrDefault(l=>l.Type==EnumBusinessCasesType.Beleg)?.AmountsPerVatIds.Sum(a=>a.Amount) ?? 0;
+	    yield return new XElement("pair", new XAttribute("left", "Umsatz Brutto"),new XAttribute("right", $"{umsatz:F}"));
+	    var mz = new List<ZusatzInfo>();
+	    // Groups receipts by delivery type into mz; this runs before the null check on
+	    // dCashPointClosing further down, so a missing closing fails here.
+	    foreach (var t in dCashPointClosing.Transactions.Where(dta => dta.Head.Type.Equals(EnumTransactionHeadsType.Beleg)))
+	    {
+		var zf=mz.FirstOrDefault(z=> z.Name == t.DeliveryType.ToString());
+		var typ = t.Head.Type;
+		// The filter above admits only Beleg transactions, so each one counts as a single
+		// customer.
+		var anz=typ.Equals(EnumTransactionHeadsType.Beleg) ? 1:-1;
+		if (zf == null)
+		    mz.Add(new ZusatzInfo()
+		    {
+			Name = t.DeliveryType.ToString() ,
+			    AnzRE=anz,
+			    Netto= t.Data.AmountsPerVatIds.Sum(a=>a.ExcludedAmount),
+			    Steuer= t.Data.AmountsPerVatIds.Sum(a=>a.VatAmount),
+			    Brutto=t.Data.AmountsPerVatIds.Sum(a=>a.Amount),
+		    }); else {
+		    zf.AnzRE+=anz;
+		    zf.Netto += t.Data.AmountsPerVatIds.Sum(a=>a.ExcludedAmount);
+		    zf.Steuer += t.Data.AmountsPerVatIds.Sum(a=>a.VatAmount);
+		    zf.Brutto += t.Data.AmountsPerVatIds.Sum(a=>a.Amount);
+		}
+	    }
+	    yield return new XElement("pair", new XAttribute("left", "Kunden"),new XAttribute("right", $"{  mz?.Sum(z=>z.AnzRE) ?? 0}"));
+	    var u =  mz?.Sum(z=>z.AnzRE);
+	    // The customer count doubles as the guard against dividing by zero: with no receipts the
+	    // average stays 0.
+	    decimal avg = (decimal) (u==null ? 0:u);
+	    if (avg !=0)
+		avg = Math.Round( mz.Sum(z=> z.Brutto) / mz.Sum(z=>z.AnzRE),2,MidpointRounding.ToEven);
+	    yield return new XElement("pair", new XAttribute("left", "Umsatz pro Kunde"),new XAttribute("right", $"{avg.Round2()}"));
+	    if (dCashPointClosing != null) {
+		
+	    // Steuer
+	    var vats = new List<VatItemsXZ>();
+	    yield return new XElement("left", new XElement("np"), new XElement("f0", "STEUERN"), new XElement("line", new XAttribute("symbols", "-")));
+            var table = new XElement("table", new XElement("columns", 
+					new XElement("column", new XAttribute("align", "left")), 
+					new XElement("column", new XAttribute("align", "right"), new XAttribute("width", 9)), 
+					new XElement("column", new XAttribute("align", "right"), new XAttribute("width", 9)), 
+					new XElement("column", new XAttribute("align", "right"), new XAttribute("width", 9)
+			      )));
+            table.Add(new XElement("cells", new XElement("ct", "Rate"), new XElement("ct", "Netto"), new XElement("ct", "Steuer"), new XElement("ct", "Brutto")));
+            // Data rows are nested inside the header cells element, which is the only cells
+            // element at this point.
+            var parentElement1 = table.Descendants("cells").LastOrDefault();
+	    
+	    foreach (var statement in dCashPointClosing.CashStatement.BusinessCases.Where( a=>a.Type==EnumBusinessCasesType.Beleg)) {
+		statement.AmountsPerVatIds.OrderBy(a=> a.VatId).ToList().ForEach(x =>
+                    {
+			decimal excludedAmount = x.ExcludedAmount;
+			decimal vatAmount = x.VatAmount;
+			decimal amount = x.Amount;
+			// Totals are merged by VAT rate rather than by VAT id, so ids sharing a rate land in
+			// one row.
+			var vatItem = vats.FirstOrDefault(v => v.Rate == x.VatRate);
+			if (vatItem == null)
+			{
+			    vats.Add(new VatItemsXZ()
+			    {
+				Rate = x.VatRate,
+				    Netto = excludedAmount,
+				    Steuer = vatAmount,
+				    Brutto = amount,
+			    });
+			    // Returns from the ForEach lambda only, skipping the accumulation for a rate just
+			    // added.
+			    return;
+			}
+			vatItem.Netto += excludedAmount;
+			vatItem.Steuer += vatAmount;
+			vatItem.Brutto += amount;
+		    });
+	    }
+	    vats.OrderBy(v => v.Rate).ToList().ForEach(v =>
+		{
+		    // Rows are sorted by rate so the table order does not depend on the order of the
+		    // business cases.
+		    parentElement1.Add(new XElement("cells", new XElement("ct", v.Rate), new XElement("ct", $"{v.Netto:C}"), new XElement("ct", $"{v.Steuer:C}"), new XElement("ct",$" {v.Brutto:C}")));
+		});
+		    yield return table;
+	    yield return new XElement("np");
+	    yield return new XElement("left", new XElement("np"), new XElement("f0", "Zahlungsarten"), new XElement("line", new XAttribute("symbols", "-")));
+	    var table1 = new XElement("table", new XElement("columns", 
+					new XElement("column", new XAttribute("align", "left")), 
+					new XElement("column", new XAttribute("align", "right"), new XAttribute("width", 6)), 
+					new XElement("column", new XAttribute("align", "right"), new XAttribute("width", 10))));
+            table1.Add(new XElement("cells", new XElement("ct", "Name"), new XElement("ct", "Anz"), new XElement("ct", "Betrag")));
+            var parentElement2 = table1.Descendants("cells").LastOrDefault();
+	    var trinkgeldXZs = new List<TrinkgeldXZ>();
+		// Tips are found by line text matching the configured tip names and are summed per name
+		// across all transactions.
+		foreach (var lines in dCashPointClosing.Transactions.Select(s => s.Data.Lines))
+		    lines.Where(l => PluginHelpers.TipsNames.Contains(l.Text)).ToList().ForEach(l =>
+		    {
+			var amount = l.BusinessCase.AmountsPerVatIds.Sum(a => a.Amount);
+			if (trinkgeldXZs.FirstOrDefault(a => a.Name == l.Text) is TrinkgeldXZ tr)
+			    tr.Sum += amount;
+			else trinkgeldXZs.Add(new TrinkgeldXZ { Name = l.Text, Sum = amount });
+		     });
+		decimal na = 0;
+		foreach (var paymentTypes in dCashPointClosing.CashStatement.Payment.PaymentTypesToPrint.OrderBy(x => x.Name))
+			if (paymentTypes.Name.Equals(PluginHelpers.PaymentBIKName) )
+			    { if (paymentTypes.Amount > 0) na=paymentTypes.Amount; }
+			    else {
+		    	    // Payment types with zero or negative amounts are left off the table.
+		    	    if (paymentTypes.Amount > 0)
+				{
+				// Each payment type adds three flat ct cells, one per column, so the count added
+				// must stay a multiple of three.
+				parentElement2.Add(new XElement("ct", $"{paymentTypes.Name}"));
+				parentElement2.Add(new XElement("ct", $"{paymentTypes.PaymentCount}"));
+				parentElement2.Add(new XElement("ct", $"{paymentTypes.Amount.Round2()}"));
+				}
+			   }
+		yield return table1;
+		yield return new XElement("np");
+            yield return new XElement("left",
+                new XElement("f0", "Gesamt"),
+                new XElement("line", new XAttribute("symbols", "-")));    
+	    decimal storno = 0;
+	    foreach (var t in dCashPointClosing.Transactions)
+	    {
+		if ((t.Head.Type == EnumTransactionHeadsType.AVBelegstorno || t.Head.Type == EnumTransactionHeadsType.AVBelegabbruch) &&
+		    t.Data.Lines[0].BusinessCase.Type != EnumBusinessCasesType.Geldtransit)
+		    storno += t.Data.FullAmountInclVat;
+	    }
+            yield return new XElement("pair", new XAttribute("left", PluginHelpers.PaymentBIKName),
+                new XAttribute("right", na.Round2()));
+            yield return new XElement("np");
+	    yield return new XElement("pair", new XAttribute("left", "Void"),
+                new XAttribute("right", Math.Abs(storno.Round2())));
+            yield return new XElement("np");
+	    yield return new XElement("pair",
+                new XAttribute("left", "Rabatte"),
+                new XAttribute("right", dCashPointClosing.Transactions.Select(t => t.Data).Sum(t => t.DiscountWithoutVat).Round2()));
+            yield return new XElement("np");
+            yield return new XElement("left",
+                new XElement("f0", "Zusatz info"),
+                new XElement("line", new XAttribute("symbols", "-")));
+            var table2 = new XElement("table",
+                new XElement("columns",
+                    new XElement("column", new XAttribute("align", "left")),
+                    new XElement("column", new XAttribute("align", "right"), new XAttribute("width", 5)),
+                    new XElement("column", new XAttribute("align", "right"), new XAttribute("width", 8)),
+                    new XElement("column", new XAttribute("align", "right"), new XAttribute("width", 8)),
+                    new XElement("column", new XAttribute("align", "right"), new XAttribute("width", 8))
+                    )
+                );
+            table2.Add(new XElement("cells",
+                new XElement("ct", "Name"),
+                new XElement("ct", "AnzRE"),
+                new XElement("ct", "Netto"),
+                new XElement("ct", "Steuer"),
+                new XElement("ct", "Brutto")
+                ));
+            var parentElement3 = table2.Descendants("cells").LastOrDefault();
+            // Same three-column-style layout as the payment table: five cells per delivery type,
+            // matching the five columns.
+            foreach (var zi in mz)
+            {
+		parentElement3.Add(new XElement("ct",$"{zi.Name}"));
+		parentElement3.Add(new XElement("ct",$"{zi.AnzRE}"));
+		parentElement3.Add(new XElement("ct",$"{zi.Netto.Round2()}"));
+		parentElement3.Add(new XElement("ct",$"{zi.Steuer.Round2()}"));
+		parentElement3.Add(new XElement("ct",$"{zi.Brutto.Round2()}"));
+            }
+            yield return table2;
+            yield return new XElement("np");
+            yield return new XElement("left",
+                new XElement("f0", "Trinkgeld"),
+                new XElement("line", new XAttribute("symbols", "-")));
+            foreach (var zusatz in trinkgeldXZs.OrderBy(x => x.Name))
+                yield return new XElement("pair",
+                    new XAttribute("left", zusatz.Name),
+                    new XAttribute("right", zusatz.Sum.Round2()));
+        }
+	if (Closed != null) {
+            yield return new XElement("np");
+            yield return new XElement("left", new XElement("line", new XAttribute("symbols", "-")));
+            yield return new XElement("left", $"Kaisse #{ClientId}");
+            yield return new XElement("left", "Manager, Cashier");
+	    // The footer shows the print time, not the shift close time.
+	    yield return new XElement("left", System.DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
+	 }
+    }
+
+}
+}

@@ -1,0 +1,574 @@
+using System;
+using System.Threading;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Diagnostics;
+using System.Linq;
+using System.Xml.Linq;
+using Brarovo.Front.Api.Attributes;
+using Brarovo.Front.Api.Attributes.JetBrains;
+using Brarovo.Front.Api.Data.Common;
+using Brarovo.Front.Api.Data.Device.Results;
+using Brarovo.Front.Api.Data.Device.Settings;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.Data.View;
+using Brarovo.Front.Api.Devices;
+using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.Api.Extensions;
+using Brarovo.Front.Api.FiskalyExtension;
+using Brarovo.Front.Api.FiskalyService;
+using Brarovo.Front.Api.FiskalyService.FiskalyUploader;
+using Brarovo.Front.Api.FiskalyService.OrdersStorage;
+using Brarovo.Front.Api.FiskalyService.Resources;
+using Brarovo.Front.Api.FiskalyService.ShiftControl;
+using Brarovo.Front.Api.FiskalyService.UI;
+using Brarovo.Front.Api.UI;
+using Transaction = Brarovo.Front.Api.FiskalyExtension.Transaction;
+
+namespace Brarovo.Front.Api.FiskalyService
+{
+    using System.Text;
+    using System.Windows;
+    using System.Windows.Interop;
+    using Infrastructure;
+
+    internal partial class FiskalyService : ICashRegister
+    {
+        #region DECSS
+
+        /// <summary>
+        /// Turns the order's non-deleted root items into sales lines, with modifiers as sub-items.
+        /// Item kinds other than product and compound are skipped. Modifiers of a plain product are
+        /// not filtered by Deleted; component modifiers are.
+        /// </summary>
+        public List<TransactionDataLine> DSFinVKAddItemWithSubItems(IOrder order, bool isReturnGoods, PaymentStatus paymentStatus, bool inhouse = true)
+        {
+            List<TransactionDataLine> result1 = new List<TransactionDataLine>();
+            foreach (IOrderRootItem orderRootItem1 in order.Items)
+            {
+                if (!orderRootItem1.Deleted)
+                {
+                    if (orderRootItem1 is IOrderProductItem orderProductItem)
+                    {
+                        List<TransactionDataLineItemSubItem> result2 = new List<TransactionDataLineItemSubItem>();
+                        foreach (IOrderModifierItem assignedModifier in orderProductItem.AssignedModifiers)
+                        {
+                            int NumTax = DSFinVKGetTaxes(assignedModifier.TaxPercent);
+                            result2.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, assignedModifier.Product.Name, assignedModifier.Product.Number, assignedModifier.ResultSum, assignedModifier.Amount, assignedModifier.TaxPercent.GetValueOrDefault(), assignedModifier.Product.MeasuringUnitName));
+                        }
+                        int NumTax1 = DSFinVKGetTaxes(orderProductItem.TaxPercent);
+                        result1.Add(new TransactionDataLine(EnumBusinessCasesType.Umsatz, NumTax1, "1", isReturnGoods, orderProductItem.Product.Name, orderProductItem.Product.Number, orderProductItem.ResultSum, orderProductItem.Amount, orderProductItem.TaxPercent.GetValueOrDefault(), orderProductItem.Product.MeasuringUnitName, result2, inhouse, EnumPaymentTypes.Keine));
+                    }
+                    else if (orderRootItem1 is IOrderCompoundItem orderCompoundItem)
+                    {
+                        // A compound item with a second component is split into two lines, each
+                        // with quantity 0.5; a single-component item gets quantity 1.
+                        decimal ammount = orderCompoundItem.SecondaryComponent != null ? 0.5M : 1M;
+                        List<TransactionDataLineItemSubItem> result3 = new List<TransactionDataLineItemSubItem>();
+                        IOrderCompoundItemComponent primaryComponent = orderCompoundItem.PrimaryComponent;
+                        // Common modifiers are attached only to the primary component's line,
+                        // never to the second half.
+                        foreach (IOrderModifierItem commonModifier in orderCompoundItem.CommonModifiers)
+                        {
+                            int NumTax = DSFinVKGetTaxes(commonModifier.TaxPercent);
+                            result3.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, commonModifier.Product.Name, commonModifier.Product.Number, commonModifier.ResultSum, commonModifier.Amount, commonModifier.TaxPercent.GetValueOrDefault(), commonModifier.Product.MeasuringUnitName));
+                        }
+                        foreach (IOrderModifierItem modifier in primaryComponent.Modifiers.Where<IOrderModifierItem>((Func<IOrderModifierItem, bool>)(modifierItem => !modifierItem.Deleted)))
+                        {
+                            int NumTax = DSFinVKGetTaxes(modifier.TaxPercent);
+                            result3.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, modifier.Product.Name, modifier.Product.Number, modifier.ResultSum, modifier.Amount, modifier.TaxPercent.GetValueOrDefault(), modifier.Product.MeasuringUnitName));
+                        }
+                        int NumTax1 = DSFinVKGetTaxes(primaryComponent.TaxPercent);
+                        result1.Add(new TransactionDataLine(EnumBusinessCasesType.Umsatz, NumTax1, "1", isReturnGoods, primaryComponent.Product.Name, primaryComponent.Product.Number, primaryComponent.ResultSum, ammount, primaryComponent.TaxPercent.GetValueOrDefault(), primaryComponent.Product.MeasuringUnitName, result3, inhouse, EnumPaymentTypes.Keine));
+                        if (orderCompoundItem.SecondaryComponent != null)
+                        {
+                            List<TransactionDataLineItemSubItem> result4 = new List<TransactionDataLineItemSubItem>();
+                            IOrderCompoundItemComponent secondaryComponent = orderCompoundItem.SecondaryComponent;
+                            foreach (IOrderModifierItem modifier in secondaryComponent.Modifiers.Where<IOrderModifierItem>((Func<IOrderModifierItem, bool>)(modifierItem => !modifierItem.Deleted)))
+                            {
+                                int NumTax = DSFinVKGetTaxes(modifier.TaxPercent);
+                                result4.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, modifier.Product.Name, modifier.Product.Number, modifier.ResultSum, modifier.Amount, modifier.TaxPercent.GetValueOrDefault(), modifier.Product.MeasuringUnitName));
+                            }
+                            int NumTax2 = DSFinVKGetTaxes(secondaryComponent.TaxPercent);
+                            // The second half takes its number from the primary component, so both
+                            // halves share one article number while keeping their own names, sums
+                            // and taxes.
+                            result1.Add(new TransactionDataLine(EnumBusinessCasesType.Umsatz, NumTax2, "1", isReturnGoods, secondaryComponent.Product.Name, primaryComponent.Product.Number, secondaryComponent.ResultSum, ammount, secondaryComponent.TaxPercent.GetValueOrDefault(), secondaryComponent.Product.MeasuringUnitName, result4, inhouse, EnumPaymentTypes.Keine));
+                        }
+                    }
+                }
+            }
+            return result1;
+        }
+
+        /// <summary>
+        /// Maps a VAT percentage to the numeric VatRate key in predefinedVatRates. A null
+        /// percentage returns 5. A percentage with no match, or with more than one match, makes
+        /// Single throw, and that case returns 1. Neither case throws to the caller.
+        /// </summary>
+        private int DSFinVKGetTaxes(decimal? tax)
+        {
+            if (!tax.HasValue)
+            {
+                PluginContext.Log.Error(string.Format("Wrong VAT :{0}", (object)tax));
+                return 5;
+            }
+            try
+            {
+                KeyValuePair<Transaction.VatRate, decimal> keyValuePair = predefinedVatRates.Single<KeyValuePair<Transaction.VatRate, decimal>>((Func<KeyValuePair<Transaction.VatRate, decimal>, bool>)(x =>
+                {
+                    decimal num = x.Value;
+                    decimal? nullable = tax;
+                    if (num == nullable.GetValueOrDefault())
+                        return nullable.HasValue;
+                    return false;
+                }));
+                PluginHelpers.Debug(PluginContext.Log, string.Format("DSFinVKGetTaxes() tax=>{0}  =>{1} {2} {3}", (object)tax, (object)(int)keyValuePair.Key, (object)keyValuePair.Key, (object)keyValuePair.Value));
+                return (int)keyValuePair.Key;
+            }
+            catch
+            {
+                PluginContext.Log.Error(string.Format("Wrong VAT :{0}", (object)tax));
+                return 1;
+            }
+        }
+
+        /// <summary>
+        /// Records a cash deposit or withdrawal as a single receipt under VAT rate Null.
+        /// Withdrawals are negated, so sum 50 becomes -50. The transaction is sent once as Active
+        /// and then again as Finished, because it has to be started before it can be finished.
+        /// </summary>
+        private (Guid, TransactionFinishedResult) PayInOutOrderRecieptStartAndFinish(
+          EnumOperationType paymentType,
+          decimal sum,
+          Guid orderId)
+        {
+            int num1 = paymentType.Equals((object)EnumOperationType.Withdraw) ? -1 : 1;
+            PluginContext.Log.Info(string.Format("{0} Fiskaly Receipt with orderId: {1}", (object)paymentType, (object)orderId));
+            Transaction.RootTransaction rootTransaction = new Transaction.RootTransaction()
+            {
+                ClientId = uploader.ClientData.Id,
+                State = Transaction.TransactionState.Active,
+                Transaction = new Transaction.TransactionData()
+                {
+                    StandartData = new Transaction.StandardV1Data()
+                    {
+                        Receipt = new Transaction.V1Receipt()
+                        {
+                            Type = Transaction.ReceiptType.Receipt,
+                            AmountsPerVatRate = new List<Transaction.AmountPerVat>()
+                            {
+                                new Transaction.AmountPerVat(Transaction.VatRate.Null, (decimal)num1 * sum)
+                            },
+                            AmountsPerPaymentType = new List<Transaction.AmountPerPayment>()
+                            {
+                                new Transaction.AmountPerPayment(Transaction.PaymentType.Cash, (decimal)num1 * sum, EnumBusinessCasesType.Geldtransit.ToString())
+                            }
+                        }
+                    }
+                }
+            };
+            UpdateTransaction(rootTransaction, orderId, FiskalyTransactionType.Receipt, true);
+            rootTransaction.State = Transaction.TransactionState.Finished;
+            TransactionFinishedResult finishedResult = UpdateTransaction(rootTransaction, orderId, FiskalyTransactionType.Receipt, true);
+            // The returned id is read from storage after both updates, so it is the id recorded
+            // for this order's receipt.
+            return (PluginHelpers.FiskalyOrdersStorage.GetTransactionId(orderId, FiskalyTransactionType.Receipt), finishedResult);
+        }
+
+        /// <summary>
+        /// When a closed order is updated, this drops stored tip lines and rebuilds them from the
+        /// order's current donations. For a storno order, tips are also stripped from every
+        /// transaction stored for the cancelled order, so they are not counted twice.
+        /// </summary>
+        private void TrackLocalOrderChangesInject(EntityChangedEventArgs<IOrder> orderArgs)
+        {
+            if (orderArgs.EventType != EntityEventType.Updated || orderArgs.Entity.Status != OrderStatus.Closed)
+                return;
+            PluginContext.Log.Info("TrackLocalOrderChangesInject.");
+            Guid? stornedOrderId = orderArgs.Entity.StornedOrderId;
+            if (stornedOrderId.HasValue)
+            {
+                PluginHelpers.Debug(PluginContext.Log, string.Format("TrackLocalOrderChangesInject. New order id {0} / Storned order id : {1}", (object)orderArgs.Entity.Id, (object)orderArgs.Entity.StornedOrderId));
+                stornedOrderId = orderArgs.Entity.StornedOrderId;
+                var transactionByOrderId = PluginHelpers.DBContent.GetAllTransactionByOrderId(stornedOrderId.Value);
+                if (transactionByOrderId.Count > 0)
+                {
+                    PluginContext.Log.Info("TrackLocalOrderChangesInject. Recalculate old tips...");
+                    foreach (KeyValuePair<int, DTransaction> keyValuePair in transactionByOrderId)
+                    {
+                        List<TransactionDataLine> lines = keyValuePair.Value?.Data?.Lines;
+                        int? nullable1 = lines != null ? lines.RemoveAll((Predicate<TransactionDataLine>)(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG)) : new int?();
+                        // A null count, meaning no lines, maps to a negative sentinel, so the
+                        // stored transaction is rewritten only when at least one tip line was
+                        // actually removed.
+                        if ((nullable1.HasValue ? nullable1.GetValueOrDefault() : -12345678) > 0)
+                            PluginHelpers.DBContent.UpdateTransactionByOrderId(keyValuePair.Key, keyValuePair.Value);
+                    }
+                }
+            }
+            DTransaction transactionByOrderId1 = PluginHelpers.DBContent.GetTransactionByOrderId(orderArgs.Entity.Id);
+            List<TransactionDataLine> lines1 = transactionByOrderId1?.Data?.Lines;
+            int? nullable;
+            // RemoveAll runs as part of this test, so existing tip lines are already gone before
+            // new ones are added. Only a missing transaction or line list skips the rewrite; an
+            // empty list still gets the rebuild and save.
+            if (!(nullable = lines1 != null ? lines1.RemoveAll((Predicate<TransactionDataLine>)(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG)) : new int?()).HasValue)
+            {
+                PluginContext.Log.Info("TrackLocalOrderChangesInject. No tips to delete.");
+            }
+            else
+            {
+                bool flag = transactionByOrderId1.DeliveryType == EnumDeliveryType.InHaus;
+                EnumTransactionType type = transactionByOrderId1.Head.Type;
+                // Tips are re-added only for Receipt transactions. For other types the removal
+                // above still takes effect and is saved.
+                if (orderArgs.Entity.Donations.Any<IPaymentItem>() && type == EnumTransactionType.Receipt)
+                {
+                    PluginContext.Log.Info("TrackLocalOrderChangesInject. Add tips...");
+                    foreach (IPaymentItem donation in orderArgs.Entity.Donations)
+                    {
+                        // An unpaid donation is passed in the slot that sale lines use for return
+                        // goods.
+                        bool flag1 = donation.Status != PaymentStatus.Paid;
+                        string str = "Bar";
+                        PaymentTypeKind kind = donation.Type.Kind;
+                        // Cash tips are labelled "Bar"; every other kind uses the payment type's
+                        // own name.
+                        if (!kind.Equals((object)PaymentTypeKind.Cash))
+                            str = donation.Type.Name;
+                        EnumPaymentTypes type1 = EnumPaymentTypes.Keine;
+                        kind = donation.Type.Kind;
+                        switch (kind)
+                        {
+                            case PaymentTypeKind.Card:
+                                type1 = EnumPaymentTypes.Kreditkarte;
+                                break;
+                            case PaymentTypeKind.Credit:
+                                type1 = EnumPaymentTypes.Unbar;
+                                break;
+                            case PaymentTypeKind.Writeoff:
+                                type1 = EnumPaymentTypes.Unbar;
+                                break;
+                            case PaymentTypeKind.Voucher:
+                                type1 = EnumPaymentTypes.Unbar;
+                                break;
+                            case PaymentTypeKind.External:
+                                type1 = EnumPaymentTypes.Unbar;
+                                break;
+                            default:
+                                type1 = EnumPaymentTypes.Kreditkarte;
+                                break;
+                        }
+                        // Tip lines use tax index 5 with 0 % VAT, which is the same index returned
+                        // for a missing VAT value.
+                        transactionByOrderId1.Data.Lines.Add(new TransactionDataLine(EnumBusinessCasesType.TrinkgeldAG, 5, "1", flag1, str, "00", donation.Sum, 1M, 0M, string.Empty, null, flag, type1));
+                    }
+                }
+                PluginHelpers.DBContent.UpdateTransactionByOrderId(orderArgs.Entity.Id, transactionByOrderId1);
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// Builds the payment breakdown for a receipt. Only payments whose status matches the
+        /// direction are counted: Refunded for returns, Paid otherwise. Each amount is multiplied
+        /// by exp, which lets the caller flip the sign.
+        /// </summary>
+        private List<DPaymentType> RecalculatePayments(IOrder orderData, bool isReturnGoods, int exp)
+        {
+            PaymentStatus status = isReturnGoods ? PaymentStatus.Refunded : PaymentStatus.Paid;
+            var source1 = new List<DPaymentType>();
+            // Cash payments are excluded here and booked as one combined "Bar" line below, so the
+            // Cash case in the switch is never reached through this filter.
+            var source2 = orderData.Payments.Where(s => !s.Type.Kind.Equals(PaymentTypeKind.Cash) && s.Status.Equals(status));
+            if (source2.Any())
+            {
+                PluginHelpers.Debug(PluginContext.Log, string.Format("Find {0} payment(s) with status {1}", (object)source2.Count(), (object)status));
+                foreach (var payment in source2)
+                {
+                    var type = EnumPaymentTypes.Keine;
+                    switch (payment.Type.Kind)
+                    {
+                        case PaymentTypeKind.Cash:
+                            type = EnumPaymentTypes.Bar;
+                            break;
+                        case PaymentTypeKind.Card:
+                            type = EnumPaymentTypes.Kreditkarte;
+                            break;
+                        case PaymentTypeKind.Credit:
+                            type = EnumPaymentTypes.Unbar;
+                            break;
+                        case PaymentTypeKind.Writeoff:
+                            type = EnumPaymentTypes.Unbar;
+                            break;
+                        case PaymentTypeKind.Voucher:
+                            type = EnumPaymentTypes.Unbar;
+                            break;
+                        case PaymentTypeKind.External:
+                            type = EnumPaymentTypes.Unbar;
+                            break;
+                        default:
+                            type = EnumPaymentTypes.Bar;
+                            break;
+                    }
+                    // Non-cash payments are merged by payment type and display name, so two card
+                    // payments with the same name become one line with the summed amount.
+                    var paymentType = source1.SingleOrDefault(pay => pay.Type.Equals(type) && pay.Name.Equals(payment.Type.Name));
+                    if (paymentType != null)
+                        paymentType.Amount += exp * payment.Sum;
+                    else
+                        source1.Add(new DPaymentType
+                        {
+                            Amount = exp * payment.Sum,
+                            CurrencyCode = "EUR",
+                            Name = payment.Type.Name,
+                            Type = type
+                        });
+                }
+            }
+            else
+                PluginHelpers.Debug(PluginContext.Log, string.Format("Payments with PaymentStatus {0} not found.", (object)status));
+            decimal num1 = orderData.Payments.Where(s => !s.Type.Kind.Equals(PaymentTypeKind.Cash) && s.Status.Equals(status)).Sum(s => s.Sum);
+            decimal num2 = orderData.Payments.Where(s1 => s1.Type.Kind.Equals(PaymentTypeKind.Cash) && s1.Status.Equals(status)).Sum(s => s.Sum);
+            // Cash change: cash tendered minus what was left after non-cash payments. Example:
+            // ResultSum 30, card 20, cash 15 gives num3 = 15 - (30 - 20) = 5, so the cash line
+            // books 15 - 5 = 10.
+            decimal num3 = num2 - (orderData.ResultSum - num1);
+            // A cash line is added whenever cash was tendered, and always for a return, even with
+            // a zero amount, so a refund always carries a cash entry.
+            if (num2 != 0.0M || isReturnGoods)
+            {
+                source1.Add(new DPaymentType
+                {
+                    Amount = exp * (num2 - num3),
+                    CurrencyCode = "EUR",
+                    Name = "Bar",
+                    Type = EnumPaymentTypes.Bar
+                });
+            }
+
+            return source1;
+        }
+
+        private void FiskalyButton(IViewManager viewManager, IReceiptPrinter receiptPrinter)
+        {
+            var listActionButtons = new List<FiscalButtonMenu>
+                    {
+                        new FiscalButtonMenu(10000, Language.PrintLastDocument),
+                        new FiscalButtonMenu(20000, Language.SearcDocumentInDB),
+                    };
+            var result = viewManager.ShowChooserPopup("Fiskaly Service (V2Sign)", listActionButtons, menuSelect, null, ButtonWidth.Collapsed);
+            if (result != null)
+            {
+                switch(result.Id)
+                {
+                    case 10000:
+                        // The newest archived cheque, chosen by highest Id, is reprinted as-is.
+                        // With an empty archive nothing happens.
+                        var fChequesData = PluginHelpers.DBArchive.Cheques.OrderByDescending(d => d.Id).FirstOrDefault();
+                        if (fChequesData != null)
+                        {
+                            // just print
+                            var elementchequesData = Extensions.XmlDeserializeFromString<XElement>(Encoding.UTF8.GetString(fChequesData.Text.ToArray()));
+                            PrintDocument(elementchequesData);
+                            return;
+                        }
+                        break;
+                    case 20000:
+                        ShowDialogToSearch();
+                        break;
+                    default:
+                        break;
+                }
+            }
+        }
+
+
+        private void Close()
+        {
+            window.Close();
+            DisposeWindow();
+        }
+
+        private void DisposeWindow()
+        {
+            if (window != null)
+            {
+                // Shutting down the window's dispatcher ends its message loop so the STA thread
+                // can exit and Join can return.
+                window.Dispatcher.InvokeShutdown();
+                window.Dispatcher.Thread.Interrupt();
+                PluginHelpers.Debug(PluginContext.Log, "closed other wpf window");
+            }
+        }
+
+        void EntryPointToSearch()
+        {
+            window = new SearchWindow
+            {
+                Topmost = true,
+                ResizeMode = ResizeMode.NoResize,
+                ShowInTaskbar = false,
+                WindowStartupLocation = WindowStartupLocation.Manual,
+                HorizontalContentAlignment = HorizontalAlignment.Center,
+                VerticalContentAlignment = VerticalAlignment.Center,
+                WindowStyle = WindowStyle.None,
+                ShowActivated = true,
+                Top = 0,
+                Left = 0,
+            };
+
+            // After loading, the window is sized to the main application window and re-parented
+            // into it. If no process with that name is running, it keeps its default size and
+            // stays unparented. SingleOrDefault throws if more than one matching process exists.
+            window.Loaded += (sender, args) =>
+            {
+                var parentProcess = Process.GetProcessesByName(AppProcessName).SingleOrDefault();
+                if (parentProcess == null)
+                {
+                    return;
+                }
+
+                var parentHwnd = parentProcess.MainWindowHandle;
+                WindowHelpers.GetWindowRect(parentHwnd, out var rect);
+                window.Height = rect.Bottom - rect.Top;
+                window.Width = rect.Right - rect.Left;
+
+                var childHwnd = new WindowInteropHelper(window).Handle;
+                WindowHelpers.SetParent(childHwnd, parentHwnd);
+            };
+
+            window.Closed += (s, e) => Close();
+            window.ShowDialog();
+        }
+        /// <summary>
+        /// WPF windows need an STA thread, so the search window gets its own thread. Join blocks
+        /// the caller until the window closes, and the result is read only after that.
+        /// </summary>
+        public void ShowDialogToSearch()
+        {
+            var thread = new Thread(() =>
+            {
+                EntryPointToSearch();
+            })
+            {
+                IsBackground = true
+            };
+            
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            // This reads the shared window field after the thread ends; a prior search's window
+            // would be reused if a new one was not created.
+            if (((SearchWindow)window).ResultXElement != null)
+            {
+                PrintDocument(((SearchWindow)window).ResultXElement);
+            }
+        }
+
+        private void SetupParameters()
+        {
+            cashRegisterSettings.CashRegisterSettings.FiscalRegisterPaymentTypes = FiskalyService.DefaultPayments;
+            cashRegisterSettings.CashRegisterSettings.FiscalRegisterTaxItems = FiskalyService.DefaultTaxItems;
+        }
+
+        /// <summary>
+        /// Starts an empty Active receipt transaction only if none exists for the order yet.
+        /// Returns null when one was already started.
+        /// </summary>
+        private TransactionFinishedResult StartReceiptIfRequired(
+          Guid orderId,
+          bool resultRequired)
+        {
+            if (!this.IsReceiptStarted(orderId))
+            {
+                PluginContext.Log.Info(string.Format("Start Fiskaly Receipt orderId: {0}", (object)orderId));
+                Transaction.RootTransaction transactionData = new Transaction.RootTransaction()
+                {
+                    ClientId = this.uploader.ClientData.Id,
+                    State = Transaction.TransactionState.Active
+                };
+                return UpdateTransaction(transactionData, orderId, FiskalyTransactionType.Receipt, resultRequired);
+            }
+            return (TransactionFinishedResult)null;
+        }
+
+        /// <summary>
+        /// Same as the receipt case, but for the order transaction type. Returns null if the order
+        /// was already started.
+        /// </summary>
+        private TransactionFinishedResult StartOrderIfRequired(
+          Guid orderId,
+          bool resultRequired)
+        {
+            if (!this.IsOrderStarted(orderId))
+            {
+                PluginContext.Log.Info(string.Format("Start Fiskaly Order orderId: {0}", (object)orderId));
+                Transaction.RootTransaction transactionData = new Transaction.RootTransaction()
+                {
+                    ClientId = this.uploader.ClientData.Id,
+                    State = Transaction.TransactionState.Active
+                };
+                return UpdateTransaction(transactionData, orderId, FiskalyTransactionType.Order, resultRequired);
+            }
+            return (TransactionFinishedResult)null;
+        }
+
+        /// <summary>
+        /// Sends the full current item list as an Active order update. The items are sent as the
+        /// complete list, not as a change relative to earlier updates.
+        /// </summary>
+        private TransactionFinishedResult UpdateOrder(
+          Guid orderId,
+          List<Transaction.LineItem> items,
+          bool resultRequired)
+        {
+            PluginContext.Log.Info(string.Format("UpdateOrder orderId: {0} items count: {1}", (object)orderId, (object)items.Count));
+            Transaction.RootTransaction transactionData = new Transaction.RootTransaction()
+            {
+                ClientId = uploader.ClientData.Id,
+                State = Transaction.TransactionState.Active,
+                Transaction = new Transaction.TransactionData()
+                {
+                  StandartData = new Transaction.StandardV1Data()
+                  {
+                    Order = new Transaction.V1Order() {
+                      LineItems = items
+                    }
+                  }
+                }
+            };
+            return UpdateTransaction(transactionData, orderId, FiskalyTransactionType.Order, resultRequired);
+        }
+
+        /// <summary>
+        /// Same payload as UpdateOrder but with state Finished, which closes the order transaction
+        /// with these items.
+        /// </summary>
+        private TransactionFinishedResult FinishOrder(
+          Guid orderId,
+          List<Transaction.LineItem> items,
+          bool resultRequired)
+        {
+            PluginContext.Log.Info(string.Format("Finishing Fiskaly Order with orderId: {0}", (object)orderId));
+            Transaction.RootTransaction transactionData = new Transaction.RootTransaction()
+            {
+                ClientId = this.uploader.ClientData.Id,
+                State = Transaction.TransactionState.Finished,
+                Transaction = new Transaction.TransactionData()
+                {
+                  StandartData = new Transaction.StandardV1Data()
+                  {
+                      Order = new Transaction.V1Order() {
+                        LineItems = items
+                      }
+                  }
+                }
+            };
+            return UpdateTransaction(transactionData, orderId, FiskalyTransactionType.Order, resultRequired);
+        }
+
+    }
+}
