@@ -1,4 +1,5 @@
 using System;
+using Brarovo.Front.Api.VELRIRIO.Dalsanor;
 using System.ComponentModel;
 using System.Data.Linq;
 using System.Data.Linq.Mapping;

@@ -5,6 +5,7 @@ using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Device.Results;
 using Brarovo.Front.Api.Data.Device.Settings;
 using Brarovo.Front.Api.Data.Device.Tasks;
+using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.Exceptions;
@@ -55,7 +56,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		/// <summary>
 		/// Состояние
 		/// </summary>
-		private Device.State state = Device.State.Stopped;
+		private State state = State.Stopped;
 
 		/// <summary>
 		/// Объект для блокирования доступа к операциям с ККТ
@@ -103,7 +104,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		/// </summary>
 		private void CheckStarted()
 		{
-			if (state != Device.State.Started)
+			if (state != State.Started)
 				throw new DeviceNotStartedException("Device not started");
 		}
 
@@ -132,7 +133,7 @@ namespace Brarovo.Front.Api.Dalsanor
 			omniboxClient = new DalsanorClient(cashRegisterOptions.IpAddressSetting.Value, (int)cashRegisterOptions.TimeOutSetting.Value, (int)cashRegisterOptions.DebugSetting.Value);
 			// The state becomes Started only after the client is built, so a failing constructor
 			// leaves the device stopped.
-			state = Device.State.Started;
+			state = State.Started;
 			PluginContext.Log.Info(String.Format("Device: '{0} ({1})' was started.", DeviceName, deviceId));
 		}
 
@@ -142,7 +143,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		public void Stop()
 		{
 			//Останавливаем устройство
-			state = Device.State.Stopping;
+			state = State.Stopping;
 			// The client reference is cleared under the lock shared with device operations.
 			lock (lockObject)
 			{
@@ -152,7 +153,7 @@ namespace Brarovo.Front.Api.Dalsanor
 				}
 			}
 
-			state = Device.State.Stopped;
+			state = State.Stopped;
 			PluginContext.Log.Info(String.Format("Device: '{0} ({1})' was stopped.", DeviceName, deviceId));
 		}
 
@@ -493,6 +494,12 @@ namespace Brarovo.Front.Api.Dalsanor
 				SupportsPayInAfterSessionClose = false
 			};
 		}
+
+		public CashRegisterResult DoXReport(IUser user, IViewManager viewManager) => DoXReport(user?.Name, user?.TaxpayerId, viewManager);
+		public CashRegisterResult DoZReport(ICafeSession cafeSession, IUser user, bool printEklzReport, IViewManager viewManager) => DoZReport(user?.Name, user?.TaxpayerId, printEklzReport, viewManager);
+		public void DoOpenSession(IUser user, IViewManager viewManager) => DoOpenSession(user?.Name, user?.TaxpayerId, viewManager);
+		public void OpenDrawer(IUser user, IViewManager viewManager) => OpenDrawer(user?.Name, user?.TaxpayerId, viewManager);
+		public CheckFfd12MarkingResult CheckFfd12Marking(CheckFfd12MarkingTask task) => new CheckFfd12MarkingResult();
 
 		#region IDisposable Members
 		/// <summary>

@@ -9,6 +9,7 @@ using Brarovo.Front.Api.Dalsanor.Enums;
 using Brarovo.Front.Api.Dalsanor.JSON;
 using Brarovo.Front.Api.UI;
 using System;
+using Brarovo.Front.Api.VELRIRIO.Dalsanor;
 using System.Collections.Generic;
 using System.Data.Linq;
 using System.IO;
@@ -21,6 +22,7 @@ using System.Threading;
 namespace Brarovo.Front.Api.Dalsanor.Client
 {
     using Client.Exceptions;
+    using Data = Brarovo.Front.Api.Dalsanor.JSON.Data;
     using System.Data.SqlClient;
     using System.Runtime.CompilerServices;
 

@@ -232,20 +232,20 @@ namespace Brarovo.Front.Api.Dalsanor.Enums
 namespace Brarovo.Front.Api.Dalsanor.Enums
 {
     /// Статус строки чека
-    public enum EnumChequesItemsState
+    public enum EnumDalsaNorChequeState
     {
         /// Чек товарный
-        Normal = 0,
+        Sale = 0,
         /// Чек возвратный
         Rollback = 1,
         /// Чек возвратный
-        Moneyback = 2,
+        MoneyBack = 2,
         /// Чек комбинированный (предоплата)
-        NormalPrepayment = 10,
+        Prepayment = 10,
         /// Чек возвратный (предоплата)
         RollbackPrepayment = 11,
         /// Чек возвратный (предоплата)
-        MoneybackPrepayment = 12,
+        MoneyBackPrepayment = 12,
         /// Чек коррекции
         Correction = 20,
         /// Неизвестно

@@ -1,0 +1,89 @@
+// The example host: loads one part's plug-in in its own AppDomain (configuration file: the part's .dll.config), sets up
+// the host stand-in there, creates the plug-in class, and then, behind the licence, drives the part from an input file
+// as the host would. Usage: FrontHost.exe <part> [input.json]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Brarovo.Front.Api;
+using Newtonsoft.Json.Linq;
+
+namespace FrontHost
+{
+    public static class Program
+    {
+        /// <summary>part name: plug-in assembly, plug-in class.</summary>
+        internal static readonly Dictionary<string, (string Assembly, string PluginType)> Parts = new Dictionary<string, (string, string)>
+        {
+            ["dalsanor"] = ("Brarovo.Front.Api.Dalsanor", "Brarovo.Front.Api.Dalsanor.DalsanorCashRegisterPlugin"),
+            ["renlevex"] = ("Brarovo.Front.Api.RenleVex", "Brarovo.Front.Api.RenleVex.RenleVex"),
+            ["caterbook"] = ("Brarovo.Front.CaterBookPlugin", "Brarovo.Front.CaterBookPlugin.CaterBookPlugin"),
+            ["midalin"] = ("Brarovo.Front.Api.MidaLin", "Brarovo.Front.Api.MidaLin.GarraraPaymentPlugin"),
+            ["configurator"] = ("Brarovo.Front.Api.Configurator", "Brarovo.Front.Api.Configurator.PluginsConfigurator"),
+            ["fiskaly"] = ("Brarovo.Front.Api.FiskalyService", "Brarovo.Front.Api.FiskalyService.FiskalyPlugin"),
+            ["mealvoucher"] = ("Brarovo.Front.Api.MealVoucherPaymentPlugin", "Brarovo.Front.Api.MealVoucherPaymentPlugin.MealVoucherPaymentPlugin"),
+        };
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1 || !Parts.TryGetValue(args[0], out var part))
+            {
+                Console.Error.WriteLine("usage: FrontHost.exe <" + string.Join("|", Parts.Keys) + "> [input.json]");
+                return 2;
+            }
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            var setup = new AppDomainSetup
+            {
+                ApplicationBase = baseDir,
+                ConfigurationFile = Path.Combine(baseDir, part.Assembly + ".dll.config"),
+            };
+            var domain = AppDomain.CreateDomain(args[0], null, setup);
+            var runner = (PartRunner)domain.CreateInstanceAndUnwrap(typeof(PartRunner).Assembly.FullName, typeof(PartRunner).FullName);
+            var input = args.Length > 1 ? Path.GetFullPath(args[1]) : null;
+            var code = runner.Run(args[0], input, Console.In);
+            AppDomain.Unload(domain);
+            return code;
+        }
+    }
+
+    /// <summary>Runs inside the part's AppDomain: the host's side of one run.</summary>
+    public sealed class PartRunner : MarshalByRefObject
+    {
+        public int Run(string partName, string inputPath, TextReader answers)
+        {
+            var part = Program.Parts[partName];
+            var input = inputPath == null ? new JObject() : JObject.Parse(File.ReadAllText(inputPath));
+            var host = HostStandIn.Setup(Path.Combine(Directory.GetCurrentDirectory(), "FrontHostData", partName), Console.Out);
+            HostData.Load(host, input);
+            Console.WriteLine($"== creating plug-in {part.PluginType}");
+            var assembly = Assembly.Load(part.Assembly);
+            IFrontPlugin plugin = null;
+            try
+            {
+                plugin = (IFrontPlugin)Activator.CreateInstance(assembly.GetType(part.PluginType, true));
+            }
+            catch (TargetInvocationException e)
+            {
+                Console.WriteLine($"== plug-in start failed: {e.InnerException?.GetType().Name}: {e.InnerException?.Message}");
+            }
+            Console.WriteLine($"== plug-in registered: {host.Registered.Count}, shutdown requested: {host.ShutdownRequested}");
+            // Behind the licence: the part's driver does what the host does with what the plug-in would have registered.
+            var driver = typeof(PartRunner).Assembly.GetType("FrontHost." + assembly.GetName().Name.Substring(assembly.GetName().Name.LastIndexOf('.') + 1) + "Driver");
+            if (driver != null && inputPath != null)
+                driver.GetMethod("Run").Invoke(null, new object[] { input, host, answers });
+            plugin?.Dispose();
+            return 0;
+        }
+    }
+
+    /// <summary>The host data of a run, read from the input file.</summary>
+    internal static class HostData
+    {
+        public static void Load(HostStandIn host, JObject input)
+        {
+            host.Orders.AddRange(input["orders"]?.ToObject<List<Brarovo.Front.Api.Data.Orders.Order>>() ?? new List<Brarovo.Front.Api.Data.Orders.Order>());
+            host.Products.AddRange(input["products"]?.ToObject<List<Brarovo.Front.Api.Data.Assortment.Product>>() ?? new List<Brarovo.Front.Api.Data.Assortment.Product>());
+            host.Users.AddRange(input["users"]?.ToObject<List<Brarovo.Front.Api.Data.Security.User>>() ?? new List<Brarovo.Front.Api.Data.Security.User>());
+        }
+    }
+}
