@@ -9,7 +9,7 @@ using Brarovo.Front.Api.Data.Security;
 
 namespace Brarovo.Front.Api.Data.Security
 {
-    public interface IUser
+    public partial interface IUser
     {
         Guid Id { get; }
         string Name { get; }
@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api.Data.Security
     }
 
     [Serializable]
-    public class User : IUser
+    public partial class User : IUser
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
@@ -28,7 +28,7 @@ namespace Brarovo.Front.Api.Data.Security
 
 namespace Brarovo.Front.Api.Data.Assortment
 {
-    public interface IProduct
+    public partial interface IProduct
     {
         Guid Id { get; }
         string Name { get; }
@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.Data.Assortment
     }
 
     [Serializable]
-    public class Product : IProduct
+    public partial class Product : IProduct
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
@@ -52,20 +52,20 @@ namespace Brarovo.Front.Api.Data.Assortment
 
 namespace Brarovo.Front.Api.Data.Orders
 {
-    public interface IGuest
+    public partial interface IGuest
     {
         Guid Id { get; }
         string Name { get; }
     }
 
     [Serializable]
-    public class Guest : IGuest
+    public partial class Guest : IGuest
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
     }
 
-    public interface IOrder
+    public partial interface IOrder
     {
         Guid Id { get; }
         int Number { get; }
@@ -73,14 +73,14 @@ namespace Brarovo.Front.Api.Data.Orders
         IReadOnlyList<IGuest> Guests { get; }
     }
 
-    public interface IDeliveryOrder : IOrder
+    public partial interface IDeliveryOrder : IOrder
     {
         Guid DeliveryId { get; }
         IUser DeliveryOperator { get; }
     }
 
     [Serializable]
-    public class Order : IOrder
+    public partial class Order : IOrder
     {
         public Guid Id { get; set; }
         public int Number { get; set; }
@@ -91,14 +91,14 @@ namespace Brarovo.Front.Api.Data.Orders
     }
 
     [Serializable]
-    public class DeliveryOrder : Order, IDeliveryOrder
+    public partial class DeliveryOrder : Order, IDeliveryOrder
     {
         public Guid DeliveryId { get; set; }
         public User DeliveryOperator { get; set; }
         IUser IDeliveryOrder.DeliveryOperator => DeliveryOperator;
     }
 
-    public interface ICafeSession
+    public partial interface ICafeSession
     {
         Guid Id { get; }
         int Number { get; }
@@ -107,7 +107,7 @@ namespace Brarovo.Front.Api.Data.Orders
     }
 
     [Serializable]
-    public class CafeSession : ICafeSession
+    public partial class CafeSession : ICafeSession
     {
         public Guid Id { get; set; }
         public int Number { get; set; }
@@ -129,7 +129,7 @@ namespace Brarovo.Front.Api.Data.Device.Tasks
     }
 
     [Serializable]
-    public class ChequeSale
+    public partial class ChequeSale
     {
         public ChequeSale() { }
         public ChequeSale(string name, string code, decimal? price, decimal? amount, string guestName, string section, decimal? vat,
@@ -162,7 +162,7 @@ namespace Brarovo.Front.Api.Data.Device.Tasks
     }
 
     [Serializable]
-    public class ChequeCardPayment
+    public partial class ChequeCardPayment
     {
         public string PaymentRegisterId { get; set; }
         public decimal Sum { get; set; }
@@ -170,7 +170,7 @@ namespace Brarovo.Front.Api.Data.Device.Tasks
     }
 
     [Serializable]
-    public class BillTask
+    public partial class BillTask
     {
         public Guid? OrderId { get; set; }
         public int OrderNumber { get; set; }
@@ -184,7 +184,7 @@ namespace Brarovo.Front.Api.Data.Device.Tasks
     }
 
     [Serializable]
-    public class ChequeTask : BillTask
+    public partial class ChequeTask : BillTask
     {
         public decimal CashPayment { get; set; }
         public List<ChequeCardPayment> CardPayments { get; set; } = new List<ChequeCardPayment>();

@@ -32,17 +32,17 @@ namespace Brarovo.Front.Api
         void ErrorFormat(string format, params object[] args);
     }
 
-    public interface ILicensing
+    public partial interface ILicensing
     {
         bool IsEnabled(int moduleId);
     }
 
-    public interface IIntegrationService
+    public partial interface IIntegrationService
     {
         string GetDataStorageDirectoryPath();
     }
 
-    public interface IOperationService
+    public partial interface IOperationService
     {
         IDisposable RegisterCashRegisterFactory(ICashRegisterFactory factory);
         IOrder TryGetOrderById(Guid orderId);

@@ -5,11 +5,11 @@ using System.IO;
 
 namespace Brarovo.Front.Api.UI
 {
-    public interface IViewManager
+    public partial interface IViewManager
     {
     }
 
-    public sealed class TextViewManager : MarshalByRefObject, IViewManager
+    public sealed partial class TextViewManager : MarshalByRefObject, IViewManager
     {
         public TextViewManager(TextReader input, TextWriter output) { Input = input; Output = output; }
         public TextReader Input { get; }
