@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 
 namespace Brarovo.Front.CaterBookPlugin
@@ -15,6 +16,18 @@ namespace Brarovo.Front.CaterBookPlugin
         Refund = 4,
         [Description("RefundClosed")]
         RefundClosed =5,
+    }
+
+    internal static class EnumExtensions
+    {
+        /// <summary>
+        /// The value's Description attribute text, or its name when it has none.
+        /// </summary>
+        public static string GetDescription(this Enum value)
+        {
+            var attribute = (DescriptionAttribute)Attribute.GetCustomAttribute(value.GetType().GetField(value.ToString()), typeof(DescriptionAttribute));
+            return attribute?.Description ?? value.ToString();
+        }
     }
 
 }

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Text;
 using System.Xml.Serialization;
+using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.CaterBookPlugin.Properties;
 
 namespace Brarovo.Front.CaterBookPlugin
 {
@@ -46,6 +49,64 @@ namespace Brarovo.Front.CaterBookPlugin
             return result;
         }
 
+        /// <summary>
+        /// Serializes through ExtentedStringWriter, so the XML declaration reads UTF-8 like the body
+        /// sent to the server.
+        /// </summary>
+        public static string ObjectToXml(this object objectInstance)
+        {
+            var serializer = new XmlSerializer(objectInstance.GetType());
 
+            using (var writer = new ExtentedStringWriter())
+            {
+                serializer.Serialize(writer, objectInstance);
+                return writer.ToString();
+            }
+        }
+
+        public static T XmlToObject<T>(this string objectData)
+        {
+            return objectData.XmlDeserializeFromString<T>();
+        }
+
+        /// <summary>
+        /// POSTs the request XML to the PMS at Url, waiting Timeout seconds, and returns its root
+        /// answer. No answer, a bad status and an answer with errors throw
+        /// PaymentActionFailedException.
+        /// </summary>
+        public static CloudHookEPOSAPIResponse.root RequestXml(this string requestXml)
+        {
+            if (string.IsNullOrEmpty(requestXml))
+            {
+                throw new PaymentActionFailedException(Language.SendMsgNullStringToSend);
+            }
+            if (string.IsNullOrEmpty(CaterBookExternalPaymentProcessor.Url))
+            {
+                throw new PaymentActionFailedException(Language.SendMsgHttpNotInitialize);
+            }
+
+            PluginHelpers.LogDebug(requestXml);
+            using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(CaterBookExternalPaymentProcessor.Timeout) })
+            using (var response = client.PostAsync(CaterBookExternalPaymentProcessor.Url, new StringContent(requestXml, Encoding.UTF8, "text/xml")).Result)
+            {
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new PaymentActionFailedException(string.Format(Language.SendMsgBadStatusCode, (int)response.StatusCode));
+                }
+                string answer = response.Content.ReadAsStringAsync().Result;
+                if (string.IsNullOrEmpty(answer))
+                {
+                    throw new PaymentActionFailedException(Language.SendMsgAnswerNotRecieved);
+                }
+                PluginHelpers.LogDebug(answer);
+
+                var result = answer.XmlToObject<CloudHookEPOSAPIResponse.root>();
+                if (result.error.Count > 0)
+                {
+                    throw new PaymentActionFailedException(string.Format(Language.SendMsgAnswerHadErrors, string.Join("\n", result.error)));
+                }
+                return result;
+            }
+        }
     }
 }
