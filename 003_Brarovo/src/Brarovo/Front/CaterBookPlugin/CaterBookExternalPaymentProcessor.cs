@@ -380,7 +380,8 @@ namespace Brarovo.Front.CaterBookPlugin
             if (DebugLevel > debugLevel)
             {
                 var serializer = new JavaScriptSerializer();
-                var serializedResult = serializer.Serialize(data);
+                // An exception cannot be serialized (circular references): it is written as text.
+                var serializedResult = data is Exception ? data.ToString() : serializer.Serialize(data);
 
                 PluginContext.Log.Info(string.Format("{0} (file:{1} , line {2}) ::\n{3}", new object[]
                 {
@@ -2315,7 +2316,7 @@ namespace Brarovo.Front.CaterBookPlugin
             // проверка что это моя операция
             if(order.Payments.Count(sed => sed.Type.Name.Equals(PaymentSystemName)) == 0)
             {
-                throw new PaymentActionFailedException();
+                return;
             }
 
             if (DebugLevel > 2) PluginContext.Log.Info("Check that it's my operation.");

@@ -52,10 +52,10 @@ namespace Brarovo.Front.CaterBookPlugin
                 {
                     throw new PaymentSystemRegistrationException(Properties.Language.ErrorIncorrectConfigFile);
                 }
-                l_dictConfigSection.TryGetValue("Timeout", out timeout);
+                timeout = l_dictConfigSection.TryGetValue("Timeout", out string timeoutValue) ? timeoutValue : timeout; // a missing key keeps the default
                 int.TryParse(timeout, out CaterBookExternalPaymentProcessor.Timeout);
 
-                l_dictConfigSection.TryGetValue("DebugLevel", out debug);
+                debug = l_dictConfigSection.TryGetValue("DebugLevel", out string debugValue) ? debugValue : debug; // a missing key keeps the default
                 int.TryParse(debug, out CaterBookExternalPaymentProcessor.DebugLevel);
                 // Runs after DebugLevel is set, so the debug logging inside Load follows the
                 // configured level.
@@ -69,7 +69,7 @@ namespace Brarovo.Front.CaterBookPlugin
                     // Missing credentials do not stop startup. Only a warning is shown.
                     PluginContext.Operations.AddWarningMessage("PropertyId or Pass or Provider not configured.", "CaterBook" );
                 }
-                l_dictConfigSection.TryGetValue("MaxStoredDaysToDB", out MaxStoredDays);
+                MaxStoredDays = l_dictConfigSection.TryGetValue("MaxStoredDaysToDB", out string MaxStoredDaysValue) ? MaxStoredDaysValue : MaxStoredDays; // a missing key keeps the default
                 int.TryParse(MaxStoredDays, out CaterBookExternalPaymentProcessor.MaxStoredDaysToDB);
             }
             catch (Exception)
