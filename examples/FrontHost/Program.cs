@@ -62,9 +62,10 @@ namespace FrontHost
             {
                 plugin = (IFrontPlugin)Activator.CreateInstance(assembly.GetType(part.PluginType, true));
             }
-            catch (TargetInvocationException e)
+            catch (Exception e) when (e is TargetInvocationException || e is TypeLoadException)
             {
-                Console.WriteLine($"== plug-in start failed: {e.InnerException?.GetType().Name}: {e.InnerException?.Message}");
+                // TypeLoadException: a plug-in class whose fields name WPF types does not load under Mono.
+                Console.WriteLine($"== plug-in start failed: {(e.InnerException ?? e).GetType().Name}: {(e.InnerException ?? e).Message}");
             }
             Console.WriteLine($"== plug-in registered: {host.Registered.Count}, shutdown requested: {host.ShutdownRequested}");
             // Behind the licence: the part's driver does what the host does with what the plug-in would have registered.
