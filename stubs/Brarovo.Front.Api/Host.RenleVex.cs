@@ -27,10 +27,6 @@ namespace Brarovo.Front.Api
         IObservable<EntityChangedEventArgs<IOrder>> OrderChanged { get; }
     }
 
-    public static partial class PluginContext
-    {
-        public static INotificationService Notifications => HostStandIn.Current;
-    }
 
     public sealed partial class HostStandIn : INotificationService, IHostTerminalSettings
     {
