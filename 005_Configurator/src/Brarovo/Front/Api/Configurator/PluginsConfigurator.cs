@@ -221,8 +221,8 @@ namespace Brarovo.Front.Api.Configurator
         private static void EnableAssemblyResolution(string probePath)
         {
             // Seeded with the assemblies already loaded, keyed by full name, so those requests
-            // never touch the disk.
-            var asmCache = AppDomain.CurrentDomain.GetAssemblies().ToDictionary(assembly => assembly.FullName);
+            // never touch the disk. Generated assemblies can share a full name; the first one is kept.
+            var asmCache = AppDomain.CurrentDomain.GetAssemblies().GroupBy(assembly => assembly.FullName).ToDictionary(group => group.Key, group => group.First());
 
             AppDomain.CurrentDomain.AssemblyResolve += (b, args) =>
             {
