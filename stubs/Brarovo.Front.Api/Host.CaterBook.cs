@@ -24,11 +24,6 @@ using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api
 {
-    public static partial class PluginContext
-    {
-        public static INotificationService Notifications => HostStandIn.Current;
-    }
-
     public partial interface INotificationService
     {
         IDisposable SubscribeOnCafeSessionOpening(Action<IReceiptPrinter, IViewManager> handler);
@@ -231,6 +226,32 @@ namespace Brarovo.Front.Api.Data.Payments
         public string Name { get; set; }
     }
 
+    public partial interface IPaymentItem
+    {
+        Guid Id { get; }
+        bool IsPrepay { get; }
+        IPaymentType Type { get; }
+        PaymentItemAdditionalData AdditionalData { get; }
+    }
+
+    public partial class PaymentItem : IPaymentItem
+    {
+        public Guid Id { get; set; }
+        public bool IsPrepay { get; set; }
+        public PaymentType Type { get; set; }
+        IPaymentType IPaymentItem.Type => Type;
+        public PaymentItemAdditionalData AdditionalData { get; set; }
+    }
+
+    [Serializable]
+    public class PaymentItemAdditionalData { }
+
+    [Serializable]
+    public class ExternalPaymentItemAdditionalData : PaymentItemAdditionalData
+    {
+        public string CustomData { get; set; }
+    }
+
     /// <summary>The data a payment system keeps with its payment: XML-serialised into the payment's CustomData.</summary>
     public partial interface IPaymentDataContext
     {
@@ -271,33 +292,24 @@ namespace Brarovo.Front.Api.Data.Payments
 
 namespace Brarovo.Front.Api.Data.Orders
 {
-    public enum OrderStatus { New, Bill, Closed, Deleted }
-
     public partial interface IOrder
     {
         DateTime OpenTime { get; }
         DateTime? BillTime { get; }
-        OrderStatus Status { get; }
         decimal FullSum { get; }
-        decimal ResultSum { get; }
         bool WasPrepaid { get; }
         IReadOnlyList<IOrderRootItem> Items { get; }
-        IReadOnlyList<IPaymentItem> Payments { get; }
     }
 
     public partial class Order
     {
         public DateTime OpenTime { get; set; }
         public DateTime? BillTime { get; set; }
-        public OrderStatus Status { get; set; }
         public decimal FullSum { get; set; }
-        public decimal ResultSum { get; set; }
         public bool WasPrepaid { get; set; }
         public List<OrderProductItem> ProductItems { get; set; } = new List<OrderProductItem>();
         public List<OrderCompoundItem> CompoundItems { get; set; } = new List<OrderCompoundItem>();
         IReadOnlyList<IOrderRootItem> IOrder.Items => ProductItems.Cast<IOrderRootItem>().Concat(CompoundItems).ToList();
-        public List<PaymentItem> Payments { get; set; } = new List<PaymentItem>();
-        IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
         public List<AppliedDiscountItem> Discounts { get; set; } = new List<AppliedDiscountItem>();
     }
 
@@ -395,35 +407,6 @@ namespace Brarovo.Front.Api.Data.Orders
         IOrderCompoundItemComponent IOrderCompoundItem.SecondaryComponent => SecondaryComponent;
         public List<OrderModifierItem> CommonModifiers { get; set; } = new List<OrderModifierItem>();
         IReadOnlyList<IOrderModifierItem> IOrderCompoundItem.CommonModifiers => CommonModifiers;
-    }
-
-    public partial interface IPaymentItem
-    {
-        Guid Id { get; }
-        decimal Sum { get; }
-        bool IsPrepay { get; }
-        IPaymentType Type { get; }
-        PaymentItemAdditionalData AdditionalData { get; }
-    }
-
-    [Serializable]
-    public partial class PaymentItem : IPaymentItem
-    {
-        public Guid Id { get; set; }
-        public decimal Sum { get; set; }
-        public bool IsPrepay { get; set; }
-        public PaymentType Type { get; set; }
-        IPaymentType IPaymentItem.Type => Type;
-        public PaymentItemAdditionalData AdditionalData { get; set; }
-    }
-
-    [Serializable]
-    public class PaymentItemAdditionalData { }
-
-    [Serializable]
-    public class ExternalPaymentItemAdditionalData : PaymentItemAdditionalData
-    {
-        public string CustomData { get; set; }
     }
 
     public interface IAppliedDiscountItem
