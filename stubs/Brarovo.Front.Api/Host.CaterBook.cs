@@ -149,9 +149,12 @@ namespace Brarovo.Front.Api
 
         // The host's steps of an external payment, as the host takes them with the payment system's processor.
 
-        /// <summary>The cashier picks the payment type: the processor collects its data, the host adds the payment.</summary>
+        /// <summary>The cashier takes the order to payment (its bill is printed) and picks the payment type: the processor
+        /// collects its data, the host adds the payment.</summary>
         public PaymentItem AddExternalPayment(IExternalPaymentProcessor processor, Order order, PaymentType type)
         {
+            order.BillTime = order.BillTime ?? DateTime.Now;
+            order.Status = OrderStatus.Bill;
             var context = new PaymentDataContext(new ExternalPaymentItemAdditionalData());
             processor.CollectData(order.Id, type.Id, Users.FirstOrDefault(), ReceiptPrinter, ViewManager, context);
             var payment = new PaymentItem { Id = Guid.NewGuid(), Type = type, Sum = order.ResultSum - order.Payments.Sum(p => p.Sum), AdditionalData = context.Data };
@@ -166,7 +169,6 @@ namespace Brarovo.Front.Api
             foreach (var payment in order.Payments.Where(p => p.AdditionalData is ExternalPaymentItemAdditionalData).ToList())
                 processor.Pay(payment.Sum, order, payment.Type.Id, Guid.NewGuid(), PointOfSale, Users.FirstOrDefault(), this, ReceiptPrinter, ViewManager,
                     new PaymentDataContext((ExternalPaymentItemAdditionalData)payment.AdditionalData));
-            order.BillTime = order.BillTime ?? DateTime.Now;
             order.Status = OrderStatus.Closed;
             PrintCashCheque(order);
         }
