@@ -27,6 +27,9 @@ namespace FrontHost
             // What the refused plug-in hooked in goes; the processor below hooks in again, as the registered one would.
             host.ReleasePluginHooks();
             var pin = (string)((ConfigurationManager.GetSection("Connections") as Hashtable)?["CredentialPin"]);
+            // The terminal's stored PMS credentials, when the input gives them (saved in the plug-in's own store).
+            if (input["settings"] != null)
+                IsolatedSettingsFactory.Save(input["settings"].ToObject<PluginIsolatedSettings>());
             Console.WriteLine("== behind the licence: creating the CaterBook payment processor");
             using (var processor = new CaterBookExternalPaymentProcessor(pin))
             {

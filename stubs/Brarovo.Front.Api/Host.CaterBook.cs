@@ -125,7 +125,8 @@ namespace Brarovo.Front.Api
 
         public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials)
         {
-            ((Order)order).Payments.Remove((PaymentItem)paymentItem);
+            // A new list: what the plug-in got of the order before stays as it was (the host hands out order snapshots).
+            ((Order)order).Payments = ((Order)order).Payments.Where(p => p != paymentItem).ToList();
             Output.WriteLine($"[host] order {order.Number}: payment {paymentItem.Type.Name} {paymentItem.Sum} deleted");
         }
 

@@ -147,7 +147,9 @@ namespace StandInServers
             }
             var balances = lines.Select(l => (string)l.Element("BookingID")).Distinct()
                 .Select(b => $"{b}: balance {(folios[b].Sum(l => l.Value) / 100m).ToString("0.00", CultureInfo.InvariantCulture)}");
-            return new XElement("root", new XElement("response", $"{lines.Count} transaction(s) posted. " + string.Join(", ", balances)));
+            var response = $"{lines.Count} transaction(s) posted. " + string.Join(", ", balances);
+            Console.WriteLine($"{nameof(CloudHookServer)}: {response}");
+            return new XElement("root", new XElement("response", response));
         }
     }
 }
