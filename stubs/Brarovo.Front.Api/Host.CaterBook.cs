@@ -138,9 +138,9 @@ namespace Brarovo.Front.Api
 
         public IReadOnlyList<IAppliedDiscountItem> GetOrderAppliedDiscounts(IOrder order) => ((Order)order).Discounts;
 
-        public IPrinterRef TryGetReceiptChequePrinter(bool checkStatus = false) => new PrinterRef { Name = "receipt printer" };
+        public IPrinterRef TryGetReceiptChequePrinter(bool checkStatus = false) => new PrinterRef();
 
-        public void Print(IPrinterRef printer, Document document) => Output.WriteLine($"[print {printer.Name}]{Environment.NewLine}{document.Markup}");
+        public void Print(IPrinterRef printer, Document document) => Output.WriteLine($"[print]{Environment.NewLine}{document.Markup}");
 
         public void AddNotificationMessage(string message, string source) => AddMessage("Notification", message);
 
@@ -158,7 +158,7 @@ namespace Brarovo.Front.Api
             order.Status = OrderStatus.Bill;
             var context = new PaymentDataContext(new ExternalPaymentItemAdditionalData());
             processor.CollectData(order.Id, type.Id, Users.FirstOrDefault(), ReceiptPrinter, ViewManager, context);
-            var payment = new PaymentItem { Id = Guid.NewGuid(), Type = type, Sum = order.ResultSum - order.Payments.Sum(p => p.Sum), AdditionalData = context.Data };
+            var payment = new PaymentItem { Type = type, Sum = order.ResultSum - order.Payments.Sum(p => p.Sum), AdditionalData = context.Data };
             order.Payments.Add(payment);
             processor.OnPaymentAdded(order, payment, Users.FirstOrDefault(), this, ReceiptPrinter, ViewManager, context);
             return payment;
@@ -203,12 +203,7 @@ namespace Brarovo.Front.Api
         string PaymentSystemName { get; }
         void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
         void OnPaymentAdded(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
-        bool OnPreliminaryPaymentEditing(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
         void Pay(decimal sum, IOrder order, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
-        bool CanPaySilently(decimal sum, Guid? orderId, Guid paymentTypeId, IPaymentDataContext context);
-        void PaySilently(decimal sum, Guid orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context);
-        void EmergencyCancelPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
-        void EmergencyCancelPaymentSilently(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context);
         void ReturnPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
         void ReturnPaymentWithoutOrder(decimal sum, Guid paymentTypeId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager);
     }
@@ -231,7 +226,6 @@ namespace Brarovo.Front.Api.Data.Payments
 
     public partial interface IPaymentItem
     {
-        Guid Id { get; }
         bool IsPrepay { get; }
         IPaymentType Type { get; }
         PaymentItemAdditionalData AdditionalData { get; }
@@ -239,7 +233,6 @@ namespace Brarovo.Front.Api.Data.Payments
 
     public partial class PaymentItem : IPaymentItem
     {
-        public Guid Id { get; set; }
         public bool IsPrepay { get; set; }
         public PaymentType Type { get; set; }
         IPaymentType IPaymentItem.Type => Type;
@@ -465,16 +458,12 @@ namespace Brarovo.Front.Api.Data.Organization
 
 namespace Brarovo.Front.Api.Data.Security
 {
-    public partial interface ICredentials
-    {
-        IUser User { get; }
-    }
+    public partial interface ICredentials { }
 
     [Serializable]
     public sealed class Credentials : ICredentials
     {
         public User User { get; set; }
-        IUser ICredentials.User => User;
     }
 }
 
@@ -503,16 +492,10 @@ namespace Brarovo.Front.Api.Data.Cheques
 
 namespace Brarovo.Front.Api.Data.Print
 {
-    public partial interface IPrinterRef
-    {
-        string Name { get; }
-    }
+    public partial interface IPrinterRef { }
 
     [Serializable]
-    public sealed class PrinterRef : IPrinterRef
-    {
-        public string Name { get; set; }
-    }
+    public sealed class PrinterRef : IPrinterRef { }
 
     [Serializable]
     public partial class Document
@@ -523,7 +506,7 @@ namespace Brarovo.Front.Api.Data.Print
 
 namespace Brarovo.Front.Api.Data.View
 {
-    public enum InputDialogTypes { Number, Text }
+    public enum InputDialogTypes { Number }
 
     public abstract class InputDialogResult { }
 

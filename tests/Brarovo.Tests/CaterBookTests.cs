@@ -296,12 +296,13 @@ namespace Brarovo.Tests
         public void SessionOpeningDropsOldShiftsAndClosingPrintsTheSummaryAndClosesTheShift()
         {
             Processor();
-            Db.Shifts.InsertOnSubmit(new Shifts { Opened = DateTime.Now.AddDays(-10), Closed = DateTime.Now.AddDays(-9) });
+            Db.Shifts.InsertOnSubmit(new Shifts { Opened = DateTime.Now.AddDays(-10), Closed = DateTime.Now.AddDays(-9), Orders = { new Orders { OrderId = "old", State = 1 } } });
             Db.RefundOrders.InsertOnSubmit(new RefundOrders { CreatedDate = DateTime.Now, OldOrderId = Guid.NewGuid().ToString() });
             Db.SubmitChanges();
 
             host.CafeSessionOpening.OnNext((host.ReceiptPrinter, host.ViewManager));
             Assert.Null(Db.Shifts.Single().Closed);
+            Assert.Empty(Db.Orders);
             Assert.Empty(Db.RefundOrders);
 
             Charge(NewOrder(Item("Wine", 1, 30, 30)), Room101);
