@@ -615,6 +615,5 @@ namespace Brarovo.Front.Api.Exceptions
 
 // Namespaces the part's usings name but whose members it does not call.
 namespace Brarovo.Front.Api.Extensions { internal static class NamespaceOfTheHostApi { } }
-namespace Brarovo.Front.Api.Data.Common { internal static class NamespaceOfTheHostApi { } }
 namespace Brarovo.Front.Api.Data.Light { internal static class NamespaceOfTheHostApi { } }
 namespace Brarovo.Front.Api.Attributes.JetBrains { internal static class NamespaceOfTheHostApi { } }
