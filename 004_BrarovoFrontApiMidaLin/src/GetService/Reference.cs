@@ -165,4 +165,220 @@ namespace Brarovo.Front.Api.MidaLin.GetService {
         [return: System.ServiceModel.MessageParameterAttribute(Name="response")]
         IssueDealResponseData issueDeal(IssueDealRequestData request);
     }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.34234")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class ResponseStatus {
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=0)]
+        public int code { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=1)]
+        public string description { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.34234")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class TransactionData {
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=0)]
+        public string partnerId { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=1)]
+        public string location { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=2)]
+        public string terminal { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=3)]
+        public string transactionId { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.34234")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class AuthRequestData {
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=0)]
+        public string partnerId { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=1)]
+        public string location { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=2)]
+        public string terminal { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=3)]
+        public string transactionId { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=4)]
+        public System.DateTime transactionTime { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=5)]
+        public string pan { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=6)]
+        public string name { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=7)]
+        public string surname { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=8)]
+        public string pin { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=9)]
+        public string orderNumber { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=10)]
+        public decimal amount { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=11)]
+        public decimal redemption { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.34234")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class AuthResponseData {
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=0)]
+        public ResponseStatus status { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=1)]
+        public string chequeMessage { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.34234")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class RefundRequestData {
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=0)]
+        public string partnerId { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=1)]
+        public string location { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=2)]
+        public string terminal { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=3)]
+        public string transactionId { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=4)]
+        public string origTransactionId { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=5)]
+        public string pan { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=6)]
+        public decimal amount { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.34234")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class RefundResponseData {
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=0)]
+        public ResponseStatus status { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=1)]
+        public string chequeMessage { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.34234")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class BatchRequestData {
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=0)]
+        public string partnerId { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=1)]
+        public string location { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=2)]
+        public string terminal { get; set; }
+        
+        [System.Xml.Serialization.XmlElementAttribute("transaction", Form=System.Xml.Schema.XmlSchemaForm.Unqualified, Order=3)]
+        public AuthRequestData[] transactions { get; set; }
+    }
+    
+    // Operations of the service that this plug-in does not call: their messages carry no members here.
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class LinkRequestData { }
+    
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class InfoRequestData { }
+    
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class TokenResponseData { }
+    
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class DirectRequestData { }
+    
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class CardholderRequestData { }
+    
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class InfoDealsResponseData { }
+    
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class AuthDealsRequestData { }
+    
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class IssueDealRequestData { }
+    
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:cftlpc_points")]
+    public partial class IssueDealResponseData { }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    public interface CFTLoyaltyPCPoints_SoapPortTypeChannel : CFTLoyaltyPCPoints_SoapPortType, System.ServiceModel.IClientChannel {
+    }
+    
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    public partial class CFTLoyaltyPCPoints_SoapPortTypeClient : System.ServiceModel.ClientBase<CFTLoyaltyPCPoints_SoapPortType>, CFTLoyaltyPCPoints_SoapPortType {
+        
+        public CFTLoyaltyPCPoints_SoapPortTypeClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
+                base(binding, remoteAddress) {
+        }
+        
+        public AuthResponseData activate(AuthRequestData request) { return base.Channel.activate(request); }
+        
+        public AuthResponseData linkCard(LinkRequestData request) { return base.Channel.linkCard(request); }
+        
+        public AuthResponseData replaceCard(LinkRequestData request) { return base.Channel.replaceCard(request); }
+        
+        public AuthResponseData getInfo(TransactionData transaction) { return base.Channel.getInfo(transaction); }
+        
+        public AuthResponseData getInfo2(InfoRequestData request) { return base.Channel.getInfo2(request); }
+        
+        public AuthResponseData authPoints(AuthRequestData request) { return base.Channel.authPoints(request); }
+        
+        public AuthResponseData authGift(AuthRequestData request) { return base.Channel.authGift(request); }
+        
+        public ResponseStatus reverse(TransactionData transaction) { return base.Channel.reverse(transaction); }
+        
+        public ResponseStatus batchLoad(BatchRequestData request) { return base.Channel.batchLoad(request); }
+        
+        public RefundResponseData refund(RefundRequestData request) { return base.Channel.refund(request); }
+        
+        public string echo(string request) { return base.Channel.echo(request); }
+        
+        public TokenResponseData getAuthToken(AuthRequestData request) { return base.Channel.getAuthToken(request); }
+        
+        public AuthResponseData directPoints(DirectRequestData request) { return base.Channel.directPoints(request); }
+        
+        public AuthResponseData setCardholder(CardholderRequestData request) { return base.Channel.setCardholder(request); }
+        
+        public InfoDealsResponseData getInfoDeals(TransactionData request) { return base.Channel.getInfoDeals(request); }
+        
+        public AuthResponseData authDeals(AuthDealsRequestData request) { return base.Channel.authDeals(request); }
+        
+        public IssueDealResponseData issueDeal(IssueDealRequestData request) { return base.Channel.issueDeal(request); }
+    }
 }
