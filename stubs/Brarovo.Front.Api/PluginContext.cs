@@ -103,7 +103,10 @@ namespace Brarovo.Front.Api
         {
             var caller = new StackTrace().GetFrames().Select(f => f.GetMethod()?.DeclaringType?.Assembly)
                 .FirstOrDefault(a => a != null && a != typeof(HostStandIn).Assembly);
-            var module = caller?.GetTypes().Select(t => t.GetCustomAttribute<PluginLicenseModuleIdAttribute>()).FirstOrDefault(a => a != null);
+            Type[] types;
+            try { types = caller?.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); } // e.g. WPF types under Mono
+            var module = types?.Select(t => t.GetCustomAttribute<PluginLicenseModuleIdAttribute>()).FirstOrDefault(a => a != null);
             if (module != null)
                 throw new LicenseRestrictionException($"Module {module.ModuleId} is not licensed on this terminal.");
             Registered.Add(item);
