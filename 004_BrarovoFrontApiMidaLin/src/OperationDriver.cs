@@ -79,9 +79,13 @@ namespace Brarovo.Front.Api.MidaLin
             }
             catch (Exception e) when (IsUnreachable(e))
             {
-                PluginContext.Log.WarnFormat("Refund for order {0} queued as reversal: {1}", order.Number, e.Message);
-                StorageManager.Instance.AddReverseTransaction(bonusItem.OrigTransId);
-                reverseQueue.Enqueue(bonusItem.OrigTransId);
+                // An earning still waiting in the batch is simply not sent; one the service has is reversed.
+                if (StorageManager.Instance.RemoveBatchOperations(new[] { bonusItem.OrigTransId }) == 0)
+                {
+                    PluginContext.Log.WarnFormat("Refund for order {0} queued as reversal: {1}", order.Number, e.Message);
+                    StorageManager.Instance.AddReverseTransaction(bonusItem.OrigTransId);
+                    reverseQueue.Enqueue(bonusItem.OrigTransId);
+                }
                 return new RefundResponseData { status = new ResponseStatus { code = QueuedCode, description = e.Message } };
             }
         }

@@ -71,7 +71,8 @@ namespace FrontHost
             var driver = typeof(PartRunner).Assembly.GetType("FrontHost." + assembly.GetName().Name.Substring(assembly.GetName().Name.LastIndexOf('.') + 1) + "Driver");
             if (driver != null && inputPath != null)
                 driver.GetMethod("Run").Invoke(null, new object[] { input, host, answers });
-            plugin?.Dispose();
+            try { plugin?.Dispose(); }
+            catch (Exception e) { Console.WriteLine($"== plug-in dispose failed: {e.GetType().Name}: {e.Message}"); } // e.g. WPF under Mono
             return 0;
         }
     }

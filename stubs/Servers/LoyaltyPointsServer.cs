@@ -102,7 +102,7 @@ namespace StandInServers
             if (original.Undone)
                 return (996, "Transaction already refunded");
             Undo(original);
-            message = $"Card {Mask(original.Card)}\nPoints returned: {-original.Points:0.##}\nBalance: {balances[original.Card]:0.##}";
+            message = $"Card {Mask(original.Card)}\nPoints {(original.Points > 0 ? "taken back" : "returned")}: {Math.Abs(original.Points):0.##}\nBalance: {balances[original.Card]:0.##}";
             return (0, "Refunded");
         }
 

@@ -165,12 +165,14 @@ namespace Brarovo.Tests
                     Assert.Contains(host.Messages, m => m.Contains("сетевая ошибка"));
                     Assert.Equal(2, StorageManager.Instance.GetBatchOperations().Count);
 
-                    // The refund of a deleted order becomes a reversal of its earning.
-                    earned.Status = OrderStatus.Deleted;
+                    // Deleted orders: an earning the service has is reversed, one still queued is dropped from the batch.
+                    earned.Status = other.Status = OrderStatus.Deleted;
                     host.OrderChangedSubject.OnNext(new EntityChangedEventArgs<IOrder>(earned));
+                    host.OrderChangedSubject.OnNext(new EntityChangedEventArgs<IOrder>(other));
                     OperationDriver.ProcessOfflineBatch();
                     OperationDriver.ReverseFromQueue();
-                    Assert.Equal(2, StorageManager.Instance.GetBatchOperations().Count);
+                    Assert.Single(StorageManager.Instance.GetBatchOperations());
+                    Assert.Single(StorageManager.Instance.GetReverseTransactions());
                 }
                 finally
                 {
@@ -185,7 +187,7 @@ namespace Brarovo.Tests
             OperationDriver.ReverseFromQueue();
             Assert.Empty(StorageManager.Instance.GetBatchOperations());
             Assert.Empty(StorageManager.Instance.GetReverseTransactions());
-            Assert.Equal(300m + 50m - 40m - 300m, server.Balance(Card1));
+            Assert.Equal(300m - 40m - 300m, server.Balance(Card1));
         }
 
         [Fact]

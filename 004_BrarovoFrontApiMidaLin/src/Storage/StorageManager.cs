@@ -148,13 +148,16 @@ namespace Brarovo.Front.Api.MidaLin.Storage
             }
         }
 
-        public void RemoveBatchOperations(IEnumerable<Guid> transactionIds)
+        /// <summary>Returns how many of the operations were still queued.</summary>
+        public int RemoveBatchOperations(IEnumerable<Guid> transactionIds)
         {
             lock (instanceLock)
             {
                 var ids = transactionIds.ToList();
-                context.BatchOperation.DeleteAllOnSubmit(context.BatchOperation.Where(b => ids.Contains(b.TransactionId)));
+                var operations = context.BatchOperation.Where(b => ids.Contains(b.TransactionId)).ToList();
+                context.BatchOperation.DeleteAllOnSubmit(operations);
                 context.SubmitChanges();
+                return operations.Count;
             }
         }
 
