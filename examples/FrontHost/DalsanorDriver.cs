@@ -1,0 +1,94 @@
+// FrontHost's driver for part 001 (Dalsanor), the host's side behind the licence: creates the cash register with the
+// factory the plug-in would have registered (the factory's default settings, with the values the input's "device"
+// object names, e.g. IpAddressSetting pointing at the device stand-in), sets it up and starts it, then runs the input's
+// "steps" in order and prints each result. The device stand-in must be listening (stubs/Servers: StandInServers.exe).
+using System;
+using System.IO;
+using System.Linq;
+using Brarovo.Front.Api;
+using Brarovo.Front.Api.Dalsanor;
+using Brarovo.Front.Api.Data.Device.Settings;
+using Brarovo.Front.Api.Data.Device.Tasks;
+using Brarovo.Front.Api.Data.Security;
+using Brarovo.Front.Api.Devices;
+using Brarovo.Front.Api.UI;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace FrontHost
+{
+    public static class DalsanorDriver
+    {
+        public static void Run(JObject input, HostStandIn host, TextReader answers)
+        {
+            var factory = new DalsanorCashRegisterFactory();
+            var settings = (CashRegisterSettings)factory.DefaultDeviceSettings;
+            foreach (var setting in settings.Settings.Where(s => input["device"]?[s.Name] != null))
+            {
+                if (setting is DeviceStringSetting text)
+                    text.Value = (string)input["device"][setting.Name];
+                else if (setting is DeviceNumberSetting number)
+                    number.Value = (decimal)input["device"][setting.Name];
+            }
+            var views = new TextViewManager(answers, host.Output);
+            using (var register = factory.Create(Guid.NewGuid(), settings))
+            {
+                register.Setup(settings);
+                register.Start();
+                foreach (var step in (input["steps"] ?? new JArray()).Cast<JObject>())
+                {
+                    var name = (string)step["step"];
+                    var cashier = host.Users.FirstOrDefault(u => u.Name == (string)step["cashier"]) ?? host.Users.FirstOrDefault();
+                    host.Output.WriteLine($"== {name}");
+                    try
+                    {
+                        host.Output.WriteLine($"== {name}: {DoStep(register, name, step, cashier, views)}");
+                    }
+                    catch (Exception e)
+                    {
+                        host.Output.WriteLine($"== {name} failed: {e.GetType().Name}: {e.Message}");
+                    }
+                }
+                register.Stop();
+            }
+        }
+
+        private static object DoStep(ICashRegister register, string name, JObject step, IUser cashier, IViewManager views)
+        {
+            var cheque = step["cheque"]?.ToObject<ChequeTask>();
+            switch (name)
+            {
+                case "open session":
+                    register.DoOpenSession(cashier, views);
+                    return "session open";
+                case "sale":
+                    return register.DoCheque(cheque, views);
+                case "prepayment":
+                    cheque.IsPrepay = true;
+                    return register.DoCheque(cheque, views);
+                case "cancellation":
+                    cheque.IsCancellation = true;
+                    return register.DoCheque(cheque, views);
+                case "refund":
+                    cheque.IsRefund = true;
+                    return register.DoCheque(cheque, views);
+                case "pay in":
+                    return register.DoPayIn((decimal)step["sum"], cashier, views);
+                case "pay out":
+                    return register.DoPayOut((decimal)step["sum"], cashier, views);
+                case "x report":
+                    return register.DoXReport(cashier, views);
+                case "z report":
+                    return register.DoZReport(null, cashier, false, views);
+                case "cash register data":
+                    return register.GetCashRegisterData();
+                case "bill cheque":
+                    return register.DoBillCheque(step["bill"].ToObject<BillTask>(), views);
+                case "driver parameters":
+                    return JsonConvert.SerializeObject(register.GetCashRegisterDriverParameters());
+                default:
+                    throw new ArgumentException($"unknown step '{name}'");
+            }
+        }
+    }
+}
