@@ -152,6 +152,16 @@ namespace Brarovo.Tests
         }
 
         [Fact]
+        public void CreditCountsOnceInTheShiftIncome()
+        {
+            using (var rig = new Rig())
+            {
+                var task = new ChequeTask { OrderNumber = 102, CashierName = "Mira", CashPayment = 6, CreditSum = 4, ResultSum = 10, Sales = { Line(Juice, 1, 10) } };
+                Assert.Equal(10m, rig.Register.DoCheque(task, rig.Views).TotalIncomeSum);
+            }
+        }
+
+        [Fact]
         public void PrepaymentIsJournalledByItsSumAndCancelledOnlyByThatSum()
         {
             using (var rig = new Rig())

@@ -369,9 +369,7 @@ namespace Brarovo.Front.Api.Dalsanor.Client
                 {
                     var (shift, chequeId) = GetOpenShiftDB();
                     var createdOn = DateTime.Now;
-                    // CreditSum is added twice, so a credit of 4 counts as 8 in the income taken
-                    // off the shift.
-                    decimal totalSum = chequeTask.CashPayment + totalChequeSumCashless + chequeTask.CreditSum + chequeTask.ConsiderationSum + chequeTask.CreditSum; //check payment sum
+                    decimal totalSum = chequeTask.CashPayment + totalChequeSumCashless + chequeTask.CreditSum + chequeTask.ConsiderationSum; //check payment sum
                     DalsanorIDBDecreaseShift(ref shift, chequeTask.CashPayment, totalSum);
                     // The correction is stored locally with Sale DocType and Sale state, so later
                     // cancel and refund lookups treat it as a sale.
@@ -612,11 +610,11 @@ namespace Brarovo.Front.Api.Dalsanor.Client
                     }
                     else
                     {
-                        // Cash-register buckets and the task's own sums are both added, and
-                        // CreditSum is added twice. For example, with CashPayment 10, a Cash entry
+                        // Cash-register buckets and the task's own sums are both added. For
+                        // example, with CashPayment 10, a Cash entry
                         // of 10 and nothing else, income drops by 20 because the Cash entry also
                         // lands in the cashless bucket.
-                        totalSum = chequeTask.CashPayment + (totalChequeSumCash + totalChequeSumCashless + totalChequeSumCredit + totalChequeSumPrepayment + totalChequeSumBonuses) + chequeTask.CreditSum + chequeTask.ConsiderationSum + chequeTask.CreditSum;
+                        totalSum = chequeTask.CashPayment + (totalChequeSumCash + totalChequeSumCashless + totalChequeSumCredit + totalChequeSumPrepayment + totalChequeSumBonuses) + chequeTask.CreditSum + chequeTask.ConsiderationSum;
                     }
                     DalsanorIDBDecreaseShift(ref shift, chequeTask.CashPayment, totalSum);
 
@@ -874,7 +872,7 @@ namespace Brarovo.Front.Api.Dalsanor.Client
                 {
                     var (shift, chequeId) = GetOpenShiftDB();
                     var createdOn = DateTime.Now;
-                    decimal totalSum = CashSum + totalChequeSumCashless + chequeTask.CreditSum + chequeTask.ConsiderationSum + chequeTask.CreditSum + totalChequeSumCash + totalChequeSumCredit + totalChequeSumBonuses; //check sum
+                    decimal totalSum = CashSum + totalChequeSumCashless + chequeTask.CreditSum + chequeTask.ConsiderationSum + totalChequeSumCash + totalChequeSumCredit + totalChequeSumBonuses; //check sum
                     // The shift's cash grows by the net cash received including the Cash-register
                     // entries. Income adds CreditSum twice and Cash-register entries twice, since
                     // they are inside CashSum too.
