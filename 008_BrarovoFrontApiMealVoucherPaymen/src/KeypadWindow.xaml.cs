@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using Brarovo.Front.Api.MealVoucherPaymentPlugin.MealVoucherPayment;
 using System.Threading;
 
 namespace Brarovo.Front.Api.MealVoucherPaymentPlugin

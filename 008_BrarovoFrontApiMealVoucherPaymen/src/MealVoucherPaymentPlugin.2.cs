@@ -2,12 +2,10 @@ using System;
 
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Attributes;
-using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.Data.Orders.PaymentItems;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.Data.Screens;
@@ -15,14 +13,11 @@ using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Editors;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.UI;
-using Brarovo.Front.Api.Util;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data.Linq.Mapping;
 using System.Xml.Linq;
-using Brarovo.Front.Api.MealVoucherPaymentPlugin.Subscribtions;
 using System.Globalization;
-using Brarovo.Front.Api.Data.Localization;
 using System.Data.SqlClient;
 using System.Threading;
 using Newtonsoft.Json;
@@ -277,7 +272,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
 
           if (string.IsNullOrEmpty(obj.barcode))
           {
-            PluginContext.Operations.AddErrorMessage(Language.QSavePaymentPlugin_OrderEditBarcodeScanned_NothingToRead, "Brarovo.Front.Api.MealVoucherPlugin");
+            PluginContext.Operations.AddErrorMessage(Language.CalnoZaPaymentPlugin_OrderEditBarcodeScanned_NothingToRead, "Brarovo.Front.Api.MealVoucherPlugin");
             return true;
           }
 

@@ -17,7 +17,6 @@ using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Editors;
 using Brarovo.Front.Api.Editors.Stubs;
 using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.MealVoucherPaymentPlugin.Resources;
 using Brarovo.Front.Api.UI;
 
@@ -248,7 +247,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                         {
                           selectedEmitent =
                                 viewManager.ShowChooserPopup(
-                                    Language.QSavePaymentProcessor_CollectData_Emitent,
+                                    Language.CalnoZaPaymentProcessor_CollectData_Emitent,
                                     PluginHelpers.Config.Emitents,
                                     PluginHelpers.menuSelectSystem);
 
@@ -270,7 +269,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                                         this.RandomFigure(50 - handEnterPrefix.Length);
 
                         var voucherCountDlg =
-                            viewManager.ShowInputDialog(Language.QSavePaymentProcessor_CollectData_EnterCountOfVouchers, InputDialogTypes.Integral) as NumberInputDialogResult;
+                            viewManager.ShowInputDialog(Language.CalnoZaPaymentProcessor_CollectData_EnterCountOfVouchers, InputDialogTypes.Integral) as NumberInputDialogResult;
 
                         // Cancelling the count dialog aborts the whole payment rather than
                         // returning to the menu.
@@ -280,7 +279,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                         }
                         else
                         {
-                            throw new PaymentActionFailedException(Language.QSavePaymentProcessor_CollectData_YouDonTEnterCountOfVouchersValues);
+                            throw new PaymentActionFailedException(Language.CalnoZaPaymentProcessor_CollectData_YouDonTEnterCountOfVouchersValues);
                         }
 
                         // The voucher face value comes from the keypad as text. A closed or
@@ -345,7 +344,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                                 if (voucherSum == 0)
                                 {
                                     PluginContext.Log.Warn("Invalid voucher sum.");
-                                    viewManager.ShowErrorPopup(Language.QSavePaymentProcessor_CollectData_InvalidVoucherSum);
+                                    viewManager.ShowErrorPopup(Language.CalnoZaPaymentProcessor_CollectData_InvalidVoucherSum);
                                     break;
                                 }
                                 Extensions.Debug(PluginContext.Log, "voucherSum accepted");
@@ -380,7 +379,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                             typology,
                             cardVoucher, cashier.Name);
                         PluginContext.Operations.AddNotificationMessage(
-                            string.Format(Language.QSavePaymentProcessor_CollectData_PaperVoucher01HasBeenAddedWithState2, cardVoucher, ((StatusPPPaymentVoucher)resultPayment.StatusPPPaymentDetail).EmitentId,
+                            string.Format(Language.CalnoZaPaymentProcessor_CollectData_PaperVoucher01HasBeenAddedWithState2, cardVoucher, ((StatusPPPaymentVoucher)resultPayment.StatusPPPaymentDetail).EmitentId,
                                 voucherState), PaymentSystemName, TimeSpan.FromSeconds(4));
                         PluginContext.Log.Info(string.Format(
                             "CollectData (Added by Paper): OrderId {0} / Reciept {1} / {2}  voucher to {3} EUR .",
@@ -400,7 +399,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                             .ForEach(vchr => voucherInDBToDelete.Add(new MealVoucherPaymentButtonMenu(vchr.Id,
                                 vchr.CardVoucher + " (" + vchr.Emitent + ")")));
 
-                        var voucherSelected = viewManager.ShowChooserPopup(Language.QSavePaymentProcessor_CollectData_SelectVoucherToDelete,
+                        var voucherSelected = viewManager.ShowChooserPopup(Language.CalnoZaPaymentProcessor_CollectData_SelectVoucherToDelete,
                             voucherInDBToDelete, PluginHelpers.menuSelect, null, ButtonWidth.Normal);
                         if (voucherSelected == null)
                         {
@@ -430,7 +429,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                             stateToSave, saveDate, cashier.Name))
                         {
                             PluginContext.Operations.AddNotificationMessage(
-                                string.Format(Language.QSavePaymentProcessor_CollectData_Voucher0HasRefundedWithState1, voucherSelected.Id,
+                                string.Format(Language.CalnoZaPaymentProcessor_CollectData_Voucher0HasRefundedWithState1, voucherSelected.Id,
                                     stateToSave), PaymentSystemName, TimeSpan.FromSeconds(4));
                         }
 
@@ -476,7 +475,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             } while (pgLoop);
             if (breakOperation)
             {
-                throw new PaymentActionFailedException(Language.QSavePaymentProcessor_CollectData_OperationHaltedByUser);
+                throw new PaymentActionFailedException(Language.CalnoZaPaymentProcessor_CollectData_OperationHaltedByUser);
             }
 
             List<Vouchers> vchrs = PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId);
@@ -830,7 +829,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             // through GroupId.
             if (paymentItem.IsPrepay)
             {
-                throw new PaymentActionFailedException(Language.QSavePaymentProcessor_Pay_OperationCanTWorkFromPrepayments);
+                throw new PaymentActionFailedException(Language.CalnoZaPaymentProcessor_Pay_OperationCanTWorkFromPrepayments);
             }
 
             
@@ -912,7 +911,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 
                 PluginContext.Operations.AddErrorMessage(
                     string.Format(
-                        Language.QSavePaymentProcessor_ReturnPayment_ReturnPaymentInOrder0FoundedElectronicPaymentTheirCanTBeReturned, orderId), PaymentSystemName);
+                        Language.CalnoZaPaymentProcessor_ReturnPayment_ReturnPaymentInOrder0FoundedElectronicPaymentTheirCanTBeReturned, orderId), PaymentSystemName);
             }
                 XElement xmldoc = new XElement("doc");
                 // The slip is built before the vouchers are removed, so it lists every record the

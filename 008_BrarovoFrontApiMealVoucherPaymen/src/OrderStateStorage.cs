@@ -7,6 +7,7 @@ using System.Data.Linq.Mapping;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Brarovo.Front.Api.FiskalyService.OrderDiffParser.Storage;
 
 namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
 {

@@ -1,6 +1,5 @@
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.View;
-using Brarovo.Front.Api.MealVoucherPaymentPlugin.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -297,7 +296,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             }
             else
             {
-                doc.Add(new XElement("center", Resources.Language.SessionReportQSave));
+                doc.Add(new XElement("center", Resources.Language.SessionReportCalnoZa));
             }
             doc.Add(new XElement("np"));
 

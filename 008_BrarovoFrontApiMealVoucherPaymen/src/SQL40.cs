@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 
 namespace Brarovo.Front.Api.MealVoucherPaymentPlugin {
-    internal class SQL40 {
+    internal static class SQL40 {
         public static void Initialize() {
             try {
                 string invariantName = "Microsoft SQL Server Compact Data Provider 4.0";
@@ -14,7 +14,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin {
                 string fakeInvariantName = "System.Data.SqlServerCe.3.5";
                 string description = ".NET Framework Data Provider for Microsoft SQL Server Compact";
                 string type =
-                    "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe, Version=4.0.0.0, Culture=neutral, PublicKeyToken=89845dcd8080cc91";
+                    "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe";
                 // With no system.data section or no tables, nothing is registered, yet success is
                 // still logged.
                 if (ConfigurationManager.GetSection("system.data") is DataSet systemData && systemData.Tables.Count > 0) {
@@ -35,7 +35,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin {
                 PluginContext.Log.Info("Microsoft SQL Server Compact Data Provider 4.0 not connected");
             }
         }
-        public static string EnsureStoragePath(string storagePath) {
+        public static string EnsureStoragePath(this string storagePath) {
             // For 32-bit processes on 64-bit Windows only: C:\Windows\System32\data becomes
             // C:\Windows\SysWOW64\data.
             if (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess) {

@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api
         void AddWarningMessage(string message, string source);
     }
 
-    public static class PluginContext
+    public static partial class PluginContext
     {
         public static ILog Log { get; internal set; } = new HostStandIn.TextLog(Console.Out);
         public static IOperationService Operations { get; internal set; }
