@@ -1,0 +1,151 @@
+// Part 008 (MealVoucher payment) behind the licence: the host data of the run beyond orders / products / users, the
+// plug-in's processor and subscriptions, and the steps of the input file, each as the host does it. Dialog answers come
+// from standard input (see README).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reactive.Disposables;
+using System.Reflection;
+using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Assortment;
+using Brarovo.Front.Api.Data.Common;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Organization;
+using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.Data.Screens;
+using Brarovo.Front.Api.Data.Security;
+using Brarovo.Front.Api.MealVoucherPaymentPlugin;
+using Brarovo.Front.Api.OperationContexts;
+using Brarovo.Front.Api.UI;
+using Newtonsoft.Json.Linq;
+
+namespace FrontHost
+{
+    public static class MealVoucherPaymentPluginDriver
+    {
+        public static void Run(JObject input, HostStandIn host, TextReader answers)
+        {
+            host.Input = answers;
+            host.PaymentTypes.AddRange(input["paymentTypes"]?.ToObject<List<PaymentType>>() ?? new List<PaymentType>());
+            host.DiscountTypes.AddRange(input["discountTypes"]?.ToObject<List<DiscountType>>() ?? new List<DiscountType>());
+            host.RemovalTypes.AddRange(input["removalTypes"]?.ToObject<List<RemovalType>>() ?? new List<RemovalType>());
+            host.Restaurant = input["restaurant"]?.ToObject<Restaurant>() ?? host.Restaurant;
+            foreach (var item in host.Orders.SelectMany(o => o.Items))
+                item.Product = host.Products.First(p => p.Id == item.Product.Id);
+            var cashier = host.Users.First();
+            var paymentType = host.PaymentTypes.First(t => t.PaymentSystemKey == "MealVoucherPayment");
+            Console.WriteLine("== behind the licence: the processor the plug-in created, and the subscriptions it would have made");
+            var processor = MealVoucherPaymentPlugin.mvPayment;
+            // The handlers keep no state of the plug-in instance, which the host does not hand to this driver.
+            var plugin = (MealVoucherPaymentPlugin)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MealVoucherPaymentPlugin));
+            var qrCodes = new Dictionary<int, string>();
+            using (Subscribe(plugin, host))
+            {
+                foreach (var step in input["steps"] ?? new JArray())
+                {
+                    var order = host.Orders.FirstOrDefault(o => o.Number == (int?)step["order"]);
+                    Console.WriteLine($"== {step["do"]}{(order == null ? "" : " order " + order.Number)}");
+                    try
+                    {
+                        switch ((string)step["do"])
+                        {
+                            case "openSession":
+                                host.CafeSessionOpening.OnNext((host, host.ViewManager));
+                                break;
+                            case "closeSession":
+                                host.CafeSessionClosing.OnNext((host, host.ViewManager));
+                                break;
+                            case "culture":
+                                var culture = CultureInfo.GetCultureInfo((string)step["culture"]);
+                                host.CurrentCultureChanged.OnNext((culture, culture));
+                                Console.WriteLine($"culture {CultureInfo.CurrentCulture.Name}, UI culture {CultureInfo.CurrentUICulture.Name}: {1234.5m:N2}");
+                                break;
+                            case "pay":
+                                foreach (var voucher in step["vouchers"] ?? new JArray())
+                                    AddPaperVouchers(order, cashier, (string)voucher["emitent"], (int)voucher["count"], (decimal)voucher["value"]);
+                                var context = host.PayOrder(processor, order.Id, paymentType, cashier);
+                                Console.WriteLine($"payment data: {((PaymentDataContext)context).CustomData}");
+                                break;
+                            case "return":
+                                host.ReturnPayment(processor, order.Id, paymentType, cashier, new PaymentDataContext());
+                                break;
+                            case "beforeCheque":
+                                var printed = host.Printed.Count;
+                                host.BeforeDoCheque.OnNext((host.GetOrderById(order.Id), host, host.ViewManager));
+                                var qr = host.Printed.Skip(printed).SelectMany(d => d.Descendants("qrcode")).FirstOrDefault();
+                                if (qr != null)
+                                    qrCodes[order.Number] = qr.Value;
+                                break;
+                            case "scan":
+                                var barcode = step["qrOfOrder"] != null ? qrCodes[(int)step["qrOfOrder"]] : (string)step["barcode"];
+                                host.OrderEditBarcodeScanned.OnNext((barcode, host.GetOrderById(order.Id), host, host.ViewManager));
+                                break;
+                            case "edit":
+                                host.CurrentOrderId = order.Id;
+                                host.ScreenChanged.OnNext(new OrderEditScreen());
+                                break;
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine($"{step["do"]} failed: {e.GetType().Name}: {e.Message}");
+                    }
+                    if (order != null)
+                        PrintOrder(order);
+                }
+            }
+        }
+
+        private static void PrintOrder(Order order)
+        {
+            Console.WriteLine($"order {order.Number}: result sum {order.ResultSum:F2}, status {order.Status}");
+            foreach (var item in order.Items)
+                Console.WriteLine($"  {item.Product.Name} x {item.Amount} = {item.ResultSum:F2}{(item.Deleted ? " (deleted)" : "")}");
+            foreach (var discount in order.Discounts)
+                Console.WriteLine($"  discount {discount.DiscountType.Name} {discount.Sum:F2}");
+            foreach (var payment in order.Payments)
+                Console.WriteLine($"  payment {payment.Type.Name} {payment.Sum:F2} {payment.Status}{(payment.IsExternal ? " external" : "")}");
+        }
+
+        /// <summary>
+        /// The payment menu's first item (paper vouchers) reads the face value from a WPF keypad, which cannot open here
+        /// (followed through the code): this stores the vouchers as that item stores them once the keypad has answered.
+        /// </summary>
+        public static void AddPaperVouchers(IOrder order, IUser cashier, string emitentCode, int count, decimal faceValue)
+        {
+            var emitent = PluginHelpers.Config.Emitents.First(e => e.Code == emitentCode);
+            var random = new Random();
+            var cardVoucher = "HANDENTER" + string.Concat(Enumerable.Range(0, 41).Select(i => random.Next(0, 9)));
+            var result = (StatusPPPaymentVoucher)new StatusPPPayment(order.ResultSum, decimal.Round(faceValue, 2, MidpointRounding.ToEven), emitent, true).StatusPPPaymentDetail;
+            PluginHelpers.DBVoucher.AddVoucherInOrder(order.Id, order.Number, count, result.EmitentToPrint, result.EmitentId, result.ResultSum, result.Date,
+                EnumVoucherState.PaySent, EnumPagamentoTypology.VoucherHand, cardVoucher, cashier.Name);
+            Console.WriteLine($"paper vouchers {count} x {faceValue:F2} ({emitent.Description}) stored for order {order.Number}");
+        }
+
+        /// <summary>
+        /// The subscriptions the plug-in's constructor makes after registering its processor: the licence refuses that
+        /// registration first, so they are taken from the plug-in by reflection (its handlers and its culture lambda).
+        /// </summary>
+        public static IDisposable Subscribe(MealVoucherPaymentPlugin plugin, HostStandIn host)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            T Handler<T>(string name) where T : Delegate => (T)typeof(MealVoucherPaymentPlugin).GetMethod(name, flags).CreateDelegate(typeof(T), plugin);
+            var beforeDoCheque = Handler<Action<IOrder, IOperationService, IViewManager>>("BeforeDoCheque");
+            var barcodeScanned = Handler<Func<(string, IOrder, IOperationService, IViewManager), bool>>("OrderEditBarcodeScanned");
+            var lambdas = typeof(MealVoucherPaymentPlugin).GetNestedType("<>c", BindingFlags.NonPublic);
+            var cultureChanged = (Action<(CultureInfo, CultureInfo)>)lambdas.GetMethods(flags)
+                .Single(m => m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof((CultureInfo, CultureInfo)) }))
+                .CreateDelegate(typeof(Action<(CultureInfo, CultureInfo)>), lambdas.GetField("<>9").GetValue(null));
+            return new CompositeDisposable(
+                host.CafeSessionOpening.Subscribe(Handler<Action<(IReceiptPrinter, IViewManager)>>("CafeSessionOpening")),
+                host.CafeSessionClosing.Subscribe(Handler<Action<(IReceiptPrinter, IViewManager)>>("CafeSessionClosing")),
+                host.NavigatingToPaymentScreen.Subscribe(Handler<Action<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)>>("NavigatingToPaymentScreen")),
+                host.BeforeDoCheque.Subscribe(x => beforeDoCheque(x.Order, x.OperationService, x.ViewManager)),
+                host.OrderEditBarcodeScanned.Subscribe(x => barcodeScanned(x)),
+                host.ScreenChanged.Subscribe(new ScreenChanged()),
+                host.CurrentCultureChanged.Subscribe(cultureChanged));
+        }
+    }
+}
