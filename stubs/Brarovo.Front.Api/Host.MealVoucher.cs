@@ -29,8 +29,6 @@ namespace Brarovo.Front.Api
 {
     public static partial class PluginContext
     {
-        public static INotificationService Notifications => HostStandIn.Current;
-
         public static void Shutdown(string reason)
         {
             Log.Warn("Shutdown: " + reason);
@@ -45,8 +43,12 @@ namespace Brarovo.Front.Api
         IObservable<(IOrder order, IPointOfSale pos, IOperationService os, IViewManager vm, INavigatingToPaymentScreenOperationContext context)> NavigatingToPaymentScreen { get; }
         IObservable<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> BeforeDoCheque { get; }
         IObservable<(string barcode, IOrder order, IOperationService os, IViewManager vm)> OrderEditBarcodeScanned { get; }
-        IObservable<IScreen> ScreenChanged { get; }
         IObservable<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged { get; }
+    }
+
+    public partial interface IHostTerminalSettings
+    {
+        CultureInfo Culture { get; }
     }
 
     public interface IPaymentProcessor : IDisposable
@@ -71,7 +73,6 @@ namespace Brarovo.Front.Api
         IReadOnlyList<IProduct> GetActiveProducts();
         IReadOnlyList<IRemovalType> GetActiveRemovalTypes();
         IRestaurant GetHostRestaurant();
-        ITerminalSettings GetHostTerminalSettings();
         IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor, bool isCombined);
         IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor chequeTaskProcessor);
         void AddErrorMessage(string message, string source);
@@ -96,7 +97,7 @@ namespace Brarovo.Front.Api
         public List<DiscountType> DiscountTypes { get; } = new List<DiscountType>();
         public List<RemovalType> RemovalTypes { get; } = new List<RemovalType>();
         public Restaurant Restaurant { get; set; } = new Restaurant();
-        public TerminalSettings TerminalSettings { get; set; } = new TerminalSettings { Culture = CultureInfo.CurrentCulture };
+        public CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
         /// <summary>The order open on the order edit screen.</summary>
         public Guid? CurrentOrderId { get; set; }
         /// <summary>Every document printed, as markup.</summary>
@@ -108,14 +109,12 @@ namespace Brarovo.Front.Api
             new Subject<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)>();
         public Subject<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> BeforeDoCheque { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
         public Subject<(string barcode, IOrder order, IOperationService os, IViewManager vm)> OrderEditBarcodeScanned { get; } = new Subject<(string, IOrder, IOperationService, IViewManager)>();
-        public Subject<IScreen> ScreenChanged { get; } = new Subject<IScreen>();
         public Subject<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged { get; } = new Subject<(CultureInfo, CultureInfo)>();
         IObservable<(IReceiptPrinter printer, IViewManager viewManager)> INotificationService.CafeSessionOpening => CafeSessionOpening;
         IObservable<(IReceiptPrinter printer, IViewManager viewManager)> INotificationService.CafeSessionClosing => CafeSessionClosing;
         IObservable<(IOrder order, IPointOfSale pos, IOperationService os, IViewManager vm, INavigatingToPaymentScreenOperationContext context)> INotificationService.NavigatingToPaymentScreen => NavigatingToPaymentScreen;
         IObservable<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> INotificationService.BeforeDoCheque => BeforeDoCheque;
         IObservable<(string barcode, IOrder order, IOperationService os, IViewManager vm)> INotificationService.OrderEditBarcodeScanned => OrderEditBarcodeScanned;
-        IObservable<IScreen> INotificationService.ScreenChanged => ScreenChanged;
         IObservable<(CultureInfo culture, CultureInfo uiCulture)> INotificationService.CurrentCultureChanged => CurrentCultureChanged;
 
         public IReadOnlyList<IPaymentType> GetPaymentTypes() => PaymentTypes;
@@ -124,7 +123,6 @@ namespace Brarovo.Front.Api
         public IReadOnlyList<IProduct> GetActiveProducts() => Products;
         public IReadOnlyList<IRemovalType> GetActiveRemovalTypes() => RemovalTypes;
         public IRestaurant GetHostRestaurant() => Restaurant;
-        public ITerminalSettings GetHostTerminalSettings() => TerminalSettings;
         public IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor, bool isCombined) => Register(paymentProcessor);
         public IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor chequeTaskProcessor) => Register(chequeTaskProcessor);
         public void AddErrorMessage(string message, string source) => AddMessage("Error", message);
@@ -317,16 +315,6 @@ namespace Brarovo.Front.Api.Data.Organization
         public string Address { get; set; }
     }
 
-    public interface ITerminalSettings
-    {
-        CultureInfo Culture { get; }
-    }
-
-    [Serializable]
-    public class TerminalSettings : ITerminalSettings
-    {
-        public CultureInfo Culture { get; set; }
-    }
 }
 
 namespace Brarovo.Front.Api.Data.Assortment
@@ -384,23 +372,20 @@ namespace Brarovo.Front.Api.Data.Payments
 
     public enum PaymentStatus { New, Deleted, Voided }
 
-    public interface IPaymentItem
+    public partial interface IPaymentItem
     {
         Guid Id { get; }
         IPaymentType Type { get; }
-        decimal Sum { get; }
         PaymentStatus Status { get; }
         bool IsExternal { get; }
         bool IsPrepay { get; }
     }
 
-    [Serializable]
-    public class PaymentItem : IPaymentItem
+    public partial class PaymentItem
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public PaymentType Type { get; set; }
         IPaymentType IPaymentItem.Type => Type;
-        public decimal Sum { get; set; }
         public PaymentStatus Status { get; set; }
         public bool IsExternal { get; set; }
         public bool IsPrepay { get; set; }
@@ -423,8 +408,6 @@ namespace Brarovo.Front.Api.Data.Payments
 
 namespace Brarovo.Front.Api.Data.Orders
 {
-    public enum OrderStatus { New, Bill, Closed }
-
     public enum OrderItemStatus { Added, Printed }
 
     public interface IOrderRootItem
@@ -464,26 +447,20 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public partial interface IOrder
     {
-        OrderStatus Status { get; }
         DateTime OpenTime { get; }
         DateTime? CloseTime { get; }
         IUser Cashier { get; }
         IReadOnlyList<IOrderRootItem> Items { get; }
-        IReadOnlyList<IPaymentItem> Payments { get; }
-        decimal ResultSum { get; }
     }
 
     public partial class Order
     {
-        public OrderStatus Status { get; set; }
         public DateTime OpenTime { get; set; } = DateTime.Now;
         public DateTime? CloseTime { get; set; }
         public User Cashier { get; set; }
         IUser IOrder.Cashier => Cashier;
         public List<OrderProductItem> Items { get; set; } = new List<OrderProductItem>();
         IReadOnlyList<IOrderRootItem> IOrder.Items => Items;
-        public List<PaymentItem> Payments { get; set; } = new List<PaymentItem>();
-        IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
         public List<DiscountItem> Discounts { get; set; } = new List<DiscountItem>();
         /// <summary>The sum of the items left in the order, less the discounts.</summary>
         public decimal ResultSum => Items.Where(i => !i.Deleted).Sum(i => i.ResultSum) - Discounts.Sum(d => d.Sum);
@@ -501,8 +478,6 @@ namespace Brarovo.Front.Api.Data.Orders
 
 namespace Brarovo.Front.Api.Data.Screens
 {
-    public interface IScreen { }
-
     public interface IOrderEditScreen : IScreen { }
 
     public sealed class OrderEditScreen : IOrderEditScreen { }

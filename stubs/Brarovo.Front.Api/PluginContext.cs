@@ -42,6 +42,9 @@ namespace Brarovo.Front.Api
         string GetDataStorageDirectoryPath();
     }
 
+    /// <summary>Notifications: subjects the host side raises.</summary>
+    public partial interface INotificationService { }
+
     public partial interface IOperationService
     {
         IDisposable RegisterCashRegisterFactory(ICashRegisterFactory factory);
@@ -55,6 +58,7 @@ namespace Brarovo.Front.Api
         public static ILog Log { get; internal set; } = new HostStandIn.TextLog(Console.Out);
         public static IOperationService Operations { get; internal set; }
         public static IIntegrationService Integration { get; internal set; }
+        public static INotificationService Notifications => HostStandIn.Current;
         public static ILicensing Licensing { get; internal set; } = new HostStandIn.RefusingLicensing();
         public static void Shutdown() => HostStandIn.Current.ShutdownRequested = true;
     }
