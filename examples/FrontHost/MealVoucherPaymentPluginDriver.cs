@@ -1,5 +1,9 @@
-// Part 008 (MealVoucher payment) behind the licence: the host data of the run beyond orders / products / users, the
-// plug-in's processor and subscriptions, and the steps of the input file, each as the host does it. Dialog answers come
+// Part 008 (MealVoucher payment) behind its start. MealVoucherPaymentProcessor keeps its face-value keypad, a WPF
+// window, in a field, so Mono cannot load the class: the plug-in's constructor (which creates it, then registers it and
+// subscribes) stops there, and the payment jobs (pay, delete a voucher, return, the surcharge) are followed through the
+// code, not run. This runs what loads: the start's steps before the processor (SQL CE provider, the two databases, the
+// configuration), the voucher store, and the plug-in's own handlers (session open / close with the shift report, the
+// change slip before the cheque, the QR scan, the culture), subscribed as the constructor would. Dialog answers come
 // from standard input (see README).
 using System;
 using System.Collections.Generic;
@@ -9,7 +13,6 @@ using System.Linq;
 using System.Reactive.Disposables;
 using System.Reflection;
 using Brarovo.Front.Api;
-using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Organization;
@@ -28,20 +31,16 @@ namespace FrontHost
         public static void Run(JObject input, HostStandIn host, TextReader answers)
         {
             host.Input = answers;
-            host.PaymentTypes.AddRange(input["paymentTypes"]?.ToObject<List<PaymentType>>() ?? new List<PaymentType>());
             host.DiscountTypes.AddRange(input["discountTypes"]?.ToObject<List<DiscountType>>() ?? new List<DiscountType>());
-            host.RemovalTypes.AddRange(input["removalTypes"]?.ToObject<List<RemovalType>>() ?? new List<RemovalType>());
             host.Restaurant = input["restaurant"]?.ToObject<Restaurant>() ?? host.Restaurant;
             foreach (var item in host.Orders.SelectMany(o => o.Items))
                 item.Product = host.Products.First(p => p.Id == item.Product.Id);
             var cashier = host.Users.First();
-            var paymentType = host.PaymentTypes.First(t => t.PaymentSystemKey == "MealVoucherPayment");
-            Console.WriteLine("== behind the licence: the processor the plug-in created, and the subscriptions it would have made");
-            var processor = MealVoucherPaymentPlugin.mvPayment;
-            // The handlers keep no state of the plug-in instance, which the host does not hand to this driver.
-            var plugin = (MealVoucherPaymentPlugin)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MealVoucherPaymentPlugin));
+            Console.WriteLine("== the start's steps before the processor: SQL CE provider, databases, configuration");
+            Start();
+            Console.WriteLine($"issuers: {string.Join(", ", PluginHelpers.Config.Emitents.Select(e => e.Code))}");
             var qrCodes = new Dictionary<int, string>();
-            using (Subscribe(plugin, host))
+            using (Subscribe(host))
             {
                 foreach (var step in input["steps"] ?? new JArray())
                 {
@@ -53,6 +52,7 @@ namespace FrontHost
                         {
                             case "openSession":
                                 host.CafeSessionOpening.OnNext((host, host.ViewManager));
+                                Console.WriteLine($"open shift {PluginHelpers.DBVoucher.GetOpenShift().Id}");
                                 break;
                             case "closeSession":
                                 host.CafeSessionClosing.OnNext((host, host.ViewManager));
@@ -63,13 +63,12 @@ namespace FrontHost
                                 Console.WriteLine($"culture {CultureInfo.CurrentCulture.Name}, UI culture {CultureInfo.CurrentUICulture.Name}: {1234.5m:N2}");
                                 break;
                             case "pay":
+                            case "return":
+                                Console.WriteLine("followed through the code, not run: MealVoucherPaymentProcessor (menu, keypad, surcharge, payment items) names WPF's Window in a field and does not load under Mono");
+                                break;
+                            case "storeVouchers":
                                 foreach (var voucher in step["vouchers"] ?? new JArray())
                                     AddPaperVouchers(order, cashier, (string)voucher["emitent"], (int)voucher["count"], (decimal)voucher["value"]);
-                                var context = host.PayOrder(processor, order.Id, paymentType, cashier);
-                                Console.WriteLine($"payment data: {((PaymentDataContext)context).CustomData}");
-                                break;
-                            case "return":
-                                host.ReturnPayment(processor, order.Id, paymentType, cashier, new PaymentDataContext());
                                 break;
                             case "beforeCheque":
                                 var printed = host.Printed.Count;
@@ -88,6 +87,10 @@ namespace FrontHost
                                 break;
                         }
                     }
+                    catch (Exception e) when (e is TypeLoadException || e is BadImageFormatException)
+                    {
+                        Console.WriteLine($"stopped at a class that names WPF types (followed through the code, not run): {e.Message}");
+                    }
                     catch (Exception e)
                     {
                         Console.WriteLine($"{step["do"]} failed: {e.GetType().Name}: {e.Message}");
@@ -105,31 +108,44 @@ namespace FrontHost
                 Console.WriteLine($"  {item.Product.Name} x {item.Amount} = {item.ResultSum:F2}{(item.Deleted ? " (deleted)" : "")}");
             foreach (var discount in order.Discounts)
                 Console.WriteLine($"  discount {discount.DiscountType.Name} {discount.Sum:F2}");
-            foreach (var payment in order.Payments)
-                Console.WriteLine($"  payment {payment.Type.Name} {payment.Sum:F2} {payment.Status}{(payment.IsExternal ? " external" : "")}");
+            foreach (var voucher in PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id))
+                Console.WriteLine($"  voucher {voucher.Emitent} {voucher.Count} x {voucher.Sum:F2} = {voucher.TotalSum:F2}");
+        }
+
+        /// <summary>The plug-in's start up to the processor, which does not load here: the steps that do, in its order.</summary>
+        public static void Start()
+        {
+            SQL40.Initialize();
+            MealVoucher.CreateDB();
+            OrderStateStorage.CreateDB();
+            PluginHelpers.ReloadConfig();
         }
 
         /// <summary>
-        /// The payment menu's first item (paper vouchers) reads the face value from a WPF keypad, which cannot open here
-        /// (followed through the code): this stores the vouchers as that item stores them once the keypad has answered.
+        /// Stores paper vouchers entered by hand as the processor's menu stores them once its dialogs have answered (the
+        /// processor itself does not load here): the hand reply for the issuer, its check, and the voucher record.
         /// </summary>
         public static void AddPaperVouchers(IOrder order, IUser cashier, string emitentCode, int count, decimal faceValue)
         {
             var emitent = PluginHelpers.Config.Emitents.First(e => e.Code == emitentCode);
             var random = new Random();
             var cardVoucher = "HANDENTER" + string.Concat(Enumerable.Range(0, 41).Select(i => random.Next(0, 9)));
-            var result = (StatusPPPaymentVoucher)new StatusPPPayment(order.ResultSum, decimal.Round(faceValue, 2, MidpointRounding.ToEven), emitent, true).StatusPPPaymentDetail;
+            var reply = new StatusPPPayment(order.ResultSum, decimal.Round(faceValue, 2, MidpointRounding.ToEven), emitent, true);
+            if (!PluginHelpers.GetResultInfo(reply, order.Id, cardVoucher, HostStandIn.Current.ViewManager))
+                return;
+            var result = (StatusPPPaymentVoucher)reply.StatusPPPaymentDetail;
             PluginHelpers.DBVoucher.AddVoucherInOrder(order.Id, order.Number, count, result.EmitentToPrint, result.EmitentId, result.ResultSum, result.Date,
                 EnumVoucherState.PaySent, EnumPagamentoTypology.VoucherHand, cardVoucher, cashier.Name);
-            Console.WriteLine($"paper vouchers {count} x {faceValue:F2} ({emitent.Description}) stored for order {order.Number}");
         }
 
         /// <summary>
-        /// The subscriptions the plug-in's constructor makes after registering its processor: the licence refuses that
-        /// registration first, so they are taken from the plug-in by reflection (its handlers and its culture lambda).
+        /// The subscriptions the plug-in's constructor makes after creating its processor, which it cannot create here:
+        /// its handlers, taken from the plug-in class by reflection (they keep no state of the instance), and its
+        /// screen-changed observer.
         /// </summary>
-        public static IDisposable Subscribe(MealVoucherPaymentPlugin plugin, HostStandIn host)
+        public static IDisposable Subscribe(HostStandIn host)
         {
+            var plugin = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MealVoucherPaymentPlugin));
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
             T Handler<T>(string name) where T : Delegate => (T)typeof(MealVoucherPaymentPlugin).GetMethod(name, flags).CreateDelegate(typeof(T), plugin);
             var beforeDoCheque = Handler<Action<IOrder, IOperationService, IViewManager>>("BeforeDoCheque");

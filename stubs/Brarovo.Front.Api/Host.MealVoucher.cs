@@ -1,7 +1,7 @@
 // Stand-in for the point-of-sale host program's API as part 008 (MealVoucher payment) calls it, written for this project:
 // payment processors and their data context, payment and discount types, order items and payments, edit sessions,
 // the notifications the part subscribes to, screens, printing, the restaurant and the terminal culture. Called members
-// only; the host side keeps the data of the run and edits it as asked, and pays / returns an order the way the host does.
+// only; the host side keeps the data of the run and edits it as asked.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -180,34 +180,6 @@ namespace Brarovo.Front.Api
             return true;
         }
 
-        /// <summary>
-        /// Pays an order with a payment processor as the host does: the processor collects its data, the cashier adds a
-        /// payment item of the type for what is left to pay, the processor is told of it, and each payment item of the
-        /// type the order then holds is paid. Returns the payment data context.
-        /// </summary>
-        public IPaymentDataContext PayOrder(IPaymentProcessor processor, Guid orderId, PaymentType paymentType, IUser cashier)
-        {
-            var context = new PaymentDataContext();
-            var order = LiveOrder(orderId);
-            if (processor.CanPaySilently(order.ResultSum, orderId, paymentType.Id, context))
-                return context;
-            processor.CollectData(orderId, paymentType.Id, cashier, this, ViewManager, context);
-            var item = new PaymentItem { Type = paymentType, Sum = order.ResultSum - order.Payments.Where(p => p.Status == PaymentStatus.New).Sum(p => p.Sum) };
-            order.Payments.Add(item);
-            processor.OnPaymentAdded(GetOrderById(orderId), item, cashier, this, this, ViewManager, context);
-            foreach (var payment in order.Payments.Where(p => p.Type.Id == paymentType.Id && p.Status == PaymentStatus.New).ToList())
-                processor.Pay(payment.Sum, GetOrderById(orderId), payment, Guid.NewGuid(), null, cashier, this, this, ViewManager, context);
-            return context;
-        }
-
-        /// <summary>Returns what an order was paid with a payment type, as the host does; the returned items are voided.</summary>
-        public void ReturnPayment(IPaymentProcessor processor, Guid orderId, PaymentType paymentType, IUser cashier, IPaymentDataContext context)
-        {
-            var payments = LiveOrder(orderId).Payments.Where(p => p.Type.Id == paymentType.Id && p.Status == PaymentStatus.New).ToList();
-            processor.ReturnPayment(payments.Sum(p => p.Sum), orderId, paymentType.Id, Guid.NewGuid(), null, cashier, this, ViewManager, context);
-            payments.ForEach(p => p.Status = PaymentStatus.Voided);
-        }
-
         private sealed class Credentials : ICredentials
         {
             public User User { get; set; }
@@ -269,14 +241,6 @@ namespace Brarovo.Front.Api
 
             private sealed class NewItemStub : INewOrderProductItemStub, INewPaymentItemStub { }
         }
-    }
-
-    /// <summary>What a payment processor keeps for a payment.</summary>
-    public sealed class PaymentDataContext : IPaymentDataContext
-    {
-        public object CustomData { get; private set; }
-        public T GetCustomData<T>() => CustomData is T data ? data : default;
-        public void SetCustomData<T>(T data) => CustomData = data;
     }
 
     public interface IPaymentDataContext
