@@ -90,7 +90,6 @@ namespace Brarovo.Front.Api.Data.Orders
     {
         public List<PaymentItem> Payments { get; set; } = new List<PaymentItem>();
         IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
-        public decimal ResultSum { get; set; }
         public OrderStatus Status { get; set; }
     }
 }
