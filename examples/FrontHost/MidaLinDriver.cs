@@ -24,7 +24,6 @@ namespace FrontHost
         public static void Run(JObject input, HostStandIn host, TextReader answers)
         {
             var view = new TextViewManager(answers, Console.Out);
-            var printer = new TextReceiptPrinter(Console.Out);
             var cashier = host.Users.FirstOrDefault();
             var processor = new GarraraPaymentProcessor();
 
@@ -45,20 +44,20 @@ namespace FrontHost
                             case "link":
                             case "pay":
                                 var context = new PaymentDataContext();
-                                processor.CollectData(order.Id, Guid.Empty, cashier, printer, view, context);
-                                processor.Pay((decimal?)step["sum"] ?? order.ResultSum, order, null, Guid.NewGuid(), null, cashier, host, printer, view, context);
+                                processor.CollectData(order.Id, Guid.Empty, cashier, host, view, context);
+                                processor.Pay((decimal?)step["sum"] ?? order.ResultSum, order, null, Guid.NewGuid(), null, cashier, host, host, view, context);
                                 Console.WriteLine($"== paid {context.PaymentSystemName}: {context.InfoForReports}");
                                 break;
                             case "cheque":
                                 foreach (var cheque in host.CashChequePrinting.Raise(order.Id))
-                                    Console.WriteLine("[print] " + cheque.AfterCheque);
+                                    Console.WriteLine("[Print] " + cheque.AfterCheque);
                                 break;
                             case "delete":
                                 order.Status = OrderStatus.Deleted;
-                                host.OrderChangedSubject.OnNext(new EntityChangedEventArgs<IOrder>(order));
+                                host.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order));
                                 break;
                             case "return":
-                                processor.ReturnPayment(order.ResultSum, order.Id, Guid.Empty, Guid.NewGuid(), null, cashier, printer, view, new PaymentDataContext());
+                                processor.ReturnPayment(order.ResultSum, order.Id, Guid.Empty, Guid.NewGuid(), null, cashier, host, view, new PaymentDataContext());
                                 break;
                             case "batch":
                                 OperationDriver.ProcessOfflineBatch();
@@ -68,11 +67,11 @@ namespace FrontHost
                                 break;
                             case "report":
                                 // The plug-ins menu button "Аэрофлот-бонус: отчёт".
-                                CallPlugin("PrintReport", null, printer, view);
+                                CallPlugin("PrintReport", null, host, view);
                                 break;
                             case "closeShift":
                                 CallPlugin("CafeSessionClosing", FormatterServices.GetUninitializedObject(typeof(GarraraPaymentPlugin)),
-                                    ((IReceiptPrinter)printer, (IViewManager)view));
+                                    ((IReceiptPrinter)host, (IViewManager)view));
                                 break;
                         }
                     }

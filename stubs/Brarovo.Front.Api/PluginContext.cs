@@ -42,6 +42,9 @@ namespace Brarovo.Front.Api
         string GetDataStorageDirectoryPath();
     }
 
+    /// <summary>Notifications: subjects the host side raises.</summary>
+    public partial interface INotificationService { }
+
     public partial interface IOperationService
     {
         IDisposable RegisterCashRegisterFactory(ICashRegisterFactory factory);
@@ -55,6 +58,7 @@ namespace Brarovo.Front.Api
         public static ILog Log { get; internal set; } = new HostStandIn.TextLog(Console.Out);
         public static IOperationService Operations { get; internal set; }
         public static IIntegrationService Integration { get; internal set; }
+        public static INotificationService Notifications => HostStandIn.Current;
         public static ILicensing Licensing { get; internal set; } = new HostStandIn.RefusingLicensing();
         public static void Shutdown() => HostStandIn.Current.ShutdownRequested = true;
     }
@@ -103,14 +107,18 @@ namespace Brarovo.Front.Api
         {
             var caller = new StackTrace().GetFrames().Select(f => f.GetMethod()?.DeclaringType?.Assembly)
                 .FirstOrDefault(a => a != null && a != typeof(HostStandIn).Assembly);
-            Type[] types;
-            try { types = caller?.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); } // e.g. WPF types under Mono
-            var module = types?.Select(t => t.GetCustomAttribute<PluginLicenseModuleIdAttribute>()).FirstOrDefault(a => a != null);
+            var module = caller == null ? null : LoadableTypes(caller).Select(t => t.GetCustomAttribute<PluginLicenseModuleIdAttribute>()).FirstOrDefault(a => a != null);
             if (module != null)
                 throw new LicenseRestrictionException($"Module {module.ModuleId} is not licensed on this terminal.");
             Registered.Add(item);
             return new Unregister(() => Registered.Remove(item));
+        }
+
+        /// <summary>The plug-in's types that load here (under Mono, its WPF windows do not).</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
         public IOrder TryGetOrderById(Guid orderId) => Orders.FirstOrDefault(o => o.Id == orderId);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Exceptions;
@@ -40,7 +41,7 @@ namespace Brarovo.Tests
 
         private Order NewOrder(int number, decimal sum)
         {
-            var order = new Order { Id = Guid.NewGuid(), Number = number, ResultSum = sum };
+            var order = new Order { Id = Guid.NewGuid(), Number = number, Items = { new OrderProductItem { Product = new Product { Price = sum } } } };
             host.Orders.Add(order);
             return order;
         }
@@ -58,7 +59,7 @@ namespace Brarovo.Tests
         {
             var context = new PaymentDataContext();
             processor.CollectData(order.Id, Guid.Empty, null, null, Answers("1\n1\n"), context);
-            processor.Pay(sum, order, null, Guid.NewGuid(), null, null, host, new TextReceiptPrinter(output), Answers(""), context);
+            processor.Pay(sum, order, null, Guid.NewGuid(), null, null, host, host, Answers(""), context);
             return context;
         }
 
@@ -116,8 +117,8 @@ namespace Brarovo.Tests
                 Link(order);
                 host.CashChequePrinting.Raise(order.Id);
                 order.Status = OrderStatus.Deleted;
-                host.OrderChangedSubject.OnNext(new EntityChangedEventArgs<IOrder>(order));
-                host.OrderChangedSubject.OnNext(new EntityChangedEventArgs<IOrder>(order));
+                host.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order));
+                host.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order));
             }
             Assert.Equal(0m, server.Balance(Card1));
             Assert.Null(StorageManager.Instance.TryGetBonusItemById(order.Id));
@@ -134,12 +135,11 @@ namespace Brarovo.Tests
                 Link(order);
                 host.CashChequePrinting.Raise(order.Id);
             }
-            var printer = new TextReceiptPrinter(output);
-            Call(typeof(GarraraPaymentPlugin), null, "PrintReport", printer, Answers(""));
+            Call(typeof(GarraraPaymentPlugin), null, "PrintReport", host, Answers(""));
             Assert.Contains("<pair>Заказ4</pair>", output.ToString());
 
             var plugin = FormatterServices.GetUninitializedObject(typeof(GarraraPaymentPlugin));
-            Call(typeof(GarraraPaymentPlugin), plugin, "CafeSessionClosing", ((IReceiptPrinter)printer, (IViewManager)Answers("")));
+            Call(typeof(GarraraPaymentPlugin), plugin, "CafeSessionClosing", ((IReceiptPrinter)host, (IViewManager)Answers("")));
             Assert.Empty(StorageManager.Instance.GetAllTransactions());
             Assert.Null(StorageManager.Instance.TryGetBonusItemById(order.Id));
         }
@@ -167,8 +167,8 @@ namespace Brarovo.Tests
 
                     // Deleted orders: an earning the service has is reversed, one still queued is dropped from the batch.
                     earned.Status = other.Status = OrderStatus.Deleted;
-                    host.OrderChangedSubject.OnNext(new EntityChangedEventArgs<IOrder>(earned));
-                    host.OrderChangedSubject.OnNext(new EntityChangedEventArgs<IOrder>(other));
+                    host.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(earned));
+                    host.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(other));
                     OperationDriver.ProcessOfflineBatch();
                     OperationDriver.ReverseFromQueue();
                     Assert.Single(StorageManager.Instance.GetBatchOperations());
@@ -196,13 +196,12 @@ namespace Brarovo.Tests
             var order = NewOrder(8, 500m);
             var context = new PaymentDataContext();
             processor.CollectData(order.Id, Guid.Empty, null, null, Answers("1\n1\n"), context);
-            var printer = new TextReceiptPrinter(output);
 
             // Only the whole order sum, and only up to the card's balance.
             Assert.Throws<PaymentActionFailedException>(() =>
-                processor.Pay(100m, order, null, Guid.NewGuid(), null, null, host, printer, Answers(""), context));
+                processor.Pay(100m, order, null, Guid.NewGuid(), null, null, host, host, Answers(""), context));
             var refused = Assert.Throws<PaymentActionFailedException>(() =>
-                processor.Pay(500m, order, null, Guid.NewGuid(), null, null, host, printer, Answers(""), context));
+                processor.Pay(500m, order, null, Guid.NewGuid(), null, null, host, host, Answers(""), context));
             Assert.Contains("Not enough points", refused.Message);
             Assert.Empty(StorageManager.Instance.GetAllTransactions());
 
@@ -212,7 +211,7 @@ namespace Brarovo.Tests
             Assert.Equal("Карта не распознана.", Assert.Throws<PaymentActionFailedException>(() =>
                 processor.CollectData(order.Id, Guid.Empty, null, null, Answers("1\n\n"), context)).Message);
             Assert.Throws<PaymentActionFailedException>(() =>
-                processor.ReturnPayment(500m, order.Id, Guid.Empty, Guid.NewGuid(), null, null, printer, Answers(""), context));
+                processor.ReturnPayment(500m, order.Id, Guid.Empty, Guid.NewGuid(), null, null, host, Answers(""), context));
         }
 
         [Fact]
