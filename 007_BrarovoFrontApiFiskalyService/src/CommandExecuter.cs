@@ -5,7 +5,7 @@ using System.Text;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.FiskalyService;
 using Brarovo.Front.Api.FiskalyService.RestClientV2;
-using Transaction;
+using static Brarovo.Front.Api.FiskalyService.Transaction;
 using System.IO;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.FiskalyService.Fiskaly;

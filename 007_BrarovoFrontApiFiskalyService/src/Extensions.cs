@@ -11,14 +11,11 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Xml.Serialization;
-using Brarovo.Front.Api.Data.Device.Common;
 using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.FiskalyService.RestClientV2;
 using Brarovo.Front.Api.FiskalyService.ShiftControl;
-using Brarovo.Front.Api.FiskalyService.ShiftControl.Entity;
-using Brarovo.Front.Api.FiskalyService.TssClassLibrary.Management;
 
 namespace Brarovo.Front.Api.FiskalyService
 {
@@ -59,7 +56,11 @@ namespace Brarovo.Front.Api.FiskalyService
             Forbidden = 6,
             TssDisabled = 7,
             TssDeleted = 8,
-            TssDefective = 9
+            TssDefective = 9,
+            // The TSS state checks of CommandExecuter.InitTss report these.
+            CheckTssStateDisabled = TssDisabled,
+            CheckTssStateDeleted = TssDeleted,
+            CheckTssStateDefective = TssDefective
         }
 
         /// <summary>

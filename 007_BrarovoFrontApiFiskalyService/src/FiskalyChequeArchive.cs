@@ -11,6 +11,7 @@ using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.FiskalyService.FiskalyUploader;
+using Brarovo.Front.Api.FiskalyService.ShiftControl;
 using Table = System.Data.Linq.Mapping.TableAttribute;
 
 namespace Brarovo.Front.Api.FiskalyService

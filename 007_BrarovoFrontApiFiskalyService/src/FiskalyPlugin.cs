@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Brarovo.Front.Api.Attributes;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.FiskalyService.Properties;
-using Brarovo.Front.Api.FiskalyService.NMP;
 using System.Net;
 using Brarovo.Front.Api.FiskalyService.Settings;
 using Brarovo.Front.Api.UI;

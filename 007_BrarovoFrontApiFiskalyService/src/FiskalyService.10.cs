@@ -11,9 +11,7 @@ using Microsoft.Win32;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Devices;
-using Brarovo.Front.Api.Scripts;
 using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.Printing;
 
 using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations;
@@ -24,12 +22,14 @@ namespace Brarovo.Front.Api.FiskalyService
     internal partial class FiskalyService : ICashRegister
     {
 	/// <summary>
-	/// Yields the report as printer markup elements; the shift summary sections appear only when
-	/// dCashPointClosing is set, and the closing footer only once Closed is set. Being an iterator,
-	/// nothing runs until the caller enumerates it.
+	/// Yields the X/Z report as printer markup elements; the shift summary sections appear only when
+	/// cashClosing is set, and the closing footer only once ZEndNumber (the close time) is set. Being
+	/// an iterator, nothing runs until the caller enumerates it.
 	/// </summary>
-	public IEnumerable<XElement> Print()
+	private IEnumerable<XElement> GenerateRecieptDocXZ(string user_Name, DCashPointClosingsRequest cashClosing, decimal shiftOpenCRR, DateTime ZNumber, DateTime? ZEndNumber, int? CafeSession, Guid ClientId, bool ZReport)
 	{
+	    var (z, CafeSessionNumber, dCashPointClosing) = (ZReport, CafeSession, cashClosing);
+	    DateTime? Opened = ZNumber, Closed = ZEndNumber;
             yield return new XElement("center",
                             new XElement("np"),
                             new XElement("line", new XAttribute("symbols", "-")),
@@ -42,9 +42,9 @@ namespace Brarovo.Front.Api.FiskalyService
 	    // dereferencing Closed.
 	    yield return new XElement("pair", new XAttribute("left", "Letzte Buchung"), new XAttribute("right", Closed == null ?"":  Closed.Value.ToString("dd.MM.yyyy HH:mm")));
 	    yield return new XElement("line", new XAttribute("symbols", "-"));
-	    // Only the first Beleg business case is summed; with no closing data or no such case the
+	    // Only the first Umsatz business case is summed; with no closing data or no such case the
 	    // gross total falls back to 0.
-	    decimal umsatz = dCashPointClosing?.CashStatement.BusinessCases.FirstOrDefault(l=>l.Type==EnumBusinessCasesType.Beleg)?.AmountsPerVatIds.Sum(a=>a.Amount) ?? 0;
+	    decimal umsatz = dCashPointClosing?.CashStatement.BusinessCases.FirstOrDefault(l=>l.Type==EnumBusinessCasesType.Umsatz)?.AmountsPerVatIds.Sum(a=>a.InclVat) ?? 0;
 	    yield return new XElement("pair", new XAttribute("left", "Umsatz Brutto"),new XAttribute("right", $"{umsatz:F}"));
 	    var mz = new List<ZusatzInfo>();
 	    // Groups receipts by delivery type into mz; this runs before the null check on
@@ -61,14 +61,14 @@ namespace Brarovo.Front.Api.FiskalyService
 		    {
 			Name = t.DeliveryType.ToString() ,
 			    AnzRE=anz,
-			    Netto= t.Data.AmountsPerVatIds.Sum(a=>a.ExcludedAmount),
-			    Steuer= t.Data.AmountsPerVatIds.Sum(a=>a.VatAmount),
-			    Brutto=t.Data.AmountsPerVatIds.Sum(a=>a.Amount),
+			    Netto= t.Data.AmountsPerVatIds.Sum(a=>a.ExclVat),
+			    Steuer= t.Data.AmountsPerVatIds.Sum(a=>a.Vat),
+			    Brutto=t.Data.AmountsPerVatIds.Sum(a=>a.InclVat),
 		    }); else {
 		    zf.AnzRE+=anz;
-		    zf.Netto += t.Data.AmountsPerVatIds.Sum(a=>a.ExcludedAmount);
-		    zf.Steuer += t.Data.AmountsPerVatIds.Sum(a=>a.VatAmount);
-		    zf.Brutto += t.Data.AmountsPerVatIds.Sum(a=>a.Amount);
+		    zf.Netto += t.Data.AmountsPerVatIds.Sum(a=>a.ExclVat);
+		    zf.Steuer += t.Data.AmountsPerVatIds.Sum(a=>a.Vat);
+		    zf.Brutto += t.Data.AmountsPerVatIds.Sum(a=>a.InclVat);
 		}
 	    }
 	    yield return new XElement("pair", new XAttribute("left", "Kunden"),new XAttribute("right", $"{  mz?.Sum(z=>z.AnzRE) ?? 0}"));
@@ -95,20 +95,20 @@ namespace Brarovo.Front.Api.FiskalyService
             // element at this point.
             var parentElement1 = table.Descendants("cells").LastOrDefault();
 	    
-	    foreach (var statement in dCashPointClosing.CashStatement.BusinessCases.Where( a=>a.Type==EnumBusinessCasesType.Beleg)) {
-		statement.AmountsPerVatIds.OrderBy(a=> a.VatId).ToList().ForEach(x =>
+	    foreach (var statement in dCashPointClosing.CashStatement.BusinessCases.Where( a=>a.Type==EnumBusinessCasesType.Umsatz)) {
+		statement.AmountsPerVatIds.OrderBy(a=> a.VatDefinitionExportId).ToList().ForEach(x =>
                     {
-			decimal excludedAmount = x.ExcludedAmount;
-			decimal vatAmount = x.VatAmount;
-			decimal amount = x.Amount;
+			decimal excludedAmount = x.ExclVat;
+			decimal vatAmount = x.Vat;
+			decimal amount = x.InclVat;
 			// Totals are merged by VAT rate rather than by VAT id, so ids sharing a rate land in
 			// one row.
-			var vatItem = vats.FirstOrDefault(v => v.Rate == x.VatRate);
+			var vatItem = vats.FirstOrDefault(v => v.Percentage == x.TaxPercent);
 			if (vatItem == null)
 			{
 			    vats.Add(new VatItemsXZ()
 			    {
-				Rate = x.VatRate,
+				Percentage = x.TaxPercent,
 				    Netto = excludedAmount,
 				    Steuer = vatAmount,
 				    Brutto = amount,
@@ -122,11 +122,11 @@ namespace Brarovo.Front.Api.FiskalyService
 			vatItem.Brutto += amount;
 		    });
 	    }
-	    vats.OrderBy(v => v.Rate).ToList().ForEach(v =>
+	    vats.OrderBy(v => v.Percentage).ToList().ForEach(v =>
 		{
 		    // Rows are sorted by rate so the table order does not depend on the order of the
 		    // business cases.
-		    parentElement1.Add(new XElement("cells", new XElement("ct", v.Rate), new XElement("ct", $"{v.Netto:C}"), new XElement("ct", $"{v.Steuer:C}"), new XElement("ct",$" {v.Brutto:C}")));
+		    parentElement1.Add(new XElement("cells", new XElement("ct", v.Percentage), new XElement("ct", $"{v.Netto:C}"), new XElement("ct", $"{v.Steuer:C}"), new XElement("ct",$" {v.Brutto:C}")));
 		});
 		    yield return table;
 	    yield return new XElement("np");
@@ -138,15 +138,15 @@ namespace Brarovo.Front.Api.FiskalyService
             table1.Add(new XElement("cells", new XElement("ct", "Name"), new XElement("ct", "Anz"), new XElement("ct", "Betrag")));
             var parentElement2 = table1.Descendants("cells").LastOrDefault();
 	    var trinkgeldXZs = new List<TrinkgeldXZ>();
-		// Tips are found by line text matching the configured tip names and are summed per name
+		// Tips are found by their tip business case and are summed per line text (the payment name)
 		// across all transactions.
 		foreach (var lines in dCashPointClosing.Transactions.Select(s => s.Data.Lines))
-		    lines.Where(l => PluginHelpers.TipsNames.Contains(l.Text)).ToList().ForEach(l =>
+		    lines.Where(l => l.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG).ToList().ForEach(l =>
 		    {
-			var amount = l.BusinessCase.AmountsPerVatIds.Sum(a => a.Amount);
+			var amount = l.BusinessCase.AmountsPerVatIds.Sum(a => a.InclVat);
 			if (trinkgeldXZs.FirstOrDefault(a => a.Name == l.Text) is TrinkgeldXZ tr)
 			    tr.Sum += amount;
-			else trinkgeldXZs.Add(new TrinkgeldXZ { Name = l.Text, Sum = amount });
+			else trinkgeldXZs.Add(new TrinkgeldXZ(l.Text, amount));
 		     });
 		decimal na = 0;
 		foreach (var paymentTypes in dCashPointClosing.CashStatement.Payment.PaymentTypesToPrint.OrderBy(x => x.Name))
@@ -183,7 +183,7 @@ namespace Brarovo.Front.Api.FiskalyService
             yield return new XElement("np");
 	    yield return new XElement("pair",
                 new XAttribute("left", "Rabatte"),
-                new XAttribute("right", dCashPointClosing.Transactions.Select(t => t.Data).Sum(t => t.DiscountWithoutVat).Round2()));
+                new XAttribute("right", dCashPointClosing.Transactions.Select(t => t.Data).Sum(t => t.DiscountSum).Round2()));
             yield return new XElement("np");
             yield return new XElement("left",
                 new XElement("f0", "Zusatz info"),

@@ -192,7 +192,7 @@ namespace Brarovo.Front.Api.FiskalyService
 			{
 				// The cash row shows the tendered CashPayment, not the booked amount; other
 				// amounts have their minus removed so refunds print positive.
-				yield return new XElement("pair", new XAttribute("left", (payment.Type == DataType.Cash) ? "Bar gegeben" : payment.PaymentName), new XAttribute("right", payment.Currency + " " + ((payment.Type == DataType.Cash) ? task.CashPayment.ToString("F") : payment.Amount.Replace("-", ""))));
+				yield return new XElement("pair", new XAttribute("left", (payment.Type == Transaction.PaymentType.Cash) ? "Bar gegeben" : payment.PaymentName), new XAttribute("right", payment.Currency + " " + ((payment.Type == Transaction.PaymentType.Cash) ? task.CashPayment.ToString("F") : payment.Amount.Replace("-", ""))));
 			}
 
 			// Register id "0" card payments count as tendered, register id "1" ones reduce the

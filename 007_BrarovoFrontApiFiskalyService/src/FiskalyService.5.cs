@@ -17,8 +17,7 @@ using Brarovo.Front.Api.FiskalyService.OrderDiffParser;
 using Brarovo.Front.Api.FiskalyService.OrderDiffParser.Storage;
 using Brarovo.Front.Api.FiskalyService.OrdersStorage;
 using Brarovo.Front.Api.FiskalyService.ShiftControl;
-using Brarovo.Front.Api.Wpf;
-using Transaction;
+using static Brarovo.Front.Api.FiskalyService.Transaction;
 using Brarovo.Front.Api.Exceptions;
 using System.Globalization;
 using System.Threading;
@@ -26,7 +25,6 @@ using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Security;
-using Brarovo.Front.Api.OperationContexts;
 using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api.FiskalyService
@@ -237,16 +235,7 @@ namespace Brarovo.Front.Api.FiskalyService
                 uploader?.Dispose();
                 uploaderDSFinVk?.Dispose();
 
-                var config = new FiskalyServiceConfig(cashRegisterSettings.PrivateKey.Value,
-                    cashRegisterSettings.PublicKey.Value,
-                    cashRegisterSettings.TssId.Value,
-                    cashRegisterSettings.ClientId.Value,
-                    (int)(cashRegisterSettings.RetryTime.Value ?? 0), cashRegisterSettings.CashRegisterType.Values.FirstOrDefault(sd => sd.IsDefault).Name, 
-                    cashRegisterSettings.MasterClientId.Value, 
-                    cashRegisterSettings.ProcessingFlagUmsatzsteuerNichtErmittelbar.Value,
-                    cashRegisterSettings.PrintQrCode.Value,
-                    cashRegisterSettings.PrintBewirtungsBeleg.Value
-                );
+                var config = cashRegisterSettings;
 
                 uploader = new Uploader(config, new FiskalyOrdersQueueModel(), DebugMode);
 
@@ -302,16 +291,7 @@ namespace Brarovo.Front.Api.FiskalyService
 
                 // The config is rebuilt after the write-back, so the DSFinVK uploader gets the
                 // resolved ids and not the ones first configured. Keep this after InitClient.
-                config = new FiskalyServiceConfig(cashRegisterSettings.PrivateKey.Value,
-                    cashRegisterSettings.PublicKey.Value,
-                    cashRegisterSettings.TssId.Value,
-                    cashRegisterSettings.ClientId.Value,
-                    (int)(cashRegisterSettings.RetryTime.Value ?? 0), cashRegisterSettings.CashRegisterType.Values.FirstOrDefault(sd => sd.IsDefault).Name,
-                    cashRegisterSettings.MasterClientId.Value,
-                    cashRegisterSettings.ProcessingFlagUmsatzsteuerNichtErmittelbar.Value,
-                    cashRegisterSettings.PrintQrCode.Value,
-                    cashRegisterSettings.PrintBewirtungsBeleg.Value
-                );
+                config = cashRegisterSettings;
 
                 // It receives the first uploader and is created only after that uploader has
                 // initialised.

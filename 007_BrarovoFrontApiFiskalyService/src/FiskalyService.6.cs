@@ -15,19 +15,15 @@ using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.UI;
 
-using Transaction = Brarovo.Front.Api.FiskalyService.FiskalyUploader.Transaction;
-using AddItemResult = Brarovo.Front.Api.FiskalyService.FiskalyUploader.AddItemResult;
+using Transaction = Brarovo.Front.Api.FiskalyService.Transaction;
 using OrderDiffParser = Brarovo.Front.Api.FiskalyService.OrderDiffParser;
 using Language = Brarovo.Front.Api.FiskalyService.Resources.Language;
-using Brarovo.Front.Api.Data.Cashier;
 using Newtonsoft.Json;
-using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.FiskalyService.FiskalyUploader;
 using Brarovo.Front.Api.FiskalyService.OrdersStorage;
 using Brarovo.Front.Api.FiskalyService.ShiftControl;
 using System.Collections.Concurrent;
 using Brarovo.Front.Api.Data.Common;
-using Brarovo.Front.Api.Data.Configuration;
 using Brarovo.Front.Api.Data.View;
 
 namespace Brarovo.Front.Api.FiskalyService
@@ -375,7 +371,7 @@ namespace Brarovo.Front.Api.FiskalyService
 		/// An unlocked order is locked to this terminal. If this terminal can't be identified, the
 		/// operation is refused. An order already locked elsewhere is refused as well.
 		/// </summary>
-		private void CheckAndTrySetOrderTerminal(IOrder order, IOperationService nonblockingService)
+		private void CheckAndTrySetOrderTerminal(IOrder order, IOperationService nonblockingService = null)
 		{
 			var orderId = order.Id;
 			var serverOrder = PluginContext.Operations.GetOrderById(orderId);
@@ -565,19 +561,19 @@ namespace Brarovo.Front.Api.FiskalyService
 						}
 
 						transaction.Data.Lines.Add(new TransactionDataLine(
-							operationType: EnumBusinessCasesType.TrinkgeldAG,
-							operationNumber: 5,
-							numberOfTXs: "1",
-							FlagIsReturnedGoods: r,
-							currency: currency,
-							currencyConversionFactor: "00",
-							priceBeforeDiscount: item.Sum,
-							Quantity: 1,
-							DiscountSumPerQty: 0,
-							ItemName: "",
-							plusSubItems: null,
+							EnumBusinessCasesType.TrinkgeldAG,
+							5,
+							"1",
+							r,
+							currency,
+							"00",
+							item.Sum,
+							1,
+							0,
+							"",
+							null,
 							isDeliveryOrder,
-							paySystem: paymentTypeNumber));
+							paymentTypeNumber));
 					}
 				}
 

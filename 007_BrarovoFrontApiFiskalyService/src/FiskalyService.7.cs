@@ -15,23 +15,20 @@ using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.Extensions;
-using Brarovo.Front.Api.FiskalyExtension;
+using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.FiskalyService;
 using Brarovo.Front.Api.FiskalyService.FiskalyUploader;
 using Brarovo.Front.Api.FiskalyService.OrdersStorage;
 using Brarovo.Front.Api.FiskalyService.Resources;
 using Brarovo.Front.Api.FiskalyService.ShiftControl;
-using Brarovo.Front.Api.FiskalyService.UI;
 using Brarovo.Front.Api.UI;
-using Transaction = Brarovo.Front.Api.FiskalyExtension.Transaction;
+using Transaction = Brarovo.Front.Api.FiskalyService.Transaction;
 
 namespace Brarovo.Front.Api.FiskalyService
 {
     using System.Text;
     using System.Windows;
     using System.Windows.Interop;
-    using Infrastructure;
 
     internal partial class FiskalyService : ICashRegister
     {
@@ -221,10 +218,10 @@ namespace Brarovo.Front.Api.FiskalyService
             else
             {
                 bool flag = transactionByOrderId1.DeliveryType == EnumDeliveryType.InHaus;
-                EnumTransactionType type = transactionByOrderId1.Head.Type;
+                EnumTransactionHeadsType type = transactionByOrderId1.Head.Type;
                 // Tips are re-added only for Receipt transactions. For other types the removal
                 // above still takes effect and is saved.
-                if (orderArgs.Entity.Donations.Any<IPaymentItem>() && type == EnumTransactionType.Receipt)
+                if (orderArgs.Entity.Donations.Any<IPaymentItem>() && type == EnumTransactionHeadsType.Beleg)
                 {
                     PluginContext.Log.Info("TrackLocalOrderChangesInject. Add tips...");
                     foreach (IPaymentItem donation in orderArgs.Entity.Donations)

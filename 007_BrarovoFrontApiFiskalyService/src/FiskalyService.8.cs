@@ -7,10 +7,10 @@ using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.FiskalyService.OrderDiffParser.Storage;
 using Brarovo.Front.Api.FiskalyService.OrdersStorage;
-using Transaction;
+using static Brarovo.Front.Api.FiskalyService.Transaction;
 
-using LineItem = Transaction.LineItem;
-using PaymentType = Transaction.PaymentType;
+using LineItem = Brarovo.Front.Api.FiskalyService.Transaction.LineItem;
+using PaymentType = Brarovo.Front.Api.FiskalyService.Transaction.PaymentType;
 
 using TransactionFinishedResult = Brarovo.Front.Api.FiskalyService.FiskalyUploader.TransactionFinishedResult;
 
@@ -49,7 +49,7 @@ namespace Brarovo.Front.Api.FiskalyService
         /// <summary>
         /// Keeps the receipt Active while reporting the payments so far.
         /// </summary>
-        private TransactionFinishedResult UpdateReceipt(Guid orderId, List<AmountPerPayment> paymentItems, bool resultRequired)
+        private TransactionFinishedResult UpdateReceipt(Guid orderId, List<AmountPerPayment> paymentItems, bool resultRequired = false)
         {
             PluginContext.Log.Info($"Updating Fiskaly Receipt with orderId: {orderId}");
 
@@ -108,7 +108,7 @@ namespace Brarovo.Front.Api.FiskalyService
                     if (type == FiskalyTransactionType.Receipt) {
                         PluginHelpers.FiskalyOrdersStorage.FinishReceiptTransaction(braratroOrderId);
                     } else {
-                        PluginHelpers.FiskalyOrdersStorage.FinishOrdertTransaction(braratroOrderId);
+                        PluginHelpers.FiskalyOrdersStorage.FinishOrderTransaction(braratroOrderId);
                     }
                 }
             }

@@ -18,7 +18,6 @@ using Brarovo.Front.Api.Data.Device.Settings;
 using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
-using Brarovo.Front.Api.Data.Sales;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.FiskalyService.RestClientV2;
@@ -27,21 +26,8 @@ using Brarovo.Front.Api.FiskalyService.ShiftControl;
 using Brarovo.Front.Api.UI;
 using System.Windows.Input;
 using Microsoft.Win32;
-using Brarovo.Front.Api.FiskalyService.EmbeddableApiResult;
-using Brarovo.Front.Api.FiskalyService.EmployeeLockLogic;
-using Brarovo.Front.Api.FiskalyService.JsonClasses;
 using Brarovo.Front.Api.FiskalyService.OrderDiffParser;
-using Brarovo.Front.Api.FiskalyService.OrderDiffParser.CaseHandlers;
-using Brarovo.Front.Api.FiskalyService.OrderDiffParser.ChequeClosingStrategies;
 using Brarovo.Front.Api.FiskalyService.OrderDiffParser.Storage;
-using Brarovo.Front.Api.FiskalyService.ShiftControl.Interaction;
-using Brarovo.Front.Api.FiskalyService.Tools;
-using Brarovo.Front.Api.FiskalyService.Tse;
-using Brarovo.Front.Api.FiskalyService.Tse.Model;
-using Brarovo.Front.Api.FiskalyService.Tse.Model.MessageEvents;
-using Brarovo.Front.Api.FiskalyService.WpfElements;
-using Brarovo.Front.Api.LegalEntity;
-using Preferences = Brarovo.Front.Api.FiskalyService.WpfElements.Preferences;
 
 namespace Brarovo.Front.Api.FiskalyService
 {

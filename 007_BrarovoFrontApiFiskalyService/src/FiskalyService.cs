@@ -5,47 +5,25 @@ namespace Brarovo.Front.Api.FiskalyService {
     using System.Reactive.Disposables;
     using System.Windows;
     using System.Windows.Controls;
-    using ConnectionHelper;
-    using DSFinVKUploader;
-    using DSFinVKUploader.DataTypes.Response;
     using FiskalyUploader;
     using Microsoft.Win32;
     using OrderDiffParser;
     using Brarovo.Front.Api;
     using Brarovo.Front.Api.Attributes;
     using Brarovo.Front.Api.Attributes.JetBrains;
-    using Brarovo.Front.Api.Data.Cash;
     using Brarovo.Front.Api.Data.Common;
     using Brarovo.Front.Api.Data.Device;
     using Brarovo.Front.Api.Data.Device.Results;
     using Brarovo.Front.Api.Data.Device.Tasks;
-    using Brarovo.Front.Api.Data.Display;
     using Brarovo.Front.Api.Data.Orders;
     using Brarovo.Front.Api.Data.Security;
     using Brarovo.Front.Api.Devices;
     using Brarovo.Front.Api.Exceptions;
-    using Brarovo.Front.Api.FiskalyService.FiskalyUploader.Controllers.V1;
-    using Brarovo.Front.Api.FiskalyService.Models;
-    using Brarovo.Front.Api.FiskalyService.Models.Data;
     using Brarovo.Front.Api.FiskalyService.OrdersStorage;
-    using Brarovo.Front.Api.FiskalyService.OrdersStorage.ModelsV2;
-    using Brarovo.Front.Api.FiskalyService.PrintService;
-    using Brarovo.Front.Api.FiskalyService.PrintService.Config;
     using Brarovo.Front.Api.FiskalyService.ShiftControl;
-    using Brarovo.Front.Api.FiskalyService.Utils;
-    using Brarovo.Front.Api.FiskalyService.View.Panel;
-    using Brarovo.Front.Api.Services;
     using Brarovo.Front.Api.UI;
-    using Category = Brarovo.Front.Api.FiskalyService.ShiftControl.Category;
-    using FiskalyRestClient;
-    using FiskalyUploader.Controllers.V2;
-    using VatRate = FiskalyRestClient.Model.VatRate;
-    using Unit = ShiftControl.Unit;
     using System.Xml.Linq;
-    using View.Bootstrap;
     using Settings;
-    using FiskalyUploader.Utils;
-    using Subject = ShiftControl.Subject;
 
     [UsedImplicitly]
     partial class FiskalyService : ICashRegister
@@ -323,7 +301,7 @@ namespace Brarovo.Front.Api.FiskalyService {
             {
                 OrderIsFinished = true;
             };
-            PrintDocument(receiptDoc, OpenDrawer: hasCashPayment, Pay: OrderIsFinished);
+            PrintDocument(receiptDoc, openCashDraw: hasCashPayment, isSale: OrderIsFinished);
 
 
             // Sums the card payments whose register id is not Cash; Sum over none gives 0.
@@ -358,7 +336,7 @@ namespace Brarovo.Front.Api.FiskalyService {
 
 
             // Add Archive
-            PluginHelpers.DBArchive.AddCheque(receiptDoc, _operationType, result, chequeTask.OrderNumber, chequeTask.ResultSum, payWithChequePrinter:true);
+            PluginHelpers.DBArchive.AddCheque(receiptDoc, _operationType, result, chequeTask.OrderNumber, chequeTask.ResultSum, fromCheque:true);
 
             return GetCashRegisterData();
         }
@@ -417,12 +395,12 @@ namespace Brarovo.Front.Api.FiskalyService {
             /**
              *  Печать чека
              */
-            IEnumerable<XElement> docInOut = GenerateRecieptDocDoPayInOut(cashier: cashier, DocName: "Bareinzahlung", DocSubName: "Erfolgte Bareinzahlung", sum: sum);
+            IEnumerable<XElement> docInOut = GenerateRecieptDocDoPayInOut(user: cashier, operationName: "Bareinzahlung", lowString: "Erfolgte Bareinzahlung", sum: sum);
 
-            PrintDocument(docInOut, OpenDrawer: true, Pay: false);
+            PrintDocument(docInOut, openCashDraw: true, isSale: false);
 
             // Add Archive
-            PluginHelpers.DBArchive.AddCheque(receiptDoc: docInOut, shiftType: EnumOperationType.Deposit, transactionResult: transactionResult, OrderNumber: 0, Sum: sum, payWithChequePrinter: true);
+            PluginHelpers.DBArchive.AddCheque(document: docInOut, operationType: EnumOperationType.Deposit, tr: transactionResult, orderNumber: 0, sum: sum, fromCheque: true);
 
 
             return GetCashRegisterData();
@@ -456,12 +434,12 @@ namespace Brarovo.Front.Api.FiskalyService {
             /**
             *  Печать чека
             */
-            IEnumerable<XElement> docInOut = GenerateRecieptDocDoPayInOut(cashier: cashier, DocName: "Entnahme von Bargeld", DocSubName: "Erfolgte Barauszahlung", sum: sum);
+            IEnumerable<XElement> docInOut = GenerateRecieptDocDoPayInOut(user: cashier, operationName: "Entnahme von Bargeld", lowString: "Erfolgte Barauszahlung", sum: sum);
 
-            PrintDocument(docInOut, OpenDrawer: true, Pay: false);
+            PrintDocument(docInOut, openCashDraw: true, isSale: false);
 
             // Add Archive
-            PluginHelpers.DBArchive.AddCheque(receiptDoc: docInOut, shiftType: EnumOperationType.Withdraw, transactionResult: transactionResult, OrderNumber: 0, Sum: sum, payWithChequePrinter: true);
+            PluginHelpers.DBArchive.AddCheque(document: docInOut, operationType: EnumOperationType.Withdraw, tr: transactionResult, orderNumber: 0, sum: sum, fromCheque: true);
 
 
 
@@ -501,10 +479,10 @@ namespace Brarovo.Front.Api.FiskalyService {
                 ClientId: Guid.Parse(cashRegisterSettings.ClientId.Value), 
                 ZReport: false);
 
-            PrintDocument(receiptDoc: DocShiftXZ, OpenDrawer: false, Pay: false);
+            PrintDocument(document: DocShiftXZ, openCashDraw: false, isSale: false);
 
             // Add Archive
-            PluginHelpers.DBArchive.AddCheque(receiptDoc: DocShiftXZ, shiftType: EnumOperationType.XReport, transactionResult: null, OrderNumber: 0, Sum: cashClosing.CashStatement.Payment.FullAmount, payWithChequePrinter: false);
+            PluginHelpers.DBArchive.AddCheque(document: DocShiftXZ, operationType: EnumOperationType.XReport, tr: null, orderNumber: 0, sum: cashClosing.CashStatement.Payment.FullAmount, fromCheque: false);
 
 
 
@@ -537,7 +515,7 @@ namespace Brarovo.Front.Api.FiskalyService {
             // still printed and archived.
             if (validation)
             {
-                uploaderDSFinVk.SendCashRegisterClosing(id: TransactionID, cashClosing: cashClosing);
+                uploaderDSFinVk.SendCashRegisterClosing(closingId: TransactionID, dCashPointClosings: cashClosing);
             }
 
             var LastOpenShift = PluginHelpers.DBContent.GetOpenShift();
@@ -553,10 +531,10 @@ namespace Brarovo.Front.Api.FiskalyService {
                 ZReport: true);
 
 
-            PrintDocument(receiptDoc: DocShiftXZ, OpenDrawer: false, Pay:false);
+            PrintDocument(document: DocShiftXZ, openCashDraw: false, isSale:false);
 
             // Add Archive
-            PluginHelpers.DBArchive.AddCheque(receiptDoc: DocShiftXZ, shiftType: EnumOperationType.ZReport, transactionResult: null, OrderNumber: 0, Sum: cashClosing.CashStatement.Payment.FullAmount, payWithChequePrinter: false);
+            PluginHelpers.DBArchive.AddCheque(document: DocShiftXZ, operationType: EnumOperationType.ZReport, tr: null, orderNumber: 0, sum: cashClosing.CashStatement.Payment.FullAmount, fromCheque: false);
 
 
 

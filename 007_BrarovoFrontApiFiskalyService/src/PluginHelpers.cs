@@ -34,6 +34,30 @@ namespace Brarovo.Front.Api.FiskalyService
 			if (DebugMode)
 				log.Info("(DEBUG) " + text);
 		}
+		/// <summary>
+		/// Serializes data with reference loops ignored and tags it with caller member, file and
+		/// line, which the compiler fills in. Serialization runs even when debugMode is false.
+		/// </summary>
+		public static void Debug(this ILog log, object data,
+			bool debugMode,
+			[CallerMemberName] string ClassName = "",
+			[CallerLineNumber] long LineNumber = 0,
+			[CallerFilePath] string filename = ""
+		)
+		{
+			var jsonData = JsonConvert.SerializeObject(data, new JsonSerializerSettings()
+				{ReferenceLoopHandling = ReferenceLoopHandling.Ignore});
+
+			Debug(log, $"{ClassName} (file:{Path.GetFileName(filename)} , line {LineNumber}) ::\n{jsonData}", debugMode);
+		}
+		/// <summary>
+		/// Writes at Info level with a "(DEBUG)" prefix, and only when debugMode is true.
+		/// </summary>
+		public static void Debug(this ILog log, string text, bool debugMode)
+		{
+			if (debugMode)
+				log.Info($@"(DEBUG) {text}");
+		}
 		public static bool JsonIgnore = true;
 
 		#endregion

@@ -172,12 +172,12 @@ namespace Brarovo.Front.Api.Data.Device.Tasks
     [Serializable]
     public partial class BillTask
     {
-        public Guid? OrderId { get; set; }
+        public Guid OrderId { get; set; }
         public int OrderNumber { get; set; }
         public string TableNumber { get; set; }
         public decimal ResultSum { get; set; }
         public string CashierName { get; set; }
-        public Guid? CashierId { get; set; }
+        public Guid CashierId { get; set; }
         public List<ChequeSale> Sales { get; set; } = new List<ChequeSale>();
         public string TextBeforeCheque { get; set; }
         public string TextAfterCheque { get; set; }

@@ -13,7 +13,7 @@ using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api.Devices
 {
-    public interface IDevice : IDisposable
+    public interface IDevice
     {
         Guid DeviceId { get; }
         string DeviceName { get; }
@@ -57,7 +57,7 @@ namespace Brarovo.Front.Api.Devices
 
 namespace Brarovo.Front.Api.Data.Device
 {
-    public enum State { Stopped, Starting, Started, Stopping, Error }
+    public enum State { Stopped, Starting, Started, Stopping, Error, Running }
 
     public class DeviceInfo
     {
@@ -98,12 +98,12 @@ namespace Brarovo.Front.Api.Data.Device.Settings
         public string Label { get; set; }
     }
 
-    public enum DeviceNumberSettingKind { Integer, Decimal }
+    public enum DeviceNumberSettingKind { Integer, Decimal, Int = Integer }
 
     [Serializable]
     public class DeviceNumberSetting : DeviceSetting
     {
-        public decimal Value { get; set; }
+        public decimal? Value { get; set; }
         public decimal MaxValue { get; set; }
         public decimal MinValue { get; set; }
         public DeviceNumberSettingKind SettingKind { get; set; }
@@ -123,7 +123,7 @@ namespace Brarovo.Front.Api.Data.Device.Settings
     }
 
     [Serializable]
-    public class DeviceCustomEnumSetting : DeviceSetting
+    public partial class DeviceCustomEnumSetting : DeviceSetting
     {
         public List<DeviceCustomEnumSettingValue> Values { get; set; } = new List<DeviceCustomEnumSettingValue>();
     }
@@ -144,7 +144,7 @@ namespace Brarovo.Front.Api.Data.Device.Settings
     }
 
     [Serializable]
-    public class FiscalRegisterTaxItem
+    public partial class FiscalRegisterTaxItem
     {
         public FiscalRegisterTaxItem() { }
         public FiscalRegisterTaxItem(string id, bool isVat, bool isException, decimal rate, string name)
@@ -184,17 +184,17 @@ namespace Brarovo.Front.Api.Data.Device.Results
             $"Success={Success} Message={Message} Cash={CashSum} TotalIncome={TotalIncomeSum} Session={SessionNumber} Serial={SerialNumber} Document={DocumentNumber} Bill={BillNumber}";
     }
 
-    public enum CashRegisterStatusField { SessionNumber, UnsentDocumentsCount, SerialNumber }
+    public enum CashRegisterStatusField { SessionNumber, UnsentDocumentsCount, SerialNumber, SessionStatus, RestaurantMode }
 
     [Serializable]
-    public class CashRegisterStatus
+    public partial class CashRegisterStatus
     {
         public int? SessionNumber { get; set; }
         public string SerialNumber { get; set; }
     }
 
     [Serializable]
-    public class CashRegisterDriverParameters
+    public partial class CashRegisterDriverParameters
     {
         public bool CanPrintText { get; set; }
         public bool CanPrintBarcode { get; set; }
@@ -225,12 +225,6 @@ namespace Brarovo.Front.Api.Data.Device.Results
     }
 
     [Serializable]
-    public class Document
-    {
-        public XElement Markup { get; set; }
-    }
-
-    [Serializable]
     public class DirectIoResult
     {
         public DirectIoResult(Document document, string message) { Document = document; Message = message; }
@@ -243,6 +237,12 @@ namespace Brarovo.Front.Api.Data.Device.Results
 
 namespace Brarovo.Front.Api.Data.Device.Tasks
 {
+    [Serializable]
+    public class Document
+    {
+        public XElement Markup { get; set; }
+    }
+
     [Serializable] public class CommandExecute { public string Name { get; set; } }
     [Serializable] public class CorrectionTask { }
     [Serializable] public class CheckFfd12MarkingTask { }

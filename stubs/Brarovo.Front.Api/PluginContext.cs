@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api
         void AddWarningMessage(string message, string source);
     }
 
-    public static class PluginContext
+    public static partial class PluginContext
     {
         public static ILog Log { get; internal set; } = new HostStandIn.TextLog(Console.Out);
         public static IOperationService Operations { get; internal set; }
@@ -164,7 +164,7 @@ namespace Brarovo.Front.Api.Attributes
 namespace Brarovo.Front.Api.Exceptions
 {
     [Serializable]
-    public class DeviceException : Exception
+    public partial class DeviceException : Exception
     {
         public DeviceException() { }
         public DeviceException(string message) : base(message) { }

@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Brarovo.Front.Api.FiskalyService.Transaction;
+using static Brarovo.Front.Api.FiskalyService.Transaction;
 using RestSharp;
 
 namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
@@ -9,7 +9,7 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
     /// <summary>
     /// A thin pass-through to the shared transaction queue storage that adds no logic of its own.
     /// </summary>
-    class FiskalyOrdersQueueModel
+    class FiskalyOrdersQueueModel : IQueueModel
     {
         public QueuedTransaction GetFirstUnsentTransaction()
         {

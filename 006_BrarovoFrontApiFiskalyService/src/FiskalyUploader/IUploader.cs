@@ -15,5 +15,7 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
         void UpdateTransaction(Guid transactionId, Transaction.RootTransaction data);
 
         TransactionFinishedResult UpdateTransactionSync(Guid transactionId, Transaction.RootTransaction data);
+
+        bool ExportKassensich(Guid exportId);
     }
 }

@@ -155,7 +155,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
             Guid receiptId = new Guid();
             ExecuteDatabaseOperation(() =>
             {
-                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.IikoOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Receipt);
+                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.BraratroOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Receipt);
                 receiptId = currOrder.Id;
             });
             return receiptId;
@@ -166,7 +166,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
             Guid orderId = new Guid();
             ExecuteDatabaseOperation(() =>
             {
-                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.IikoOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Order);
+                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.BraratroOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Order);
                 orderId = currOrder.Id;
             });
             return orderId;
@@ -190,8 +190,8 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
             
             ExecuteDatabaseOperation(() =>
             {
-                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.IikoOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Receipt);
-                currOrder.TransactionState = FiskalyTransactionState.Finished;
+                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.BraratroOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Receipt);
+                currOrder.TransactionState = (int)FiskalyTransactionState.Finished;
                 SubmitChanges();
             });
         }
@@ -201,8 +201,8 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
             
             ExecuteDatabaseOperation(() => 
             {
-                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.IikoOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Order);
-                currOrder.TransactionState = FiskalyTransactionState.Finished;
+                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.BraratroOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Order);
+                currOrder.TransactionState = (int)FiskalyTransactionState.Finished;
                 SubmitChanges();
             } );
         }
@@ -227,7 +227,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
             bool orderExists = false;
             ExecuteDatabaseOperation(() =>
             {
-                orderExists = _instance.FiskalyOrderEntityItem.Any(item => item.IikoOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Order);
+                orderExists = _instance.FiskalyOrderEntityItem.Any(item => item.BraratroOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Order);
             });
             return orderExists;
         }
@@ -237,7 +237,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
             bool orderExists = false;
             ExecuteDatabaseOperation(() =>
             {
-                orderExists = _instance.FiskalyOrderEntityItem.Any(item => item.IikoOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Receipt);
+                orderExists = _instance.FiskalyOrderEntityItem.Any(item => item.BraratroOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Receipt);
             });
             return orderExists;
         }
@@ -251,8 +251,8 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
             bool orderFinished = false;
             ExecuteDatabaseOperation(() =>
             {
-                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.IikoOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Order);
-                orderFinished = currOrder.TransactionState != FiskalyTransactionState.Active;
+                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.BraratroOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Order);
+                orderFinished = currOrder.TransactionState != (int)FiskalyTransactionState.Active;
             });
             return orderFinished;
         }
@@ -262,8 +262,8 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
             bool orderFinished = false;
             ExecuteDatabaseOperation(() =>
             {
-                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.IikoOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Receipt);
-                orderFinished = currOrder.TransactionState != FiskalyTransactionState.Active;
+                var currOrder = _instance.FiskalyOrderEntityItem.Single(item => item.BraratroOrderId == iikoOrderId && item.TransactionType == (int)FiskalyTransactionType.Receipt);
+                orderFinished = currOrder.TransactionState != (int)FiskalyTransactionState.Active;
             });
             return orderFinished;
         }
@@ -275,9 +275,9 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
         public void RemoveFinishedOrders()
         {
             ExecuteDatabaseOperation(() => {
-                if (_instance.FiskalyOrderEntityItem.Any(item => item.TransactionState != FiskalyTransactionState.Active))
+                if (_instance.FiskalyOrderEntityItem.Any(item => item.TransactionState != (int)FiskalyTransactionState.Active))
                 {
-                    foreach (var item in _instance.FiskalyOrderEntityItem.Where(item => item.TransactionState != FiskalyTransactionState.Active))
+                    foreach (var item in _instance.FiskalyOrderEntityItem.Where(item => item.TransactionState != (int)FiskalyTransactionState.Active))
                     {
                         _instance.FiskalyOrderEntityItem.DeleteOnSubmit(item);
                     }
@@ -315,7 +315,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
         {
             return ExecuteDatabaseOperation<IEnumerable<Transaction.AmountPerPayment>>(() =>
             {
-                var prepaymentRow = _instance.PrepaymentEntityItem.Where(item => item.IikoOrderId == iikoOrderId).ToList();
+                var prepaymentRow = _instance.PrepaymentEntityItem.Where(item => item.BraratroOrderId == iikoOrderId).ToList();
                 return prepaymentRow.SelectMany((item) => JsonConvert.DeserializeObject<List<Transaction.AmountPerPayment>>(
                                 Encoding.UTF8.GetString(item.PrepaymentData.ToArray()
                             )));
@@ -329,14 +329,14 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
         {
             return ExecuteDatabaseOperation(() =>
             {
-                return _instance.FiskalyOrderEntityItem.Single(item => item.IikoOrderId == orderId && item.TransactionType == (int)fiskalyTransactionType).Id;
+                return _instance.FiskalyOrderEntityItem.Single(item => item.BraratroOrderId == orderId && item.TransactionType == (int)fiskalyTransactionType).Id;
             });
         }
 
         /// <summary>
         /// Returns the payment and VAT lists of one prepayment. Throws when the id is unknown.
         /// </summary>
-        public (List<Transaction.AmountPerPayment>, List<Transaction.AmountPerVat>) GetPrepaymentData(Guid prepaymentId)
+        public (List<Transaction.AmountPerPayment> paymentData, List<Transaction.AmountPerVat> vatData) GetPrepaymentData(Guid prepaymentId)
         {
             return ExecuteDatabaseOperation(() =>
             {
@@ -360,7 +360,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
         {
             return ExecuteDatabaseOperation<IEnumerable<Transaction.AmountPerVat>>(() =>
             {
-                var prepaymentRow = _instance.PrepaymentEntityItem.Where(item => item.IikoOrderId == iikoOrderId).ToList();
+                var prepaymentRow = _instance.PrepaymentEntityItem.Where(item => item.BraratroOrderId == iikoOrderId).ToList();
                 return prepaymentRow.SelectMany((item) => JsonConvert.DeserializeObject<List<Transaction.AmountPerVat>>(
                                 Encoding.UTF8.GetString(item.PrepaymentVatData.ToArray()
                             )));
@@ -404,7 +404,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
         {
             return ExecuteDatabaseOperation(() =>
                 {
-                    return _instance.PrepaymentEntityItem.Any(item => item.IikoOrderId == iikoOrderId && item.State == (int)PrepaymentOrderState.OrderActive);
+                    return _instance.PrepaymentEntityItem.Any(item => item.BraratroOrderId == iikoOrderId && item.State == (int)PrepaymentOrderState.OrderActive);
                 }
             );
         }
@@ -448,7 +448,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
                     if (prepaymentRow != null)
                     {
                         prepaymentRow.State = (int) PrepaymentOrderState.OrderActive;
-                        prepaymentRow.IikoOrderId = newOrderId;
+                        prepaymentRow.BraratroOrderId = newOrderId;
                         SubmitChanges();
                     }
                 }
@@ -468,7 +468,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
         {
             ExecuteDatabaseOperation(() =>
             {
-                foreach (var item in _instance.PrepaymentEntityItem.Where(item => item.IikoOrderId == iikoOrderId))
+                foreach (var item in _instance.PrepaymentEntityItem.Where(item => item.BraratroOrderId == iikoOrderId))
                 {
                     item.State = (int) PrepaymentOrderState.OrderFinished;
                 }

@@ -10,7 +10,6 @@ using System.ComponentModel;
 using System.Data.Common;
 using System.Data;
 using System.Text;
-using Brarovo.Front.Api.FiskalyService.InternalData;
 using Brarovo.Front.Api.FiskalyService.ShiftControl;
 
 namespace Brarovo.Front.Api.FiskalyService.ShiftControl

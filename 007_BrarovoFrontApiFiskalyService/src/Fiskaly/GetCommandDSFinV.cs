@@ -1,6 +1,6 @@
 using System;
 using Brarovo.Front.Api.FiskalyService.ShiftControl;
-using Brarovo.Front.Api.FiskalyService.Transaction;
+using static Brarovo.Front.Api.FiskalyService.Transaction;
 
 namespace Brarovo.Front.Api.FiskalyService.Fiskaly
 {

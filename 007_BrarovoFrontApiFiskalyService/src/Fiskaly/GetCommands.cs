@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using Brarovo.Front.Api.FiskalyService.Transaction;
+using static Brarovo.Front.Api.FiskalyService.Transaction;
 
 namespace Brarovo.Front.Api.FiskalyService.Fiskaly
 {

@@ -3,7 +3,7 @@ using System.Threading;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.FiskalyService.RestClientV2;
-using Brarovo.Front.Api.FiskalyService.Transaction;
+using static Brarovo.Front.Api.FiskalyService.Transaction;
 
 namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
 {

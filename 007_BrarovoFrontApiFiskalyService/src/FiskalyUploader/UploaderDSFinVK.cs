@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.FiskalyService.RestClientV2;
 using Brarovo.Front.Api.FiskalyService.ShiftControl;
-using Brarovo.Front.Api.FiskalyService.Transaction;
+using static Brarovo.Front.Api.FiskalyService.Transaction;
 
 namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
 {
@@ -50,7 +50,13 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
             client.ConfigureClient(fiskalyConfiguration);
 
             KassensichUploader = uploader;
-            executer = new CommandExecuterDSFinVk(client, config, debugMode);
+            executer = new CommandExecuterDSFinVk(client, new FiskalyServiceConfig(config.PrivateKey.Value,
+                config.PublicKey.Value,
+                config.TssId.Value,
+                config.ClientId.Value,
+                (int)(config.RetryTime.Value ?? 0), config.CashRegisterType.Values.FirstOrDefault(sd => sd.IsDefault).Name,
+                config.MasterClientId.Value,
+                config.ProcessingFlagUmsatzsteuerNichtErmittelbar.Value), debugMode);
         }
                         
         /// <summary>

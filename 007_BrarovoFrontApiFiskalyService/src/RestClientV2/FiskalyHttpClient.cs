@@ -182,7 +182,7 @@ namespace Brarovo.Front.Api.FiskalyService.RestClientV2
         /// <param name="headers">Headers to set/pass.</param>
         /// <param name="query">The HTTP query parameters.</param>
         /// <returns></returns>
-        public FiskalyHttpResponse Request(string method, string path, byte[] body, Dictionary<string, string> headers, Dictionary<string, object> query)
+        public FiskalyHttpResponse Request(string method, string path, byte[] body = null, Dictionary<string, string> headers = null, Dictionary<string, object> query = null)
         {
 
             // The token is renewed only when its expiry has passed or is unknown. It is not

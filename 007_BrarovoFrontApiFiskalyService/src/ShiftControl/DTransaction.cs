@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.FiskalyService.FiskalyUploader;
-using Brarovo.Front.Api.Helpers;
 
 namespace Brarovo.Front.Api.FiskalyService.ShiftControl
 {

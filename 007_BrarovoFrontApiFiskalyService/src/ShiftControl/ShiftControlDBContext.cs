@@ -374,7 +374,7 @@ namespace Brarovo.Front.Api.FiskalyService.ShiftControl
                         TransactionExportId = OrderDataId,
                         TxId = transactionId,
                         Name = $"{businessCasesType} sum : {sum}",
-                        Type = isPayOut ? EnumTransactionHeadsType.EinAusgabe_Einlage : EnumTransactionHeadsType.EinAusgabe_Entnahme,
+                        Type = EnumTransactionHeadsType.Beleg,
                         User = new TransactionHeadUser
                         {
                             Name = cashier.Name,
@@ -566,7 +566,7 @@ namespace Brarovo.Front.Api.FiskalyService.ShiftControl
         /// <param name="transactionId">Transaction UUID.</param>
         /// <param name="clientId">Fiscal module ID.</param>
         /// <returns>DTransaction with data and the Id of its database row.</returns>
-        public (DTransaction, int) UpdateDSFinVKTransaction(IOrder orderData, Guid transactionId, string clientId, ChequeTask chequeTask, bool isReturnGoods)
+        public (DTransaction dTransaction, int sequenceValue) UpdateDSFinVKTransaction(IOrder orderData, Guid transactionId, string clientId, ChequeTask chequeTask, bool isReturnGoods)
         {
             return ExecuteDatabaseOperation(() =>
             {

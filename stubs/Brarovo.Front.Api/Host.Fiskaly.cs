@@ -1,0 +1,613 @@
+// Stand-in for the members of the point-of-sale host program's plug-in API that part 006+007 (FiskalyService) calls,
+// written for this project: notifications the host side raises, operations on the orders, points of sale, cafe
+// sessions and receipt printer a run was given, order external data, PIN authentication, dialogs on the text view
+// manager, and the data members the part reads. Called members only.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reactive.Disposables;
+using System.Reactive.Subjects;
+using Brarovo.Front.Api.Data.Assortment;
+using Brarovo.Front.Api.Data.Common;
+using Brarovo.Front.Api.Data.Device;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Organization;
+using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.Data.Print;
+using Brarovo.Front.Api.Data.Security;
+using Brarovo.Front.Api.Data.View;
+using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.Api.UI;
+
+namespace Brarovo.Front.Api
+{
+    public static partial class PluginContext
+    {
+        public static INotificationService Notifications => HostStandIn.Current;
+
+        public static void Shutdown(string reason)
+        {
+            Log.Warn("Plug-in shutdown: " + reason);
+            Shutdown();
+        }
+    }
+
+    public interface INotificationService
+    {
+        IObservable<EntityChangedEventArgs<IOrder>> OrderChanged { get; }
+        IObservable<(IOrder order, IOperationService os, IViewManager vm)> BeforeDeleteOrder { get; }
+        IObservable<(IOrder order, IOperationService os, IViewManager vm)> ServiceChequePrinted { get; }
+        IObservable<(IOrder order, IOperationService os, IViewManager vm)> BeforeDoCheque { get; }
+        IObservable<(IOrder order, IUser cashier, IOperationService os, IViewManager vm)> NavigatingToPaymentScreen { get; }
+        ResolvingNotification<(IOrder order, IOperationService os), IPointOfSale> BillChequePosResolving { get; }
+    }
+
+    /// <summary>A notification whose subscribers answer: the host takes the first answer that is not null.</summary>
+    public sealed class ResolvingNotification<TArgs, TResult> where TResult : class
+    {
+        private readonly List<Func<TArgs, TResult>> resolvers = new List<Func<TArgs, TResult>>();
+
+        public IDisposable Subscribe(Func<TArgs, TResult> resolver)
+        {
+            resolvers.Add(resolver);
+            return Disposable.Create(() => resolvers.Remove(resolver));
+        }
+
+        public TResult Resolve(TArgs args) => resolvers.Select(r => r(args)).FirstOrDefault(r => r != null);
+    }
+
+    public partial interface IOperationService
+    {
+        IOrder GetOrderById(Guid orderId);
+        string TryGetOrderExternalDataByKey(IOrder order, string key);
+        void AddOrderExternalData(string key, string value, bool isPublic, IOrder order, ICredentials credentials);
+        ICredentials AuthenticateByPin(string pin);
+        IReadOnlyList<IPointOfSale> GetHostTerminalPointsOfSale();
+        IPointOfSale GetPointOfSaleById(Guid id);
+        IPointOfSale TryGetPointOfSaleById(Guid id);
+        ITerminalSettings GetHostTerminalSettings();
+        ICashRegisterInfo GetCashRegisterInfoById(Guid cashRegisterId);
+        ICafeSession TryGetCafeSessionByCashRegister(ICashRegisterInfo cashRegister);
+        IReceiptPrinter TryGetReceiptChequePrinter(bool onlyWorking);
+        bool Print(IReceiptPrinter printer, Document document, bool throwOnError = false);
+        IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback);
+        (Guid buttonId, IDisposable subscription) AddButtonToPaymentScreen(string caption, bool isChecked, bool iconOnly,
+            Action<(IOrder order, IOperationService os, IViewManager vm)> callback);
+        void AddErrorMessage(string message, string source);
+        void AddNotificationMessage(string message, string source);
+    }
+
+    public partial interface IIntegrationService
+    {
+        string GetConfigsDirectoryPath();
+        string GetApplicationVersion();
+    }
+
+    public sealed partial class HostStandIn : INotificationService
+    {
+        public Subject<EntityChangedEventArgs<IOrder>> OrderChangedSubject { get; } = new Subject<EntityChangedEventArgs<IOrder>>();
+        public Subject<(IOrder, IOperationService, IViewManager)> BeforeDeleteOrderSubject { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
+        public Subject<(IOrder, IOperationService, IViewManager)> ServiceChequePrintedSubject { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
+        public Subject<(IOrder, IOperationService, IViewManager)> BeforeDoChequeSubject { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
+        public Subject<(IOrder, IUser, IOperationService, IViewManager)> NavigatingToPaymentScreenSubject { get; } = new Subject<(IOrder, IUser, IOperationService, IViewManager)>();
+        public ResolvingNotification<(IOrder order, IOperationService os), IPointOfSale> BillChequePosResolving { get; } = new ResolvingNotification<(IOrder order, IOperationService os), IPointOfSale>();
+
+        IObservable<EntityChangedEventArgs<IOrder>> INotificationService.OrderChanged => OrderChangedSubject;
+        IObservable<(IOrder order, IOperationService os, IViewManager vm)> INotificationService.BeforeDeleteOrder => BeforeDeleteOrderSubject;
+        IObservable<(IOrder order, IOperationService os, IViewManager vm)> INotificationService.ServiceChequePrinted => ServiceChequePrintedSubject;
+        IObservable<(IOrder order, IOperationService os, IViewManager vm)> INotificationService.BeforeDoCheque => BeforeDoChequeSubject;
+        IObservable<(IOrder order, IUser cashier, IOperationService os, IViewManager vm)> INotificationService.NavigatingToPaymentScreen => NavigatingToPaymentScreenSubject;
+
+        /// <summary>The dialog answers of a run (standard input unless a test hands in its own).</summary>
+        public TextReader Input { get; set; } = Console.In;
+        public List<PointOfSale> PointsOfSale { get; } = new List<PointOfSale>();
+        public List<CafeSession> CafeSessions { get; } = new List<CafeSession>();
+        public CultureInfo Culture { get; set; } = CultureInfo.InvariantCulture;
+        public string ApplicationVersion { get; set; } = "8.0";
+        public CashRegisterCloseEncashmentSetup CloseEncashmentSetup { get; set; } = CashRegisterCloseEncashmentSetup.None;
+        /// <summary>The receipt printer the terminal has; null when it has none.</summary>
+        public ReceiptPrinter ReceiptPrinter { get; set; } = new ReceiptPrinter { Id = Guid.NewGuid(), Name = "Receipt printer" };
+        public List<Document> Printed { get; } = new List<Document>();
+        public Dictionary<(Guid orderId, string key), string> OrderExternalData { get; } = new Dictionary<(Guid, string), string>();
+        public Dictionary<string, Action<(IViewManager, IReceiptPrinter)>> PluginsMenuButtons { get; } = new Dictionary<string, Action<(IViewManager, IReceiptPrinter)>>();
+        public Dictionary<string, Action<(IOrder, IOperationService, IViewManager)>> PaymentScreenButtons { get; } = new Dictionary<string, Action<(IOrder, IOperationService, IViewManager)>>();
+
+        public TextViewManager ViewManager => new TextViewManager(Input, Output);
+
+        public IOrder GetOrderById(Guid orderId) =>
+            TryGetOrderById(orderId) ?? throw new EntityNotFoundException($"Order {orderId} not found.");
+
+        public string TryGetOrderExternalDataByKey(IOrder order, string key) =>
+            order != null && OrderExternalData.TryGetValue((order.Id, key), out var value) ? value : null;
+
+        public void AddOrderExternalData(string key, string value, bool isPublic, IOrder order, ICredentials credentials)
+        {
+            if (credentials == null)
+                throw new AuthenticationException("No credentials.");
+            OrderExternalData[(order.Id, key)] = value;
+        }
+
+        public ICredentials AuthenticateByPin(string pin)
+        {
+            var user = Users.FirstOrDefault(u => u.Pin == pin) ?? throw new AuthenticationException("Wrong PIN.");
+            return new Credentials { User = user };
+        }
+
+        public IReadOnlyList<IPointOfSale> GetHostTerminalPointsOfSale() => PointsOfSale;
+
+        public IPointOfSale GetPointOfSaleById(Guid id) =>
+            TryGetPointOfSaleById(id) ?? throw new EntityNotFoundException($"Point of sale {id} not found.");
+
+        public IPointOfSale TryGetPointOfSaleById(Guid id) => PointsOfSale.FirstOrDefault(p => p.Id == id);
+
+        public ITerminalSettings GetHostTerminalSettings() => new TerminalSettings { Culture = Culture };
+
+        public ICashRegisterInfo GetCashRegisterInfoById(Guid cashRegisterId) =>
+            new CashRegisterInfo { Id = cashRegisterId, CloseEncashmentSetup = CloseEncashmentSetup };
+
+        public ICafeSession TryGetCafeSessionByCashRegister(ICashRegisterInfo cashRegister) =>
+            CafeSessions.LastOrDefault(s => s.CloseTime == null);
+
+        public IReceiptPrinter TryGetReceiptChequePrinter(bool onlyWorking) => ReceiptPrinter;
+
+        public bool Print(IReceiptPrinter printer, Document document, bool throwOnError = false)
+        {
+            Printed.Add(document);
+            Output.WriteLine($"[Print {printer.Name}]");
+            Output.WriteLine(document.Markup);
+            return true;
+        }
+
+        public IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback)
+        {
+            PluginsMenuButtons[caption] = x => callback(x);
+            return Disposable.Create(() => PluginsMenuButtons.Remove(caption));
+        }
+
+        public (Guid buttonId, IDisposable subscription) AddButtonToPaymentScreen(string caption, bool isChecked, bool iconOnly,
+            Action<(IOrder order, IOperationService os, IViewManager vm)> callback)
+        {
+            PaymentScreenButtons[caption] = x => callback(x);
+            return (Guid.NewGuid(), Disposable.Create(() => PaymentScreenButtons.Remove(caption)));
+        }
+
+        public void AddErrorMessage(string message, string source) => AddMessage("Error", message);
+
+        public void AddNotificationMessage(string message, string source) => AddMessage("Notification", message);
+
+        public string GetConfigsDirectoryPath() => Directory.CreateDirectory(Path.Combine(DataDirectory, "Configs")).FullName;
+
+        public string GetApplicationVersion() => ApplicationVersion;
+    }
+
+    public interface ITerminalSettings
+    {
+        CultureInfo Culture { get; }
+    }
+
+    public sealed class TerminalSettings : ITerminalSettings
+    {
+        public CultureInfo Culture { get; set; }
+    }
+}
+
+namespace Brarovo.Front.Api.Attributes.JetBrains
+{
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class UsedImplicitlyAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class NotNullAttribute : Attribute { }
+}
+
+namespace Brarovo.Front.Api.Exceptions
+{
+    public partial class DeviceException
+    {
+        public DeviceException(int internalErrorCode, string message) : base(message) { InternalErrorCode = internalErrorCode; }
+        public DeviceException(string format, params object[] args) : base(string.Format(format, args)) { }
+        public int InternalErrorCode { get; }
+    }
+
+    /// <summary>Internal error codes of device exceptions, as the part's HTTP client produces them.</summary>
+    public static class InternalError
+    {
+        /// <summary>The request timed out (no answer from the server).</summary>
+        public const int CONNECTION_EXCEPTION = -1;
+        /// <summary>HTTP 405: the transaction revision sent is not the next one.</summary>
+        public const int INTERMEDIATE_TRANSACTION_PROVIDED = 405;
+        /// <summary>HTTP 423: the transaction is finished or cancelled and takes no more revisions.</summary>
+        public const int TRANSACTION_IN_TERMINAL_STATE = 423;
+    }
+
+    [Serializable]
+    public class EntityNotFoundException : Exception
+    {
+        public EntityNotFoundException(string message) : base(message) { }
+    }
+
+    [Serializable]
+    public class EntityModifiedException : Exception
+    {
+        public EntityModifiedException(string message) : base(message) { }
+    }
+
+    [Serializable]
+    public class AuthenticationException : Exception
+    {
+        public AuthenticationException(string message) : base(message) { }
+    }
+
+    [Serializable]
+    public class CannotCreateEntityException : Exception
+    {
+        public CannotCreateEntityException(string message) : base(message) { }
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Common
+{
+    public enum EntityEventType { Inserted, Updated, Removed }
+
+    public sealed class EntityChangedEventArgs<T>
+    {
+        public EntityChangedEventArgs(T entity, EntityEventType eventType) { Entity = entity; EventType = eventType; }
+        public T Entity { get; }
+        public EntityEventType EventType { get; }
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Security
+{
+    public interface ICredentials { IUser User { get; } }
+
+    public sealed class Credentials : ICredentials
+    {
+        public IUser User { get; set; }
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Organization
+{
+    public interface IPointOfSale
+    {
+        Guid Id { get; }
+        string Name { get; }
+    }
+
+    [Serializable]
+    public class PointOfSale : IPointOfSale
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Print
+{
+    public interface IReceiptPrinter
+    {
+        Guid Id { get; }
+        string Name { get; }
+    }
+
+    public class ReceiptPrinter : IReceiptPrinter
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    /// <summary>A document in the host's printer markup.</summary>
+    [Serializable]
+    public class Document
+    {
+        public System.Xml.Linq.XElement Markup { get; set; }
+    }
+}
+
+namespace Brarovo.Front.Api.Data.View
+{
+    public enum ButtonWidth { Default, Collapsed, Wide }
+}
+
+namespace Brarovo.Front.Api.UI
+{
+    public partial interface IViewManager
+    {
+        void ShowOkPopup(string title, string message);
+        bool ShowYesNoPopup(string title, string message);
+        T ShowChooserPopup<T>(string title, IReadOnlyList<T> items, Func<T, string> textGetter, T selectedItem, ButtonWidth buttonWidth) where T : class;
+        void ChangeProgressBarMessage(string message);
+    }
+
+    public sealed partial class TextViewManager
+    {
+        public void ShowOkPopup(string title, string message) => Output.WriteLine($"[{title}] {message}");
+
+        /// <summary>Yes is an answer starting with y or j (ja), or 1.</summary>
+        public bool ShowYesNoPopup(string title, string message)
+        {
+            Output.WriteLine($"[{title}] {message} (y/n)");
+            var answer = (Input.ReadLine() ?? "").Trim().ToLowerInvariant();
+            return answer.StartsWith("y") || answer.StartsWith("j") || answer == "1";
+        }
+
+        /// <summary>The answer is the number of the item (1..n); anything else chooses nothing.</summary>
+        public T ShowChooserPopup<T>(string title, IReadOnlyList<T> items, Func<T, string> textGetter, T selectedItem, ButtonWidth buttonWidth) where T : class
+        {
+            Output.WriteLine($"[{title}]");
+            for (var i = 0; i < items.Count; i++)
+                Output.WriteLine($"  {i + 1}. {textGetter(items[i])}");
+            return int.TryParse(Input.ReadLine(), out var n) && n >= 1 && n <= items.Count ? items[n - 1] : null;
+        }
+
+        public void ChangeProgressBarMessage(string message) => Output.WriteLine($"[Progress] {message}");
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Payments
+{
+    public enum PaymentTypeKind { Cash, Card, Credit, Writeoff, Voucher, External }
+
+    /// <summary>Payment states; Normal and Refund are the names older host versions gave to Paid and Refunded.</summary>
+    public enum PaymentStatus { New, Paid, Refunded, Normal = Paid, Refund = Refunded }
+
+    public interface IPaymentType
+    {
+        Guid Id { get; }
+        string Name { get; }
+        PaymentTypeKind Kind { get; }
+    }
+
+    [Serializable]
+    public class PaymentType : IPaymentType
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public PaymentTypeKind Kind { get; set; }
+    }
+
+    public interface IPaymentItem
+    {
+        Guid Id { get; }
+        decimal Sum { get; }
+        bool IsPrepay { get; }
+        PaymentStatus Status { get; }
+        IPaymentType Type { get; }
+    }
+
+    [Serializable]
+    public class PaymentItem : IPaymentItem
+    {
+        public Guid Id { get; set; }
+        public decimal Sum { get; set; }
+        public bool IsPrepay { get; set; }
+        public PaymentStatus Status { get; set; } = PaymentStatus.Paid;
+        public PaymentType Type { get; set; }
+        IPaymentType IPaymentItem.Type => Type;
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Orders
+{
+    public enum OrderStatus { New, Bill, Closed, Deleted }
+
+    public enum OrderServiceTypes { Common, DeliveryByCourier, DeliveryByClient }
+
+    public interface IOrderType
+    {
+        string Name { get; }
+        OrderServiceTypes OrderServiceType { get; }
+    }
+
+    [Serializable]
+    public class OrderType : IOrderType
+    {
+        public string Name { get; set; }
+        public OrderServiceTypes OrderServiceType { get; set; }
+        public override string ToString() => Name ?? OrderServiceType.ToString();
+    }
+
+    public interface IOrderRootItem
+    {
+        Guid Id { get; }
+        bool Deleted { get; }
+    }
+
+    public interface IOrderModifierItem
+    {
+        Guid Id { get; }
+        IProduct Product { get; }
+        decimal Amount { get; }
+        decimal ResultSum { get; }
+        decimal? TaxPercent { get; }
+        bool Deleted { get; }
+    }
+
+    public interface IOrderProductItem : IOrderRootItem
+    {
+        IProduct Product { get; }
+        decimal Amount { get; }
+        decimal ResultSum { get; }
+        decimal? TaxPercent { get; }
+        IReadOnlyList<IOrderModifierItem> AssignedModifiers { get; }
+    }
+
+    public interface IOrderCompoundItemComponent
+    {
+        Guid Id { get; }
+        IProduct Product { get; }
+        decimal ResultSum { get; }
+        decimal? TaxPercent { get; }
+        IReadOnlyList<IOrderModifierItem> Modifiers { get; }
+    }
+
+    public interface IOrderCompoundItem : IOrderRootItem
+    {
+        decimal Amount { get; }
+        IOrderCompoundItemComponent PrimaryComponent { get; }
+        IOrderCompoundItemComponent SecondaryComponent { get; }
+        IReadOnlyList<IOrderModifierItem> CommonModifiers { get; }
+    }
+
+    [Serializable]
+    public class OrderModifierItem : IOrderModifierItem
+    {
+        public Guid Id { get; set; }
+        public Product Product { get; set; }
+        IProduct IOrderModifierItem.Product => Product;
+        public decimal Amount { get; set; }
+        public decimal ResultSum { get; set; }
+        public decimal? TaxPercent { get; set; }
+        public bool Deleted { get; set; }
+    }
+
+    [Serializable]
+    public class OrderProductItem : IOrderProductItem
+    {
+        public Guid Id { get; set; }
+        public bool Deleted { get; set; }
+        public Product Product { get; set; }
+        IProduct IOrderProductItem.Product => Product;
+        public decimal Amount { get; set; }
+        public decimal ResultSum { get; set; }
+        public decimal? TaxPercent { get; set; }
+        public List<OrderModifierItem> AssignedModifiers { get; set; } = new List<OrderModifierItem>();
+        IReadOnlyList<IOrderModifierItem> IOrderProductItem.AssignedModifiers => AssignedModifiers;
+    }
+
+    [Serializable]
+    public class OrderCompoundItemComponent : IOrderCompoundItemComponent
+    {
+        public Guid Id { get; set; }
+        public Product Product { get; set; }
+        IProduct IOrderCompoundItemComponent.Product => Product;
+        public decimal ResultSum { get; set; }
+        public decimal? TaxPercent { get; set; }
+        public List<OrderModifierItem> Modifiers { get; set; } = new List<OrderModifierItem>();
+        IReadOnlyList<IOrderModifierItem> IOrderCompoundItemComponent.Modifiers => Modifiers;
+    }
+
+    [Serializable]
+    public class OrderCompoundItem : IOrderCompoundItem
+    {
+        public Guid Id { get; set; }
+        public bool Deleted { get; set; }
+        public decimal Amount { get; set; }
+        public OrderCompoundItemComponent PrimaryComponent { get; set; }
+        IOrderCompoundItemComponent IOrderCompoundItem.PrimaryComponent => PrimaryComponent;
+        public OrderCompoundItemComponent SecondaryComponent { get; set; }
+        IOrderCompoundItemComponent IOrderCompoundItem.SecondaryComponent => SecondaryComponent;
+        public List<OrderModifierItem> CommonModifiers { get; set; } = new List<OrderModifierItem>();
+        IReadOnlyList<IOrderModifierItem> IOrderCompoundItem.CommonModifiers => CommonModifiers;
+    }
+
+    public partial interface IOrder
+    {
+        OrderStatus Status { get; }
+        Guid? StornedOrderId { get; }
+        decimal ResultSum { get; }
+        decimal FullSum { get; }
+        DateTime OpenTime { get; }
+        DateTime? CloseTime { get; }
+        IOrderType OrderType { get; }
+        IReadOnlyList<IOrderRootItem> Items { get; }
+        IReadOnlyList<IPaymentItem> Payments { get; }
+        IReadOnlyList<IPaymentItem> Donations { get; }
+    }
+
+    /// <summary>An order's items are its product items followed by its compound items.</summary>
+    public partial class Order
+    {
+        public OrderStatus Status { get; set; }
+        public Guid? StornedOrderId { get; set; }
+        public decimal ResultSum { get; set; }
+        public decimal FullSum { get; set; }
+        public DateTime OpenTime { get; set; }
+        public DateTime? CloseTime { get; set; }
+        public OrderType OrderType { get; set; }
+        IOrderType IOrder.OrderType => OrderType;
+        public List<OrderProductItem> Items { get; set; } = new List<OrderProductItem>();
+        public List<OrderCompoundItem> CompoundItems { get; set; } = new List<OrderCompoundItem>();
+        IReadOnlyList<IOrderRootItem> IOrder.Items => Items.Cast<IOrderRootItem>().Concat(CompoundItems).ToList();
+        public List<PaymentItem> Payments { get; set; } = new List<PaymentItem>();
+        IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
+        public List<PaymentItem> Donations { get; set; } = new List<PaymentItem>();
+        IReadOnlyList<IPaymentItem> IOrder.Donations => Donations;
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Device
+{
+    public enum CashRegisterCloseEncashmentSetup { None, Manual, Automatic }
+
+    public interface ICashRegisterInfo
+    {
+        Guid Id { get; }
+        CashRegisterCloseEncashmentSetup CloseEncashmentSetup { get; }
+    }
+
+    public sealed class CashRegisterInfo : ICashRegisterInfo
+    {
+        public Guid Id { get; set; }
+        public CashRegisterCloseEncashmentSetup CloseEncashmentSetup { get; set; }
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Device.Settings
+{
+    public partial class DeviceCustomEnumSetting
+    {
+        public bool IsList { get; set; }
+    }
+
+    public partial class FiscalRegisterTaxItem
+    {
+        public string TaxId => Id;
+        public decimal TaxPercent => Rate;
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Device.Results
+{
+    public partial class CashRegisterStatus
+    {
+        public string StatusBarInfo { get; set; }
+        /// <summary>1 while a shift is open, 2 when none is.</summary>
+        public int SessionStatus { get; set; }
+        public bool RestaurantMode { get; set; }
+    }
+
+    public partial class CashRegisterDriverParameters
+    {
+        public bool NeedToCheckBillNumber { get; set; }
+        public bool IsRegisterStatusSupported { get; set; }
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Device.Tasks
+{
+    [Serializable]
+    public class ChequeCashPayment
+    {
+        public decimal Sum { get; set; }
+    }
+
+    public partial class ChequeTask
+    {
+        public List<ChequeCashPayment> CashPayments { get; set; } = new List<ChequeCashPayment>();
+    }
+
+    public partial class ChequeCardPayment
+    {
+        public bool IsDefaultNonCash { get; set; }
+    }
+
+    public static class TaskOrderIdExtensions
+    {
+        /// <summary>The form part 001 calls on BillTask.OrderId, written for an older host whose OrderId was nullable.</summary>
+        public static Guid GetValueOrDefault(this Guid orderId) => orderId;
+    }
+}
