@@ -50,7 +50,10 @@ namespace Brarovo.Front.Api.FiskalyService {
         bool EnableAdditionalYesNo = false;
         private const string AppProcessName = "iikoFront.Net";
 
-        private Window window;
+        // Held as object so that the class loads where WPF is missing (Mono); only the search
+        // window's own code touches the Window type.
+        private object windowObject;
+        private Window window { get => (Window)windowObject; set => windowObject = value; }
 
         ///<summary>
         /// Печать чека

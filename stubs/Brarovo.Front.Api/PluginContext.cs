@@ -103,11 +103,18 @@ namespace Brarovo.Front.Api
         {
             var caller = new StackTrace().GetFrames().Select(f => f.GetMethod()?.DeclaringType?.Assembly)
                 .FirstOrDefault(a => a != null && a != typeof(HostStandIn).Assembly);
-            var module = caller?.GetTypes().Select(t => t.GetCustomAttribute<PluginLicenseModuleIdAttribute>()).FirstOrDefault(a => a != null);
+            var module = caller == null ? null : LoadableTypes(caller).Select(t => t.GetCustomAttribute<PluginLicenseModuleIdAttribute>()).FirstOrDefault(a => a != null);
             if (module != null)
                 throw new LicenseRestrictionException($"Module {module.ModuleId} is not licensed on this terminal.");
             Registered.Add(item);
             return new Unregister(() => Registered.Remove(item));
+        }
+
+        /// <summary>The types of an assembly that load here (a part's WPF types do not load under Mono).</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
         public IOrder TryGetOrderById(Guid orderId) => Orders.FirstOrDefault(o => o.Id == orderId);
