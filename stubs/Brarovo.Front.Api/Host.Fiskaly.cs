@@ -25,8 +25,6 @@ namespace Brarovo.Front.Api
 {
     public static partial class PluginContext
     {
-        public static INotificationService Notifications => HostStandIn.Current;
-
         public static void Shutdown(string reason)
         {
             Log.Warn("Plug-in shutdown: " + reason);
@@ -34,9 +32,8 @@ namespace Brarovo.Front.Api
         }
     }
 
-    public interface INotificationService
+    public partial interface INotificationService
     {
-        IObservable<EntityChangedEventArgs<IOrder>> OrderChanged { get; }
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> BeforeDeleteOrder { get; }
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> ServiceChequePrinted { get; }
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> BeforeDoCheque { get; }
@@ -67,7 +64,6 @@ namespace Brarovo.Front.Api
         IReadOnlyList<IPointOfSale> GetHostTerminalPointsOfSale();
         IPointOfSale GetPointOfSaleById(Guid id);
         IPointOfSale TryGetPointOfSaleById(Guid id);
-        ITerminalSettings GetHostTerminalSettings();
         ICashRegisterInfo GetCashRegisterInfoById(Guid cashRegisterId);
         ICafeSession TryGetCafeSessionByCashRegister(ICashRegisterInfo cashRegister);
         IReceiptPrinter TryGetReceiptChequePrinter(bool onlyWorking);
@@ -87,14 +83,12 @@ namespace Brarovo.Front.Api
 
     public sealed partial class HostStandIn : INotificationService
     {
-        public Subject<EntityChangedEventArgs<IOrder>> OrderChangedSubject { get; } = new Subject<EntityChangedEventArgs<IOrder>>();
         public Subject<(IOrder, IOperationService, IViewManager)> BeforeDeleteOrderSubject { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
         public Subject<(IOrder, IOperationService, IViewManager)> ServiceChequePrintedSubject { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
         public Subject<(IOrder, IOperationService, IViewManager)> BeforeDoChequeSubject { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
         public Subject<(IOrder, IUser, IOperationService, IViewManager)> NavigatingToPaymentScreenSubject { get; } = new Subject<(IOrder, IUser, IOperationService, IViewManager)>();
         public ResolvingNotification<(IOrder order, IOperationService os), IPointOfSale> BillChequePosResolving { get; } = new ResolvingNotification<(IOrder order, IOperationService os), IPointOfSale>();
 
-        IObservable<EntityChangedEventArgs<IOrder>> INotificationService.OrderChanged => OrderChangedSubject;
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> INotificationService.BeforeDeleteOrder => BeforeDeleteOrderSubject;
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> INotificationService.ServiceChequePrinted => ServiceChequePrintedSubject;
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> INotificationService.BeforeDoCheque => BeforeDoChequeSubject;
@@ -142,8 +136,6 @@ namespace Brarovo.Front.Api
 
         public IPointOfSale TryGetPointOfSaleById(Guid id) => PointsOfSale.FirstOrDefault(p => p.Id == id);
 
-        public ITerminalSettings GetHostTerminalSettings() => new TerminalSettings { Culture = Culture };
-
         public ICashRegisterInfo GetCashRegisterInfoById(Guid cashRegisterId) =>
             new CashRegisterInfo { Id = cashRegisterId, CloseEncashmentSetup = CloseEncashmentSetup };
 
@@ -182,14 +174,9 @@ namespace Brarovo.Front.Api
         public string GetApplicationVersion() => ApplicationVersion;
     }
 
-    public interface ITerminalSettings
+    public partial interface IHostTerminalSettings
     {
         CultureInfo Culture { get; }
-    }
-
-    public sealed class TerminalSettings : ITerminalSettings
-    {
-        public CultureInfo Culture { get; set; }
     }
 }
 
@@ -251,10 +238,9 @@ namespace Brarovo.Front.Api.Data.Common
 {
     public enum EntityEventType { Inserted, Updated, Removed }
 
-    public sealed class EntityChangedEventArgs<T>
+    public partial class EntityChangedEventArgs<T>
     {
-        public EntityChangedEventArgs(T entity, EntityEventType eventType) { Entity = entity; EventType = eventType; }
-        public T Entity { get; }
+        public EntityChangedEventArgs(T entity, EntityEventType eventType) : this(entity) { EventType = eventType; }
         public EntityEventType EventType { get; }
     }
 }
@@ -369,20 +355,17 @@ namespace Brarovo.Front.Api.Data.Payments
         public PaymentTypeKind Kind { get; set; }
     }
 
-    public interface IPaymentItem
+    public partial interface IPaymentItem
     {
         Guid Id { get; }
-        decimal Sum { get; }
         bool IsPrepay { get; }
         PaymentStatus Status { get; }
         IPaymentType Type { get; }
     }
 
-    [Serializable]
-    public class PaymentItem : IPaymentItem
+    public partial class PaymentItem
     {
         public Guid Id { get; set; }
-        public decimal Sum { get; set; }
         public bool IsPrepay { get; set; }
         public PaymentStatus Status { get; set; } = PaymentStatus.Paid;
         public PaymentType Type { get; set; }
@@ -392,8 +375,6 @@ namespace Brarovo.Front.Api.Data.Payments
 
 namespace Brarovo.Front.Api.Data.Orders
 {
-    public enum OrderStatus { New, Bill, Closed, Deleted }
-
     public enum OrderServiceTypes { Common, DeliveryByCourier, DeliveryByClient }
 
     public interface IOrderType
@@ -506,24 +487,19 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public partial interface IOrder
     {
-        OrderStatus Status { get; }
         Guid? StornedOrderId { get; }
-        decimal ResultSum { get; }
         decimal FullSum { get; }
         DateTime OpenTime { get; }
         DateTime? CloseTime { get; }
         IOrderType OrderType { get; }
         IReadOnlyList<IOrderRootItem> Items { get; }
-        IReadOnlyList<IPaymentItem> Payments { get; }
         IReadOnlyList<IPaymentItem> Donations { get; }
     }
 
     /// <summary>An order's items are its product items followed by its compound items.</summary>
     public partial class Order
     {
-        public OrderStatus Status { get; set; }
         public Guid? StornedOrderId { get; set; }
-        public decimal ResultSum { get; set; }
         public decimal FullSum { get; set; }
         public DateTime OpenTime { get; set; }
         public DateTime? CloseTime { get; set; }
@@ -532,8 +508,6 @@ namespace Brarovo.Front.Api.Data.Orders
         public List<OrderProductItem> Items { get; set; } = new List<OrderProductItem>();
         public List<OrderCompoundItem> CompoundItems { get; set; } = new List<OrderCompoundItem>();
         IReadOnlyList<IOrderRootItem> IOrder.Items => Items.Cast<IOrderRootItem>().Concat(CompoundItems).ToList();
-        public List<PaymentItem> Payments { get; set; } = new List<PaymentItem>();
-        IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
         public List<PaymentItem> Donations { get; set; } = new List<PaymentItem>();
         IReadOnlyList<IPaymentItem> IOrder.Donations => Donations;
     }
