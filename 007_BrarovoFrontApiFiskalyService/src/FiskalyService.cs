@@ -597,7 +597,7 @@ namespace Brarovo.Front.Api.FiskalyService {
             var (openCrr, cashCrr, cafeSession) = PluginHelpers.DBContent.GetOpenShiftCRR();
 
 
-            var result  = new CashRegisterResult(openCrr, cashCrr, cafeSession, serialNumber: cashRegisterSettings.ClientId.ToString(), null, null, null, DateTime.Now.ToString());
+            var result  = new CashRegisterResult(openCrr, cashCrr, cafeSession, serialNumber: cashRegisterSettings.ClientId.Value, null, null, null, DateTime.Now.ToString());
             
             result.Success = true;
             return result;
