@@ -1,7 +1,8 @@
 // Stand-in for the members of the point-of-sale host program's plug-in API that part 006+007 (FiskalyService) calls,
 // written for this project: notifications the host side raises, operations on the orders, points of sale, cafe
 // sessions and receipt printer a run was given, order external data, PIN authentication, dialogs on the text view
-// manager, and the data members the part reads. Called members only.
+// manager, and the data members the part reads. Called members only. Members part 008 (MealVoucher) calls as well are
+// held here once, in the form that serves both parts' calls; Host.MealVoucher.cs adds only what 008 alone calls.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
+using System.Xml.Linq;
 using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Device;
@@ -19,6 +21,7 @@ using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.Api.OperationContexts;
 using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api
@@ -36,8 +39,8 @@ namespace Brarovo.Front.Api
     {
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> BeforeDeleteOrder { get; }
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> ServiceChequePrinted { get; }
-        IObservable<(IOrder order, IOperationService os, IViewManager vm)> BeforeDoCheque { get; }
-        IObservable<(IOrder order, IUser cashier, IOperationService os, IViewManager vm)> NavigatingToPaymentScreen { get; }
+        IObservable<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> BeforeDoCheque { get; }
+        IObservable<(IOrder order, IPointOfSale pos, IOperationService os, IViewManager vm, INavigatingToPaymentScreenOperationContext context)> NavigatingToPaymentScreen { get; }
         ResolvingNotification<(IOrder order, IOperationService os), IPointOfSale> BillChequePosResolving { get; }
     }
 
@@ -67,7 +70,7 @@ namespace Brarovo.Front.Api
         ICashRegisterInfo GetCashRegisterInfoById(Guid cashRegisterId);
         ICafeSession TryGetCafeSessionByCashRegister(ICashRegisterInfo cashRegister);
         IReceiptPrinter TryGetReceiptChequePrinter(bool onlyWorking);
-        bool Print(IReceiptPrinter printer, Document document, bool throwOnError = false);
+        bool Print(IPrinterRef printer, Document document, bool throwOnError = false);
         IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback);
         (Guid buttonId, IDisposable subscription) AddButtonToPaymentScreen(string caption, bool isChecked, bool iconOnly,
             Action<(IOrder order, IOperationService os, IViewManager vm)> callback);
@@ -85,33 +88,38 @@ namespace Brarovo.Front.Api
     {
         public Subject<(IOrder, IOperationService, IViewManager)> BeforeDeleteOrderSubject { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
         public Subject<(IOrder, IOperationService, IViewManager)> ServiceChequePrintedSubject { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
-        public Subject<(IOrder, IOperationService, IViewManager)> BeforeDoChequeSubject { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
-        public Subject<(IOrder, IUser, IOperationService, IViewManager)> NavigatingToPaymentScreenSubject { get; } = new Subject<(IOrder, IUser, IOperationService, IViewManager)>();
+        public Subject<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> BeforeDoCheque { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
+        public Subject<(IOrder order, IPointOfSale pos, IOperationService os, IViewManager vm, INavigatingToPaymentScreenOperationContext context)> NavigatingToPaymentScreen { get; } =
+            new Subject<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)>();
         public ResolvingNotification<(IOrder order, IOperationService os), IPointOfSale> BillChequePosResolving { get; } = new ResolvingNotification<(IOrder order, IOperationService os), IPointOfSale>();
 
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> INotificationService.BeforeDeleteOrder => BeforeDeleteOrderSubject;
         IObservable<(IOrder order, IOperationService os, IViewManager vm)> INotificationService.ServiceChequePrinted => ServiceChequePrintedSubject;
-        IObservable<(IOrder order, IOperationService os, IViewManager vm)> INotificationService.BeforeDoCheque => BeforeDoChequeSubject;
-        IObservable<(IOrder order, IUser cashier, IOperationService os, IViewManager vm)> INotificationService.NavigatingToPaymentScreen => NavigatingToPaymentScreenSubject;
+        IObservable<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> INotificationService.BeforeDoCheque => BeforeDoCheque;
+        IObservable<(IOrder order, IPointOfSale pos, IOperationService os, IViewManager vm, INavigatingToPaymentScreenOperationContext context)> INotificationService.NavigatingToPaymentScreen => NavigatingToPaymentScreen;
 
         /// <summary>The dialog answers of a run (standard input unless a test hands in its own).</summary>
         public TextReader Input { get; set; } = Console.In;
         public List<PointOfSale> PointsOfSale { get; } = new List<PointOfSale>();
         public List<CafeSession> CafeSessions { get; } = new List<CafeSession>();
-        public CultureInfo Culture { get; set; } = CultureInfo.InvariantCulture;
+        public CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
         public string ApplicationVersion { get; set; } = "8.0";
         public CashRegisterCloseEncashmentSetup CloseEncashmentSetup { get; set; } = CashRegisterCloseEncashmentSetup.None;
         /// <summary>The receipt printer the terminal has; null when it has none.</summary>
         public ReceiptPrinter ReceiptPrinter { get; set; } = new ReceiptPrinter { Id = Guid.NewGuid(), Name = "Receipt printer" };
-        public List<Document> Printed { get; } = new List<Document>();
+        /// <summary>Every document printed, as markup.</summary>
+        public List<XElement> Printed { get; } = new List<XElement>();
         public Dictionary<(Guid orderId, string key), string> OrderExternalData { get; } = new Dictionary<(Guid, string), string>();
         public Dictionary<string, Action<(IViewManager, IReceiptPrinter)>> PluginsMenuButtons { get; } = new Dictionary<string, Action<(IViewManager, IReceiptPrinter)>>();
         public Dictionary<string, Action<(IOrder, IOperationService, IViewManager)>> PaymentScreenButtons { get; } = new Dictionary<string, Action<(IOrder, IOperationService, IViewManager)>>();
 
         public TextViewManager ViewManager => new TextViewManager(Input, Output);
 
+        /// <summary>The order as the host hands it out: a copy whose lists do not change under the plug-in's loops.</summary>
         public IOrder GetOrderById(Guid orderId) =>
-            TryGetOrderById(orderId) ?? throw new EntityNotFoundException($"Order {orderId} not found.");
+            LiveOrder(orderId)?.Snapshot() ?? throw new EntityNotFoundException($"Order {orderId} not found.");
+
+        private Order LiveOrder(Guid orderId) => Orders.FirstOrDefault(o => o.Id == orderId);
 
         public string TryGetOrderExternalDataByKey(IOrder order, string key) =>
             order != null && OrderExternalData.TryGetValue((order.Id, key), out var value) ? value : null;
@@ -144,10 +152,10 @@ namespace Brarovo.Front.Api
 
         public IReceiptPrinter TryGetReceiptChequePrinter(bool onlyWorking) => ReceiptPrinter;
 
-        public bool Print(IReceiptPrinter printer, Document document, bool throwOnError = false)
+        public bool Print(IPrinterRef printer, Document document, bool throwOnError = false)
         {
-            Printed.Add(document);
-            Output.WriteLine($"[Print {printer.Name}]");
+            Printed.Add(document.Markup);
+            Output.WriteLine($"[Print {(printer as IReceiptPrinter)?.Name}]");
             Output.WriteLine(document.Markup);
             return true;
         }
@@ -271,19 +279,25 @@ namespace Brarovo.Front.Api.Data.Organization
     }
 }
 
-namespace Brarovo.Front.Api.Data.Print
+namespace Brarovo.Front.Api.Data.Common
 {
-    public interface IReceiptPrinter
+    /// <summary>In Data.Common, where both parts' files see it (part 008's processor imports Data.Common, not Data.Print).</summary>
+    public partial interface IReceiptPrinter : IPrinterRef
     {
         Guid Id { get; }
         string Name { get; }
     }
 
-    public class ReceiptPrinter : IReceiptPrinter
+    public partial class ReceiptPrinter : IReceiptPrinter
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
     }
+}
+
+namespace Brarovo.Front.Api.Data.Print
+{
+    public interface IPrinterRef { }
 
     /// <summary>A document in the host's printer markup.</summary>
     [Serializable]
@@ -295,7 +309,7 @@ namespace Brarovo.Front.Api.Data.Print
 
 namespace Brarovo.Front.Api.Data.View
 {
-    public enum ButtonWidth { Default, Collapsed, Wide }
+    public enum ButtonWidth { Normal, Collapsed, Wide }
 }
 
 namespace Brarovo.Front.Api.UI
@@ -304,29 +318,36 @@ namespace Brarovo.Front.Api.UI
     {
         void ShowOkPopup(string title, string message);
         bool ShowYesNoPopup(string title, string message);
-        T ShowChooserPopup<T>(string title, IReadOnlyList<T> items, Func<T, string> textGetter, T selectedItem, ButtonWidth buttonWidth) where T : class;
+        T ShowChooserPopup<T>(string title, IReadOnlyList<T> items, Func<T, string> textGetter, T selectedItem = default, ButtonWidth buttonWidth = ButtonWidth.Normal);
         void ChangeProgressBarMessage(string message);
     }
 
     public sealed partial class TextViewManager
     {
-        public void ShowOkPopup(string title, string message) => Output.WriteLine($"[{title}] {message}");
+        public void ShowOkPopup(string title, string message) => Output.WriteLine($"[Popup] {title}: {message}");
 
-        /// <summary>Yes is an answer starting with y or j (ja), or 1.</summary>
+        /// <summary>Yes is an answer starting with y or j (ja), or 1; anything else is no.</summary>
         public bool ShowYesNoPopup(string title, string message)
         {
-            Output.WriteLine($"[{title}] {message} (y/n)");
-            var answer = (Input.ReadLine() ?? "").Trim().ToLowerInvariant();
+            var answer = Ask($"[Yes/No] {title}: {message}") ?? "";
             return answer.StartsWith("y") || answer.StartsWith("j") || answer == "1";
         }
 
-        /// <summary>The answer is the number of the item (1..n); anything else chooses nothing.</summary>
-        public T ShowChooserPopup<T>(string title, IReadOnlyList<T> items, Func<T, string> textGetter, T selectedItem, ButtonWidth buttonWidth) where T : class
+        /// <summary>Answer: the item's number (1..n); anything else (an empty line) closes the chooser with nothing chosen.</summary>
+        public T ShowChooserPopup<T>(string title, IReadOnlyList<T> items, Func<T, string> textGetter, T selectedItem = default, ButtonWidth buttonWidth = ButtonWidth.Normal)
         {
-            Output.WriteLine($"[{title}]");
+            Output.WriteLine($"[Choose] {title}");
             for (var i = 0; i < items.Count; i++)
                 Output.WriteLine($"  {i + 1}. {textGetter(items[i])}");
-            return int.TryParse(Input.ReadLine(), out var n) && n >= 1 && n <= items.Count ? items[n - 1] : null;
+            return int.TryParse(Ask("> number"), out var n) && n >= 1 && n <= items.Count ? items[n - 1] : default;
+        }
+
+        private string Ask(string question)
+        {
+            Output.WriteLine(question);
+            var answer = Input.ReadLine()?.Trim().ToLowerInvariant();
+            Output.WriteLine($"< {answer}");
+            return answer;
         }
 
         public void ChangeProgressBarMessage(string message) => Output.WriteLine($"[Progress] {message}");
@@ -335,10 +356,10 @@ namespace Brarovo.Front.Api.UI
 
 namespace Brarovo.Front.Api.Data.Payments
 {
-    public enum PaymentTypeKind { Cash, Card, Credit, Writeoff, Voucher, External }
+    public enum PaymentTypeKind { Cash, Card, Credit, Writeoff, Voucher, External, Terminal }
 
     /// <summary>Payment states; Normal and Refund are the names older host versions gave to Paid and Refunded.</summary>
-    public enum PaymentStatus { New, Paid, Refunded, Normal = Paid, Refund = Refunded }
+    public enum PaymentStatus { New, Paid, Refunded, Deleted, Voided, Normal = Paid, Refund = Refunded }
 
     public interface IPaymentType
     {
@@ -348,7 +369,7 @@ namespace Brarovo.Front.Api.Data.Payments
     }
 
     [Serializable]
-    public class PaymentType : IPaymentType
+    public partial class PaymentType : IPaymentType
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
@@ -365,7 +386,7 @@ namespace Brarovo.Front.Api.Data.Payments
 
     public partial class PaymentItem
     {
-        public Guid Id { get; set; }
+        public Guid Id { get; set; } = Guid.NewGuid();
         public bool IsPrepay { get; set; }
         public PaymentStatus Status { get; set; } = PaymentStatus.Paid;
         public PaymentType Type { get; set; }
@@ -407,7 +428,7 @@ namespace Brarovo.Front.Api.Data.Orders
         bool Deleted { get; }
     }
 
-    public interface IOrderProductItem : IOrderRootItem
+    public partial interface IOrderProductItem : IOrderRootItem
     {
         IProduct Product { get; }
         decimal Amount { get; }
@@ -446,14 +467,16 @@ namespace Brarovo.Front.Api.Data.Orders
     }
 
     [Serializable]
-    public class OrderProductItem : IOrderProductItem
+    public partial class OrderProductItem : IOrderProductItem
     {
-        public Guid Id { get; set; }
+        public Guid Id { get; set; } = Guid.NewGuid();
         public bool Deleted { get; set; }
         public Product Product { get; set; }
         IProduct IOrderProductItem.Product => Product;
-        public decimal Amount { get; set; }
-        public decimal ResultSum { get; set; }
+        public decimal Amount { get; set; } = 1;
+        /// <summary>The open price set for the item; otherwise the product's price.</summary>
+        public decimal? Price { get; set; }
+        public decimal ResultSum => (Price ?? Product.Price) * Amount;
         public decimal? TaxPercent { get; set; }
         public List<OrderModifierItem> AssignedModifiers { get; set; } = new List<OrderModifierItem>();
         IReadOnlyList<IOrderModifierItem> IOrderProductItem.AssignedModifiers => AssignedModifiers;
@@ -501,7 +524,7 @@ namespace Brarovo.Front.Api.Data.Orders
     {
         public Guid? StornedOrderId { get; set; }
         public decimal FullSum { get; set; }
-        public DateTime OpenTime { get; set; }
+        public DateTime OpenTime { get; set; } = DateTime.Now;
         public DateTime? CloseTime { get; set; }
         public OrderType OrderType { get; set; }
         IOrderType IOrder.OrderType => OrderType;
@@ -510,6 +533,15 @@ namespace Brarovo.Front.Api.Data.Orders
         IReadOnlyList<IOrderRootItem> IOrder.Items => Items.Cast<IOrderRootItem>().Concat(CompoundItems).ToList();
         public List<PaymentItem> Donations { get; set; } = new List<PaymentItem>();
         IReadOnlyList<IPaymentItem> IOrder.Donations => Donations;
+
+        internal Order Snapshot()
+        {
+            var copy = (Order)MemberwiseClone();
+            copy.Items = Items.ToList();
+            copy.Payments = Payments.ToList();
+            copy.Discounts = Discounts.ToList();
+            return copy;
+        }
     }
 }
 
