@@ -31,7 +31,9 @@ namespace FrontHost
                     number.Value = (decimal)input["device"][setting.Name];
             }
             var views = new TextViewManager(answers, host.Output);
-            using (var register = factory.Create(Guid.NewGuid(), settings))
+            // 007's ICashRegister is not IDisposable: the host disposes the part's cash register itself.
+            var register = (DalsanorCashRegister)factory.Create(Guid.NewGuid(), settings);
+            try
             {
                 register.Setup(settings);
                 register.Start();
@@ -50,6 +52,10 @@ namespace FrontHost
                     }
                 }
                 register.Stop();
+            }
+            finally
+            {
+                register.Dispose();
             }
         }
 

@@ -51,11 +51,11 @@ namespace FrontHost
                         switch ((string)step["do"])
                         {
                             case "openSession":
-                                host.CafeSessionOpening.OnNext((host, host.ViewManager));
+                                host.CafeSessionOpening.OnNext((host.ReceiptPrinter, host.ViewManager));
                                 Console.WriteLine($"open shift {PluginHelpers.DBVoucher.GetOpenShift().Id}");
                                 break;
                             case "closeSession":
-                                host.CafeSessionClosing.OnNext((host, host.ViewManager));
+                                host.CafeSessionClosing.OnNext((host.ReceiptPrinter, host.ViewManager));
                                 break;
                             case "culture":
                                 var culture = CultureInfo.GetCultureInfo((string)step["culture"]);

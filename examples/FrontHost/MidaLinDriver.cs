@@ -44,8 +44,8 @@ namespace FrontHost
                             case "link":
                             case "pay":
                                 var context = new PaymentDataContext();
-                                processor.CollectData(order.Id, Guid.Empty, cashier, host, view, context);
-                                processor.Pay((decimal?)step["sum"] ?? order.ResultSum, order, null, Guid.NewGuid(), null, cashier, host, host, view, context);
+                                processor.CollectData(order.Id, Guid.Empty, cashier, host.ReceiptPrinter, view, context);
+                                processor.Pay((decimal?)step["sum"] ?? order.ResultSum, order, null, Guid.NewGuid(), null, cashier, host, host.ReceiptPrinter, view, context);
                                 Console.WriteLine($"== paid {context.PaymentSystemName}: {context.InfoForReports}");
                                 break;
                             case "cheque":
@@ -57,7 +57,7 @@ namespace FrontHost
                                 host.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order));
                                 break;
                             case "return":
-                                processor.ReturnPayment(order.ResultSum, order.Id, Guid.Empty, Guid.NewGuid(), null, cashier, host, view, new PaymentDataContext());
+                                processor.ReturnPayment(order.ResultSum, order.Id, Guid.Empty, Guid.NewGuid(), null, cashier, host.ReceiptPrinter, view, new PaymentDataContext());
                                 break;
                             case "batch":
                                 OperationDriver.ProcessOfflineBatch();
@@ -67,11 +67,11 @@ namespace FrontHost
                                 break;
                             case "report":
                                 // The plug-ins menu button "Аэрофлот-бонус: отчёт".
-                                CallPlugin("PrintReport", null, host, view);
+                                CallPlugin("PrintReport", null, host.ReceiptPrinter, view);
                                 break;
                             case "closeShift":
                                 CallPlugin("CafeSessionClosing", FormatterServices.GetUninitializedObject(typeof(GarraraPaymentPlugin)),
-                                    ((IReceiptPrinter)host, (IViewManager)view));
+                                    ((IReceiptPrinter)host.ReceiptPrinter, (IViewManager)view));
                                 break;
                         }
                     }

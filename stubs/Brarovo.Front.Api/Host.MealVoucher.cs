@@ -1,11 +1,12 @@
 // Stand-in for the point-of-sale host program's API as part 008 (MealVoucher payment) calls it, written for this project:
 // payment processors and their data context, payment and discount types, order items and payments, edit sessions,
 // the notifications the part subscribes to, screens, printing, the restaurant and the terminal culture. Called members
-// only; the host side keeps the data of the run and edits it as asked.
+// only; the host side keeps the data of the run and edits it as asked. Members part 007 (FiskalyService) calls as well
+// (notifications before the cheque and to the payment screen, orders and their items, payments, printing, popups,
+// PIN authentication, exceptions) are held once in Host.Fiskaly.cs; this file adds what 008 alone calls.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reactive.Subjects;
 using System.Xml.Linq;
@@ -27,28 +28,12 @@ using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api
 {
-    public static partial class PluginContext
-    {
-        public static void Shutdown(string reason)
-        {
-            Log.Warn("Shutdown: " + reason);
-            Shutdown();
-        }
-    }
-
     public partial interface INotificationService
     {
         IObservable<(IReceiptPrinter printer, IViewManager viewManager)> CafeSessionOpening { get; }
         IObservable<(IReceiptPrinter printer, IViewManager viewManager)> CafeSessionClosing { get; }
-        IObservable<(IOrder order, IPointOfSale pos, IOperationService os, IViewManager vm, INavigatingToPaymentScreenOperationContext context)> NavigatingToPaymentScreen { get; }
-        IObservable<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> BeforeDoCheque { get; }
         IObservable<(string barcode, IOrder order, IOperationService os, IViewManager vm)> OrderEditBarcodeScanned { get; }
         IObservable<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged { get; }
-    }
-
-    public partial interface IHostTerminalSettings
-    {
-        CultureInfo Culture { get; }
     }
 
     public interface IPaymentProcessor : IDisposable
@@ -75,45 +60,29 @@ namespace Brarovo.Front.Api
         IRestaurant GetHostRestaurant();
         IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor, bool isCombined);
         IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor chequeTaskProcessor);
-        void AddErrorMessage(string message, string source);
-        void AddNotificationMessage(string message, string source, TimeSpan duration);
-        IOrder GetOrderById(Guid orderId);
         void TryEditCurrentOrder(Action<(IOrder order, IOperationService os, IViewManager vm)> edit);
-        ICredentials AuthenticateByPin(string pin);
         IEditSession CreateEditSession();
         ISubmittedEntities SubmitChanges(IEditSession session);
         ISubmittedEntities SubmitChanges(ICredentials credentials, IEditSession session);
         void ChangePaymentItemSum(decimal sum, decimal? tipsSum, decimal? changeSum, IPaymentItem paymentItem, IOrder order, ICredentials credentials);
         void ProcessPrepay(ICredentials credentials, IOrder order, IPaymentItem paymentItem);
-        IPrinterRef TryGetReceiptChequePrinter(bool isCheque = false);
-        bool Print(IPrinterRef printer, Document document);
     }
 
-    public sealed partial class HostStandIn : INotificationService, IReceiptPrinter, IPrinterRef
+    public sealed partial class HostStandIn : INotificationService
     {
-        public TextReader Input { get; set; } = Console.In;
-        public IViewManager ViewManager => new TextViewManager(Input, Output);
         public List<PaymentType> PaymentTypes { get; } = new List<PaymentType>();
         public List<DiscountType> DiscountTypes { get; } = new List<DiscountType>();
         public List<RemovalType> RemovalTypes { get; } = new List<RemovalType>();
         public Restaurant Restaurant { get; set; } = new Restaurant();
-        public CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
         /// <summary>The order open on the order edit screen.</summary>
         public Guid? CurrentOrderId { get; set; }
-        /// <summary>Every document printed, as markup.</summary>
-        public List<XElement> Printed { get; } = new List<XElement>();
 
         public Subject<(IReceiptPrinter printer, IViewManager viewManager)> CafeSessionOpening { get; } = new Subject<(IReceiptPrinter, IViewManager)>();
         public Subject<(IReceiptPrinter printer, IViewManager viewManager)> CafeSessionClosing { get; } = new Subject<(IReceiptPrinter, IViewManager)>();
-        public Subject<(IOrder order, IPointOfSale pos, IOperationService os, IViewManager vm, INavigatingToPaymentScreenOperationContext context)> NavigatingToPaymentScreen { get; } =
-            new Subject<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)>();
-        public Subject<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> BeforeDoCheque { get; } = new Subject<(IOrder, IOperationService, IViewManager)>();
         public Subject<(string barcode, IOrder order, IOperationService os, IViewManager vm)> OrderEditBarcodeScanned { get; } = new Subject<(string, IOrder, IOperationService, IViewManager)>();
         public Subject<(CultureInfo culture, CultureInfo uiCulture)> CurrentCultureChanged { get; } = new Subject<(CultureInfo, CultureInfo)>();
         IObservable<(IReceiptPrinter printer, IViewManager viewManager)> INotificationService.CafeSessionOpening => CafeSessionOpening;
         IObservable<(IReceiptPrinter printer, IViewManager viewManager)> INotificationService.CafeSessionClosing => CafeSessionClosing;
-        IObservable<(IOrder order, IPointOfSale pos, IOperationService os, IViewManager vm, INavigatingToPaymentScreenOperationContext context)> INotificationService.NavigatingToPaymentScreen => NavigatingToPaymentScreen;
-        IObservable<(IOrder Order, IOperationService OperationService, IViewManager ViewManager)> INotificationService.BeforeDoCheque => BeforeDoCheque;
         IObservable<(string barcode, IOrder order, IOperationService os, IViewManager vm)> INotificationService.OrderEditBarcodeScanned => OrderEditBarcodeScanned;
         IObservable<(CultureInfo culture, CultureInfo uiCulture)> INotificationService.CurrentCultureChanged => CurrentCultureChanged;
 
@@ -125,27 +94,11 @@ namespace Brarovo.Front.Api
         public IRestaurant GetHostRestaurant() => Restaurant;
         public IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor, bool isCombined) => Register(paymentProcessor);
         public IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor chequeTaskProcessor) => Register(chequeTaskProcessor);
-        public void AddErrorMessage(string message, string source) => AddMessage("Error", message);
-        public void AddNotificationMessage(string message, string source, TimeSpan duration) => AddMessage("Notification", message);
-
-        /// <summary>The order as the host hands it out: a copy whose lists do not change under the plug-in's loops.</summary>
-        public IOrder GetOrderById(Guid orderId) =>
-            LiveOrder(orderId)?.Snapshot() ?? throw new EntityNotFoundException($"Order {orderId} not found.");
-
-        private Order LiveOrder(Guid orderId) => Orders.FirstOrDefault(o => o.Id == orderId);
 
         public void TryEditCurrentOrder(Action<(IOrder order, IOperationService os, IViewManager vm)> edit)
         {
             if (CurrentOrderId.HasValue)
                 edit((GetOrderById(CurrentOrderId.Value), this, ViewManager));
-        }
-
-        public ICredentials AuthenticateByPin(string pin)
-        {
-            var user = Users.FirstOrDefault(u => u.Pin == pin);
-            if (user == null)
-                throw new AuthenticationException("No user has this PIN.");
-            return new Credentials { User = user };
         }
 
         public IEditSession CreateEditSession() => new EditSession();
@@ -154,7 +107,7 @@ namespace Brarovo.Front.Api
 
         public ISubmittedEntities SubmitChanges(ICredentials credentials, IEditSession session)
         {
-            if (!(credentials is Credentials c) || !Users.Contains(c.User))
+            if (!(credentials is Credentials c) || !Users.Contains(c.User as User))
                 throw new AuthenticationException("Credentials are not valid.");
             return SubmitChanges(session);
         }
@@ -165,25 +118,6 @@ namespace Brarovo.Front.Api
         /// <summary>Accepts an external payment item: it counts as paid from now on.</summary>
         public void ProcessPrepay(ICredentials credentials, IOrder order, IPaymentItem paymentItem) =>
             SubmitChanges(credentials, new EditSession(host => ((PaymentItem)paymentItem).IsProcessed = true));
-
-        public IPrinterRef TryGetReceiptChequePrinter(bool isCheque = false) => this;
-
-        public bool Print(IPrinterRef printer, Document document) => Print(document.Markup);
-
-        public bool Print(ReceiptSlip slip) => Print(slip.Doc);
-
-        private bool Print(XElement markup)
-        {
-            Printed.Add(markup);
-            Output.WriteLine("[Print]");
-            Output.WriteLine(markup);
-            return true;
-        }
-
-        private sealed class Credentials : ICredentials
-        {
-            public User User { get; set; }
-        }
 
         /// <summary>An edit session: the changes asked for, applied to the host's orders on submit.</summary>
         private sealed class EditSession : IEditSession, ISubmittedEntities
@@ -255,15 +189,8 @@ namespace Brarovo.Front.Api.OperationContexts
     public interface INavigatingToPaymentScreenOperationContext { }
 }
 
-namespace Brarovo.Front.Api.Data.Security
-{
-    public interface ICredentials { }
-}
-
 namespace Brarovo.Front.Api.Data.Organization
 {
-    public interface IPointOfSale { }
-
     public interface IRestaurant
     {
         string CompanyName { get; }
@@ -315,44 +242,20 @@ namespace Brarovo.Front.Api.Data.Assortment
 
 namespace Brarovo.Front.Api.Data.Payments
 {
-    public enum PaymentTypeKind { Cash, Terminal }
-
-    public interface IPaymentType
+    public partial class PaymentType
     {
-        Guid Id { get; }
-        string Name { get; }
-        PaymentTypeKind Kind { get; }
-    }
-
-    [Serializable]
-    public class PaymentType : IPaymentType
-    {
-        public Guid Id { get; set; }
-        public string Name { get; set; }
-        public PaymentTypeKind Kind { get; set; }
         /// <summary>The key of the payment system the type is bound to (host configuration).</summary>
         public string PaymentSystemKey { get; set; }
     }
 
-    public enum PaymentStatus { New, Deleted, Voided }
-
     public partial interface IPaymentItem
     {
-        Guid Id { get; }
-        IPaymentType Type { get; }
-        PaymentStatus Status { get; }
         bool IsExternal { get; }
-        bool IsPrepay { get; }
     }
 
     public partial class PaymentItem
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public PaymentType Type { get; set; }
-        IPaymentType IPaymentItem.Type => Type;
-        public PaymentStatus Status { get; set; }
         public bool IsExternal { get; set; }
-        public bool IsPrepay { get; set; }
         public bool IsProcessed { get; set; }
     }
 
@@ -374,32 +277,15 @@ namespace Brarovo.Front.Api.Data.Orders
 {
     public enum OrderItemStatus { Added, Printed }
 
-    public interface IOrderRootItem
+    public partial interface IOrderProductItem
     {
-        Guid Id { get; }
-        bool Deleted { get; }
-    }
-
-    public interface IOrderProductItem : IOrderRootItem
-    {
-        IProduct Product { get; }
         OrderItemStatus Status { get; }
-        decimal ResultSum { get; }
     }
 
-    [Serializable]
-    public class OrderProductItem : IOrderProductItem
+    public partial class OrderProductItem
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public Product Product { get; set; }
-        IProduct IOrderProductItem.Product => Product;
-        public decimal Amount { get; set; } = 1;
-        /// <summary>The open price set for the item; otherwise the product's price.</summary>
-        public decimal? Price { get; set; }
         public Guest Guest { get; set; }
         public OrderItemStatus Status { get; set; }
-        public bool Deleted { get; set; }
-        public decimal ResultSum => (Price ?? Product.Price) * Amount;
     }
 
     [Serializable]
@@ -411,32 +297,16 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public partial interface IOrder
     {
-        DateTime OpenTime { get; }
-        DateTime? CloseTime { get; }
         IUser Cashier { get; }
-        IReadOnlyList<IOrderRootItem> Items { get; }
     }
 
     public partial class Order
     {
-        public DateTime OpenTime { get; set; } = DateTime.Now;
-        public DateTime? CloseTime { get; set; }
         public User Cashier { get; set; }
         IUser IOrder.Cashier => Cashier;
-        public List<OrderProductItem> Items { get; set; } = new List<OrderProductItem>();
-        IReadOnlyList<IOrderRootItem> IOrder.Items => Items;
         public List<DiscountItem> Discounts { get; set; } = new List<DiscountItem>();
         /// <summary>The sum of the items left in the order, less the discounts.</summary>
         public decimal ResultSum => Items.Where(i => !i.Deleted).Sum(i => i.ResultSum) - Discounts.Sum(d => d.Sum);
-
-        internal Order Snapshot()
-        {
-            var copy = (Order)MemberwiseClone();
-            copy.Items = Items.ToList();
-            copy.Payments = Payments.ToList();
-            copy.Discounts = Discounts.ToList();
-            return copy;
-        }
     }
 }
 
@@ -447,22 +317,16 @@ namespace Brarovo.Front.Api.Data.Screens
     public sealed class OrderEditScreen : IOrderEditScreen { }
 }
 
-namespace Brarovo.Front.Api.Data.Print
-{
-    public interface IPrinterRef { }
-
-    [Serializable]
-    public class Document
-    {
-        public XElement Markup { get; set; }
-    }
-}
-
 namespace Brarovo.Front.Api.Data.Common
 {
-    public interface IReceiptPrinter
+    public partial interface IReceiptPrinter
     {
         bool Print(ReceiptSlip slip);
+    }
+
+    public partial class ReceiptPrinter
+    {
+        public bool Print(ReceiptSlip slip) => HostStandIn.Current.Print(this, new Document { Markup = slip.Doc });
     }
 }
 
@@ -525,50 +389,19 @@ namespace Brarovo.Front.Api.Data.View
 
 namespace Brarovo.Front.Api.UI
 {
-    public enum ButtonWidth { Normal }
-
     public partial interface IViewManager
     {
-        void ShowOkPopup(string title, string message);
         void ShowErrorPopup(string message);
-        bool ShowYesNoPopup(string title, string message);
-        T ShowChooserPopup<T>(string title, IReadOnlyList<T> items, Func<T, string> textGetter, T selectedItem = default, ButtonWidth buttonWidth = ButtonWidth.Normal);
         IInputDialogResult ShowInputDialog(string title, InputDialogTypes type);
     }
 
     public sealed partial class TextViewManager
     {
-        public void ShowOkPopup(string title, string message) => Output.WriteLine($"[Popup] {title}: {message}");
-
         public void ShowErrorPopup(string message) => Output.WriteLine($"[Error popup] {message}");
-
-        /// <summary>Answer: y / yes for yes, anything else for no.</summary>
-        public bool ShowYesNoPopup(string title, string message)
-        {
-            var answer = Ask($"[Yes/No] {title}: {message}");
-            return answer == "y" || answer == "yes";
-        }
-
-        /// <summary>Answer: the item's number; an empty line closes the chooser with nothing chosen.</summary>
-        public T ShowChooserPopup<T>(string title, IReadOnlyList<T> items, Func<T, string> textGetter, T selectedItem = default, ButtonWidth buttonWidth = ButtonWidth.Normal)
-        {
-            Output.WriteLine($"[Choose] {title}");
-            for (var i = 0; i < items.Count; i++)
-                Output.WriteLine($"  {i + 1}. {textGetter(items[i])}");
-            return int.TryParse(Ask("> number"), out var n) && n >= 1 && n <= items.Count ? items[n - 1] : default;
-        }
 
         /// <summary>Answer: a whole number; an empty line cancels the dialog.</summary>
         public IInputDialogResult ShowInputDialog(string title, InputDialogTypes type) =>
             int.TryParse(Ask($"[Input {type}] {title}"), out var number) ? new NumberInputDialogResult { Number = number } : null;
-
-        private string Ask(string question)
-        {
-            Output.WriteLine(question);
-            var answer = Input.ReadLine()?.Trim().ToLowerInvariant();
-            Output.WriteLine($"< {answer}");
-            return answer;
-        }
     }
 }
 
@@ -585,29 +418,6 @@ namespace Brarovo.Front.Api.Exceptions
     {
         public PaymentActionCancelledException() : base("Payment cancelled.") { }
     }
-
-    [Serializable]
-    public class CannotCreateEntityException : Exception
-    {
-        public CannotCreateEntityException(string message) : base(message) { }
-    }
-
-    [Serializable]
-    public class AuthenticationException : Exception
-    {
-        public AuthenticationException(string message) : base(message) { }
-    }
-
-    [Serializable]
-    public class EntityNotFoundException : Exception
-    {
-        public EntityNotFoundException(string message) : base(message) { }
-    }
-}
-
-namespace Brarovo.Front.Api.Data.Device
-{
-    public interface ICashRegisterInfo { }
 }
 
 namespace Brarovo.Front.Api.Data.Device.Results

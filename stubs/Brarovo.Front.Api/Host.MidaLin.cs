@@ -17,7 +17,6 @@ namespace Brarovo.Front.Api
     {
         IReadOnlyList<IOrder> GetOrders(bool openOnly, bool currentSessionOnly);
         void AddErrorMessage(string message, string source, TimeSpan duration);
-        IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager, IReceiptPrinter)> action);
     }
 
     public partial interface INotificationService
@@ -70,19 +69,10 @@ namespace Brarovo.Front.Api
     {
         public CashChequePrintingNotification CashChequePrinting { get; } = new CashChequePrintingNotification();
 
-        public List<(string Caption, Action<(IViewManager, IReceiptPrinter)> Action)> PluginsMenu { get; } = new List<(string, Action<(IViewManager, IReceiptPrinter)>)>();
-
         public IReadOnlyList<IOrder> GetOrders(bool openOnly, bool currentSessionOnly) =>
             Orders.Where(o => !openOnly || o.Status != OrderStatus.Closed && o.Status != OrderStatus.Deleted).ToList();
 
         public void AddErrorMessage(string message, string source, TimeSpan duration) => AddMessage("Error", message);
-
-        public IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager, IReceiptPrinter)> action)
-        {
-            var button = (caption, action);
-            PluginsMenu.Add(button);
-            return new Unregister(() => PluginsMenu.Remove(button));
-        }
     }
 }
 
@@ -126,7 +116,6 @@ namespace Brarovo.Front.Api.UI
     public partial interface IViewManager
     {
         IInputDialogResult ShowExtendedInputDialog(string title, string subtitle, ExtendedInputDialogSettings settings);
-        void ChangeProgressBarMessage(string message);
     }
 
     public sealed partial class TextViewManager
@@ -139,7 +128,5 @@ namespace Brarovo.Front.Api.UI
             Output.WriteLine($"< {answer}");
             return string.IsNullOrEmpty(answer) ? null : new StringInputDialogResult { Result = answer };
         }
-
-        public void ChangeProgressBarMessage(string message) => Output.WriteLine($"[Progress] {message}");
     }
 }

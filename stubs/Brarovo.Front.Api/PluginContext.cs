@@ -114,7 +114,7 @@ namespace Brarovo.Front.Api
             return new Unregister(() => Registered.Remove(item));
         }
 
-        /// <summary>The plug-in's types that load here (under Mono, its WPF windows do not).</summary>
+        /// <summary>The types of an assembly that load here (a part's WPF types do not load under Mono).</summary>
         private static IEnumerable<Type> LoadableTypes(Assembly assembly)
         {
             try { return assembly.GetTypes(); }
@@ -175,7 +175,7 @@ namespace Brarovo.Front.Api.Attributes
 namespace Brarovo.Front.Api.Exceptions
 {
     [Serializable]
-    public class DeviceException : Exception
+    public partial class DeviceException : Exception
     {
         public DeviceException() { }
         public DeviceException(string message) : base(message) { }

@@ -72,7 +72,7 @@ namespace Brarovo.Tests
             {
                 var task = new ChequeTask
                 {
-                    OrderId = orderId, OrderNumber = orderNumber, CashierName = "Mira", CashPayment = cash, IsPrepay = prepay,
+                    OrderId = orderId.GetValueOrDefault(), OrderNumber = orderNumber, CashierName = "Mira", CashPayment = cash, IsPrepay = prepay,
                     IsCancellation = cancel, IsRefund = refund, ResultSum = sales.Sum(s => s.Sum.Value) + (sales.Length == 0 ? cash + card : 0),
                     Sales = sales.ToList(),
                 };
@@ -83,7 +83,7 @@ namespace Brarovo.Tests
 
             public void Dispose()
             {
-                Register.Dispose();
+                ((DalsanorCashRegister)Register).Dispose();
                 Device.Dispose();
             }
         }

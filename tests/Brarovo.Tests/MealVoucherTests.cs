@@ -126,15 +126,15 @@ namespace Brarovo.Tests
         [Fact]
         public void SessionCloseReportsTheShiftsVouchersPerIssuerAndTypeAndClosesTheShift()
         {
-            host.CafeSessionClosing.OnNext((host, host.ViewManager));
-            host.CafeSessionOpening.OnNext((host, host.ViewManager));
+            host.CafeSessionClosing.OnNext((host.ReceiptPrinter, host.ViewManager));
+            host.CafeSessionOpening.OnNext((host.ReceiptPrinter, host.ViewManager));
             var shift = PluginHelpers.DBVoucher.GetOpenShift().Id;
             var order = NewOrder(40m);
             MealVoucherPaymentPluginDriver.AddPaperVouchers(order, cashier, "TCK", 3, 10m);
             MealVoucherPaymentPluginDriver.AddPaperVouchers(order, cashier, "TCK", 1, 7m);
             MealVoucherPaymentPluginDriver.AddPaperVouchers(order, cashier, "SDX", 2, 9m);
 
-            host.CafeSessionClosing.OnNext((host, host.ViewManager));
+            host.CafeSessionClosing.OnNext((host.ReceiptPrinter, host.ViewManager));
 
             var pairs = host.Printed.Last().Elements("pair").Select(p => (string)p.Attribute("left") + "=" + (string)p.Attribute("right")).ToList();
             Assert.Equal(new[] { "    2 x 9=18", "    3 x 10=30", "    1 x 7=7" }, pairs.Where(p => p.StartsWith("    ")));

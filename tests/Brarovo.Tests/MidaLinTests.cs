@@ -59,7 +59,7 @@ namespace Brarovo.Tests
         {
             var context = new PaymentDataContext();
             processor.CollectData(order.Id, Guid.Empty, null, null, Answers("1\n1\n"), context);
-            processor.Pay(sum, order, null, Guid.NewGuid(), null, null, host, host, Answers(""), context);
+            processor.Pay(sum, order, null, Guid.NewGuid(), null, null, host, host.ReceiptPrinter, Answers(""), context);
             return context;
         }
 
@@ -135,11 +135,11 @@ namespace Brarovo.Tests
                 Link(order);
                 host.CashChequePrinting.Raise(order.Id);
             }
-            Call(typeof(GarraraPaymentPlugin), null, "PrintReport", host, Answers(""));
+            Call(typeof(GarraraPaymentPlugin), null, "PrintReport", host.ReceiptPrinter, Answers(""));
             Assert.Contains("<pair>Заказ4</pair>", output.ToString());
 
             var plugin = FormatterServices.GetUninitializedObject(typeof(GarraraPaymentPlugin));
-            Call(typeof(GarraraPaymentPlugin), plugin, "CafeSessionClosing", ((IReceiptPrinter)host, (IViewManager)Answers("")));
+            Call(typeof(GarraraPaymentPlugin), plugin, "CafeSessionClosing", ((IReceiptPrinter)host.ReceiptPrinter, (IViewManager)Answers("")));
             Assert.Empty(StorageManager.Instance.GetAllTransactions());
             Assert.Null(StorageManager.Instance.TryGetBonusItemById(order.Id));
         }
@@ -199,9 +199,9 @@ namespace Brarovo.Tests
 
             // Only the whole order sum, and only up to the card's balance.
             Assert.Throws<PaymentActionFailedException>(() =>
-                processor.Pay(100m, order, null, Guid.NewGuid(), null, null, host, host, Answers(""), context));
+                processor.Pay(100m, order, null, Guid.NewGuid(), null, null, host, host.ReceiptPrinter, Answers(""), context));
             var refused = Assert.Throws<PaymentActionFailedException>(() =>
-                processor.Pay(500m, order, null, Guid.NewGuid(), null, null, host, host, Answers(""), context));
+                processor.Pay(500m, order, null, Guid.NewGuid(), null, null, host, host.ReceiptPrinter, Answers(""), context));
             Assert.Contains("Not enough points", refused.Message);
             Assert.Empty(StorageManager.Instance.GetAllTransactions());
 
@@ -211,7 +211,7 @@ namespace Brarovo.Tests
             Assert.Equal("Карта не распознана.", Assert.Throws<PaymentActionFailedException>(() =>
                 processor.CollectData(order.Id, Guid.Empty, null, null, Answers("1\n\n"), context)).Message);
             Assert.Throws<PaymentActionFailedException>(() =>
-                processor.ReturnPayment(500m, order.Id, Guid.Empty, Guid.NewGuid(), null, null, host, Answers(""), context));
+                processor.ReturnPayment(500m, order.Id, Guid.Empty, Guid.NewGuid(), null, null, host.ReceiptPrinter, Answers(""), context));
         }
 
         [Fact]
