@@ -1,3 +1,4 @@
+// Part of the stand-in for Microsoft SQL Server Compact 4.0 (System.Data.SqlServerCe) over SQLite; see SqlCeConnection.cs.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
