@@ -9,10 +9,8 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using Brarovo.Front.Api;
-using Brarovo.Front.Api.Data.Device;
-using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Payments;
-using Brarovo.Front.Api.UI;
 using Brarovo.Front.CaterBookPlugin;
 using Newtonsoft.Json.Linq;
 
@@ -24,6 +22,7 @@ namespace FrontHost
         {
             host.Input = answers;
             host.PaymentTypes.AddRange(input["paymentTypes"]?.ToObject<List<PaymentType>>() ?? new List<PaymentType>());
+            host.PointsOfSale.AddRange(input["pointsOfSale"]?.ToObject<List<PointOfSale>>() ?? new List<PointOfSale>());
             // What the refused plug-in hooked in goes; the processor below hooks in again, as the registered one would.
             host.ReleasePluginHooks();
             var pin = (string)((ConfigurationManager.GetSection("Connections") as Hashtable)?["CredentialPin"]);
@@ -60,7 +59,7 @@ namespace FrontHost
                     host.CafeSessionClosing.OnNext((host.ReceiptPrinter, host.ViewManager));
                     break;
                 case "button":
-                    ((Action<IViewManager, IReceiptPrinter>)host.Buttons[(string)step["caption"]])(host.ViewManager, host.ReceiptPrinter);
+                    host.PluginsMenuButtons[(string)step["caption"]]((host.ViewManager, host.ReceiptPrinter));
                     break;
                 case "charge":
                     var type = host.PaymentTypes.First(t => t.Name == ((string)step["paymentType"] ?? processor.PaymentSystemName));
@@ -73,11 +72,11 @@ namespace FrontHost
                     host.StornoOrder(processor, order);
                     break;
                 case "printOrder":
-                    ((Action<IOrder, ICashRegisterInfo, IViewManager>)host.Buttons.First(b => b.Key.StartsWith("closed order: ")).Value)(order, null, host.ViewManager);
+                    host.ClosedOrderViewButtons.Values.Single()(host.GetOrderById(order.Id), null, host.ViewManager);
                     break;
                 case "returnWithoutOrder":
                     processor.ReturnPaymentWithoutOrder((decimal)step["sum"], host.PaymentTypes.First(t => t.Name == processor.PaymentSystemName).Id,
-                        host.PointOfSale, host.Users.FirstOrDefault(), host.ReceiptPrinter, host.ViewManager);
+                        host.PointsOfSale.FirstOrDefault(), host.Users.FirstOrDefault(), host.ReceiptPrinter, host.ViewManager);
                     break;
                 default:
                     throw new ArgumentException($"unknown step '{step["step"]}'");

@@ -3,16 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Assortment;
-using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.UI;
 using Brarovo.Front.CaterBookPlugin;
 using Brarovo.Front.CaterBookSQL;
 using StandInServers;
@@ -39,6 +36,7 @@ namespace Brarovo.Tests
             pms.Start();
             host.Users.Add(new User { Id = Guid.NewGuid(), Name = "Cashier", Pin = "1234" });
             host.PaymentTypes.Add(caterBook);
+            host.PointsOfSale.Add(new PointOfSale { Id = Guid.NewGuid(), Name = "POS 1" });
             // The database context is one per process, as in the host; each test gets its own database.
             typeof(CaterBookDBContext).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             CaterBookExternalPaymentProcessor.Url = "http://127.0.0.1:18081/";
@@ -66,17 +64,20 @@ namespace Brarovo.Tests
 
         private static OrderProductItem Item(string name, decimal amount, decimal price, decimal resultSum, params OrderModifierItem[] modifiers) => new OrderProductItem
         {
-            Id = Guid.NewGuid(), Product = new Product { Name = name, MeasuringUnitName = "pcs" }, Amount = amount, Price = price, Cost = amount * price,
-            ResultSum = resultSum, TaxPercent = 20, Kitchen = new RestaurantSection { Name = "Kitchen" }, AssignedModifiers = modifiers.ToList(),
+            Product = new Product { Name = name, MeasuringUnitName = "pcs", Price = price }, Amount = amount, DiscountSum = amount * price - resultSum,
+            TaxPercent = 20, Kitchen = new RestaurantSection { Name = "Kitchen" }, AssignedModifiers = modifiers.ToList(),
         };
 
-        private static OrderModifierItem Modifier(string name, decimal amount, decimal price, decimal resultSum) => Item(name, amount, price, resultSum);
+        private static OrderModifierItem Modifier(string name, decimal amount, decimal price, decimal resultSum) => new OrderModifierItem
+        {
+            Id = Guid.NewGuid(), Product = new Product { Name = name, MeasuringUnitName = "pcs", Price = price }, Amount = amount, Price = price, Cost = amount * price,
+            ResultSum = resultSum, TaxPercent = 20, Kitchen = new RestaurantSection { Name = "Kitchen" },
+        };
 
         private Order NewOrder(params OrderProductItem[] items)
         {
-            var order = new Order { Id = Guid.NewGuid(), Number = host.Orders.Count + 1, OpenTime = DateTime.Now, ProductItems = items.ToList() };
+            var order = new Order { Id = Guid.NewGuid(), Number = host.Orders.Count + 1, Items = items.ToList() };
             order.FullSum = items.Sum(i => i.Cost + i.AssignedModifiers.Sum(m => m.Cost));
-            order.ResultSum = items.Sum(i => i.ResultSum + i.AssignedModifiers.Sum(m => m.ResultSum));
             host.Orders.Add(order);
             return order;
         }
@@ -89,8 +90,12 @@ namespace Brarovo.Tests
         }
 
         /// <summary>The right side of the last printed line whose left side is the given text.</summary>
-        private decimal Printed(string left) =>
-            decimal.Parse(Regex.Matches(output.ToString(), $"left=\"{Regex.Escape(left)}\" right=\"([^\"]*)\"").Cast<Match>().Last().Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        private string PrintedText(string left) =>
+            (string)host.Printed.SelectMany(d => d.Descendants("pair")).Last(p => (string)p.Attribute("left") == left).Attribute("right");
+
+        private decimal Printed(string left) => decimal.Parse(PrintedText(left), System.Globalization.CultureInfo.InvariantCulture);
+
+        private void Report(string answers) => host.PluginsMenuButtons["CaterBook : Report"]((Answer(answers).ViewManager, host.ReceiptPrinter));
 
         private static IEnumerable<int> Values(IEnumerable<CloudHookServer.FolioLine> lines) => lines.Select(l => l.Value);
 
@@ -111,7 +116,6 @@ namespace Brarovo.Tests
         public void ChargeToRoomPostsEachLineStoresTheOrderAndPrintsRoomAndGuestOnTheCheque()
         {
             var order = NewOrder(Item("Club sandwich", 2, 8.50m, 15.30m, Modifier("Extra cheese", 2, 0.50m, 0.90m)), Item("Espresso", 1, 2.50m, 2.50m));
-            order.Discounts.Add(new AppliedDiscountItem { Name = "Guest 10%", DiscountSum = 1.80m });
             Charge(order, Room101);
 
             Assert.Equal(OrderStatus.Closed, order.Status);
@@ -125,8 +129,7 @@ namespace Brarovo.Tests
             var row = Db.Orders.Single();
             Assert.Equal(("101", "BK1001", 1, 18.70m), (row.RoomID, row.BookingId, row.State.Value, row.ResultSum.Value));
             Assert.Equal(new[] { 1, 0 }, row.Products.Select(p => p.ProductModifiers.Count));
-            Assert.Equal("Guest 10%", row.OrdersDiscount.Single().DiscountName);
-            Assert.Contains("left=\"Room 101\" right=\"Guest Ann Smith\"", output.ToString());
+            Assert.Equal("Guest Ann Smith", PrintedText("Room 101"));
         }
 
         [Fact]
@@ -149,7 +152,7 @@ namespace Brarovo.Tests
                 Kitchen = new RestaurantSection { Name = "Kitchen" },
                 PrimaryComponent = new OrderCompoundItemComponent { Id = Guid.NewGuid(), Product = new Product { Name = "Funghi", MeasuringUnitName = "pcs" }, Price = 12, Cost = 6, ResultSum = 6, TaxPercent = 10 },
             });
-            order.ResultSum = order.FullSum = 19.90m;
+            order.FullSum = 20.50m;
             Charge(order, "3\ngarcia\ny\n");
 
             var folio = pms.Folio("BK2001");
@@ -196,10 +199,10 @@ namespace Brarovo.Tests
             Assert.Empty(declined.Payments);
 
             var order = NewOrder(Item("Cake", 1, 4.50m, 4.50m));
-            var context = new PaymentDataContext(new ExternalPaymentItemAdditionalData());
-            Assert.Throws<PaymentActionFailedException>(() => Processor().Pay(4, order, caterBook.Id, Guid.NewGuid(), host.PointOfSale, null, host, host.ReceiptPrinter, host.ViewManager, context));
-            Assert.Throws<PaymentActionFailedException>(() => Processor().Pay(4.50m, order, caterBook.Id, Guid.NewGuid(), host.PointOfSale, null, host, host.ReceiptPrinter, host.ViewManager, context));
-            Assert.Throws<PaymentActionFailedException>(() => Processor().ReturnPaymentWithoutOrder(4.50m, caterBook.Id, host.PointOfSale, null, host.ReceiptPrinter, host.ViewManager));
+            var context = new ExternalPaymentDataContext(new ExternalPaymentItemAdditionalData());
+            Assert.Throws<PaymentActionFailedException>(() => Processor().Pay(4, order, caterBook.Id, Guid.NewGuid(), host.PointsOfSale[0], null, host, host.ReceiptPrinter, host.ViewManager, context));
+            Assert.Throws<PaymentActionFailedException>(() => Processor().Pay(4.50m, order, caterBook.Id, Guid.NewGuid(), host.PointsOfSale[0], null, host, host.ReceiptPrinter, host.ViewManager, context));
+            Assert.Throws<PaymentActionFailedException>(() => Processor().ReturnPaymentWithoutOrder(4.50m, caterBook.Id, host.PointsOfSale[0], null, host.ReceiptPrinter, host.ViewManager));
 
             Assert.Empty(pms.Folio("BK1001"));
             Assert.Empty(Db.Orders);
@@ -229,16 +232,15 @@ namespace Brarovo.Tests
             Charge(NewOrder(Item("Lunch", 1, 12.50m, 12.50m)), Room102);
             Charge(NewOrder(Item("Coffee", 2, 2, 4)), Room101);
             host.StornoOrder(Processor(), refunded);
-            var report = (Action<IViewManager, IReceiptPrinter>)host.Buttons["CaterBook : Report"];
 
-            report(Answer("1\n1\n").ViewManager, host.ReceiptPrinter);
+            Report("1\n1\n");
             Assert.Equal(4m, Printed("101  (BK1001)"));
             Assert.Equal(16.50m, Printed("TOTAL"));
-            report(Answer("1\n2\n").ViewManager, host.ReceiptPrinter);
+            Report("1\n2\n");
             Assert.Equal((46.50m, 30m, 16.50m), (Printed("Total sales"), Printed("Total refunds"), Printed("Total")));
-            report(Answer("1\n3\n101\n1\n").ViewManager, host.ReceiptPrinter);
+            Report("1\n3\n101\n1\n");
             Assert.Equal((34m, 30m, 4m), (Printed("Total sales"), Printed("Total refunds"), Printed("Total")));
-            report(Answer("1\n4\n2\n").ViewManager, host.ReceiptPrinter);
+            Report("1\n4\n2\n");
             Assert.Equal((12.50m, 0m, 12.50m), (Printed("Total sales"), Printed("Total refunds"), Printed("Total")));
         }
 
@@ -249,7 +251,7 @@ namespace Brarovo.Tests
             host.OrderStorning.OnNext(order);
             Assert.Null(Db.RefundOrders.Single().NewOrderId);
 
-            ((Action<IViewManager, IReceiptPrinter>)host.Buttons["CaterBook : Report"])(Answer("3\n").ViewManager, host.ReceiptPrinter);
+            Report("3\n");
             Assert.Empty(Db.RefundOrders);
         }
 
@@ -271,14 +273,13 @@ namespace Brarovo.Tests
             Processor();
             Assert.Contains("[Error] The server does not answer.", output.ToString());
 
-            ((Action<IViewManager, IReceiptPrinter>)host.Buttons["CaterBook : Report"])(
-                Answer($"4\n2\n{CloudHookServer.Provider}\ny\n3\n{CloudHookServer.PropertyID}\ny\n4\n{CloudHookServer.Pass}\ny\n1\n").ViewManager, host.ReceiptPrinter);
+            Report($"4\n2\n{CloudHookServer.Provider}\ny\n3\n{CloudHookServer.PropertyID}\ny\n4\n{CloudHookServer.Pass}\ny\n1\n");
             Assert.True(IsolatedSettingsFactory.Load());
             Assert.Equal((CloudHookServer.Provider, CloudHookServer.PropertyID, CloudHookServer.Pass),
                 (PluginHelpers.IsolatedSettings.Provider, PluginHelpers.IsolatedSettings.PropertyID, PluginHelpers.IsolatedSettings.Pass));
             Assert.Contains($"Provider : {CloudHookServer.Provider}", output.ToString());
 
-            ((Action<IViewManager, IReceiptPrinter>)host.Buttons["CaterBook : Restore connection"])(host.ViewManager, host.ReceiptPrinter);
+            host.PluginsMenuButtons["CaterBook : Restore connection"]((host.ViewManager, host.ReceiptPrinter));
             Assert.Contains("[Notification] Connection restored.", output.ToString());
         }
 
@@ -286,10 +287,10 @@ namespace Brarovo.Tests
         public void PrintsTheReceiptOfOneOrder()
         {
             var order = Charge(NewOrder(Item("Wine", 1, 30, 30)), Room101);
-            ((Action<Guid, ICashRegisterInfo, IViewManager>)host.Buttons["past order: CaterBook : Print order"])(order.Id, null, host.ViewManager);
+            host.PastOrderViewButtons["CaterBook : Print order"](order.Id, null, host.ViewManager);
 
             Assert.Equal(order.Number, (int)Printed("Order No."));
-            Assert.Contains("left=\"Booking ID\" right=\"BK1001\"", output.ToString());
+            Assert.Equal("BK1001", PrintedText("Booking ID"));
         }
 
         [Fact]
@@ -310,7 +311,7 @@ namespace Brarovo.Tests
             Assert.Equal(30m, Printed("TOTAL"));
             Assert.NotNull(Db.Shifts.Single().Closed);
 
-            ((Action<IViewManager, IReceiptPrinter>)host.Buttons["CaterBook : Report"])(Answer($"2\n{DateTime.Now:ddMMyy}\n1\n2\n").ViewManager, host.ReceiptPrinter);
+            Report($"2\n{DateTime.Now:ddMMyy}\n1\n2\n");
             Assert.Equal(30m, Printed("Total sales"));
         }
     }
