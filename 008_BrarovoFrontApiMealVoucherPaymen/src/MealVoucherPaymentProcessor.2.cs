@@ -29,7 +29,10 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
     {
         private const string AppProcessName = "iikoFront.Net";
        
-        private Window window;
+        // Held as object so that the class loads where WPF is missing (Mono); only the keypad
+        // window's own code touches the Window type.
+        private object windowObject;
+        private Window window { get => (Window)windowObject; set => windowObject = value; }
 
         /// <summary>
         ///    Поиск сервисного товара для добавления наценки
@@ -998,12 +1001,6 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 WindowStyle = WindowStyle.None,
                 ShowActivated = true
             };
-            window.Loaded +=
-                (sender, arg) =>
-                {
-                    
-                  
-                };
             // When the keypad closes, Close shuts down this thread's dispatcher. That ends the STA
             // thread and lets the Join in ShowKeyPad return.
             window.Closed +=

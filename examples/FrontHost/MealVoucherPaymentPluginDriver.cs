@@ -1,10 +1,8 @@
-// Part 008 (MealVoucher payment) behind its start. MealVoucherPaymentProcessor keeps its face-value keypad, a WPF
-// window, in a field, so Mono cannot load the class: the plug-in's constructor (which creates it, then registers it and
-// subscribes) stops there, and the payment jobs (pay, delete a voucher, return, the surcharge) are followed through the
-// code, not run. This runs what loads: the start's steps before the processor (SQL CE provider, the two databases, the
-// configuration), the voucher store, and the plug-in's own handlers (session open / close with the shift report, the
-// change slip before the cheque, the QR scan, the culture), subscribed as the constructor would. Dialog answers come
-// from standard input (see README).
+// Part 008 (MealVoucher payment) behind the licence: the host data of the run beyond orders / products / users, the
+// processor the plug-in created before the licence refused its registration, the subscriptions it would then have made,
+// and the steps of the input file, each as the host does it. The payment menu's paper-voucher item reads the face value
+// from a WPF keypad, which cannot open under Mono (followed through the code): a "pay" step stores its vouchers as that
+// item does after the keypad, then pays through the processor's menu. Dialog answers come from standard input (see README).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,6 +11,7 @@ using System.Linq;
 using System.Reactive.Disposables;
 using System.Reflection;
 using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Organization;
@@ -31,14 +30,15 @@ namespace FrontHost
         public static void Run(JObject input, HostStandIn host, TextReader answers)
         {
             host.Input = answers;
+            host.PaymentTypes.AddRange(input["paymentTypes"]?.ToObject<List<PaymentType>>() ?? new List<PaymentType>());
             host.DiscountTypes.AddRange(input["discountTypes"]?.ToObject<List<DiscountType>>() ?? new List<DiscountType>());
+            host.RemovalTypes.AddRange(input["removalTypes"]?.ToObject<List<RemovalType>>() ?? new List<RemovalType>());
             host.Restaurant = input["restaurant"]?.ToObject<Restaurant>() ?? host.Restaurant;
             foreach (var item in host.Orders.SelectMany(o => o.Items))
                 item.Product = host.Products.First(p => p.Id == item.Product.Id);
             var cashier = host.Users.First();
-            Console.WriteLine("== the start's steps before the processor: SQL CE provider, databases, configuration");
-            Start();
-            Console.WriteLine($"issuers: {string.Join(", ", PluginHelpers.Config.Emitents.Select(e => e.Code))}");
+            var paymentType = host.PaymentTypes.First(t => t.PaymentSystemKey == "MealVoucherPayment");
+            Console.WriteLine("== behind the licence: the processor the plug-in created, and the subscriptions it would have made");
             var qrCodes = new Dictionary<int, string>();
             using (Subscribe(host))
             {
@@ -63,12 +63,13 @@ namespace FrontHost
                                 Console.WriteLine($"culture {CultureInfo.CurrentCulture.Name}, UI culture {CultureInfo.CurrentUICulture.Name}: {1234.5m:N2}");
                                 break;
                             case "pay":
-                            case "return":
-                                Console.WriteLine("followed through the code, not run: MealVoucherPaymentProcessor (menu, keypad, surcharge, payment items) names WPF's Window in a field and does not load under Mono");
-                                break;
-                            case "storeVouchers":
                                 foreach (var voucher in step["vouchers"] ?? new JArray())
                                     AddPaperVouchers(order, cashier, (string)voucher["emitent"], (int)voucher["count"], (decimal)voucher["value"]);
+                                var context = Pay(host, order.Id, paymentType, cashier);
+                                Console.WriteLine($"payment data: {context.CustomData}");
+                                break;
+                            case "return":
+                                Return(host, order.Id, paymentType, cashier);
                                 break;
                             case "beforeCheque":
                                 var printed = host.Printed.Count;
@@ -87,10 +88,6 @@ namespace FrontHost
                                 break;
                         }
                     }
-                    catch (Exception e) when (e is TypeLoadException || e is BadImageFormatException)
-                    {
-                        Console.WriteLine($"stopped at a class that names WPF types (followed through the code, not run): {e.Message}");
-                    }
                     catch (Exception e)
                     {
                         Console.WriteLine($"{step["do"]} failed: {e.GetType().Name}: {e.Message}");
@@ -108,22 +105,50 @@ namespace FrontHost
                 Console.WriteLine($"  {item.Product.Name} x {item.Amount} = {item.ResultSum:F2}{(item.Deleted ? " (deleted)" : "")}");
             foreach (var discount in order.Discounts)
                 Console.WriteLine($"  discount {discount.DiscountType.Name} {discount.Sum:F2}");
+            foreach (var payment in order.Payments)
+                Console.WriteLine($"  payment {payment.Type.Name} {payment.Sum:F2} {payment.Status}{(payment.IsExternal ? " external" : "")}");
             foreach (var voucher in PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id))
                 Console.WriteLine($"  voucher {voucher.Emitent} {voucher.Count} x {voucher.Sum:F2} = {voucher.TotalSum:F2}");
         }
 
-        /// <summary>The plug-in's start up to the processor, which does not load here: the steps that do, in its order.</summary>
-        public static void Start()
+        /// <summary>
+        /// Pays an order with the plug-in's processor as the host does: the processor collects its data (its menu), the
+        /// cashier adds a payment item of the type for what is left to pay, the processor is told of it, and each payment
+        /// item of the type the order then holds is paid. Returns the payment data context.
+        /// </summary>
+        public static PaymentDataContext Pay(HostStandIn host, Guid orderId, PaymentType paymentType, IUser cashier)
         {
-            SQL40.Initialize();
-            MealVoucher.CreateDB();
-            OrderStateStorage.CreateDB();
-            PluginHelpers.ReloadConfig();
+            var processor = MealVoucherPaymentPlugin.mvPayment;
+            var context = new PaymentDataContext();
+            var order = host.Orders.First(o => o.Id == orderId);
+            if (processor.CanPaySilently(order.ResultSum, orderId, paymentType.Id, context))
+                return context;
+            processor.CollectData(orderId, paymentType.Id, cashier, host.ReceiptPrinter, host.ViewManager, context);
+            var item = new PaymentItem { Type = paymentType, Status = PaymentStatus.New, Sum = order.ResultSum - order.Payments.Where(Live).Sum(p => p.Sum) };
+            order.Payments.Add(item);
+            processor.OnPaymentAdded(host.GetOrderById(orderId), item, cashier, host, host.ReceiptPrinter, host.ViewManager, context);
+            foreach (var payment in order.Payments.Where(p => p.Type.Id == paymentType.Id && Live(p)).ToList())
+            {
+                processor.Pay(payment.Sum, host.GetOrderById(orderId), payment, Guid.NewGuid(), null, cashier, host, host.ReceiptPrinter, host.ViewManager, context);
+                payment.Status = PaymentStatus.Paid;
+            }
+            return context;
         }
 
+        /// <summary>Returns what an order was paid with a payment type, as the host does; the returned items are voided.</summary>
+        public static void Return(HostStandIn host, Guid orderId, PaymentType paymentType, IUser cashier)
+        {
+            var payments = host.Orders.First(o => o.Id == orderId).Payments.Where(p => p.Type.Id == paymentType.Id && Live(p)).ToList();
+            MealVoucherPaymentPlugin.mvPayment.ReturnPayment(payments.Sum(p => p.Sum), orderId, paymentType.Id, Guid.NewGuid(), null, cashier, host.ReceiptPrinter, host.ViewManager, new PaymentDataContext());
+            payments.ForEach(p => p.Status = PaymentStatus.Voided);
+        }
+
+        private static bool Live(PaymentItem payment) => payment.Status != PaymentStatus.Deleted && payment.Status != PaymentStatus.Voided;
+
         /// <summary>
-        /// Stores paper vouchers entered by hand as the processor's menu stores them once its dialogs have answered (the
-        /// processor itself does not load here): the hand reply for the issuer, its check, and the voucher record.
+        /// The payment menu's paper-voucher item reads the face value from a WPF keypad, which cannot open here (followed
+        /// through the code): this stores the vouchers as that item stores them once the keypad has answered (the hand
+        /// reply for the issuer, its check, and the voucher record).
         /// </summary>
         public static void AddPaperVouchers(IOrder order, IUser cashier, string emitentCode, int count, decimal faceValue)
         {
@@ -136,12 +161,13 @@ namespace FrontHost
             var result = (StatusPPPaymentVoucher)reply.StatusPPPaymentDetail;
             PluginHelpers.DBVoucher.AddVoucherInOrder(order.Id, order.Number, count, result.EmitentToPrint, result.EmitentId, result.ResultSum, result.Date,
                 EnumVoucherState.PaySent, EnumPagamentoTypology.VoucherHand, cardVoucher, cashier.Name);
+            Console.WriteLine($"paper vouchers {count} x {faceValue:F2} ({emitent.Description}) stored for order {order.Number}");
         }
 
         /// <summary>
-        /// The subscriptions the plug-in's constructor makes after creating its processor, which it cannot create here:
-        /// its handlers, taken from the plug-in class by reflection (they keep no state of the instance), and its
-        /// screen-changed observer.
+        /// The subscriptions the plug-in's constructor makes after registering its processor: the licence refuses that
+        /// registration first, so they are taken from the plug-in class by reflection (its handlers, which keep no state of
+        /// the instance, and its culture lambda) with its screen-changed observer.
         /// </summary>
         public static IDisposable Subscribe(HostStandIn host)
         {

@@ -7,7 +7,9 @@ using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
+using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.MealVoucherPaymentPlugin;
 using FrontHost;
 using Newtonsoft.Json;
@@ -16,10 +18,10 @@ using Xunit;
 namespace Brarovo.Tests
 {
     /// <summary>
-    /// Part 008 on what loads under Mono: MealVoucherPaymentProcessor names WPF's Window in a field, so the plug-in's
-    /// start (which creates it), the payment jobs and the screen-changed cleanup (which calls it) are followed through the
-    /// code. These run the start's steps before the processor, the voucher store on the SQL CE stand-in and the plug-in's
-    /// own handlers. The voucher database is the plug-in's singleton: each test works on orders of its own.
+    /// Part 008 behind the licence: the processor the plug-in creates and the handlers it would have subscribed, on the
+    /// SQL CE stand-in. The payment menu's face-value keypad is a WPF window (followed through the code): payments store
+    /// their paper vouchers as that menu item does after the keypad, then go through the processor. The voucher database
+    /// is the plug-in's singleton: each test works on orders of its own.
     /// </summary>
     public class MealVoucherTests : IDisposable
     {
@@ -27,23 +29,27 @@ namespace Brarovo.Tests
         private readonly HostStandIn host;
         private readonly IDisposable subscriptions;
         private readonly User cashier = new User { Id = Guid.NewGuid(), Name = "Anna", Pin = "1234" };
+        private readonly PaymentType voucherType = new PaymentType { Id = Guid.NewGuid(), Name = "Meal vouchers", Kind = PaymentTypeKind.Terminal, PaymentSystemKey = "MealVoucherPayment" };
+        private readonly PaymentType cashType = new PaymentType { Id = Guid.NewGuid(), Name = "Cash", Kind = PaymentTypeKind.Cash };
         private readonly Product surcharge = new Product { Id = Guid.NewGuid(), Name = "Surcharge", Number = "00349", CanSetOpenPrice = true, Type = ProductType.Service };
         private readonly Product dish = new Product { Id = Guid.NewGuid(), Name = "Lasagne", Number = "101", Price = 1m };
 
         public MealVoucherTests()
         {
             host = TestHost.Setup(output);
-            host.Users.Add(cashier);
+            host.Users.AddRange(new[] { cashier, new User { Id = Guid.NewGuid(), Name = "Plug-in", Pin = "<plugin-user-pin>" } });
             host.Products.AddRange(new[] { surcharge, dish });
+            host.PaymentTypes.AddRange(new[] { voucherType, cashType });
             host.DiscountTypes.Add(new DiscountType { Id = Guid.NewGuid(), Name = "MV Discount" });
+            host.RemovalTypes.Add(new RemovalType { Name = "Without write-off", WriteoffType = WriteoffType.None });
             host.Restaurant = new Restaurant { CompanyName = "Demo S.r.l.", Name = "Demo", Address = "Via Roma 1" };
-            MealVoucherPaymentPluginDriver.Start();
+            new MealVoucherPaymentPlugin();
             subscriptions = MealVoucherPaymentPluginDriver.Subscribe(host);
         }
 
         public void Dispose() => subscriptions.Dispose();
 
-        /// <summary>An order of dishes worth <paramref name="sum"/>, with the surcharge item the payment left, if any.</summary>
+        /// <summary>An order of dishes worth <paramref name="sum"/>, with the surcharge item a payment left, if any.</summary>
         private Order NewOrder(decimal sum, decimal surchargeSum = 0)
         {
             var order = new Order { Id = Guid.NewGuid(), Number = new Random().Next(1000, 9999), Waiter = cashier };
@@ -54,10 +60,97 @@ namespace Brarovo.Tests
             return order;
         }
 
+        private PaymentDataContext Pay(Order order, string answers, params (string Emitent, int Count, decimal Value)[] vouchers)
+        {
+            host.Input = new StringReader(answers);
+            foreach (var (emitent, count, value) in vouchers)
+                MealVoucherPaymentPluginDriver.AddPaperVouchers(order, cashier, emitent, count, value);
+            return MealVoucherPaymentPluginDriver.Pay(host, order.Id, voucherType, cashier);
+        }
+
+        private decimal SurchargeOf(Order order) => order.Items.Where(i => i.Product == surcharge && !i.Deleted).Sum(i => i.ResultSum);
+
         private string ChangeSlipQr(Order order)
         {
             host.BeforeDoCheque.OnNext((host.GetOrderById(order.Id), host, host.ViewManager));
             return host.Printed.Last().Descendants("qrcode").Single().Value;
+        }
+
+        [Fact]
+        public void PluginStartCreatesItsProcessorAndIsRefusedByTheLicence()
+        {
+            Assert.Empty(host.Registered);
+            Assert.Contains("not licensed", output.ToString());
+            Assert.Equal("MealVoucherPayment", MealVoucherPaymentPlugin.mvPayment.PaymentSystemKey);
+        }
+
+        [Fact]
+        public void PayingWithPaperVouchersAddsTheExcessAsSurchargeAndKeepsTheVouchersInThePayment()
+        {
+            var order = NewOrder(27.50m);
+            var context = Pay(order, "3\n", ("TCK", 3, 10m));
+
+            Assert.Equal(2.50m, SurchargeOf(order));
+            var payment = Assert.Single(order.Payments);
+            Assert.True(payment.IsExternal);
+            Assert.Equal(30m, payment.Sum);
+            Assert.Equal("[{\"EmitentCode\":\"TCK\",\"Value\":10.0,\"Count\":3}]", context.CustomData);
+            var voucher = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id).Single();
+            Assert.Equal((10m, 30m, "Ticket Restaurant"), (voucher.Sum, voucher.TotalSum, voucher.Emitent));
+        }
+
+        [Fact]
+        public void OtherPaymentsLowerWhatTheVouchersMustCoverAndNoSurchargeWhenTheyFallShort()
+        {
+            var order = NewOrder(20m);
+            order.Payments.Add(new PaymentItem { Type = cashType, Sum = 5m });
+            Pay(order, "3\n", ("SDX", 2, 8m));
+            Assert.Equal(1m, SurchargeOf(order));
+
+            var shortOrder = NewOrder(20m);
+            Pay(shortOrder, "3\n", ("SDX", 2, 8m));
+            Assert.Equal(0m, SurchargeOf(shortOrder));
+            Assert.Equal(16m, shortOrder.Payments.Single().Sum);
+        }
+
+        [Fact]
+        public void AVoucherDeletedFromTheMenuLeavesTheOrderAndThePayment()
+        {
+            var order = NewOrder(9.50m);
+            MealVoucherPaymentPluginDriver.AddPaperVouchers(order, cashier, "BCH", 3, 3.34m);
+            var bch = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id).Single();
+            Assert.True(PluginHelpers.DBVoucher.VoucherExists(bch.CardVoucher, "BCH", EnumPagamentoTypology.VoucherHand));
+
+            Pay(order, "2\n1\n3\n", ("QUI", 1, 4m));
+
+            Assert.Equal("QUI", PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id).Single().EmitentCode);
+            Assert.False(PluginHelpers.DBVoucher.VoucherExists(bch.CardVoucher, "BCH", EnumPagamentoTypology.VoucherHand));
+            Assert.Equal(4m, order.Payments.Single().Sum);
+        }
+
+        [Fact]
+        public void ReturningThePaymentRemovesTheVouchersAndPrintsThem()
+        {
+            var order = NewOrder(9.50m);
+            Pay(order, "3\n", ("BCH", 2, 5m));
+            var card = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id).Single().CardVoucher;
+
+            MealVoucherPaymentPluginDriver.Return(host, order.Id, voucherType, cashier);
+
+            Assert.Empty(PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id));
+            Assert.Contains(host.Printed.Last().Elements("left"), e => e.Value == card);
+        }
+
+        [Fact]
+        public void PayingWithoutVouchersOrAnOrderTheProcessorRefusesFails()
+        {
+            Assert.Throws<PaymentActionCancelledException>(() => Pay(NewOrder(10m), "3\n"));
+            Assert.Throws<PaymentActionFailedException>(() => Pay(NewOrder(0m), ""));
+            var bill = NewOrder(10m);
+            bill.Status = OrderStatus.Bill;
+            Assert.Throws<PaymentActionFailedException>(() => Pay(bill, ""));
+            host.Products.Remove(surcharge);
+            Assert.Throws<PaymentActionFailedException>(() => Pay(NewOrder(10m), ""));
         }
 
         [Fact]
@@ -107,20 +200,16 @@ namespace Brarovo.Tests
         }
 
         [Fact]
-        public void TheStoreKeepsCountTimesFaceValueAndAVoucherRemovedOnlineLeavesTheOrder()
+        public void BackToEditingRemovesTheSurchargeAndTheVouchers()
         {
-            var order = NewOrder(9.50m);
-            MealVoucherPaymentPluginDriver.AddPaperVouchers(order, cashier, "BCH", 3, 3.34m);
-            MealVoucherPaymentPluginDriver.AddPaperVouchers(order, cashier, "QUI", 1, 4m);
-            var vouchers = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id);
-            var bch = vouchers.Single(v => v.EmitentCode == "BCH");
-            Assert.Equal((3.34m, 10.02m, "Buonchef"), (bch.Sum, bch.TotalSum, bch.Emitent));
-            Assert.True(PluginHelpers.DBVoucher.VoucherExists(bch.CardVoucher, "BCH", EnumPagamentoTypology.VoucherHand));
+            var order = NewOrder(13m, 1m);
+            MealVoucherPaymentPluginDriver.AddPaperVouchers(order, cashier, "TCK", 2, 7m);
+            host.CurrentOrderId = order.Id;
 
-            Assert.True(PluginHelpers.DBVoucher.DelVoucherInOrder(order.Id, EnumAuthType.Online, bch.CardVoucher, EnumVoucherState.RefundSent, DateTime.Now, cashier.Name));
+            host.ScreenChanged.OnNext(new OrderEditScreen());
 
-            Assert.Equal("QUI", PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id).Single().EmitentCode);
-            Assert.False(PluginHelpers.DBVoucher.VoucherExists(bch.CardVoucher, "BCH", EnumPagamentoTypology.VoucherHand));
+            Assert.Equal(0m, SurchargeOf(order));
+            Assert.Empty(PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id));
         }
 
         [Fact]
