@@ -80,7 +80,7 @@ namespace Brarovo.Front.Api.FiskalyService
 				config.CashRegisterType.Equals(messageObject.CashRegisterType, StringComparison.InvariantCultureIgnoreCase) &&
 				config.ClientId.Equals(messageObject.ClientId) &&
 				config.MasterClientId.Equals(messageObject.MasterClientId) &&
-				$"iiko v.{PluginContext.Integration.GetApplicationVersion()}".Equals(messageObject.Brand, StringComparison.InvariantCultureIgnoreCase) &&
+				$"braratro v.{PluginContext.Integration.GetApplicationVersion()}".Equals(messageObject.Brand, StringComparison.InvariantCultureIgnoreCase) &&
 				"EUR".Equals(messageObject.BaseCurrencyCode, StringComparison.InvariantCultureIgnoreCase) &&
 				$"Brarovo.Front.Api.FiskalyService v.{VersionInformation.Version}".Equals(messageObject.Model, StringComparison.InvariantCultureIgnoreCase)))
 			{

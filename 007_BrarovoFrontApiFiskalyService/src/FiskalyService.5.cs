@@ -299,6 +299,7 @@ namespace Brarovo.Front.Api.FiskalyService
 
                 subscriptions.Add(uploaderDSFinVk);
                 uploaderDSFinVk.InitClient();
+                serviceInited = true;
             }
         }
 

@@ -191,7 +191,8 @@ namespace Brarovo.Front.Api.Data.Device.Tasks
         public decimal CreditSum { get; set; }
         public decimal ConsiderationSum { get; set; }
         public decimal PrepaymentSum { get; set; }
-        public List<Guid> PrepaymentIds { get; set; } = new List<Guid>();
+        /// <summary>The prepayments a prepayment cheque pays; null on any other cheque.</summary>
+        public List<Guid> PrepaymentIds { get; set; }
         public bool IsPrepay { get; set; }
         public bool IsRefund { get; set; }
         public bool IsCancellation { get; set; }

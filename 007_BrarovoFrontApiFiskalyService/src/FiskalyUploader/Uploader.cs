@@ -41,7 +41,9 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
             this.dataModel = dataModel;
             // The HTTP client is built from the key pair before the ids are checked, so bad ids
             // never stop construction.
-            var client = new FiskalyHttpClient(config.PublicKey.Value, config.PrivateKey.Value, FiskalyBaseUrl);
+            // The base URL is the part's setting; without one, the service's own address.
+            var baseUrl = Properties.Settings.Default.SignApiBaseUrl;
+            var client = new FiskalyHttpClient(config.PublicKey.Value, config.PrivateKey.Value, string.IsNullOrEmpty(baseUrl) ? FiskalyBaseUrl : baseUrl);
             client.ConfigureClient(FiskalyService.fiskalyConfiguration);
 
             // A failed parse is only logged here and the executer gets Guid.Empty. InitClient

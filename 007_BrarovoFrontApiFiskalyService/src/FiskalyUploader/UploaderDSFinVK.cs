@@ -45,7 +45,9 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
 
             // A separate DSFinV-K endpoint is used, with the same key pair as the signing
             // uploader.
-            var client = new FiskalyHttpClient(config.PublicKey.Value, config.PrivateKey.Value, FiskalyBaseUrl);
+            // The base URL is the part's setting; without one, the service's own address.
+            var baseUrl = Properties.Settings.Default.DsfinvkApiBaseUrl;
+            var client = new FiskalyHttpClient(config.PublicKey.Value, config.PrivateKey.Value, string.IsNullOrEmpty(baseUrl) ? FiskalyBaseUrl : baseUrl);
             var fiskalyConfiguration = FiskalyService.fiskalyConfiguration;
             client.ConfigureClient(fiskalyConfiguration);
 

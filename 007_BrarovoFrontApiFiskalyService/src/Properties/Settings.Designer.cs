@@ -5,6 +5,7 @@ namespace Brarovo.Front.Api.FiskalyService.Properties
     /// </summary>
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.0.0.0")]
+    [global::System.Configuration.SettingsProvider(typeof(AppConfigSettingsProvider))]
     internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
     {
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
@@ -30,5 +31,15 @@ namespace Brarovo.Front.Api.FiskalyService.Properties
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">\r\n  <string>Musterstrasse 1, 10115 Berlin</string>\r\n</ArrayOfString>")]
         public global::System.Collections.Specialized.StringCollection Header2Report => ((global::System.Collections.Specialized.StringCollection)(this["Header2Report"]));
+
+        /// <summary>Base URL of the TSE signing API v2; empty: the uploader's own default.</summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SignApiBaseUrl => ((string)(this["SignApiBaseUrl"]));
+
+        /// <summary>Base URL of the DSFinV-K API v1; empty: the uploader's own default.</summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string DsfinvkApiBaseUrl => ((string)(this["DsfinvkApiBaseUrl"]));
     }
 }

@@ -307,6 +307,12 @@ namespace Brarovo.Front.Api.FiskalyService.RestClientV2
                 }
             }
 
+            // No answer in time: the client's timeout error.
+            if (response.ResponseStatus == ResponseStatus.TimedOut)
+            {
+                throw new FiskalyHttpTimeoutError(response.ErrorMessage);
+            }
+
             if (response.ErrorException != null)
             {
                 throw new FiskalyError(JsonConvert.SerializeObject(response.ErrorException));
