@@ -101,6 +101,8 @@ namespace Brarovo.Front.Api
         /// <summary>The dialog answers of a run (standard input unless a test hands in its own).</summary>
         public TextReader Input { get; set; } = Console.In;
         public List<PointOfSale> PointsOfSale { get; } = new List<PointOfSale>();
+        /// <summary>The points of sale of the other terminals of the restaurant.</summary>
+        public List<PointOfSale> OtherPointsOfSale { get; } = new List<PointOfSale>();
         public List<CafeSession> CafeSessions { get; } = new List<CafeSession>();
         public CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
         public string ApplicationVersion { get; set; } = "8.0";
@@ -142,7 +144,7 @@ namespace Brarovo.Front.Api
         public IPointOfSale GetPointOfSaleById(Guid id) =>
             TryGetPointOfSaleById(id) ?? throw new EntityNotFoundException($"Point of sale {id} not found.");
 
-        public IPointOfSale TryGetPointOfSaleById(Guid id) => PointsOfSale.FirstOrDefault(p => p.Id == id);
+        public IPointOfSale TryGetPointOfSaleById(Guid id) => PointsOfSale.Concat(OtherPointsOfSale).FirstOrDefault(p => p.Id == id);
 
         public ICashRegisterInfo GetCashRegisterInfoById(Guid cashRegisterId) =>
             new CashRegisterInfo { Id = cashRegisterId, CloseEncashmentSetup = CloseEncashmentSetup };

@@ -4,9 +4,11 @@
 // PUK; admin auth/logout), clients (PUT with the admin logged in), transactions with their revisions (tx_revision must
 // be the next one: an unknown transaction starts at 1, a gap is 405, an old revision 409, a finished or cancelled one
 // 423), TSS exports, DSFinV-K cash registers, cash point closings (PENDING, then WORKING and COMPLETED as they are read;
-// ERROR when the amounts do not add up) and exports. Each signed revision gets the TSS's next signature counter and an
+// ERROR when the amounts do not add up) and exports. It takes transactions while the TSS is UNINITIALIZED (the part
+// initializes a TSS it has just created only at its next start) or INITIALIZED. Each signed revision gets the TSS's next signature counter and an
 // HMAC-SHA256 signature, keyed by the TSS's own secret key, over the transaction data; "public_key" is the key's
-// fingerprint. Errors are {status_code, error, message, code}.
+// fingerprint. Errors are {status_code, error, message, code}. Tests can make it slow (Delay), or stop it and
+// start another on what it kept.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,6 +48,7 @@ namespace StandInServers
         private readonly Dictionary<string, JObject> cashRegisters = new Dictionary<string, JObject>();
         private readonly Dictionary<string, JObject> closings = new Dictionary<string, JObject>();
         private readonly Dictionary<string, string> closingErrors = new Dictionary<string, string>();
+        private readonly Dictionary<string, JObject> closingRequests = new Dictionary<string, JObject>();
         private readonly Dictionary<string, JObject> exports = new Dictionary<string, JObject>();
         private readonly RandomNumberGenerator random = RandomNumberGenerator.Create();
 
@@ -53,8 +56,17 @@ namespace StandInServers
 
         public FiskalyServer(int port) : base(port) { }
 
+        /// <summary>A server that carries on with what another one (stopped: unreachable meanwhile) kept.</summary>
+        public FiskalyServer(int port, FiskalyServer before) : base(port)
+        {
+            (tokens, tsss, cashRegisters, closings, closingErrors, closingRequests, exports) =
+                (before.tokens, before.tsss, before.cashRegisters, before.closings, before.closingErrors, before.closingRequests, before.exports);
+        }
+
         /// <summary>How long every request but auth waits before it is answered (a slow network).</summary>
         public TimeSpan Delay { get; set; }
+
+        public string TssState(string tssId) => tsss.TryGetValue(tssId, out var tss) ? tss.State : null;
 
         /// <summary>A transaction as the server keeps it (its latest revision), or null.</summary>
         public JObject Transaction(string tssId, string txId) =>
@@ -66,6 +78,9 @@ namespace StandInServers
         public JObject CashRegister(string clientId) => cashRegisters.TryGetValue(clientId, out var register) ? register : null;
 
         public IReadOnlyList<JObject> Closings => closings.Values.ToList();
+
+        /// <summary>The cash point closing as it was sent.</summary>
+        public JObject ClosingRequest(string closingId) => closingRequests.TryGetValue(closingId, out var request) ? request : null;
 
         public IReadOnlyList<JObject> DsfinvkExports => exports.Values.ToList();
 
@@ -366,6 +381,7 @@ namespace StandInServers
             var full = transactions.Sum(t => (decimal?)t["data"]?["full_amount_incl_vat"] ?? 0);
             var payment = request["cash_statement"]?["payment"];
             var stated = (decimal?)payment?["full_amount"] ?? 0;
+            closingRequests[closingId] = request;
             closingErrors.Remove(closingId);
             if (!transactions.Any() || Math.Abs(stated - full) > 0.01m)
                 closingErrors[closingId] = $"full_amount {stated} is not the sum of the {transactions.Count} transactions ({full})";
