@@ -125,8 +125,8 @@ namespace Brarovo.Front.Api.FiskalyService
 	    vats.OrderBy(v => v.Percentage).ToList().ForEach(v =>
 		{
 		    // Rows are sorted by rate so the table order does not depend on the order of the
-		    // business cases.
-		    parentElement1.Add(new XElement("cells", new XElement("ct", v.Percentage), new XElement("ct", $"{v.Netto:C}"), new XElement("ct", $"{v.Steuer:C}"), new XElement("ct",$" {v.Brutto:C}")));
+		    // business cases. Four cells per rate, in the grid of the four columns.
+		    parentElement1.Add(new XElement("ct", v.Percentage), new XElement("ct", $"{v.Netto:C}"), new XElement("ct", $"{v.Steuer:C}"), new XElement("ct",$" {v.Brutto:C}"));
 		});
 		    yield return table;
 	    yield return new XElement("np");

@@ -125,7 +125,8 @@ namespace Brarovo.Tests
         /// The plug-in's start: it loads its settings, sets up SQL CE and builds its cash register factory, whose
         /// registration the licence refuses. Behind the licence the cash register starts only with one point of sale,
         /// sets up its TSS (created, then initialized at the next start) and client, and registers the DSFinV-K cash
-        /// register once; status and driver parameters follow the open shift and the host's settings.
+        /// register once; a start while running sets up nothing twice. Status and driver parameters follow the open
+        /// shift and the host's settings.
         /// </summary>
         [Fact]
         public void PluginStartIsRefusedByTheLicenceAndTheCashRegisterStartSetsUpTssClientAndCashRegister()
@@ -156,6 +157,8 @@ namespace Brarovo.Tests
             register.Start();
             Assert.Equal("INITIALIZED", Server.TssState(tssId));
             Assert.Same(cashRegister, Server.CashRegister(clientId));
+            register.Start();
+            Assert.Equal(2, output.ToString().Split(new[] { "StartService DebugMode" }, StringSplitOptions.None).Length - 1);
 
             register.DoOpenSession(cashier, Views());
             var status = register.GetCashRegisterStatus(new[] { CashRegisterStatusField.SessionStatus, CashRegisterStatusField.RestaurantMode });
