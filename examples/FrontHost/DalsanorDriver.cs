@@ -23,13 +23,7 @@ namespace FrontHost
         {
             var factory = new DalsanorCashRegisterFactory();
             var settings = (CashRegisterSettings)factory.DefaultDeviceSettings;
-            foreach (var setting in settings.Settings.Where(s => input["device"]?[s.Name] != null))
-            {
-                if (setting is DeviceStringSetting text)
-                    text.Value = (string)input["device"][setting.Name];
-                else if (setting is DeviceNumberSetting number)
-                    number.Value = (decimal)input["device"][setting.Name];
-            }
+            HostData.SetDeviceSettings(settings, input);
             var views = new TextViewManager(answers, host.Output);
             // 007's ICashRegister is not IDisposable: the host disposes the part's cash register itself.
             var register = (DalsanorCashRegister)factory.Create(Guid.NewGuid(), settings);
@@ -37,20 +31,7 @@ namespace FrontHost
             {
                 register.Setup(settings);
                 register.Start();
-                foreach (var step in (input["steps"] ?? new JArray()).Cast<JObject>())
-                {
-                    var name = (string)step["step"];
-                    var cashier = host.Users.FirstOrDefault(u => u.Name == (string)step["cashier"]) ?? host.Users.FirstOrDefault();
-                    host.Output.WriteLine($"== {name}");
-                    try
-                    {
-                        host.Output.WriteLine($"== {name}: {DoStep(register, name, step, cashier, views)}");
-                    }
-                    catch (Exception e)
-                    {
-                        host.Output.WriteLine($"== {name} failed: {e.GetType().Name}: {e.Message}");
-                    }
-                }
+                HostData.RunSteps(host, input, (name, step, cashier) => DoStep(register, name, step, cashier, views));
                 register.Stop();
             }
             finally

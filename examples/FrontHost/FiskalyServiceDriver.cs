@@ -34,34 +34,13 @@ namespace FrontHost
             host.PointsOfSale.Add(input["pointOfSale"]?.ToObject<PointOfSale>() ?? new PointOfSale { Id = Guid.NewGuid(), Name = "Kasse 1" });
             var factory = new FiskalyFactory();
             var settings = (CashRegisterSettings)factory.DefaultDeviceSettings;
-            foreach (var setting in settings.Settings.Where(s => input["device"]?[s.Name] != null))
-            {
-                if (setting is DeviceStringSetting text)
-                    text.Value = (string)input["device"][setting.Name];
-                else if (setting is DeviceNumberSetting number)
-                    number.Value = (decimal)input["device"][setting.Name];
-                else if (setting is DeviceBooleanSetting flag)
-                    flag.Value = (bool)input["device"][setting.Name];
-            }
+            HostData.SetDeviceSettings(settings, input);
             var views = new TextViewManager(answers, host.Output);
             var register = factory.Create((Guid?)input["deviceId"] ?? Guid.NewGuid(), settings);
             register.Setup(settings);
             register.Start();
             host.Output.WriteLine($"== started: {register.GetDeviceInfo().State}, TSS {Setting(register, "TssId")}, client {Setting(register, "ClientId")}");
-            foreach (var step in (input["steps"] ?? new JArray()).Cast<JObject>())
-            {
-                var name = (string)step["step"];
-                var cashier = host.Users.FirstOrDefault(u => u.Name == (string)step["cashier"]) ?? host.Users.FirstOrDefault();
-                host.Output.WriteLine($"== {name}");
-                try
-                {
-                    host.Output.WriteLine($"== {name}: {DoStep(register, host, name, step, cashier, views)}");
-                }
-                catch (Exception e)
-                {
-                    host.Output.WriteLine($"== {name} failed: {e.GetType().Name}: {e.Message}");
-                }
-            }
+            HostData.RunSteps(host, input, (name, step, cashier) => DoStep(register, host, name, step, cashier, views));
             register.Stop();
         }
 

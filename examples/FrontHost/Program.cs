@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Brarovo.Front.Api;
 using Newtonsoft.Json.Linq;
@@ -86,6 +87,39 @@ namespace FrontHost
             host.Orders.AddRange(input["orders"]?.ToObject<List<Brarovo.Front.Api.Data.Orders.Order>>() ?? new List<Brarovo.Front.Api.Data.Orders.Order>());
             host.Products.AddRange(input["products"]?.ToObject<List<Brarovo.Front.Api.Data.Assortment.Product>>() ?? new List<Brarovo.Front.Api.Data.Assortment.Product>());
             host.Users.AddRange(input["users"]?.ToObject<List<Brarovo.Front.Api.Data.Security.User>>() ?? new List<Brarovo.Front.Api.Data.Security.User>());
+        }
+
+        /// <summary>The settings the input's "device" object names (text, number or flag), set on a device's default settings.</summary>
+        public static void SetDeviceSettings(Brarovo.Front.Api.Data.Device.Settings.DeviceSettings settings, JObject input)
+        {
+            foreach (var setting in settings.Settings.Where(s => input["device"]?[s.Name] != null))
+            {
+                if (setting is Brarovo.Front.Api.Data.Device.Settings.DeviceStringSetting text)
+                    text.Value = (string)input["device"][setting.Name];
+                else if (setting is Brarovo.Front.Api.Data.Device.Settings.DeviceNumberSetting number)
+                    number.Value = (decimal)input["device"][setting.Name];
+                else if (setting is Brarovo.Front.Api.Data.Device.Settings.DeviceBooleanSetting flag)
+                    flag.Value = (bool)input["device"][setting.Name];
+            }
+        }
+
+        /// <summary>Runs the input's "steps" in order (each with its cashier, by default the first user) and prints each result or failure.</summary>
+        public static void RunSteps(HostStandIn host, JObject input, Func<string, JObject, Brarovo.Front.Api.Data.Security.IUser, object> doStep)
+        {
+            foreach (var step in (input["steps"] ?? new JArray()).Cast<JObject>())
+            {
+                var name = (string)step["step"];
+                var cashier = host.Users.FirstOrDefault(u => u.Name == (string)step["cashier"]) ?? host.Users.FirstOrDefault();
+                host.Output.WriteLine($"== {name}");
+                try
+                {
+                    host.Output.WriteLine($"== {name}: {doStep(name, step, cashier)}");
+                }
+                catch (Exception e)
+                {
+                    host.Output.WriteLine($"== {name} failed: {e.GetType().Name}: {e.Message}");
+                }
+            }
         }
     }
 }
