@@ -12,7 +12,6 @@ using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.UI;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace FrontHost
@@ -42,39 +41,17 @@ namespace FrontHost
 
         private static object DoStep(ICashRegister register, string name, JObject step, IUser cashier, IViewManager views)
         {
-            var cheque = step["cheque"]?.ToObject<ChequeTask>();
             switch (name)
             {
                 case "open session":
                     register.DoOpenSession(cashier, views);
                     return "session open";
-                case "sale":
-                    return register.DoCheque(cheque, views);
-                case "prepayment":
-                    cheque.IsPrepay = true;
-                    return register.DoCheque(cheque, views);
-                case "cancellation":
-                    cheque.IsCancellation = true;
-                    return register.DoCheque(cheque, views);
-                case "refund":
-                    cheque.IsRefund = true;
-                    return register.DoCheque(cheque, views);
-                case "pay in":
-                    return register.DoPayIn((decimal)step["sum"], cashier, views);
-                case "pay out":
-                    return register.DoPayOut((decimal)step["sum"], cashier, views);
-                case "x report":
-                    return register.DoXReport(cashier, views);
                 case "z report":
                     return register.DoZReport(null, cashier, false, views);
-                case "cash register data":
-                    return register.GetCashRegisterData();
                 case "bill cheque":
                     return register.DoBillCheque(step["bill"].ToObject<BillTask>(), views);
-                case "driver parameters":
-                    return JsonConvert.SerializeObject(register.GetCashRegisterDriverParameters());
                 default:
-                    throw new ArgumentException($"unknown step '{name}'");
+                    return HostData.CashRegisterStep(register, name, step, cashier, views);
             }
         }
     }

@@ -49,7 +49,6 @@ namespace FrontHost
 
         private static object DoStep(ICashRegister register, HostStandIn host, string name, JObject step, IUser cashier, IViewManager views)
         {
-            var cheque = step["cheque"]?.ToObject<ChequeTask>();
             var order = step["order"] != null ? step["order"].ToObject<Order>() : host.Orders.FirstOrDefault(o => o.Id == (Guid?)step["orderId"]);
             switch (name)
             {
@@ -69,27 +68,10 @@ namespace FrontHost
                 case "bill":
                     var bill = register.DoBillCheque(step["bill"].ToObject<BillTask>(), views);
                     return $"{bill}; bill printer point of sale: {host.BillChequePosResolving.Resolve((order, host))?.Name}";
-                case "sale":
-                    return register.DoCheque(cheque, views);
-                case "prepayment":
-                    cheque.IsPrepay = true;
-                    return register.DoCheque(cheque, views);
-                case "cancellation":
-                    cheque.IsCancellation = true;
-                    return register.DoCheque(cheque, views);
-                case "refund":
-                    cheque.IsRefund = true;
-                    return register.DoCheque(cheque, views);
                 case "delete order":
                     host.BeforeDeleteOrderSubject.OnNext((order, host, views));
                     host.Orders.Remove(host.Orders.First(o => o.Id == order.Id));
                     return $"order #{order.Number} deleted";
-                case "pay in":
-                    return register.DoPayIn((decimal)step["sum"], cashier, views);
-                case "pay out":
-                    return register.DoPayOut((decimal)step["sum"], cashier, views);
-                case "x report":
-                    return register.DoXReport(cashier, views);
                 case "z report":
                     var session = host.CafeSessions.LastOrDefault(s => s.CloseTime == null);
                     var result = register.DoZReport(session, cashier, false, views);
@@ -109,12 +91,8 @@ namespace FrontHost
                 case "status":
                     var status = register.GetCashRegisterStatus(Enum.GetValues(typeof(CashRegisterStatusField)).Cast<CashRegisterStatusField>().ToList());
                     return JsonConvert.SerializeObject(status);
-                case "cash register data":
-                    return register.GetCashRegisterData();
-                case "driver parameters":
-                    return JsonConvert.SerializeObject(register.GetCashRegisterDriverParameters());
                 default:
-                    throw new ArgumentException($"unknown step '{name}'");
+                    return HostData.CashRegisterStep(register, name, step, cashier, views);
             }
         }
     }

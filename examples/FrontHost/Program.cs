@@ -7,6 +7,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Device.Tasks;
+using Brarovo.Front.Api.Data.Security;
+using Brarovo.Front.Api.Devices;
+using Brarovo.Front.Api.UI;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace FrontHost
@@ -104,6 +109,38 @@ namespace FrontHost
         }
 
         /// <summary>Runs the input's "steps" in order (each with its cashier, by default the first user) and prints each result or failure.</summary>
+        /// <summary>The steps a cash register takes the same way in both cash register parts.</summary>
+        public static object CashRegisterStep(ICashRegister register, string name, JObject step, IUser cashier, IViewManager views)
+        {
+            var cheque = step["cheque"]?.ToObject<ChequeTask>();
+            switch (name)
+            {
+                case "sale":
+                    return register.DoCheque(cheque, views);
+                case "prepayment":
+                    cheque.IsPrepay = true;
+                    return register.DoCheque(cheque, views);
+                case "cancellation":
+                    cheque.IsCancellation = true;
+                    return register.DoCheque(cheque, views);
+                case "refund":
+                    cheque.IsRefund = true;
+                    return register.DoCheque(cheque, views);
+                case "pay in":
+                    return register.DoPayIn((decimal)step["sum"], cashier, views);
+                case "pay out":
+                    return register.DoPayOut((decimal)step["sum"], cashier, views);
+                case "x report":
+                    return register.DoXReport(cashier, views);
+                case "cash register data":
+                    return register.GetCashRegisterData();
+                case "driver parameters":
+                    return JsonConvert.SerializeObject(register.GetCashRegisterDriverParameters());
+                default:
+                    throw new ArgumentException($"unknown step '{name}'");
+            }
+        }
+
         public static void RunSteps(HostStandIn host, JObject input, Func<string, JObject, Brarovo.Front.Api.Data.Security.IUser, object> doStep)
         {
             foreach (var step in (input["steps"] ?? new JArray()).Cast<JObject>())
