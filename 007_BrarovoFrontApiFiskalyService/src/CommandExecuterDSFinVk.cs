@@ -87,7 +87,7 @@ namespace Brarovo.Front.Api.FiskalyService
 				var content = $"{config.CashRegisterType} = {messageObject.CashRegisterType}" +
 					$"\r\n{config.ClientId} = {messageObject.ClientId}" +
 					$"\r\n{config.MasterClientId} = {messageObject.MasterClientId}" +
-					$"\r\niiko v.{PluginContext.Integration.GetApplicationVersion()} = {messageObject.Brand}" +
+					$"\r\nbraratro v.{PluginContext.Integration.GetApplicationVersion()} = {messageObject.Brand}" +
 					$"\r\nEUR = {messageObject.BaseCurrencyCode}" +
 					$"\r\nBrarovo.Front.Api.FiskalyService v.{VersionInformation.Version} = {messageObject.Model}\r\n";
 				PluginHelpers.Debug(PluginContext.Log, content);

@@ -289,7 +289,7 @@ namespace Brarovo.Front.Api.FiskalyService
                 cashRegisterSettings.ClientId.Value = uploader.ClientData.Id.ToString();
 
 
-                // The config is rebuilt after the write-back, so the DSFinVK uploader gets the
+                // The config is taken after the write-back, so the DSFinVK uploader gets the
                 // resolved ids and not the ones first configured. Keep this after InitClient.
                 config = cashRegisterSettings;
 

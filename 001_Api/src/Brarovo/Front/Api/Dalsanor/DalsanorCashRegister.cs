@@ -12,6 +12,7 @@ using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Dalsanor.Client;
 using Brarovo.Front.Api.Dalsanor.Client.Exceptions;
 using Brarovo.Front.Api.UI;
+using Device = Brarovo.Front.Api.Data.Device;
 
 
 namespace Brarovo.Front.Api.Dalsanor
@@ -56,7 +57,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		/// <summary>
 		/// Состояние
 		/// </summary>
-		private State state = State.Stopped;
+		private Device.State state = Device.State.Stopped;
 
 		/// <summary>
 		/// Объект для блокирования доступа к операциям с ККТ
@@ -104,7 +105,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		/// </summary>
 		private void CheckStarted()
 		{
-			if (state != State.Started)
+			if (state != Device.State.Started)
 				throw new DeviceNotStartedException("Device not started");
 		}
 
@@ -133,7 +134,7 @@ namespace Brarovo.Front.Api.Dalsanor
 			omniboxClient = new DalsanorClient(cashRegisterOptions.IpAddressSetting.Value, (int)cashRegisterOptions.TimeOutSetting.Value, (int)cashRegisterOptions.DebugSetting.Value);
 			// The state becomes Started only after the client is built, so a failing constructor
 			// leaves the device stopped.
-			state = State.Started;
+			state = Device.State.Started;
 			PluginContext.Log.Info(String.Format("Device: '{0} ({1})' was started.", DeviceName, deviceId));
 		}
 
@@ -143,7 +144,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		public void Stop()
 		{
 			//Останавливаем устройство
-			state = State.Stopping;
+			state = Device.State.Stopping;
 			// The client reference is cleared under the lock shared with device operations.
 			lock (lockObject)
 			{
@@ -153,7 +154,7 @@ namespace Brarovo.Front.Api.Dalsanor
 				}
 			}
 
-			state = State.Stopped;
+			state = Device.State.Stopped;
 			PluginContext.Log.Info(String.Format("Device: '{0} ({1})' was stopped.", DeviceName, deviceId));
 		}
 

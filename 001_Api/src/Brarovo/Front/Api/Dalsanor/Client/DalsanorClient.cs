@@ -874,8 +874,8 @@ namespace Brarovo.Front.Api.Dalsanor.Client
                     var createdOn = DateTime.Now;
                     decimal totalSum = CashSum + totalChequeSumCashless + chequeTask.CreditSum + chequeTask.ConsiderationSum + totalChequeSumCash + totalChequeSumCredit + totalChequeSumBonuses; //check sum
                     // The shift's cash grows by the net cash received including the Cash-register
-                    // entries. Income adds CreditSum twice and Cash-register entries twice, since
-                    // they are inside CashSum too.
+                    // entries. Income adds Cash-register entries twice, since they are inside
+                    // CashSum too.
                     DalsanorIDBIncreaseShift(ref shift, CashSum + totalChequeSumCash, totalSum);
 
                     var docutype = EnumCheckType.Sale.GetDescription();
