@@ -1,7 +1,6 @@
 // FrontHost driver for part 005 (Configurator): calls the plug-in's external operations as another plug-in would,
 // changes the host's settings backup, and, behind the licence (remote configuration needs module 21058501), runs
-// configuration rounds against the settings cloud stand-in (started by the README command) and the user log-out and
-// log-in that the worker would handle.
+// configuration rounds against the settings cloud stand-in (started by the README command).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -91,27 +90,8 @@ namespace FrontHost
                 }
             }
 
-            var user = host.Users.FirstOrDefault();
-            var userCts = new CancellationTokenSource();
-            host.CurrentUserChanged.Subscribe(u =>
-            {
-                if (u != null)
-                    Interlocked.Exchange(ref userCts, new CancellationTokenSource()).Cancel();
-                else
-                    Task.Run(async () =>
-                    {
-                        await Task.Delay(TimeSpan.FromSeconds(10), userCts.Token).ConfigureAwait(false);
-                        await PluginManagementService.RestartScheduledAsync(userCts.Token).ConfigureAwait(false);
-                    }, userCts.Token).WithExceptionsHandler();
-            });
-            foreach (var wait in new[] { 2, 11 })
-            {
-                Console.WriteLine("== user logs out");
-                host.CurrentUserChanged.OnNext(null);
-                Thread.Sleep(TimeSpan.FromSeconds(wait));
-                Console.WriteLine($"== user {user?.Name} logs in {wait} s later; restarted so far: {string.Join(", ", host.RestartedPlugins)}");
-                host.CurrentUserChanged.OnNext(user);
-            }
+            // The log-out/log-in deferred restart is subscribed inside the licence-gated worker (module 21058501), which
+            // the licence stand-in never lets run: it is followed through the code, not run.
         }
 
         /// <summary>The fingerprint as the plug-in sends it: lowercase hex, ';', the terminal group id.</summary>

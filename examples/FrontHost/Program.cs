@@ -108,7 +108,6 @@ namespace FrontHost
             }
         }
 
-        /// <summary>Runs the input's "steps" in order (each with its cashier, by default the first user) and prints each result or failure.</summary>
         /// <summary>The steps a cash register takes the same way in both cash register parts.</summary>
         public static object CashRegisterStep(ICashRegister register, string name, JObject step, IUser cashier, IViewManager views)
         {
@@ -141,6 +140,7 @@ namespace FrontHost
             }
         }
 
+        /// <summary>Runs the input's "steps" in order (each with its cashier, by default the first user) and prints each result or failure.</summary>
         public static void RunSteps(HostStandIn host, JObject input, Func<string, JObject, Brarovo.Front.Api.Data.Security.IUser, object> doStep)
         {
             foreach (var step in (input["steps"] ?? new JArray()).Cast<JObject>())

@@ -1,7 +1,7 @@
 // Stand-in for the fiscal device that part 001 (Dalsanor) drives: JSON POSTs to the device's base URL, one command per
 // request chosen by requestData.checkData.check_type (1 sale, 100 money back, 7 deposit, 8 withdraw, 10 rollback,
 // 12 X report, 13 close shift, 14 shift status). It keeps its own shift (number, opening time; a Z report closes it and
-// the next shift begins), numbers the documents within the shift, gives each fiscal document a long and a short fiscal
+// the next document opens the next shift), numbers the documents within the shift, gives each fiscal document a long and a short fiscal
 // id computed from what it was sent, keeps the cash in the drawer and the shift's totals, and rolls back or refunds
 // only sales it issued itself, once.
 using System;
@@ -27,6 +27,7 @@ namespace StandInServers
         private readonly Dictionary<string, FiscalDocument> documents = new Dictionary<string, FiscalDocument>();
         private int shiftNumber = 1;
         private DateTime shiftOpened = DateTime.Now;
+        private bool shiftOpen = true;
         private int documentNumber;
         private decimal cash;
         private decimal salesTotal;
@@ -64,11 +65,7 @@ namespace StandInServers
                     break;
                 case 13:
                     answer = Report($"Z report: shift {shiftNumber} closed");
-                    shiftNumber++;
-                    shiftOpened = DateTime.Now;
-                    documentNumber = 0;
-                    salesTotal = 0;
-                    returnsTotal = 0;
+                    shiftOpen = false;
                     break;
                 default:
                     answer = Answer(400, $"Unknown check_type {checkType}");
@@ -81,6 +78,8 @@ namespace StandInServers
 
         private JObject ShiftStatus()
         {
+            if (!shiftOpen)
+                return new JObject { ["code"] = 0, ["message"] = $"Shift {shiftNumber} is closed", ["shiftStatus"] = false };
             if (DateTime.Now - shiftOpened > TimeSpan.FromHours(24))
                 return Answer(504, $"Shift {shiftNumber} open since {shiftOpened:s}");
             var answer = Answer(0, $"Shift {shiftNumber} is open since {shiftOpened:s}");
@@ -92,6 +91,7 @@ namespace StandInServers
         /// <summary>A report (X or Z): numbered within the shift, no fiscal id.</summary>
         private JObject Report(string title)
         {
+            OpenShiftIfClosed();
             documentNumber++;
             var answer = Answer(0, $"{title}; documents {documentNumber}, sales {salesTotal}, returns {returnsTotal}, cash {cash}");
             answer["document_number"] = documentNumber;
@@ -102,6 +102,7 @@ namespace StandInServers
         /// <summary>A fiscal document: numbered within the shift, with fiscal ids from its shift, number and content.</summary>
         private JObject Fiscal(int type, decimal sum, decimal cashChange, string body)
         {
+            OpenShiftIfClosed();
             cash += cashChange;
             if (type == 1)
                 salesTotal += sum;
@@ -116,6 +117,19 @@ namespace StandInServers
             answer["long_id"] = longId;
             answer["short_id"] = $"{shiftNumber:D4}-{documentNumber:D4}-{longId.Substring(0, 6)}";
             return answer;
+        }
+
+        /// <summary>After a Z report the next document opens the next shift.</summary>
+        private void OpenShiftIfClosed()
+        {
+            if (shiftOpen)
+                return;
+            shiftOpen = true;
+            shiftNumber++;
+            shiftOpened = DateTime.Now;
+            documentNumber = 0;
+            salesTotal = 0;
+            returnsTotal = 0;
         }
 
         /// <summary>A rollback (by fiscalId) or a money back (by parentDocument) of a sale this device issued.</summary>

@@ -126,7 +126,7 @@ namespace Brarovo.Tests
         }
 
         [Fact]
-        public async Task ConfigurationRoundWritesChangedSettingsAndTheirPluginIsRestartedOnLogOut()
+        public async Task ConfigurationRoundWritesChangedSettingsAndSchedulesOnlyTheirPluginForRestart()
         {
             var host = TestHost.Setup();
             host.OrganizationFingerprint = new byte[] { 0x0A, 0xFF };

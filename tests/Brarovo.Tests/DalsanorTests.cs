@@ -230,6 +230,8 @@ namespace Brarovo.Tests
                 var z = rig.Register.DoZReport(null, rig.Cashier, false, rig.Views);
                 Assert.Equal((82m, x.SessionNumber), (z.CashSum, z.SessionNumber));
                 Assert.NotNull(rig.Journal.Shifts.Single().Closed);
+                // The device's shift stays closed until its next document: opening the session is refused.
+                Assert.Contains("Shift is closed", Assert.ThrowsAny<DeviceException>(() => rig.Register.DoOpenSession(rig.Cashier, rig.Views)).Message + rig.Output);
                 var next = rig.Register.DoPayIn(1, rig.Cashier, rig.Views);
                 Assert.Equal((1m, x.SessionNumber + 1), (next.CashSum, next.SessionNumber));
             }
