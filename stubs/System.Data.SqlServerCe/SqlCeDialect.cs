@@ -312,42 +312,11 @@ namespace System.Data.SqlServerCe
         internal static string Rewrite(string sql, ICollection<string> textNames)
         {
             var t = Tokenize(sql ?? string.Empty);
-            ExpandApply(t);
             return Rewrite(t, 0, t.Count, textNames);
         }
 
         private static string Rewrite(List<Token> t, int start, int end, ICollection<string> textNames)
         {
-            // SELECT ... ORDER BY/TOP ... UNION ALL SELECT ...: SQLite allows ORDER BY and LIMIT
-            // only at the end of a compound query, so each such arm becomes a subquery.
-            var arms = new List<(int Start, int End)>();
-            var depth = 0;
-            var from = start;
-            for (var i = start; i < end; i++)
-            {
-                if (t[i].Is("(")) depth++;
-                else if (t[i].Is(")")) depth--;
-                else if (depth == 0 && (t[i].Is("UNION") || t[i].Is("EXCEPT") || t[i].Is("INTERSECT")))
-                {
-                    arms.Add((from, i));
-                    from = Next(t, i + 1, end);
-                    if (from < end && t[from].Is("ALL")) from++;
-                }
-            }
-            if (arms.Count > 0)
-            {
-                arms.Add((from, end));
-                var sb = new StringBuilder();
-                for (var a = 0; a < arms.Count; a++)
-                {
-                    if (a > 0)
-                        sb.Append(' ').Append(Join(t, arms[a - 1].End, arms[a].Start)).Append(' ');
-                    var arm = RewriteQuery(t, arms[a].Start, arms[a].End, textNames).Trim();
-                    var wrap = arm.IndexOf(" LIMIT ", StringComparison.OrdinalIgnoreCase) >= 0 || arm.IndexOf("ORDER BY", StringComparison.OrdinalIgnoreCase) >= 0;
-                    sb.Append(wrap ? "SELECT * FROM (" + arm + ")" : arm);
-                }
-                return sb.ToString();
-            }
             return RewriteQuery(t, start, end, textNames);
         }
 
@@ -456,115 +425,6 @@ namespace System.Data.SqlServerCe
             return textNames != null && textNames.Contains(s.StartsWith("@", StringComparison.Ordinal) ? s : Unquote(s));
         }
 
-        /// <summary>
-        /// SQLite has no OUTER/CROSS APPLY. LINQ to SQL applies subqueries that give one row (an
-        /// aggregate, or TOP (1)), so each [alias].[column] reference becomes a scalar subquery.
-        /// OUTER APPLY is then dropped; CROSS APPLY becomes a join on EXISTS (the subquery).
-        /// </summary>
-        private static void ExpandApply(List<Token> t)
-        {
-            while (true)
-            {
-                var apply = t.FindIndex(x => x.Is("APPLY"));
-                if (apply < 0)
-                    return;
-                var kind = Previous(t, apply, 0);
-                var open = Next(t, apply + 1, t.Count);
-                if (kind < 0 || !(t[kind].Is("OUTER") || t[kind].Is("CROSS")) || open >= t.Count || !t[open].Is("("))
-                    throw new SqlCeException("Unsupported APPLY form in SQL statement.");
-                var close = Close(t, open, t.Count);
-                var aliasAt = Next(t, close + 1, t.Count);
-                if (aliasAt < t.Count && t[aliasAt].Is("AS"))
-                    aliasAt = Next(t, aliasAt + 1, t.Count);
-                var alias = Unquote(t[aliasAt].Value);
-
-                // SELECT [TOP (1)] item, item ... FROM rest
-                var select = Next(t, open + 1, close);
-                var from = -1;
-                var depth = 0;
-                for (var i = select; i < close && from < 0; i++)
-                {
-                    if (t[i].Is("(")) depth++;
-                    else if (t[i].Is(")")) depth--;
-                    else if (depth == 0 && t[i].Is("FROM")) from = i;
-                }
-                if (!t[select].Is("SELECT") || from < 0)
-                    throw new SqlCeException("Unsupported APPLY form in SQL statement.");
-                var first = Next(t, select + 1, from);
-                var head = new List<Token> { t[select], new Token(Kind.Space, " ") };
-                var singleRow = false;
-                if (t[first].Is("TOP"))
-                {
-                    var n = Next(t, first + 1, from);
-                    var end = t[n].Is("(") ? Close(t, n, from) : n;
-                    singleRow = Join(t, first + 1, end + 1).Trim('(', ')', ' ') == "1";
-                    head.AddRange(t.GetRange(first, end + 1 - first));
-                    head.Add(new Token(Kind.Space, " "));
-                    first = end + 1;
-                }
-                var rest = t.GetRange(from, close - from);
-                var items = new Dictionary<string, List<Token>>(StringComparer.OrdinalIgnoreCase);
-                string star = null;
-                var aggregates = true;
-                foreach (var (s, e) in SplitCommas(t, first, from))
-                {
-                    var last = Previous(t, e, s);
-                    var asAt = Previous(t, last, s);
-                    var expr = asAt >= s && t[asAt].Is("AS") ? t.GetRange(s, asAt - s) : t.GetRange(s, e - s);
-                    var call = Next(expr, 0, expr.Count);
-                    aggregates &= call < expr.Count && new[] { "COUNT", "COUNT_BIG", "SUM", "MIN", "MAX", "AVG" }.Any(f => expr[call].Is(f));
-                    if (t[last].Is("*"))
-                        star = Join(t, s, e).TrimEnd('*');
-                    else
-                        items[Unquote(t[last].Value)] = expr;
-                }
-                var grouped = false;
-                depth = 0;
-                foreach (var x in rest)
-                {
-                    if (x.Is("(")) depth++;
-                    else if (x.Is(")")) depth--;
-                    else if (depth == 0 && x.Is("GROUP")) grouped = true;
-                }
-                if (!singleRow && !(aggregates && !grouped))
-                    throw new SqlCeException("An APPLY over a subquery with several rows cannot be run by the SQLite stand-in.");
-
-                // Replace "OUTER APPLY (...) AS [alias]", then the references to the alias.
-                var replacement = new List<Token> { new Token(Kind.Space, " ") };
-                if (t[kind].Is("CROSS") && !aggregates)
-                {
-                    // CROSS APPLY drops the outer rows for which the subquery is empty.
-                    replacement.AddRange(Tokenize("INNER JOIN (SELECT 1) ON EXISTS (SELECT NULL "));
-                    replacement.AddRange(rest);
-                    replacement.AddRange(Tokenize(") "));
-                }
-                t.RemoveRange(kind, aliasAt + 1 - kind);
-                t.InsertRange(kind, replacement);
-                for (var i = 0; i + 2 < t.Count; i++)
-                {
-                    if (t[i].Kind != Kind.Name || !string.Equals(Unquote(t[i].Value), alias, StringComparison.OrdinalIgnoreCase) || !t[i + 1].Is("."))
-                        continue;
-                    var column = Unquote(t[i + 2].Value);
-                    List<Token> expr;
-                    if (!items.TryGetValue(column, out expr))
-                    {
-                        if (star == null)
-                            throw new SqlCeException("Unknown column " + alias + "." + column + " in APPLY.");
-                        expr = Tokenize(star + "[" + column + "]");
-                    }
-                    var scalar = new List<Token> { new Token(Kind.Punct, "(") };
-                    scalar.AddRange(head);
-                    scalar.AddRange(expr);
-                    scalar.Add(new Token(Kind.Space, " "));
-                    scalar.AddRange(rest);
-                    scalar.Add(new Token(Kind.Punct, ")"));
-                    t.RemoveRange(i, 3);
-                    t.InsertRange(i, scalar);
-                    i += scalar.Count - 1;
-                }
-            }
-        }
-
         private static string RewriteFunction(string name, List<Token> t, List<(int Start, int End)> args, ICollection<string> textNames)
         {
             string Arg(int n) => Rewrite(t, args[n].Start, args[n].End, textNames).Trim();
@@ -589,31 +449,12 @@ namespace System.Data.SqlServerCe
                 }
                 case "GETDATE" when args.Count == 1:
                     return "strftime(" + SqliteDateFormat + ", 'now', 'localtime')";
-                case "GETUTCDATE" when args.Count == 1:
-                    return "strftime(" + SqliteDateFormat + ", 'now')";
                 case "DATEADD" when args.Count == 3:
                     return DateAdd(Part(), Arg(1), Arg(2));
                 case "DATEPART" when args.Count == 2:
                     return DatePart(Part(), Arg(1));
-                case "DATEDIFF" when args.Count == 3:
-                    return DateDiff(Part(), Arg(1), Arg(2));
                 case "ISNULL" when args.Count == 2:
                     return "ifnull(" + Arg(0) + ", " + Arg(1) + ")";
-                case "LEN" when args.Count == 1:
-                    return "length(rtrim(" + Arg(0) + "))";
-                case "DATALENGTH" when args.Count == 1:
-                    return "length(CAST(" + Arg(0) + " AS BLOB))";
-                case "SUBSTRING" when args.Count == 3:
-                    return "substr(" + Arg(0) + ", " + Arg(1) + ", " + Arg(2) + ")";
-                case "CHARINDEX" when args.Count == 2:
-                    return "instr(" + Arg(1) + ", " + Arg(0) + ")";
-                case "CHARINDEX" when args.Count == 3:
-                {
-                    var found = "instr(substr(" + Arg(1) + ", " + Arg(2) + "), " + Arg(0) + ")";
-                    return "(CASE WHEN " + found + " > 0 THEN " + found + " + (" + Arg(2) + ") - 1 ELSE 0 END)";
-                }
-                case "COUNT_BIG":
-                    return "count(" + string.Join(", ", args.Select((a, n) => Arg(n))) + ")";
             }
             return null;
         }
@@ -671,25 +512,6 @@ namespace System.Data.SqlServerCe
                 case "MILLISECOND": case "MS": return "(CAST(strftime('%f', " + date + ") * 1000 AS INTEGER) % 1000)";
             }
             throw new SqlCeException("DATEPART does not support the date part " + part + ".");
-        }
-
-        private static string DateDiff(string part, string from, string to)
-        {
-            // Counts the boundaries crossed, as SQL Server does, by truncating both dates first.
-            string Span(string format, double factor) =>
-                "CAST(round((julianday(strftime('" + format + "', " + to + ")) - julianday(strftime('" + format + "', " + from + "))) * " + factor.ToString(Inv) + ") AS INTEGER)";
-            switch (part)
-            {
-                case "YEAR": case "YY": case "YYYY": return "(" + DatePart("YEAR", to) + " - " + DatePart("YEAR", from) + ")";
-                case "MONTH": case "MM": case "M":
-                    return "((" + DatePart("YEAR", to) + " - " + DatePart("YEAR", from) + ") * 12 + " + DatePart("MONTH", to) + " - " + DatePart("MONTH", from) + ")";
-                case "DAY": case "DD": case "D": return Span("%Y-%m-%d", 1);
-                case "HOUR": case "HH": return Span("%Y-%m-%d %H:00:00", 24);
-                case "MINUTE": case "MI": case "N": return Span("%Y-%m-%d %H:%M:00", 1440);
-                case "SECOND": case "SS": case "S": return Span("%Y-%m-%d %H:%M:%S", 86400);
-                case "MILLISECOND": case "MS": return Span("%Y-%m-%d %H:%M:%f", 86400000);
-            }
-            throw new SqlCeException("DATEDIFF does not support the date part " + part + ".");
         }
 
         // ---------------------------------------------------------------- schema
