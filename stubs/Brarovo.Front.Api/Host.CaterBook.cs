@@ -64,14 +64,13 @@ namespace Brarovo.Front.Api
 
     /// <summary>The data context of an external payment: the custom data is kept XML-serialised in the payment's
     /// additional data, where the host keeps it with the payment.</summary>
-    public sealed class ExternalPaymentDataContext : MarshalByRefObject, IPaymentDataContext
+    public sealed class ExternalPaymentDataContext : PaymentDataContext
     {
         public ExternalPaymentDataContext(ExternalPaymentItemAdditionalData data) { Data = data; }
         public ExternalPaymentItemAdditionalData Data { get; }
-        private object rollbackData;
 
         /// <summary>The default when nothing, or data of another type, is kept.</summary>
-        public T GetCustomData<T>()
+        public override T GetCustomData<T>()
         {
             try
             {
@@ -84,7 +83,7 @@ namespace Brarovo.Front.Api
             }
         }
 
-        public void SetCustomData<T>(T data)
+        public override void SetCustomData<T>(T data)
         {
             using (var writer = new StringWriter())
             {
@@ -92,10 +91,6 @@ namespace Brarovo.Front.Api
                 Data.CustomData = writer.ToString();
             }
         }
-
-        public T GetRollbackData<T>() => (T)rollbackData;
-        public void SetRollbackData<T>(T data) => rollbackData = data;
-        public void SetInfoForReports(string info, string paymentSystemName) { }
     }
 
     public sealed partial class HostStandIn

@@ -52,7 +52,7 @@ namespace Brarovo.Front.Api
     }
 
     /// <summary>What one payment keeps between CollectData and Pay, and what it gives the host's reports.</summary>
-    public sealed class PaymentDataContext : MarshalByRefObject, IPaymentDataContext
+    public class PaymentDataContext : MarshalByRefObject, IPaymentDataContext
     {
         public object RollbackData { get; set; }
         public object CustomData { get; set; }
@@ -60,8 +60,8 @@ namespace Brarovo.Front.Api
         public string PaymentSystemName { get; set; }
         public T GetRollbackData<T>() => (T)RollbackData;
         public void SetRollbackData<T>(T data) => RollbackData = data;
-        public T GetCustomData<T>() => (T)CustomData;
-        public void SetCustomData<T>(T data) => CustomData = data;
+        public virtual T GetCustomData<T>() => (T)CustomData;
+        public virtual void SetCustomData<T>(T data) => CustomData = data;
         public void SetInfoForReports(string info, string paymentSystemName) { InfoForReports = info; PaymentSystemName = paymentSystemName; }
     }
 
