@@ -56,7 +56,7 @@ namespace Brarovo.Front.Api.MidaLin
         public static string GetCurrentDirPath()
         {
             UriBuilder uri = new UriBuilder(Assembly.GetCallingAssembly().CodeBase);
-            var path = Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path)), "GarraraCertificate");
+            var path = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path)) + @"\GarraraCertificate";
 
             return path ?? throw new Exception("Failed to get current directory");
         }
