@@ -75,17 +75,16 @@ namespace Brarovo.Front.Api.MidaLin
             };
             try
             {
-                return CftMethods.CallCft((client, r) => client.refund(r), request);
+                // An earning still waiting in the batch is simply not sent, whether the service answers or not.
+                return StorageManager.Instance.RemoveBatchOperations(new[] { bonusItem.OrigTransId }) > 0
+                    ? new RefundResponseData { status = new ResponseStatus { code = QueuedCode, description = "Dropped from the offline batch" } }
+                    : CftMethods.CallCft((client, r) => client.refund(r), request);
             }
             catch (Exception e) when (IsUnreachable(e))
             {
-                // An earning still waiting in the batch is simply not sent; one the service has is reversed.
-                if (StorageManager.Instance.RemoveBatchOperations(new[] { bonusItem.OrigTransId }) == 0)
-                {
-                    PluginContext.Log.WarnFormat("Refund for order {0} queued as reversal: {1}", order.Number, e.Message);
-                    StorageManager.Instance.AddReverseTransaction(bonusItem.OrigTransId);
-                    reverseQueue.Enqueue(bonusItem.OrigTransId);
-                }
+                PluginContext.Log.WarnFormat("Refund for order {0} queued as reversal: {1}", order.Number, e.Message);
+                StorageManager.Instance.AddReverseTransaction(bonusItem.OrigTransId);
+                reverseQueue.Enqueue(bonusItem.OrigTransId);
                 return new RefundResponseData { status = new ResponseStatus { code = QueuedCode, description = e.Message } };
             }
         }

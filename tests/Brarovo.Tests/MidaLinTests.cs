@@ -150,6 +150,7 @@ namespace Brarovo.Tests
             var earned = NewOrder(5, 300m);
             var other = NewOrder(6, 50m);
             var paid = NewOrder(7, 40m);
+            var late = NewOrder(11, 30m);
             using (new ChequePrinterHelper())
             using (new OrderStatusChangeNotifier())
             {
@@ -161,9 +162,11 @@ namespace Brarovo.Tests
                     // Offline: earning is queued (code -1, done without a message); the payment is queued (warning, no slip).
                     Link(other);
                     Assert.Empty(host.CashChequePrinting.Raise(other.Id));
+                    Link(late);
+                    host.CashChequePrinting.Raise(late.Id);
                     PayWithPoints(paid, 40m);
                     Assert.Contains(host.Messages, m => m.Contains("сетевая ошибка"));
-                    Assert.Equal(2, StorageManager.Instance.GetBatchOperations().Count);
+                    Assert.Equal(3, StorageManager.Instance.GetBatchOperations().Count);
 
                     // Deleted orders: an earning the service has is reversed, one still queued is dropped from the batch.
                     earned.Status = other.Status = OrderStatus.Deleted;
@@ -171,13 +174,19 @@ namespace Brarovo.Tests
                     host.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(other));
                     OperationDriver.ProcessOfflineBatch();
                     OperationDriver.ReverseFromQueue();
-                    Assert.Single(StorageManager.Instance.GetBatchOperations());
+                    Assert.Equal(2, StorageManager.Instance.GetBatchOperations().Count);
                     Assert.Single(StorageManager.Instance.GetReverseTransactions());
                 }
                 finally
                 {
                     Settings.Default.Reload();
                 }
+
+                // The service is back: a queued earning's order deleted before the batch round is dropped too, with no error.
+                late.Status = OrderStatus.Deleted;
+                host.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(late));
+                Assert.Single(StorageManager.Instance.GetBatchOperations());
+                Assert.DoesNotContain(host.Messages, m => m.StartsWith("Ошибка"));
             }
             Assert.Equal(300m, server.Balance(Card1));
 
