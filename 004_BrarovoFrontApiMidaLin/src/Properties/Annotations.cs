@@ -1,12 +1,4 @@
-using System;
-
+// The namespace Storage/OrderWithInfoDataContext.cs names in a using; nothing in it is used.
 namespace Brarovo.Front.Api.MidaLin.Annotations
 {
-    /// <summary>
-    /// Marks the method that raises PropertyChanged for the property named in its argument.
-    /// </summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
-    {
-    }
 }
