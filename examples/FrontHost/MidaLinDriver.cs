@@ -1,9 +1,10 @@
 // FrontHost's driver for part 004 (MidaLin loyalty points payment). Behind the licence it does what the host does with
 // the payment processor the plug-in would have registered and with the helpers the plug-in starts, one step of the
 // input file after the other: link a card to an order and credit its points when the cheque prints, pay an order with
-// points, delete an order (points taken back), return a payment (refused), the offline batch and reversal rounds, the
-// plug-ins menu report and the shift close. Test mode: the test cards come from the part's settings, the dialog answers
-// from standard input. The loyalty service stand-in must be running: mono stubs/Servers/bin/Debug/net48/StandInServers.exe
+// points, delete an order (points taken back), return a payment (refused), the service unreachable ("offline", back with
+// "online"), the offline batch and reversal rounds, the plug-ins menu report and the shift close. Test mode: the test
+// cards come from the part's settings, the dialog answers from standard input. The loyalty service stand-in must be
+// running: mono stubs/Servers/bin/Debug/net48/StandInServers.exe
 using System;
 using System.IO;
 using System.Linq;
@@ -13,6 +14,7 @@ using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.MidaLin;
+using Brarovo.Front.Api.MidaLin.Properties;
 using Brarovo.Front.Api.MidaLin.Storage;
 using Brarovo.Front.Api.UI;
 using Newtonsoft.Json.Linq;
@@ -58,6 +60,12 @@ namespace FrontHost
                                 break;
                             case "return":
                                 processor.ReturnPayment(order.ResultSum, order.Id, Guid.Empty, Guid.NewGuid(), null, cashier, host.ReceiptPrinter, view, new PaymentDataContext());
+                                break;
+                            case "offline":
+                                Settings.Default["ServiceURL"] = "http://127.0.0.1:18099/nothing-here";
+                                break;
+                            case "online":
+                                Settings.Default.Reload();
                                 break;
                             case "batch":
                                 OperationDriver.ProcessOfflineBatch();
