@@ -19,7 +19,7 @@ namespace Brarovo.Front.Api.Dalsanor
                 string name = "Microsoft SQL Server Compact Data Provider 4.0";
                 string ivariantName = "System.Data.SqlServerCe.3.5";
                 string description = ".NET Framework Data Provider for Microsoft SQL Server Compact";
-                string type = "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe";
+                string type = "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe, Version=4.0.0.0, Culture=neutral, PublicKeyToken=89845dcd8080cc91";
                 // The system.data section comes back as a DataSet whose first table lists the data
                 // providers. Rows changed here alter that list in memory only; the config file is
                 // untouched.
