@@ -68,7 +68,7 @@ namespace Brarovo.Tests
             public DalsanorDBContext Journal => new DalsanorDBContext(DalsanorDBContext.GetInstance(null).Connection.ConnectionString);
 
             public CashRegisterResult Cheque(Guid? orderId, int orderNumber, decimal cash, decimal card, bool prepay = false,
-                bool cancel = false, bool refund = false, params ChequeSale[] sales)
+                bool cancel = false, bool refund = false, string cardType = "Cashless", params ChequeSale[] sales)
             {
                 var task = new ChequeTask
                 {
@@ -77,7 +77,7 @@ namespace Brarovo.Tests
                     Sales = sales.ToList(),
                 };
                 if (card != 0)
-                    task.CardPayments.Add(new ChequeCardPayment { PaymentRegisterId = "Cashless", Sum = card });
+                    task.CardPayments.Add(new ChequeCardPayment { PaymentRegisterId = cardType, Sum = card });
                 return Register.DoCheque(task, Views);
             }
 
@@ -152,12 +152,27 @@ namespace Brarovo.Tests
         }
 
         [Fact]
-        public void CreditCountsOnceInTheShiftIncome()
+        public void CreditAndCashTypePaymentsCountOnceOnTheWireAndInTheShift()
         {
             using (var rig = new Rig())
             {
                 var task = new ChequeTask { OrderNumber = 102, CashierName = "Mira", CashPayment = 6, CreditSum = 4, ResultSum = 10, Sales = { Line(Juice, 1, 10) } };
                 Assert.Equal(10m, rig.Register.DoCheque(task, rig.Views).TotalIncomeSum);
+                string Sent() => rig.Output.ToString().Substring(rig.Output.ToString().LastIndexOf("Request >>:"));
+
+                Assert.Equal(40m, rig.Cheque(null, 103, 0, 30, prepay: true, cardType: "Credit", sales: Line(Guid.Empty, 1, 30)).TotalIncomeSum);
+                Assert.Contains("\"prepaymentSum\":30.0,", Sent());
+                // A payment on the register's Cash type is cash only; its refund or cancellation takes off what it added.
+                var sale = rig.Cheque(null, 104, 0, 10, cardType: "Cash", sales: Line(Juice, 1, 10));
+                Assert.Contains("\"cashSum\":10.0,\"cashlessSum\":0.0,", Sent());
+                Assert.Contains("\"payment_type\":0,", Sent());
+                Assert.Equal((16m, 50m), (sale.CashSum, sale.TotalIncomeSum));
+                var refund = rig.Cheque(null, 104, 0, 10, refund: true, cardType: "Cash");
+                Assert.Contains("\"cashSum\":10.0,\"cashlessSum\":0.0,", Sent());
+                Assert.Equal((6m, 40m), (refund.CashSum, refund.TotalIncomeSum));
+                rig.Cheque(null, 105, 0, 10, cardType: "Cash", sales: Line(Juice, 1, 10));
+                var cancel = rig.Cheque(null, 105, 0, 10, cancel: true, cardType: "Cash");
+                Assert.Equal((6m, 40m), (cancel.CashSum, cancel.TotalIncomeSum));
             }
         }
 

@@ -249,9 +249,9 @@ namespace Brarovo.Front.Api.Dalsanor.Client
                     // Assumes every ChequeTask passed here is a BillTask; any other subtype throws
                     // InvalidCastException.
                     decimal totalSum = ((BillTask)chequeTask).ResultSum; //check payment sum
-                    // Only the task's CashPayment comes off the shift's cash. The whole ResultSum
-                    // comes off total income.
-                    DalsanorIDBDecreaseShift(ref shift, chequeTask.CashPayment, totalSum);
+                    // The task's CashPayment and Cash-register payments come off the shift's cash.
+                    // The whole ResultSum comes off total income.
+                    DalsanorIDBDecreaseShift(ref shift, chequeTask.CashPayment + chequeTask.CardPayments.Where(cs => cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Cash.ToString())).Sum(ch => ch.Sum), totalSum);
 
                     int state = (int)EnumDalsaNorChequeState.Rollback;
                     if (chequeTask.IsPrepay)
@@ -472,7 +472,7 @@ namespace Brarovo.Front.Api.Dalsanor.Client
             //cashless sum, card payments or there is nohting
             Cheques oldCheque = null;
             decimal totalChequeSumCash = chequeTask.CardPayments.Where(cs => cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Cash.ToString())).Sum(ch => ch.Sum);
-            decimal totalChequeSumCashless = chequeTask.CardPayments.Where(cs => !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Credit.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Prepayment.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Bonuses.ToString()))
+            decimal totalChequeSumCashless = chequeTask.CardPayments.Where(cs => !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Cash.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Credit.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Prepayment.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Bonuses.ToString()))
                 .Sum(ch => ch.Sum); //check payment sum
             decimal totalChequeSumCredit = chequeTask.CardPayments.Where(cs => cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Credit.ToString())).Sum(ch => ch.Sum);
             decimal totalChequeSumPrepayment = chequeTask.CardPayments.Where(cs => cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Prepayment.ToString())).Sum(ch => ch.Sum);
@@ -610,13 +610,10 @@ namespace Brarovo.Front.Api.Dalsanor.Client
                     }
                     else
                     {
-                        // Cash-register buckets and the task's own sums are both added. For
-                        // example, with CashPayment 10, a Cash entry
-                        // of 10 and nothing else, income drops by 20 because the Cash entry also
-                        // lands in the cashless bucket.
+                        // Cash-register buckets and the task's own sums are both added.
                         totalSum = chequeTask.CashPayment + (totalChequeSumCash + totalChequeSumCashless + totalChequeSumCredit + totalChequeSumPrepayment + totalChequeSumBonuses) + chequeTask.CreditSum + chequeTask.ConsiderationSum;
                     }
-                    DalsanorIDBDecreaseShift(ref shift, chequeTask.CashPayment, totalSum);
+                    DalsanorIDBDecreaseShift(ref shift, chequeTask.CashPayment + totalChequeSumCash, totalSum);
 
                     int stateRefund = (int)EnumDalsaNorChequeState.MoneyBack;
                     if (chequeTask.IsPrepay)
@@ -664,7 +661,7 @@ namespace Brarovo.Front.Api.Dalsanor.Client
             // Where never returns null, so the ?. and ?? 0 fallbacks never take effect. An empty
             // list already sums to 0.
             decimal totalChequeSumCash = chequeTask.CardPayments.Where(cs => cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Cash.ToString()))?.Sum(ch => ch.Sum) ?? 0; //check sum
-            decimal totalChequeSumCashless = chequeTask.CardPayments.Where(cs => !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Credit.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Prepayment.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Bonuses.ToString()))?.Sum(ch => ch.Sum) ?? 0; //check sum
+            decimal totalChequeSumCashless = chequeTask.CardPayments.Where(cs => !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Cash.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Credit.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Prepayment.ToString()) && !cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Bonuses.ToString()))?.Sum(ch => ch.Sum) ?? 0; //check sum
             decimal totalChequeSumCredit = chequeTask.CardPayments.Where(cs => cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Credit.ToString()))?.Sum(ch => ch.Sum) ?? 0;
             decimal totalChequeSumPrepayment = chequeTask.CardPayments.Where(cs => cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Prepayment.ToString()))?.Sum(ch => ch.Sum) ?? 0;
             decimal totalChequeSumBonuses = chequeTask.CardPayments.Where(cs => cs.PaymentRegisterId.Equals(EnumFiscalRegisterPaymentType.Bonuses.ToString()))?.Sum(ch => ch.Sum) ?? 0;
@@ -734,10 +731,10 @@ namespace Brarovo.Front.Api.Dalsanor.Client
             // What remains of ResultSum after all non-cash buckets and the cash handed over. A
             // negative value means overpayment, the change owed. For example, ResultSum 10 paid
             // with CashPayment 20 gives -10.
-            decimal consVatSum = chequeTask.ResultSum - totalChequeSumCashless - totalChequeSumBonuses - totalChequeSumCredit - chequeTask.ConsiderationSum - chequeTask.CashPayment - chequeTask.CreditSum;
-            // The change is taken off the cash received, so in the example above CashSum is 20 + 0
-            // - 10 = 10. Math.Abs also subtracts a positive shortfall.
-            decimal CashSum = chequeTask.CashPayment + totalChequeSumCash - Math.Abs(consVatSum);
+            decimal consVatSum = chequeTask.ResultSum - totalChequeSumCash - totalChequeSumCashless - totalChequeSumBonuses - totalChequeSumCredit - chequeTask.ConsiderationSum - chequeTask.CashPayment - chequeTask.CreditSum;
+            // The change is taken off the cash handed over, so in the example above CashSum is 20 -
+            // 10 = 10. Math.Abs also subtracts a positive shortfall.
+            decimal CashSum = chequeTask.CashPayment - Math.Abs(consVatSum);
             Data data = new Data()
             {
                 Cashier = chequeTask.CashierName,
@@ -753,15 +750,11 @@ namespace Brarovo.Front.Api.Dalsanor.Client
             };
             if (chequeTask.IsPrepay)
             {
-                // A prepayment reports everything as PrepaymentSum. Credit-register payments are
-                // added twice, and Cash-register payments are counted both inside CashSum and
-                // again on their own.
-                data.PrepaymentSum = decimal.Round(CashSum + chequeTask.CreditSum + totalChequeSumCashless + chequeTask.ConsiderationSum + totalChequeSumCredit + totalChequeSumCash + totalChequeSumCredit + totalChequeSumBonuses, 2);
+                // A prepayment reports everything as PrepaymentSum.
+                data.PrepaymentSum = decimal.Round(CashSum + chequeTask.CreditSum + totalChequeSumCashless + chequeTask.ConsiderationSum + totalChequeSumCredit + totalChequeSumCash + totalChequeSumBonuses, 2);
             }
             else
             {
-                // totalChequeSumCash is already inside CashSum, so a Cash-register payment of 5
-                // with no change reports 10 as cash.
                 data.CashSum = decimal.Round(CashSum + totalChequeSumCash, 2);
                 data.CreditSum = decimal.Round(chequeTask.CreditSum + totalChequeSumCredit, 2);
                 data.CashlessSum = decimal.Round(totalChequeSumCashless, 2);
@@ -784,15 +777,15 @@ namespace Brarovo.Front.Api.Dalsanor.Client
             {
                 paymentType = EnumPaymentType.CashlessPayment;
             }
-            else if ((chequeTask.CashPayment).Equals(0) && totalChequeSumCashless.Equals(0) && chequeTask.ConsiderationSum + totalChequeSumBonuses > 0 && chequeTask.PrepaymentSum + totalChequeSumPrepayment == 0 && chequeTask.CreditSum + totalChequeSumCredit == 0)
+            else if ((chequeTask.CashPayment + totalChequeSumCash).Equals(0) && totalChequeSumCashless.Equals(0) && chequeTask.ConsiderationSum + totalChequeSumBonuses > 0 && chequeTask.PrepaymentSum + totalChequeSumPrepayment == 0 && chequeTask.CreditSum + totalChequeSumCredit == 0)
             {
                 paymentType = EnumPaymentType.BonusPayment;
             }
-            else if ((chequeTask.CashPayment).Equals(0) && totalChequeSumCashless.Equals(0) && chequeTask.ConsiderationSum + totalChequeSumBonuses == 0 && chequeTask.PrepaymentSum + totalChequeSumPrepayment > 0 && chequeTask.CreditSum + totalChequeSumCredit == 0)
+            else if ((chequeTask.CashPayment + totalChequeSumCash).Equals(0) && totalChequeSumCashless.Equals(0) && chequeTask.ConsiderationSum + totalChequeSumBonuses == 0 && chequeTask.PrepaymentSum + totalChequeSumPrepayment > 0 && chequeTask.CreditSum + totalChequeSumCredit == 0)
             {
                 paymentType = EnumPaymentType.PrepaymentPayment;
             }
-            else if ((chequeTask.CashPayment).Equals(0) && totalChequeSumCashless.Equals(0) && chequeTask.ConsiderationSum + totalChequeSumBonuses == 0 && chequeTask.PrepaymentSum == 0 && chequeTask.CreditSum + totalChequeSumCredit > 0)
+            else if ((chequeTask.CashPayment + totalChequeSumCash).Equals(0) && totalChequeSumCashless.Equals(0) && chequeTask.ConsiderationSum + totalChequeSumBonuses == 0 && chequeTask.PrepaymentSum == 0 && chequeTask.CreditSum + totalChequeSumCredit > 0)
             {
                 paymentType = EnumPaymentType.CreditPayment;
             }
@@ -874,8 +867,7 @@ namespace Brarovo.Front.Api.Dalsanor.Client
                     var createdOn = DateTime.Now;
                     decimal totalSum = CashSum + totalChequeSumCashless + chequeTask.CreditSum + chequeTask.ConsiderationSum + totalChequeSumCash + totalChequeSumCredit + totalChequeSumBonuses; //check sum
                     // The shift's cash grows by the net cash received including the Cash-register
-                    // entries. Income adds Cash-register entries twice, since they are inside
-                    // CashSum too.
+                    // entries.
                     DalsanorIDBIncreaseShift(ref shift, CashSum + totalChequeSumCash, totalSum);
 
                     var docutype = EnumCheckType.Sale.GetDescription();
