@@ -142,7 +142,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
           {
             if (itemRoot is IOrderProductItem productItem)
             {
-              if (productItem.Product.Number.Equals(PluginHelpers.Config.ProductNumber))
+              if (productItem.Product.Number.Equals(PluginHelpers.Config.ProductNumber) && !productItem.Deleted)
               {
                 change = productItem.ResultSum;
                 break;

@@ -157,6 +157,7 @@ namespace Brarovo.Tests
         public void TheChangeSlipBeforeTheChequeCarriesTheSurchargeAsQrCode()
         {
             var order = NewOrder(27.50m, 2.50m);
+            order.Items.Insert(1, new OrderProductItem { Product = surcharge, Price = 3m, Deleted = true });
 
             var qr = JsonConvert.DeserializeObject<QRCodeClass>(ChangeSlipQr(order));
 
