@@ -620,10 +620,8 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             if (!vchrs.Any())
             {
                 operationService.ChangePaymentItemSum(0,0,0,paymentItem,operationService.GetOrderById(order.Id), Extensions.GetCredentials(operationService));
-                // The cast assumes every root item is a product item; any other item kind throws
-                // here.
                 IOrderRootItem orderItem = operationService.GetOrderById(order.Id).Items.FirstOrDefault(p =>
-                    ((IOrderProductItem)p).Product.Id == GetAdditionalDishToMealVoucher().Id);
+                    (p as IOrderProductItem)?.Product.Id == GetAdditionalDishToMealVoucher().Id);
                 if (orderItem != null)
                 {
                     IEditSession session = operationService.CreateEditSession();

@@ -145,6 +145,11 @@ namespace Brarovo.Tests
         public void PayingWithoutVouchersOrAnOrderTheProcessorRefusesFails()
         {
             Assert.Throws<PaymentActionCancelledException>(() => Pay(NewOrder(10m), "3\n"));
+            var compound = NewOrder(10m);
+            compound.CompoundItems.Add(new OrderCompoundItem { PrimaryComponent = new OrderCompoundItemComponent { Product = dish, ResultSum = 5m } });
+            compound.Payments.Add(new PaymentItem { Type = voucherType, Sum = 15m, IsExternal = true });
+            Assert.Throws<PaymentActionCancelledException>(() => Pay(compound, "3\n"));
+            Assert.Empty(compound.Payments);
             Assert.Throws<PaymentActionFailedException>(() => Pay(NewOrder(0m), ""));
             var bill = NewOrder(10m);
             bill.Status = OrderStatus.Bill;
