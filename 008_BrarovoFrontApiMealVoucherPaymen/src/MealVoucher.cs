@@ -217,10 +217,10 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             ExecuteDatabaseOperation(delegate
             {
                 PluginContext.Log.Debug("CloseShift started.");
-                var source = _instance.Shifts.Where((Shifts sh) => sh.Closed == null);
+                var source = _instance.Shifts.Where((Shifts sh) => sh.Closed == null).ToList();
                 if (source.Any())
                 {
-                    source.ToList().ForEach(delegate (Shifts sh)
+                    source.ForEach(delegate (Shifts sh)
                     {
                         sh.Closed = DateTime.Now;
                     });
