@@ -14,7 +14,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin {
                 string fakeInvariantName = "System.Data.SqlServerCe.3.5";
                 string description = ".NET Framework Data Provider for Microsoft SQL Server Compact";
                 string type =
-                    "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe";
+                    "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe, Version=4.0.0.0, Culture=neutral, PublicKeyToken=89845dcd8080cc91";
                 // With no system.data section or no tables, nothing is registered, yet success is
                 // still logged.
                 if (ConfigurationManager.GetSection("system.data") is DataSet systemData && systemData.Tables.Count > 0) {
