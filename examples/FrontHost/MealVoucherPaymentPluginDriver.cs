@@ -36,6 +36,8 @@ namespace FrontHost
             host.Restaurant = input["restaurant"]?.ToObject<Restaurant>() ?? host.Restaurant;
             foreach (var item in host.Orders.SelectMany(o => o.Items))
                 item.Product = host.Products.First(p => p.Id == item.Product.Id);
+            foreach (var component in host.Orders.SelectMany(o => o.CompoundItems).SelectMany(c => new[] { c.PrimaryComponent, c.SecondaryComponent }).Where(c => c != null))
+                component.Product = host.Products.First(p => p.Id == component.Product.Id);
             var cashier = host.Users.First();
             var paymentType = host.PaymentTypes.First(t => t.PaymentSystemKey == "MealVoucherPayment");
             Console.WriteLine("== behind the licence: the processor the plug-in created, and the subscriptions it would have made");
@@ -103,6 +105,8 @@ namespace FrontHost
             Console.WriteLine($"order {order.Number}: result sum {order.ResultSum:F2}, status {order.Status}");
             foreach (var item in order.Items)
                 Console.WriteLine($"  {item.Product.Name} x {item.Amount} = {item.ResultSum:F2}{(item.Deleted ? " (deleted)" : "")}");
+            foreach (var item in order.CompoundItems)
+                Console.WriteLine($"  {item.PrimaryComponent.Product.Name} / {item.SecondaryComponent?.Product.Name} x {item.Amount} = {item.ResultSum:F2}{(item.Deleted ? " (deleted)" : "")}");
             foreach (var discount in order.Discounts)
                 Console.WriteLine($"  discount {discount.DiscountType.Name} {discount.Sum:F2}");
             foreach (var payment in order.Payments)
