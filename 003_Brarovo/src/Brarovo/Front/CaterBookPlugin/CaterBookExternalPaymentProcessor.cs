@@ -1737,6 +1737,7 @@ namespace Brarovo.Front.CaterBookPlugin
                 #region Start foreach for goods
                 foreach (IOrderRootItem item in posttransactionsupdateorder.Items)
                 {
+                    if (item.Deleted) continue;
                     if (item is IOrderProductItem)
                     {
                         IOrderProductItem orderItem = item as IOrderProductItem;
@@ -1789,9 +1790,12 @@ namespace Brarovo.Front.CaterBookPlugin
                             PluginContext.Log.Info($"|-- Total modifiers to good found(s) : {orderItem.AssignedModifiers.Count} ");
                             foreach (IOrderModifierItem itemModif in orderItem.AssignedModifiers)
                             {
-                                ReturnPaymentProductModifiers(roomDetail.RoomID, roomDetail.BookingID, orderItem.Product.Name, itemModif, ref transactionList);
+                                if (!itemModif.Deleted)
+                                {
+                                    ReturnPaymentProductModifiers(roomDetail.RoomID, roomDetail.BookingID, orderItem.Product.Name, itemModif, ref transactionList);
 
-                                PluginContext.Log.Info($"|--- Found and added modifiers to good . {itemModif.Product.Name} / {itemModif.Amount} / {itemModif.ResultSum}");
+                                    PluginContext.Log.Info($"|--- Found and added modifiers to good . {itemModif.Product.Name} / {itemModif.Amount} / {itemModif.ResultSum}");
+                                }
                             }
                         }
                         PluginContext.Log.Info("|- Good refund operation completed.");
@@ -1928,8 +1932,11 @@ namespace Brarovo.Front.CaterBookPlugin
                             PluginContext.Log.Info($"|- Total common modifiers to goods found(s) : {orderItemCompound.CommonModifiers.Count} ");
                             foreach (IOrderModifierItem itemModif in orderItemCompound.CommonModifiers)
                             {
-                                ReturnPaymentProductModifiers(roomDetail.RoomID, roomDetail.BookingID, mainProduct, itemModif, ref transactionList);
-                                PluginContext.Log.Info("|--- Found and added common modifiers to primary component . " + itemModif.Product.Name + " ");
+                                if (!itemModif.Deleted)
+                                {
+                                    ReturnPaymentProductModifiers(roomDetail.RoomID, roomDetail.BookingID, mainProduct, itemModif, ref transactionList);
+                                    PluginContext.Log.Info("|--- Found and added common modifiers to primary component . " + itemModif.Product.Name + " ");
+                                }
                             }
                         }
                         #endregion
