@@ -2025,6 +2025,16 @@ namespace Brarovo.Front.CaterBookPlugin
                         productL.Add(productCopy);
                     }
 
+                    EntitySet<OrdersDiscount> orderDiscountL = new EntitySet<OrdersDiscount>();
+                    foreach (var discount in orderDBUpdate.OrdersDiscount)
+                    {
+                        orderDiscountL.Add(new OrdersDiscount
+                        {
+                            DiscountName = discount.DiscountName,
+                            DiscountSum = discount.DiscountSum
+                        });
+                    }
+
                     Orders newOrder = new Orders
                     {
                         Arrival = orderDBUpdate.Arrival,
@@ -2035,7 +2045,7 @@ namespace Brarovo.Front.CaterBookPlugin
                         OpenTime = orderDBUpdate.OpenTime,
                         OrderId = orderDBUpdate.OrderId,
                         OrderNumber = orderDBUpdate.OrderNumber,
-                        OrdersDiscount = orderDBUpdate.OrdersDiscount,
+                        OrdersDiscount = orderDiscountL,
                         PropertyId = orderDBUpdate.PropertyId,
                         ResultSum = orderDBUpdate.ResultSum,
                         RoomID = orderDBUpdate.RoomID,
