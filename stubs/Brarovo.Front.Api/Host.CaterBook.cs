@@ -1,8 +1,8 @@
 // Stand-in for the members of the host program's API that part 003 (CaterBook) calls and the other parts' files do not
 // hold, in the older forms the part was written against: the external payment processor and its registration, the
 // payment data context kept XML-serialised in the payment's additional data, the SubscribeOn... notifications and
-// AddButton... buttons, order items' prices, costs and kitchens, applied discounts, the keyboard dialog. Written for this
-// project: called members only. The host side (HostStandIn) also takes the host's steps of a room charge with the
+// AddButton... buttons, order items' prices, costs, discounts (with their shares of the order's) and kitchens, applied
+// discounts, the keyboard dialog. Written for this project: called members only. The host side (HostStandIn) also takes the host's steps of a room charge with the
 // processor: collect data, add the payment, pay, print the cheque, storno.
 using System;
 using System.Collections.Generic;
@@ -182,7 +182,7 @@ namespace Brarovo.Front.Api
             Print(ReceiptPrinter, new Document
             {
                 Markup = new XElement("doc", cheques.Select(c => c.BeforeCheque),
-                    order.Items.Select(i => new XElement("pair", new XAttribute("left", $"{i.Product.Name} x{i.Amount}"), new XAttribute("right", i.ResultSum))),
+                    order.Items.Where(i => !i.Deleted).Select(i => new XElement("pair", new XAttribute("left", $"{i.Product.Name} x{i.Amount}"), new XAttribute("right", i.ResultSum))),
                     new XElement("pair", new XAttribute("left", "TOTAL"), new XAttribute("right", order.ResultSum)),
                     order.Payments.Select(p => new XElement("pair", new XAttribute("left", p.Type.Name), new XAttribute("right", p.Sum))),
                     cheques.Select(c => c.AfterCheque)),
@@ -238,6 +238,16 @@ namespace Brarovo.Front.Api.Data.Orders
     {
         public DateTime? BillTime { get; set; }
         public bool WasPrepaid { get; set; }
+
+        /// <summary>An item's share of the discounts: as the host does, they are shared over the product items left in
+        /// proportion to their sums, to the cent, the last item taking what the rounding leaves.</summary>
+        internal decimal DiscountShare(OrderProductItem item)
+        {
+            var left = Items.Where(i => !i.Deleted).ToList();
+            var (discount, sum) = (Discounts.Sum(d => d.Sum), left.Sum(i => i.SumBeforeShare));
+            decimal Share(OrderProductItem i) => Math.Round(discount * i.SumBeforeShare / sum, 2);
+            return sum == 0 || !left.Contains(item) ? 0 : item == left.Last() ? discount - left.Take(left.Count - 1).Sum(Share) : Share(item);
+        }
     }
 
     public partial interface IOrderProductItem
@@ -252,7 +262,14 @@ namespace Brarovo.Front.Api.Data.Orders
     {
         decimal IOrderProductItem.Price => Price ?? Product.Price;
         public decimal Cost => (Price ?? Product.Price) * Amount;
-        public decimal DiscountSum { get; set; }
+        private decimal discountSum;
+        /// <summary>The item's own discount, and its share of the discounts of the host's order that holds it.</summary>
+        public decimal DiscountSum
+        {
+            get => discountSum + (HostStandIn.Current.Orders.FirstOrDefault(o => o.Items.Contains(this))?.DiscountShare(this) ?? 0);
+            set => discountSum = value;
+        }
+        internal decimal SumBeforeShare => Cost - discountSum;
         public RestaurantSection Kitchen { get; set; }
         IRestaurantSection IOrderProductItem.Kitchen => Kitchen;
     }

@@ -305,9 +305,10 @@ namespace Brarovo.Front.Api.Data.Orders
         public User Cashier { get; set; }
         IUser IOrder.Cashier => Cashier;
         public List<DiscountItem> Discounts { get; set; } = new List<DiscountItem>();
-        /// <summary>The sum of the items left in the order (with their modifiers), less the discounts.</summary>
+        /// <summary>The sum of the items left in the order (with their modifiers), the product items' sums less their shares of
+        /// the discounts.</summary>
         public decimal ResultSum => Items.Where(i => !i.Deleted).Sum(i => i.ResultSum + i.AssignedModifiers.Where(m => !m.Deleted).Sum(m => m.ResultSum))
-            + CompoundItems.Where(i => !i.Deleted).Sum(i => i.ResultSum) - Discounts.Sum(d => d.Sum);
+            + CompoundItems.Where(i => !i.Deleted).Sum(i => i.ResultSum);
     }
 }
 
