@@ -166,15 +166,21 @@ namespace Brarovo.Tests
         [Fact]
         public void StornoReturnsThePaymentToTheFolioAndMarksTheShiftRows()
         {
-            var order = Charge(NewOrder(Item("Steak", 1, 24, 24, Modifier("Pepper sauce", 1, 2, 2))), Room101);
-            host.StornoOrder(Processor(), order);
+            // Deleted lines are neither charged nor returned; the order's discount is shared over its items' sums.
+            var order = NewOrder(Item("Steak", 1, 24, 24, Modifier("Pepper sauce", 1, 2, 2), Modifier("Fries", 1, 3, 3)), Item("Wine", 1, 8, 8));
+            (order.Items[1].Deleted, order.Items[0].AssignedModifiers[1].Deleted) = (true, true);
+            order.Discounts.Add(new DiscountItem { DiscountType = new DiscountType { Name = "Staff" }, Sum = 2.40m });
+            host.StornoOrder(Processor(), Charge(order, Room101));
 
             var folio = pms.Folio("BK1001");
-            Assert.Equal(new[] { 2400, 200, -2400, -200 }, Values(folio));
+            Assert.Equal(23.60m, order.Payments.Single().Sum);
+            Assert.Equal(new[] { 2160, 200, -2160, -200 }, Values(folio));
             Assert.Equal(new[] { "Sale", "Sale", "Refund", "Refund" }, folio.Select(l => l.SaleType));
             Assert.Equal(new[] { 2, 4 }, Db.Orders.OrderBy(o => o.Id).Select(o => o.State.Value));
             Assert.All(Db.Orders, o => Assert.Equal(2, o.Products.Sum(p => 1 + p.ProductModifiers.Count)));
             Assert.Equal(order.Id.ToString(), Db.RefundOrders.Single().NewOrderId);
+            host.PastOrderViewButtons["CaterBook : Print order"](order.Id, null, host.ViewManager);
+            Assert.Equal(-2.40m, Printed("Staff"));
         }
 
         [Fact]
