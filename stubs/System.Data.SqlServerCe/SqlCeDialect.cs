@@ -509,7 +509,7 @@ namespace System.Data.SqlServerCe
                 case "HOUR": case "HH": return Field("%H");
                 case "MINUTE": case "MI": case "N": return Field("%M");
                 case "SECOND": case "SS": case "S": return Field("%S");
-                case "MILLISECOND": case "MS": return "(CAST(strftime('%f', " + date + ") * 1000 AS INTEGER) % 1000)";
+                case "MILLISECOND": case "MS": return "(CAST(ROUND(strftime('%f', " + date + ") * 1000) AS INTEGER) % 1000)";
             }
             throw new SqlCeException("DATEPART does not support the date part " + part + ".");
         }
