@@ -13,6 +13,7 @@ using System.Xml.Linq;
 using Brarovo.Front.Api;
 using Brarovo.Front.CaterBookSQL;
 using Brarovo.Front.CaterBookPlugin.Properties;
+using Brarovo.Front.Api.Cheques;
 using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Common;

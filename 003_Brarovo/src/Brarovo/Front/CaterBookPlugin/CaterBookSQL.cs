@@ -21,7 +21,7 @@ namespace Brarovo.Front.CaterBookPlugin
                 string name = "Microsoft SQL Server Compact Data Provider 4.0";
                 string invariant = "System.Data.SqlServerCe.3.5";
                 string description = ".NET Framework Data Provider for Microsoft SQL Server Compact";
-                string type = "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe";
+                string type = "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe, Version=4.0.0.0, Culture=neutral, PublicKeyToken=89845dcd8080cc91";
                 var factory = ConfigurationManager.GetSection("system.data") as DataSet;
                 // If the section is missing or has no tables, nothing is added, but success is
                 // still logged.
