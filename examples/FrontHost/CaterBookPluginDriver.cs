@@ -74,6 +74,9 @@ namespace FrontHost
                 case "printOrder":
                     host.ClosedOrderViewButtons.Values.Single()(host.GetOrderById(order.Id), null, host.ViewManager);
                     break;
+                case "printPastOrder":
+                    host.PastOrderViewButtons.Values.Single()(order.Id, null, host.ViewManager);
+                    break;
                 case "returnWithoutOrder":
                     processor.ReturnPaymentWithoutOrder((decimal)step["sum"], host.PaymentTypes.First(t => t.Name == processor.PaymentSystemName).Id,
                         host.PointsOfSale.FirstOrDefault(), host.Users.FirstOrDefault(), host.ReceiptPrinter, host.ViewManager);
