@@ -131,7 +131,7 @@ namespace Brarovo.Front.Api.FiskalyService {
 
             lock (orderChangeLock)
             {
-                PluginHelpers.Debug(PluginContext.Log, $"{order.Id} ({(order is IDeliveryOrder ? "IDeliveryOrder" : "IOrder")}){(chequeTask.PrepaymentIds.GetPrepaymentId().HasValue ? " is Prepay" : "" )}.");
+                PluginHelpers.Debug(PluginContext.Log, $"{order?.Id} ({(order is IDeliveryOrder ? "IDeliveryOrder" : "IOrder")}){(chequeTask.PrepaymentIds.GetPrepaymentId().HasValue ? " is Prepay" : "" )}.");
 
                 // A prepayment cheque on a non-delivery order whose total differs from the cheque
                 // total is signed as a prepayment, not as a sale. Delivery orders always fall
@@ -275,10 +275,14 @@ namespace Brarovo.Front.Api.FiskalyService {
                 }
 
                 // Read after the transactions are finished, so the id handed to DoChequeInjection
-                // belongs to this receipt.
-                var Id = PluginHelpers.FiskalyOrdersStorage.GetTransactionId(order.Id, FiskalyTransactionType.Receipt);
+                // belongs to this receipt. The DSFinV-K row is built from the order, so an items
+                // return (no order data) has none.
+                if (order != null)
+                {
+                    var Id = PluginHelpers.FiskalyOrdersStorage.GetTransactionId(order.Id, FiskalyTransactionType.Receipt);
 
-                DoChequeInjection(order, chequeTask, doOrderBlock, Id);
+                    DoChequeInjection(order, chequeTask, doOrderBlock, Id);
+                }
             }
 
             // Receipt width in characters, taken from the printer font setting and falling back to

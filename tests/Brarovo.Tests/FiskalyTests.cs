@@ -286,7 +286,8 @@ namespace Brarovo.Tests
 
         /// <summary>
         /// A refund is signed as a new receipt with negative amounts and stored as a storno; a cancellation is stored
-        /// as an abort; both take the cash back out of the shift and are archived as such.
+        /// as an abort; both take the cash back out of the shift and are archived as such. A refund of an order the
+        /// host no longer has (items return) is signed and takes the cash out too, with no DSFinV-K row.
         /// </summary>
         [Fact]
         public void RefundAndCancellationAreSignedAndStoredAsReversals()
@@ -317,6 +318,11 @@ namespace Brarovo.Tests
             var abort = PluginHelpers.DBContent.GetTransactionByOrderId(other.Id);
             Assert.Equal((EnumTransactionHeadsType.AVBelegabbruch, -12.50m), (abort.Head.Type, abort.Data.FullAmountInclVat));
             Assert.Equal("Cancel", PluginHelpers.DBArchive.Cheques.OrderByDescending(c => c.Id).First().Operation);
+
+            refund.OrderId = Guid.NewGuid();
+            Assert.Equal(sold - 62.50m, register.DoCheque(refund, Views()).CashSum);
+            Assert.Equal(-25m, Amount(TxOf(host.Printed.Last())["schema"]["standard_v1"]["receipt"], "amounts_per_payment_type", "payment_type", "CASH"));
+            Assert.Null(PluginHelpers.DBContent.GetTransactionByOrderId(refund.OrderId).Head);
         }
 
         /// <summary>
