@@ -118,9 +118,10 @@ namespace Brarovo.Front.Api.FiskalyService
                 InitTss(tssId);
 
                 PluginHelpers.Debug(PluginContext.Log, $"{nameof(InitTss)}() Changing Tss {tssId} Admin Pin");
-                // The PIN change comes last because it needs the TSS to exist and to have been
-                // initialized.
+                // The PIN change needs the TSS to exist and to be UNINITIALIZED; the move to
+                // INITIALIZED comes last, as it logs in with that PIN.
                 ChangeAdminPinTss(tssId);
+                InitTss(tssId, TssState.Initialized);
             }
             return tssId;
         }

@@ -4,11 +4,10 @@
 // PUK; admin auth/logout), clients (PUT with the admin logged in), transactions with their revisions (tx_revision must
 // be the next one: an unknown transaction starts at 1, a gap is 405, an old revision 409, a finished or cancelled one
 // 423), TSS exports, DSFinV-K cash registers, cash point closings (PENDING, then WORKING and COMPLETED as they are read;
-// ERROR when the amounts do not add up) and exports. It takes transactions while the TSS is UNINITIALIZED (the part
-// initializes a TSS it has just created only at its next start) or INITIALIZED. Each signed revision gets the TSS's next signature counter and an
-// HMAC-SHA256 signature, keyed by the TSS's own secret key, over the transaction data; "public_key" is the key's
-// fingerprint. Errors are {status_code, error, message, code}. Tests can make it slow (Delay), or stop it and
-// start another on what it kept.
+// ERROR when the amounts do not add up) and exports. It takes transactions only while the TSS is INITIALIZED. Each
+// signed revision gets the TSS's next signature counter and an HMAC-SHA256 signature, keyed by the TSS's own secret
+// key, over the transaction data; "public_key" is the key's fingerprint. Errors are {status_code, error, message,
+// code}. Tests can make it slow (Delay), or stop it and start another on what it kept.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -257,7 +256,7 @@ namespace StandInServers
         /// <summary>A new revision of a transaction: checked, numbered, signed and kept.</summary>
         private JObject PutTransaction(Tss tss, string txId, long revision, JObject request)
         {
-            if (tss.State != "UNINITIALIZED" && tss.State != "INITIALIZED")
+            if (tss.State != "INITIALIZED")
                 throw new HttpError(400, "E_TSS_STATE", $"TSS {tss.Id} is {tss.State}");
             var clientId = (string)request["client_id"];
             if (clientId == null || !tss.Clients.TryGetValue(clientId, out var client))

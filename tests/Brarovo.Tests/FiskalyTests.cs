@@ -124,9 +124,9 @@ namespace Brarovo.Tests
         /// <summary>
         /// The plug-in's start: it loads its settings, sets up SQL CE and builds its cash register factory, whose
         /// registration the licence refuses. Behind the licence the cash register starts only with one point of sale,
-        /// sets up its TSS (created, then initialized at the next start) and client, and registers the DSFinV-K cash
-        /// register once; a start while running sets up nothing twice. Status and driver parameters follow the open
-        /// shift and the host's settings.
+        /// sets up its TSS (created and initialized, so its first session is signed) and client, and registers the
+        /// DSFinV-K cash register once; a start while running sets up nothing twice. Status and driver parameters follow
+        /// the open shift and the host's settings.
         /// </summary>
         [Fact]
         public void PluginStartIsRefusedByTheLicenceAndTheCashRegisterStartSetsUpTssClientAndCashRegister()
@@ -147,7 +147,7 @@ namespace Brarovo.Tests
             Assert.True(host.ShutdownRequested);
 
             Start();
-            Assert.Equal("UNINITIALIZED", Server.TssState(tssId));
+            Assert.Equal("INITIALIZED", Server.TssState(tssId));
             Assert.True(File.Exists(Path.Combine(host.GetConfigsDirectoryPath(), tssId + ".puk")));
             var cashRegister = Server.CashRegister(clientId);
             Assert.Equal("MASTER", (string)cashRegister["cash_register_type"]);
