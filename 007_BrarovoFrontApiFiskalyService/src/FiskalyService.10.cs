@@ -47,9 +47,10 @@ namespace Brarovo.Front.Api.FiskalyService
 	    decimal umsatz = dCashPointClosing?.CashStatement.BusinessCases.FirstOrDefault(l=>l.Type==EnumBusinessCasesType.Umsatz)?.AmountsPerVatIds.Sum(a=>a.InclVat) ?? 0;
 	    yield return new XElement("pair", new XAttribute("left", "Umsatz Brutto"),new XAttribute("right", $"{umsatz:F}"));
 	    var mz = new List<ZusatzInfo>();
-	    // Groups receipts by delivery type into mz; this runs before the null check on
-	    // dCashPointClosing further down, so a missing closing fails here.
-	    foreach (var t in dCashPointClosing.Transactions.Where(dta => dta.Head.Type.Equals(EnumTransactionHeadsType.Beleg)))
+	    // Groups the sales receipts (Beleg with an Umsatz line, not pay in/out slips) by delivery
+	    // type into mz; this runs before the null check on dCashPointClosing further down, so a
+	    // missing closing fails here.
+	    foreach (var t in dCashPointClosing.Transactions.Where(dta => dta.Head.Type.Equals(EnumTransactionHeadsType.Beleg) && dta.Data.Lines.Any(l => l.BusinessCase.Type == EnumBusinessCasesType.Umsatz)))
 	    {
 		var zf=mz.FirstOrDefault(z=> z.Name == t.DeliveryType.ToString());
 		var typ = t.Head.Type;
@@ -148,10 +149,10 @@ namespace Brarovo.Front.Api.FiskalyService
 			    tr.Sum += amount;
 			else trinkgeldXZs.Add(new TrinkgeldXZ(l.Text, amount));
 		     });
-		decimal na = 0;
 		foreach (var paymentTypes in dCashPointClosing.CashStatement.Payment.PaymentTypesToPrint.OrderBy(x => x.Name))
+			// The shift's cash movements are left out: "Gesamt" prints the till's cash.
 			if (paymentTypes.Name.Equals(PluginHelpers.PaymentBIKName) )
-			    { if (paymentTypes.Amount > 0) na=paymentTypes.Amount; }
+			    { }
 			    else {
 		    	    // Payment types with zero or negative amounts are left off the table.
 		    	    if (paymentTypes.Amount > 0)
@@ -176,7 +177,7 @@ namespace Brarovo.Front.Api.FiskalyService
 		    storno += t.Data.FullAmountInclVat;
 	    }
             yield return new XElement("pair", new XAttribute("left", PluginHelpers.PaymentBIKName),
-                new XAttribute("right", na.Round2()));
+                new XAttribute("right", shiftOpenCRR.Round2()));
             yield return new XElement("np");
 	    yield return new XElement("pair", new XAttribute("left", "Void"),
                 new XAttribute("right", Math.Abs(storno.Round2())));

@@ -402,21 +402,28 @@ namespace Brarovo.Tests
             Assert.Equal(payOut.Elements().Skip(1).Select(e => e.ToString()), host.Printed.Last().Element("doc").Elements().Select(e => e.ToString()));
         }
 
-        /// <summary>The X report prints the open shift's figures from its stored transactions, archives, and leaves the shift open.</summary>
+        /// <summary>
+        /// The X report prints the open shift's figures from its stored transactions (customers from the sales receipts
+        /// alone) and the cash the till holds (with what the shift opened with), archives, and leaves the shift open.
+        /// </summary>
         [Fact]
         public void XReportPrintsTheShiftFiguresAndKeepsItOpen()
         {
             Start();
             register.DoOpenSession(cashier, Views());
+            register.DoPayIn(20m, cashier, Views());
+            register.DoOpenSession(cashier, Views());
             Sell(NewOrder(("Schnitzel", 14.90m, 2, 19)), 29.80m);
             Sell(NewOrder(("Kaffee", 2.80m, 1, 7)), 0, 2.80m);
             register.DoPayIn(50m, cashier, Views());
+            register.DoPayOut(10m, cashier, Views());
             var shift = PluginHelpers.DBContent.GetOpenShift().ClosingId;
 
             register.DoXReport(cashier, Views());
             var doc = host.Printed.Last();
             Assert.Contains("Transaktionen <X>", doc.ToString(SaveOptions.DisableFormatting).Replace("&lt;", "<").Replace("&gt;", ">"));
-            Assert.Equal(("32.60", "79.80", ""), (Pair(doc, "Umsatz Brutto"), Pair(doc, "Bar im Kasse"), Pair(doc, "Letzte Buchung")));
+            Assert.Equal(("32.60", "2", "16.30", ""), (Pair(doc, "Umsatz Brutto"), Pair(doc, "Kunden"), Pair(doc, "Umsatz pro Kunde"), Pair(doc, "Letzte Buchung")));
+            Assert.Equal(register.GetCashRegisterData().CashSum, decimal.Parse(Pair(doc, "Bar im Kasse"), System.Globalization.CultureInfo.InvariantCulture));
             Assert.Equal(new[] { "Bar", "1", "29.80", "Karte", "1", "2.80" }, doc.Descendants("table").ElementAt(1).Element("cells").Elements("ct").Skip(3).Select(c => c.Value));
             Assert.Equal(shift, PluginHelpers.DBContent.GetOpenShift().ClosingId);
             Assert.Equal("XReport", PluginHelpers.DBArchive.Cheques.OrderByDescending(c => c.Id).First().Operation);
