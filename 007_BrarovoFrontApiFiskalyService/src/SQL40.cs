@@ -23,7 +23,7 @@ namespace Brarovo.Front.Api.FiskalyService
                 // assembly, so code asking for that name gets the 4.0 factory.
                 string invariantName = "System.Data.SqlServerCe.3.5";
                 string description = ".NET Framework Data Provider for Microsoft SQL Server Compact";
-                string type = "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe";
+                string type = "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe, Version=4.0.0.0, Culture=neutral, PublicKeyToken=89845dcd8080cc91";
 
                 DataSet cfg = ConfigurationManager.GetSection("system.data") as DataSet;
                 if (cfg != null && cfg.Tables.Count > 0)
