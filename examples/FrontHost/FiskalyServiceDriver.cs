@@ -1,10 +1,10 @@
 // FrontHost's driver for part 006+007 (FiskalyService), the host's side behind the licence: gives the terminal its one
 // point of sale, creates the cash register with the factory the plug-in would have registered (the factory's default
 // settings with the values the input's "device" object names: API key and secret, TSS and client ids, ...), sets it up
-// and starts it, then runs the input's "steps" in order as the host would: cheques and reports on the cash register,
-// order changes and deletions as notifications, the plug-in's buttons; it prints each result, and the host stand-in
-// prints each document. The signing stand-in must be listening (stubs/Servers: StandInServers.exe, FiskalyServer on
-// 127.0.0.1:18083, where the part's app.config points). Dialog answers come from standard input.
+// and starts it, then runs the input's "steps" in order as the host would: cheques, reports and the drawer on the cash
+// register, order changes and deletions as notifications, the plug-in's buttons; it prints each result, and the host
+// stand-in prints each document. The signing stand-in must be listening (stubs/Servers: StandInServers.exe,
+// FiskalyServer on 127.0.0.1:18083, where the part's app.config points). Dialog answers come from standard input.
 using System;
 using System.Globalization;
 using System.IO;
@@ -20,6 +20,7 @@ using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Devices;
 using Brarovo.Front.Api.FiskalyService;
+using Brarovo.Front.Api.FiskalyService.ShiftControl;
 using Brarovo.Front.Api.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -79,9 +80,21 @@ namespace FrontHost
                         session.CloseTime = DateTime.Now;
                     return result;
                 case "wait":
-                    // The part's own timers send the queued transactions and poll the closings meanwhile.
+                    // The part's own timers send the queued transactions and poll the closings meanwhile. Its closings
+                    // queue is read under both locks the part's queue calls take (its timer takes one, then the other).
                     Thread.Sleep(TimeSpan.FromSeconds((double)step["seconds"]));
-                    return $"closings: {string.Join(", ", PluginHelpers.DBQueue.CashPointClosingsQueue.Select(c => c.ClosingId + " " + c.State))}";
+                    return ShiftControlQueue.ExecuteDatabaseOperation(() =>
+                    {
+                        var closings = "";
+                        PluginHelpers.DBQueue.ExecuteDatabaseOperation(() =>
+                        {
+                            closings = string.Join(", ", PluginHelpers.DBQueue.CashPointClosingsQueue.Select(c => c.ClosingId + " " + c.State));
+                        });
+                        return $"closings: {closings}";
+                    });
+                case "open drawer":
+                    register.OpenDrawer(cashier, views);
+                    return "drawer opened";
                 case "payment screen button":
                     host.PaymentScreenButtons[(string)step["button"]]((order, host, views));
                     return "pressed";
