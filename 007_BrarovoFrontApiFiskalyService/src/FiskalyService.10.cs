@@ -149,10 +149,10 @@ namespace Brarovo.Front.Api.FiskalyService
 			    tr.Sum += amount;
 			else trinkgeldXZs.Add(new TrinkgeldXZ(l.Text, amount));
 		     });
+		decimal na = 0;
 		foreach (var paymentTypes in dCashPointClosing.CashStatement.Payment.PaymentTypesToPrint.OrderBy(x => x.Name))
-			// The shift's cash movements are left out: "Gesamt" prints the till's cash.
 			if (paymentTypes.Name.Equals(PluginHelpers.PaymentBIKName) )
-			    { }
+			    { if (paymentTypes.Amount > 0) na=paymentTypes.Amount; }
 			    else {
 		    	    // Payment types with zero or negative amounts are left off the table.
 		    	    if (paymentTypes.Amount > 0)
