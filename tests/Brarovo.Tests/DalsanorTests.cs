@@ -102,6 +102,7 @@ namespace Brarovo.Tests
                 Assert.Equal(10m, rig.Cheque(null, 1, 10, 0, sales: Line(Juice, 1, 10)).CashSum);
                 rig.Register.Stop();
                 Assert.Throws<DeviceNotStartedException>(() => rig.Cheque(null, 2, 10, 0, sales: Line(Juice, 1, 10)));
+                Assert.Throws<DeviceNotStartedException>(() => rig.Register.DoPayIn(5, rig.Cashier, rig.Views));
                 rig.Register.Start();
                 rig.Register.RemoveDevice();
                 Assert.Equal(State.Stopped, rig.Register.GetDeviceInfo().State);

@@ -329,6 +329,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		/// <returns>результаты печати X-отчета</returns>
 		public CashRegisterResult DoXReport(string cashierName, string cashierTaxpayerId, IViewManager viewManager)
 		{
+			CheckStarted();
 			omniboxClient.GetXReportCommand();
 			PluginContext.Log.InfoFormat("Device: '{0} ({1})'. X-report printed.", DeviceName, deviceId);
 			// After the X report the totals are returned from the same query used at shift close.
@@ -352,6 +353,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		public void DoOpenSession(string cashierName, string cashierTaxpayerId, IViewManager viewManager)
 		{
 			// Only asks for the shift status; no opening command is sent here.
+			CheckStarted();
 			omniboxClient.GetShiftStatus();
 
 			PluginContext.Log.InfoFormat("Device: '{0} ({1})'. Session opened.", DeviceName, deviceId);
@@ -366,6 +368,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		/// <returns>результаты внесения денег в кассу</returns>
 		public CashRegisterResult DoPayIn(decimal sum, IUser cashier, IViewManager viewManager)
 		{
+			CheckStarted();
 			PluginContext.Log.InfoFormat("Device: '{0} ({1})'. PayIn.", DeviceName, deviceId);
 			return omniboxClient.DepositCommand(sum, cashier);
 		}
@@ -379,6 +382,7 @@ namespace Brarovo.Front.Api.Dalsanor
 		/// <returns>результаты выплаты денег из кассы</returns>
 		public CashRegisterResult DoPayOut(decimal sum, IUser cashier, IViewManager viewManager)
 		{
+			CheckStarted();
 			PluginContext.Log.InfoFormat("Device: '{0} ({1})'. PayOut.", DeviceName, deviceId);
 			return omniboxClient.WithdrawCommand(sum, cashier);
 		}
