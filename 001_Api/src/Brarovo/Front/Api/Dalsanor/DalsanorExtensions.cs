@@ -4,6 +4,8 @@ using Brarovo.Front.Api.Dalsanor.Client.Exceptions;
 using Brarovo.Front.Api.Dalsanor.JSON;
 using System;
 using System.ComponentModel;
+using System.IO;
+using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -126,10 +128,9 @@ namespace Brarovo.Front.Api.Dalsanor
                 try
                 {
                     var responseContentString = response.Content.ReadAsStringAsync().Result;
-                    // Removes every backslash and the quotes around braces, so a member holding
-                    // JSON as an escaped string, e.g. "data":"{\"a\":1}", becomes the nested
-                    // object "data":{"a":1}.
-                    responseContentString = responseContentString.Replace(@"\", "").Replace("\"{", "{").Replace("}\"", "}");
+                    // A member holding JSON as an escaped string, e.g. "data":"{\"a\":1}",
+                    // becomes the nested object "data":{"a":1}.
+                    responseContentString = UnwrapEmbeddedJson(LoadToken(responseContentString)).ToString(Formatting.None);
 
                     if (DalsanorClient.DebugLevel > 1)
                     {
@@ -152,6 +153,48 @@ namespace Brarovo.Front.Api.Dalsanor
 
             return responseClass;
 
+        }
+
+        private static JToken LoadToken(string json)
+        {
+            using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
+            {
+                return JToken.Load(reader);
+            }
+        }
+
+        private static JToken UnwrapEmbeddedJson(JToken token)
+        {
+            if (token.Type == JTokenType.String)
+            {
+                var text = (string)token;
+                if (text.StartsWith("{") && text.EndsWith("}"))
+                {
+                    try
+                    {
+                        return UnwrapEmbeddedJson(LoadToken(text));
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+                }
+                return token;
+            }
+            if (token is JObject jObject)
+            {
+                foreach (var property in jObject.Properties())
+                {
+                    property.Value = UnwrapEmbeddedJson(property.Value);
+                }
+            }
+            else if (token is JArray jArray)
+            {
+                for (var i = 0; i < jArray.Count; i++)
+                {
+                    jArray[i] = UnwrapEmbeddedJson(jArray[i]);
+                }
+            }
+            return token;
         }
 
         /// <summary>
