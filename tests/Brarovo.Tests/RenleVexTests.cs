@@ -87,6 +87,7 @@ namespace Brarovo.Tests
             Assert.Equal("Printer offline", error.ErrorDescription);
 
             Assert.Equal(-1, ResponseHelper.FromBytes(Encoding.UTF8.GetBytes("<html>Bad gateway</html>")).ErrorCode);
+            Assert.Equal(-1, ResponseHelper.FromBytes(Encoding.UTF8.GetBytes("Service unavailable")).ErrorCode);
         }
 
         [Fact]

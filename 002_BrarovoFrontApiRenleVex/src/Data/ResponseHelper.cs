@@ -17,9 +17,9 @@ namespace Brarovo.Front.Api.RenleVex.Data
 		{
 			var str = Encoding.UTF8.GetString(response);
 			PluginContext.Log.InfoFormat("Res: {0}", str);
-			// Anything before the first < is dropped; a reply with no < makes IndexOf return -1
-			// and Substring throw outside the try.
-			var substr = str.Substring(str.IndexOf("<"));
+			// Anything before the first < is dropped; a reply with no < is kept whole
+			// and fails to parse inside the try.
+			var substr = str.Substring(Math.Max(0, str.IndexOf("<")));
 			using (StringReader reader = new StringReader(substr))
 			{
 				try
