@@ -91,10 +91,10 @@ namespace Brarovo.Tests
         }
 
         [Fact]
-        public void TicketsAreEqualByShowAndPriceAndSelectionsByTheirTickets()
+        public void TicketsAreEqualByAllTheirFieldsAndSelectionsByTheirTickets()
         {
             var ticket = new TicketItem { MovieInfo = "Film A 19:00", SeatInfo = "Row 1, seat 1", Sum = 5m, Id = "T1" };
-            Assert.Equal(ticket, new TicketItem { MovieInfo = "Film A 19:00", SeatInfo = "Row 1, seat 2", Sum = 5m, Id = "T2" });
+            Assert.NotEqual(ticket, new TicketItem { MovieInfo = "Film A 19:00", SeatInfo = "Row 1, seat 2", Sum = 5m, Id = "T2" });
             Assert.NotEqual(ticket, new TicketItem { MovieInfo = "Film A 19:00", SeatInfo = "Row 1, seat 1", Sum = 6m, Id = "T1" });
 
             var tickets = new[] { ticket };

@@ -19,9 +19,9 @@ namespace Brarovo.Front.Api.RenleVex.Data
 
         private bool Equals(TicketItem other)
         {
-            // Equality compares only MovieInfo and Sum, so two tickets for the same show and price
-            // are equal even with different seats or ids.
-            return string.Equals(MovieInfo, other.MovieInfo) && (Sum == other.Sum);
+            // Equality compares MovieInfo, SeatInfo, Sum and Id, matching the fields used in GetHashCode.
+            return string.Equals(MovieInfo, other.MovieInfo) && string.Equals(SeatInfo, other.SeatInfo) &&
+                   (Sum == other.Sum) && string.Equals(Id, other.Id);
         }
 
         public override int GetHashCode()
@@ -29,8 +29,7 @@ namespace Brarovo.Front.Api.RenleVex.Data
             unchecked
             {
                 var hashCode = MovieInfo != null ? MovieInfo.GetHashCode() : 0;
-                // GetHashCode also mixes SeatInfo and Id, which Equals ignores, so equal tickets
-                // can hash differently and break dictionary or set lookups.
+                // GetHashCode mixes the same fields that Equals compares.
                 hashCode = (hashCode*397) ^ (SeatInfo != null ? SeatInfo.GetHashCode() : 0);
                 hashCode = (hashCode*397) ^ Sum.GetHashCode();
                 hashCode = (hashCode*397) ^ (Id != null ? Id.GetHashCode() : 0);
