@@ -168,10 +168,13 @@ namespace Brarovo.Front.Api.RenleVex
 		private void UpdateView()
 		{
 			// если есть TS инфо, запоминаем ID чека
-			if (currentTSInfo != null && currentOrderId.HasValue &&
-			    !ordersWithTickets.Contains(currentOrderId.Value))
+			lock (ordersWithTickets)
 			{
-				ordersWithTickets.Add(currentOrderId.Value);
+				if (currentTSInfo != null && currentOrderId.HasValue &&
+				    !ordersWithTickets.Contains(currentOrderId.Value))
+				{
+					ordersWithTickets.Add(currentOrderId.Value);
+				}
 			}
 
 			var tsSum = currentTSInfo == null ? 0 : currentTSInfo.GetSum();
@@ -220,12 +223,15 @@ namespace Brarovo.Front.Api.RenleVex
 			}
 
 			// если заказ пробит, пытаемся распечатать (если билеты были загружены)
-			if (order.Status != OrderStatus.Closed || !ordersWithTickets.Contains(order.Id))
+			lock (ordersWithTickets)
 			{
-				return;
-			}
+				if (order.Status != OrderStatus.Closed || !ordersWithTickets.Contains(order.Id))
+				{
+					return;
+				}
 
-			ordersWithTickets.Remove(order.Id);
+				ordersWithTickets.Remove(order.Id);
+			}
 			PluginContext.Log.InfoFormat("Order {0} ({1}) closed.", order.Number, order.Id);
 			OrderClosed();
 		}
