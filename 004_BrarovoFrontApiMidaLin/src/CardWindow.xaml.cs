@@ -55,7 +55,7 @@ namespace Brarovo.Front.Api.MidaLin
                 started = false;
                     
                 Track = buffer.ToString();
-                PluginContext.Log.InfoFormat("Track '{0}'", Track);
+                PluginContext.Log.InfoFormat("Track '{0}'", CardUtils.MaskCardTrack(Track));
                 Close();
             }
             else
