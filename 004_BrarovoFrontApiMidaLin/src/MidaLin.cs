@@ -649,6 +649,7 @@ OrigTransId = Guid.NewGuid()
                     StartupEventHandler startupHandler = null;
                     startupHandler = (s, e) =>
                     {
+                        ownedUiDispatcher = app.Dispatcher;
                         uiThreadStartedSignal.Set();
                         app.Startup -= startupHandler;
                     };
@@ -661,14 +662,23 @@ OrigTransId = Guid.NewGuid()
             }
         }
 
+        private static System.Windows.Threading.Dispatcher ownedUiDispatcher;
+
         /// <summary>
-        /// This assumes Application.Current is set. If the host owns the Application, this also
-        /// shuts down and waits for the host's dispatcher thread.
+        /// Only the dispatcher created by InitializeUiDispatcher is shut down and waited for. A
+        /// host-owned Application is left running.
         /// </summary>
         private static void ShutdownUiDispatcher()
         {
-            Application.Current.Dispatcher.InvokeShutdown();
-            Application.Current.Dispatcher.Thread.Join();
+            var dispatcher = ownedUiDispatcher;
+            if (dispatcher == null)
+            {
+                return;
+            }
+
+            ownedUiDispatcher = null;
+            dispatcher.InvokeShutdown();
+            dispatcher.Thread.Join();
         }
     }
 }
