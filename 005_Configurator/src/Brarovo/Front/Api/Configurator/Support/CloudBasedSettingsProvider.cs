@@ -50,6 +50,10 @@ namespace Brarovo.Front.Api.Configurator.Support
                 {
                     Trace.TraceError($"Unexpected error on data request: {ide}");
                 }
+                catch (JsonException je)
+                {
+                    Trace.TraceError($"Unexpected error on data request: {je}");
+                }
                 catch (InvalidOperationException invalidOp)
                 {
                     Trace.TraceError($"Request handling error: {invalidOp}");
