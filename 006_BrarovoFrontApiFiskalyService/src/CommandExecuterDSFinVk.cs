@@ -135,8 +135,10 @@ namespace Brarovo.Front.Api.FiskalyService
                 PluginHelpers.Debug(PluginContext.Log, $@"SendExportsRequest response content: {content}",
                     config.DebugMode.Value);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                PluginContext.Log.Error($"SendExportsRequest {exportsId} failed: {ex.Message}");
+                throw;
             }
         }
 
@@ -257,6 +259,10 @@ namespace Brarovo.Front.Api.FiskalyService
                         throw new DeviceException(err.StatusCode, err.Message);
                     }
                 }
+            }
+            catch (DeviceException)
+            {
+                throw;
             }
             catch
             {
