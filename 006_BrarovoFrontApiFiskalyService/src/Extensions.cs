@@ -301,9 +301,9 @@ namespace Brarovo.Front.Api.FiskalyService
 							// The rate key is shifted by one to form the export id: key 0 becomes
 							// 1.
 							VatDefinitionExportId = (int)vat + 1,
-							ExclVat = prepaymentSign * (chequeTask.Sales[0].Sum.GetValueOrDefault() - chequeTask.Sales[0].Sum.GetValueOrDefault() * chequeTask.Sales[0].Vat.GetValueOrDefault() / 100),
+							ExclVat = prepaymentSign * (chequeTask.Sales[0].Sum.GetValueOrDefault() - chequeTask.Sales[0].Sum.GetValueOrDefault() * chequeTask.Sales[0].Vat.GetValueOrDefault() / (100 + chequeTask.Sales[0].Vat.GetValueOrDefault())),
 							InclVat = prepaymentSign * chequeTask.Sales[0].Sum.GetValueOrDefault(),
-							Vat = prepaymentSign * (chequeTask.Sales[0].Sum.GetValueOrDefault() * chequeTask.Sales[0].Vat.GetValueOrDefault() / 100)
+							Vat = prepaymentSign * (chequeTask.Sales[0].Sum.GetValueOrDefault() * chequeTask.Sales[0].Vat.GetValueOrDefault() / (100 + chequeTask.Sales[0].Vat.GetValueOrDefault()))
 						}
 					}
 				},
