@@ -58,7 +58,7 @@ namespace Brarovo.Front.Api.FiskalyService.Fiskaly
         /// The response can be limited with cursor or pagination and can be filtered, 
         /// so that the output contains only transactions on a single TSE.
         /// </summary>
-        public static string ListAllTransactions => "/tx";
+        public static string ListAllTransactions => "tx";
 
         /// <summary>
         /// Retrieve a transaction
