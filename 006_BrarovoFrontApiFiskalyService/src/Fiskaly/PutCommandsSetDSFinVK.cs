@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.FiskalyService.Fiskaly
         /// <param name="percentage"></param>
         /// <param name="description"></param>
         public static CommandPair CreateUpdateVatDefinition(int vatDefinitionExportId, decimal percentage, string description = "")
-            => new CommandPair($"vat_definitions/{vatDefinitionExportId}", $"{{\"percentage\":{decimal.Round(percentage,FiskalyService.DigitsAfterComma,MidpointRounding.ToEven)}{(!string.IsNullOrEmpty(description) ? description.Truncate(55) : "")}}}");
+            => new CommandPair($"vat_definitions/{vatDefinitionExportId}", $"{{\"percentage\":{decimal.Round(percentage,FiskalyService.DigitsAfterComma,MidpointRounding.ToEven).ToString(System.Globalization.CultureInfo.InvariantCulture)}{(!string.IsNullOrEmpty(description) ? ",\"description\":" + JsonConvert.SerializeObject(description.Truncate(55)) : "")}}}");
 
         /// <summary>
         /// Update the Metadata of vat_definition, only allow a single instance
