@@ -256,7 +256,7 @@ namespace Brarovo.Front.Api.FiskalyService
                                     // whose first line is Geldtransit is still added to
                                     // PaymentTypes above, but it is left out of the print list and
                                     // PayToPrint2.
-                                    if (transaction.Data?.Lines[0]?.BusinessCase.Type == EnumBusinessCasesType.Geldtransit)
+                                    if (transaction.Data?.Lines?.FirstOrDefault()?.BusinessCase.Type == EnumBusinessCasesType.Geldtransit)
                                     {
                                         return;
                                     }
@@ -275,7 +275,7 @@ namespace Brarovo.Front.Api.FiskalyService
                                 }
                                 else
                                 {
-                                    if (transaction.Data?.Lines[0]?.BusinessCase.Type == EnumBusinessCasesType.Geldtransit)
+                                    if (transaction.Data?.Lines?.FirstOrDefault()?.BusinessCase.Type == EnumBusinessCasesType.Geldtransit)
                                     {
                                         return;
                                     }
