@@ -140,6 +140,11 @@ namespace Brarovo.Front.Api.FiskalyService
             }
             catch (Exception ex)
             {
+                this.Unsubscribe();
+                this.uploader?.Dispose();
+                this.uploader = null;
+                this.uploaderDSFinVk?.Dispose();
+                this.uploaderDSFinVk = null;
                 this.state = Brarovo.Front.Api.Data.Device.State.NOT_STARTED;
                 Brarovo.Front.Api.PluginContext.Log.Error($"Start: thrown an Exception: {ex}");
                 throw new Brarovo.Front.Api.Exceptions.DeviceNotStartedException(ex.Message);
