@@ -143,7 +143,7 @@ namespace Brarovo.Front.Api.FiskalyService
                 // total is only collected here, and no receipt is finished. Delivery orders and
                 // prepayments that equal the order total fall through to the normal sale or refund
                 // path.
-                if (chequeTask.PrepaymentIds.GetPrepaymentId(0) != Guid.Empty && !(orderData is IDeliveryOrder) && orderData.ResultSum != chequeTask.ResultSum)
+                if (chequeTask.PrepaymentIds.GetPrepaymentId(0) != Guid.Empty && !(orderData is IDeliveryOrder) && orderData?.ResultSum != chequeTask.ResultSum)
                 {
                     // collect prepayment, but do not issue the receipt now
                     HandlePartialPrepayment(chequeTask, payments, taxes);
