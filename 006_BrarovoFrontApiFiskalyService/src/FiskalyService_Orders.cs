@@ -132,7 +132,7 @@ namespace Brarovo.Front.Api.FiskalyService
 
                     // This division is reached only when the first check failed. The result is
                     // kept only if it reproduces the sum exactly.
-                    var calculatedPrice = decimal.Round((sale.Sum ?? 0) / amount, 2, MidpointRounding.AwayFromZero);
+                    var calculatedPrice = amount != 0 ? decimal.Round((sale.Sum ?? 0) / amount, 2, MidpointRounding.AwayFromZero) : 0;
                     var calculatedRealSum = Math.Round(calculatedPrice * qty, 2, MidpointRounding.AwayFromZero);
 
                     if (calculatedRealSum == sale.Sum)
@@ -162,7 +162,7 @@ namespace Brarovo.Front.Api.FiskalyService
 
             // The tare group is matched by name, ignoring case. The returned ids are a lazy
             // sequence, evaluated each time it is enumerated.
-            var tareProducts = tareGroup.GetChildProducts().Select(p => p.Id);
+            var tareProducts = tareGroup?.GetChildProducts().Select(p => p.Id) ?? Enumerable.Empty<Guid>();
 
             return tareProducts;
         }
