@@ -199,6 +199,13 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
                                 dataModel.MarkFailed(cur);
                             }
                         }
+                        else
+                        {
+                            PluginContext.Log.Warn($"Uploader.StartSendingQueue() failed with exception, keeping transaction {cur.TransactionId} queued: {ex}");
+                            connected = false;
+                            status = UploaderStatus.OrdersQueued;
+                            break;
+                        }
 
                         PluginContext.Log.Warn($"Uploader.StartSendingQueue() failed with exception: {ex}");
                     }
@@ -280,7 +287,11 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
                     $"Uploader.UpdateTransaction() transaction {transactionId} added to queue, connected: {connected}, status: {status}" +
                     $" threw an exception (suppressed): {ex}");
                 // A failed live send is queued rather than lost, and null is returned.
-                dataModel.AddToQueue(transactionId, data);
+                lock (senderLock)
+                {
+                    dataModel.AddToQueue(transactionId, data);
+                    status = UploaderStatus.OrdersQueued;
+                }
                 PluginContext.Log.Info(
                     $"Uploader.UpdateTransaction() transaction {transactionId} added to queue, connected: {connected}, status: {status}");
             }
@@ -312,11 +323,12 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
                 }
 
                 // On a revision conflict, the current revision is fetched from the service and the
-                // send is repeated with it.
+                // send is repeated with it, unless it equals the revision just rejected.
                 if (ex.InternalErrorCode == (long)CrdError.TransactionRevisionIsNotValidError)
                 {
                     var newRevision = GetLastTransactionRevision(transactionId);
-                    return SendTransactionHandlingErrors(transactionId, newRevision, data);
+                    if (newRevision != lastRevision)
+                        return SendTransactionHandlingErrors(transactionId, newRevision, data);
                 }
 
                 // A transaction that is already finished or cancelled can't be edited, so its
