@@ -81,14 +81,13 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
         /// </summary>
         public void StartSendingQueue()
         {
-            PluginHelpers.DBQueue.RemoveFinishedInQueue();
-            var finished = PluginHelpers.DBQueue.GetUnfinishedInQueueCPC();
-            if (!finished.Any()) return;
-
             // Timer ticks can overlap, so the lock allows only one polling pass at a time.
             lock (senderLock)
             {
-                
+                PluginHelpers.DBQueue.RemoveFinishedInQueue();
+                var finished = PluginHelpers.DBQueue.GetUnfinishedInQueueCPC();
+                if (!finished.Any()) return;
+
                 try
                 {
                     var health = executer.HealthCheck();
@@ -106,6 +105,8 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
                     connected = false;
                     return;
                 }
+
+                connected = true;
 
                 if (connected && finished.Any())
                 {
