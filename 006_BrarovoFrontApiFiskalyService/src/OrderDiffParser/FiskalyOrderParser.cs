@@ -134,7 +134,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrderDiffParser
                 {
                     var secondaryItem = compoundItem.SecondaryComponent;
                     yield return new OrderStateItem(secondaryItem.Id, secondaryItem.Product.Name, commonAmount,
-                         primaryItem.ResultSum / commonAmount);
+                         secondaryItem.ResultSum / commonAmount);
                     foreach (var modifier in secondaryItem.Modifiers.Where(modifierItem => !modifierItem.Deleted))
                     {
                         yield return new OrderStateItem(modifier.Id, modifier.Product.Name, modifier.Amount,
