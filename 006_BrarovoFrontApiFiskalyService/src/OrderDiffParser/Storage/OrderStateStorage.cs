@@ -155,7 +155,7 @@ namespace Brarovo.Front.Api.FiskalyService.OrderDiffParser.Storage
             string methodName = new StackTrace().GetFrame(1).GetMethod().Name;
             try
             {
-                lock (lockShiftControlDBContext)
+                lock (lockShiftControlDBContext1)
                 {
                     PluginHelpers.Debug(Log, "Func." + methodName + "  :: started.", debugMode);
                     T result = func.Invoke();
