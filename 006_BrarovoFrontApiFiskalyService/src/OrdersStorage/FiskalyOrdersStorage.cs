@@ -618,6 +618,10 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
                 // The full exception chain is logged only here. The caller gets a plain exception
                 // with no inner exception, so a missing row and a lost connection look the same.
                 Log.Error("Func."+ methodName + " :: Database operation failed: " + ExceptionMessages(e));
+                lock (lockShiftControlDBContext)
+                {
+                    _instance?.DiscardPendingChanges();
+                }
                 throw new Exception("Database Error.");
             }
         }
@@ -637,6 +641,10 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
             catch (Exception e)
             {
                 Log.Error("Action."+ methodName + " :: Database operation failed: " + ExceptionMessages(e));
+                lock (lockShiftControlDBContext)
+                {
+                    _instance?.DiscardPendingChanges();
+                }
                 throw new Exception("Database Error.");
             }
         }
@@ -646,6 +654,31 @@ namespace Brarovo.Front.Api.FiskalyService.OrdersStorage
         /// </summary>
         private static string ExceptionMessages(Exception ex) =>
             ex.InnerException == null ? ex.ToString() : ex + "  " + ExceptionMessages(ex.InnerException);
+
+        /// <summary>
+        /// Drops pending inserts and deletes and reloads pending updates, so a failed operation
+        /// does not carry its changes into later saves.
+        /// </summary>
+        private void DiscardPendingChanges()
+        {
+            var changes = GetChangeSet();
+            foreach (var item in changes.Inserts)
+            {
+                GetTable(item.GetType()).DeleteOnSubmit(item);
+            }
+            foreach (var item in changes.Deletes)
+            {
+                GetTable(item.GetType()).InsertOnSubmit(item);
+            }
+            try
+            {
+                Refresh(RefreshMode.OverwriteCurrentValues, changes.Updates);
+            }
+            catch (Exception e)
+            {
+                Log.Error("Reloading pending updates failed: " + ExceptionMessages(e));
+            }
+        }
 
         /// <summary>
         /// Double-checked locking: the outer check skips the lock once an instance exists, and the
