@@ -72,6 +72,12 @@ namespace Brarovo.Front.Api.FiskalyService
 
                 // ищем элиенты транзакции по ее ид заказа
                 local = PluginHelpers.DBContent.GetTransactionByOrderId(orderArgs.Entity.Id);
+                if (local?.Head == null)
+                {
+                    PluginContext.Log.Warn($"TrackLocalOrderChangesInject. No stored transaction for order {orderArgs.Entity.Id}.");
+                    PluginContext.Log.Info("TrackLocalOrderChangesInject :: finished.");
+                    return;
+                }
 
                 // Where is lazy and reads the list Lines held at this point. The count and the log
                 // below enumerate it before Lines is replaced.
