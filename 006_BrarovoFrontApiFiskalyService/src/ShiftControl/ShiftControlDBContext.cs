@@ -547,20 +547,26 @@ namespace Brarovo.Front.Api.FiskalyService.ShiftControl
 
                 };
 
+                var transaction = new Transactions
+                {
+                    OrderId = OrderDataId.ToString(),
+                    TransactionId = transactionId.ToString(),
+                    OrderNumber = lastTransactionId.Id + 1,
+                    Text = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(dt)),
+                };
+
                 try
                 {
-                    shift.Transactions.Add(new Transactions
-                    {
-                        OrderId = OrderDataId.ToString(),
-                        TransactionId = transactionId.ToString(),
-                        OrderNumber = lastTransactionId.Id + 1,
-                        Text = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(dt)),
-                    });
+                    shift.Transactions.Add(transaction);
                     _instance.SubmitChanges();
                 }
                 catch
                 {
-                    // ignored
+                    // Withdraw the pending insert from the shared context and report the failure.
+                    shift.Transactions.Remove(transaction);
+                    if (_instance.GetChangeSet().Inserts.Contains(transaction))
+                        _instance.Transactions.DeleteOnSubmit(transaction);
+                    throw;
                 }
             });
         }
