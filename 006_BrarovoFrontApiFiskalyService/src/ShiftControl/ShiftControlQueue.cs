@@ -662,8 +662,9 @@ namespace Brarovo.Front.Api.FiskalyService.ShiftControl
             var functionName = method.Name;
             try
             {
-                // Calls through this overload are serialised on this instance's own lock object.
-                lock (lockShiftControlDBContext1)
+                // Calls through this overload are serialised on the same static lock object as the
+                // generic overload.
+                lock (lockShiftControlDBContext)
                 {
                     PluginHelpers.Debug(Log, "Action." + functionName + "  :: started.", debugMode);
                     action();
