@@ -31,7 +31,7 @@ namespace Brarovo.Front.Api.FiskalyService
                 var maxLength = stringProp.AttributeProvider.GetAttributes(inherit: true)
                     .OfType<System.ComponentModel.DataAnnotations.MaxLengthAttribute>()
                     .FirstOrDefault();
-                var finalSize = (maxLength != null) ? maxLength.Length : DefaultMaxLength;
+                var finalSize = (maxLength != null) ? (maxLength.Length < 0 ? int.MaxValue : maxLength.Length) : DefaultMaxLength;
                 stringProp.ValueProvider = new StringTruncatingValueProvider(stringProp.ValueProvider, finalSize);
             }
             return props;
