@@ -6,6 +6,7 @@ using System.Runtime.Serialization;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Linq;
 
 namespace Brarovo.Front.Api.FiskalyService
 {
@@ -688,6 +689,22 @@ namespace Brarovo.Front.Api.FiskalyService
             /// </summary>
             [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
             public IDictionary<string, string> MetadataDictionary { get; set; } = new Dictionary<string, string>();
+
+            /// <summary>
+            /// Receives the keys of a flat metadata object while reading.
+            /// </summary>
+            [JsonExtensionData]
+            private IDictionary<string, JToken> _flatMetadata = new Dictionary<string, JToken>();
+
+            [OnDeserialized]
+            private void OnDeserialized(StreamingContext context)
+            {
+                foreach (var item in _flatMetadata)
+                {
+                    MetadataDictionary[item.Key] = item.Value.Type == JTokenType.Null ? null : item.Value.ToString();
+                }
+                _flatMetadata.Clear();
+            }
         }
 
         /// <summary>
