@@ -44,7 +44,7 @@ namespace Brarovo.Front.Api.FiskalyService
         {
             {Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelDate, checkDate},
             {Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelYear, checkYear},
-            {Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelHour, checkHMS},
+            {Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelHour, checkHour},
             {Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelMinute, checkHMS},
             {Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelSecond, checkHMS }
         };
@@ -159,12 +159,19 @@ namespace Brarovo.Front.Api.FiskalyService
                     string rDate = string.Format("{0}-{1:00}-{2} {3}:{4}:{5}", tbDate.Text, (int)cbMonth.SelectedValue, tbYear.Text, tbHour.Text, tbMinute.Text, seconds);
 
                     DateTime dateTime;
-                    // A string that does not parse exactly yields an empty Result, while the
-                    // dialog still closes with true.
+                    // A day past the shown month's length is normalized and the dialog stays open.
+                    // Any other string that does not parse exactly yields an empty Result, while
+                    // the dialog still closes with true.
                     if (DateTime.TryParseExact(rDate, @"dd-MM-yyyy HH:mm:ss",
                       System.Globalization.CultureInfo.InvariantCulture,
                       DateTimeStyles.None, out dateTime))
                         Result = rDate;
+                    else if (int.TryParse(tbDate.Text, out int day) && int.TryParse(tbYear.Text, out int year)
+                        && checkDate(day, (int)cbMonth.SelectedValue, year) != tbDate.Text)
+                    {
+                        tbDate.Text = checkDate(day, (int)cbMonth.SelectedValue, year);
+                        break;
+                    }
                     else
                         Result = string.Empty;
 
@@ -206,11 +213,17 @@ namespace Brarovo.Front.Api.FiskalyService
         }
 
         /// <summary>
-        /// Values outside 1 to 60 become 00, so 7 gives "07" and 75 gives "00".
+        /// Values outside 0 to 59 become 00, so 7 gives "07" and 75 gives "00".
         /// </summary>
         private static string checkHMS(int arg, int arg1, int arg2)
         {
-            if (arg > 60 || arg < 1) arg = 00;
+            if (arg > 59 || arg < 0) arg = 00;
+            return string.Format("{0:00}", arg);
+        }
+
+        private static string checkHour(int arg, int arg1, int arg2)
+        {
+            if (arg > 23 || arg < 0) arg = 00;
             return string.Format("{0:00}", arg);
         }
 
