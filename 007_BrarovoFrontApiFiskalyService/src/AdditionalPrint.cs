@@ -45,11 +45,18 @@ namespace Brarovo.Front.Api.FiskalyService
                 new XElement("np"));
 
             // The form goes after the last "np" element in the document; if the document has none,
-            // LastOrDefault returns null and the call throws a NullReferenceException.
-            xElement
+            // the form is appended at the end of the document.
+            var lastNp = xElement
             .Descendants("np")
-            .LastOrDefault()
-            .AddAfterSelf(newNode);
+            .LastOrDefault();
+            if (lastNp != null)
+            {
+                lastNp.AddAfterSelf(newNode);
+            }
+            else
+            {
+                xElement.Add(newNode);
+            }
             return xElement;
         }
     }
