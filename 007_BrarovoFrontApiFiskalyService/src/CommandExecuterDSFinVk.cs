@@ -127,7 +127,8 @@ namespace Brarovo.Front.Api.FiskalyService
 			}
 			catch (Exception e)
             {
-
+				PluginContext.Log.Error($"SendExportsRequest {exportsId} failed: {e.Message}");
+				throw;
             }
 		}
 
@@ -205,8 +206,8 @@ namespace Brarovo.Front.Api.FiskalyService
 		}
 		/// <summary>
 		/// Throws DeviceException when the reply carries a status code outside 200–299; a status of
-		/// 0 counts as no status. That exception is caught by the catch below, which only logs, so
-		/// deserialization into T still happens.
+		/// 0 counts as no status. Other failures to read the status are only logged, and the body
+		/// is then deserialized into T.
 		/// </summary>
 		T GetResponse<T>(string message)
 			where T : class
@@ -224,6 +225,10 @@ namespace Brarovo.Front.Api.FiskalyService
 						throw new DeviceException(errRes.StatusCode, errRes.Message);
 					}
 				}
+			}
+			catch (DeviceException)
+			{
+				throw;
 			}
 			catch
 			{
