@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Brarovo.Front.Api.FiskalyService.ShiftControl;
 using static Brarovo.Front.Api.FiskalyService.Transaction;
 
@@ -77,7 +78,8 @@ namespace Brarovo.Front.Api.FiskalyService.Fiskaly
         {
             // Percentage uses banker's rounding. With two digits, 7.125 becomes 7.12 and 7.135
             // becomes 7.14.
-            return new CommandPair($"vat_definitions/{vatDefinitionExportId}", $"{{\"percentage\":{decimal.Round(percentage, FiskalyService.DigitsAfterComma, MidpointRounding.ToEven)}{(!string.IsNullOrEmpty(description) ? description.Truncate(55) : "")}}}");
+            string descriptionJson = !string.IsNullOrEmpty(description) ? ",\"description\":\"" + description.Truncate(55) + "\"" : "";
+            return new CommandPair($"vat_definitions/{vatDefinitionExportId}", $"{{\"percentage\":{decimal.Round(percentage, FiskalyService.DigitsAfterComma, MidpointRounding.ToEven).ToString(CultureInfo.InvariantCulture)}{descriptionJson}}}");
         }
 
         /// <summary>
