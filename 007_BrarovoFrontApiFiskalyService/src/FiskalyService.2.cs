@@ -262,7 +262,7 @@ namespace Brarovo.Front.Api.FiskalyService
                                     // transaction whose first line is Geldtransit adds nothing to
                                     // the print list under its own name. Its cash still reaches
                                     // the combined cash line through PayToPrint2.
-                                    if (transaction?.Data?.Lines[0]?.BusinessCase.Type != EnumBusinessCasesType.Geldtransit)
+                                    if (transaction?.Data?.Lines.FirstOrDefault()?.BusinessCase.Type != EnumBusinessCasesType.Geldtransit)
                                     {
                                         dCashPointClosingsRequest.CashStatement.Payment.PaymentTypesToPrint.Add(new DPaymentType
                                         {
@@ -293,7 +293,7 @@ namespace Brarovo.Front.Api.FiskalyService
                                 }
                                 else
                                 {
-                                    if (transaction?.Data?.Lines[0]?.BusinessCase.Type != EnumBusinessCasesType.Geldtransit)
+                                    if (transaction?.Data?.Lines.FirstOrDefault()?.BusinessCase.Type != EnumBusinessCasesType.Geldtransit)
                                     {
                                         paymentTypeToPrint.Amount += payment.Amount;
                                         paymentTypeToPrint.ForeignAmount += payment.ForeignAmount;
