@@ -170,9 +170,9 @@ namespace Brarovo.Front.Api.FiskalyService
 					tableAppender.Add(new XElement("ct", new XAttribute("colspan", 4), new XAttribute("formatter", "wrap"), new XElement("left", "Rabatt")));
 
 					// E.g. price 5.00, amount 2, sum 9.00 gives -1.00 and, at 19 %, a VAT of
-					// -0.19.
+					// -0.16.
 					decimal sum = (saleItem.Sum ?? 0) - ((saleItem.Price ?? 0) * (saleItem.Amount ?? 0));
-					decimal vatSum = sum * (VatPercent / new decimal(100));
+					decimal vatSum = sum - sum / (decimal.One + VatPercent / new decimal(100));
 					tableAppender.Add(new XElement("ct", string.Empty));
 					tableAppender.Add(new XElement("ct", string.Empty));
 					// Only positive values get a "+"; negative ones already carry their minus.
