@@ -357,6 +357,9 @@ namespace Brarovo.Front.Api.FiskalyService
             catch (Exception e)
             {
                 PluginContext.Log.Error($"Start thrown an Exception: {e}");
+                // Handlers, buttons and uploaders made before the failure are released; the next
+                // Start creates them again.
+                Stop();
                 throw;
             }
         }
@@ -365,10 +368,10 @@ namespace Brarovo.Front.Api.FiskalyService
         {
             PluginContext.Log.InfoFormat("Device: '{0} ({1})' Stop()", DeviceName, deviceId);
             Unsubscribe();
-            uploader.Dispose();
+            uploader?.Dispose();
             uploader = null;
 
-            uploaderDSFinVk.Dispose();
+            uploaderDSFinVk?.Dispose();
             uploaderDSFinVk = null;
 
             serviceInited = false;
