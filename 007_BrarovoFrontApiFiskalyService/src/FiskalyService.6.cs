@@ -539,6 +539,9 @@ namespace Brarovo.Front.Api.FiskalyService
 
 						switch (item.Type.Kind)
 						{
+							case PaymentTypeKind.Cash:
+								paymentTypeNumber = EnumPaymentTypes.Bar;
+								break;
 							case PaymentTypeKind.Card:
 								paymentTypeNumber = EnumPaymentTypes.Kreditkarte;
 								break;
