@@ -239,6 +239,9 @@ namespace Brarovo.Front.Api.FiskalyService
                         kind = donation.Type.Kind;
                         switch (kind)
                         {
+                            case PaymentTypeKind.Cash:
+                                type1 = EnumPaymentTypes.Bar;
+                                break;
                             case PaymentTypeKind.Card:
                                 type1 = EnumPaymentTypes.Kreditkarte;
                                 break;
