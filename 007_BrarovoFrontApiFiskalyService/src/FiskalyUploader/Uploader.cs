@@ -204,9 +204,9 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
                     }
                     catch (Exception ex)
                     {
-                        // A connection error returns and keeps the transaction queued. Any other
-                        // exception falls through to the removal below, so the transaction leaves
-                        // the queue either way.
+                        // A connection error or an exception that is not a DeviceException returns
+                        // and keeps the transaction queued. Other DeviceExceptions fall through to
+                        // the removal below.
                         if (ex is DeviceException deviceException)
                         {
                             // error was related to connection issue or unknown error on server's side
@@ -224,12 +224,17 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
                                 PluginContext.Log.Error(
                                     $"Uploader.StartSendingQueue() failed with unknown error, marking transaction {transaction.TransactionId} as failed");
                                 // Only DeviceExceptions are marked failed. Other exceptions are
-                                // just logged.
+                                // logged and stay queued.
                                 dataModel.MarkFailed(transaction);                               
                             }
                         }
 
                         PluginContext.Log.Warn($"Uploader.StartSendingQueue() failed with exception: {ex}");
+                        if (!(ex is DeviceException))
+                        {
+                            status = UploaderStatus.OrdersQueued;
+                            return;
+                        }
                     }
 
                     PluginContext.Log.Info($"Uploader.StartSendingQueue() sending transaction {transaction.TransactionId} finished successfully");
@@ -307,7 +312,12 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
             {
                 PluginContext.Log.Error($"Uploader.{nameof(UpdateTransaction)}() transaction {transactionId} added to queue, connected: {connected}, status: {status} threw an exception (suppressed): {ex}");
                 // On any failure the transaction is left to the timer loop, and result stays null.
-                dataModel.AddToQueue(transactionId, data);
+                // Later updates queue behind it.
+                lock (senderLock)
+                {
+                    dataModel.AddToQueue(transactionId, data);
+                    status = UploaderStatus.OrdersQueued;
+                }
                 PluginContext.Log.Info($"Uploader.{nameof(UpdateTransaction)}() transaction {transactionId} added to queue, connected: {connected}, status: {status}");
             }
             // Null means the transaction was queued, not signed. UpdateTransactionSync passes that
@@ -344,9 +354,10 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
                 if (e.InternalErrorCode == InternalError.INTERMEDIATE_TRANSACTION_PROVIDED)
                 {
                     // The server rejected the revision. Fetch the latest one and retry with it;
-                    // offline or on failure that is 1.
+                    // offline or on failure that is 1. The same revision again is not retried.
                     var lastTransactionRevision = GetLastTransactionRevision(transactionId);
-                    return SendTransactionHandlingErrors(transactionId, lastTransactionRevision, data);
+                    if (lastTransactionRevision != lastRevision)
+                        return SendTransactionHandlingErrors(transactionId, lastTransactionRevision, data);
                 }
 
 
