@@ -113,15 +113,15 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
         /// </summary>
         public void StartSendingQueue()
         {
-            // The snapshot of unfinished closings is taken before finished entries are pruned and
-            // before the lock.
-            var transactionQueue = PluginHelpers.DBQueue.GetUnfinishedInQueueCPC();
-            PluginHelpers.DBQueue.RemoveFinishedInQueue();
-            if (!transactionQueue.Any())
-                return;
-
             lock (senderLock)
             {
+                // The snapshot of unfinished closings is taken under the lock, so a tick that
+                // waited here does not poll closings the previous pass has already finished.
+                var transactionQueue = PluginHelpers.DBQueue.GetUnfinishedInQueueCPC();
+                PluginHelpers.DBQueue.RemoveFinishedInQueue();
+                if (!transactionQueue.Any())
+                    return;
+
                 try
                 {
                     // One health check per tick covers all closings in the snapshot.
@@ -133,6 +133,7 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
                         connected = false;
                         return;
                     }
+                    connected = true;
                 }
                 catch (Exception ex)
                 {
