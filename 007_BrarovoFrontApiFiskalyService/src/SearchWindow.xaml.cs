@@ -375,12 +375,16 @@ namespace Brarovo.Front.Api.FiskalyService
                             .Where(searchCriteria.ToString(), searchArgs.ToArray());
 
                     // Any, Count and the collection copy each run the query against the archive.
-                    // With no match the grid is left as it was, so earlier results stay visible.
+                    // With no match the grid is emptied.
                     if (archive.Any())
                     {
                         PluginHelpers.Debug(PluginContext.Log,
                             $"Found data by search criteria {archive.Count()}");
                         dgListOfOperation.ItemsSource = new ObservableCollection<Cheques>(archive);
+                    }
+                    else
+                    {
+                        dgListOfOperation.ItemsSource = new ObservableCollection<Cheques>();
                     }
                 }
             }
