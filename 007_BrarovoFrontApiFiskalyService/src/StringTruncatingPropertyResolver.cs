@@ -33,7 +33,7 @@ namespace Brarovo.Front.Api.FiskalyService
             foreach (JsonProperty property in properties.Where(p => p.PropertyType == typeof(string)))
             {
                 var maxLengthAttribute = property.AttributeProvider.GetAttributes(inherit: true).OfType<System.ComponentModel.DataAnnotations.MaxLengthAttribute>().FirstOrDefault();
-                int maxLength = maxLengthAttribute != null ? maxLengthAttribute.Length : DefaultMaxLength;
+                int maxLength = maxLengthAttribute != null ? (maxLengthAttribute.Length < 0 ? int.MaxValue : maxLengthAttribute.Length) : DefaultMaxLength;
                 // Wraps rather than replaces the existing value provider, so normal get/set
                 // behaviour is kept and only the length check is added.
                 property.ValueProvider = new StringTruncatingValueProvider(property.ValueProvider, maxLength);
