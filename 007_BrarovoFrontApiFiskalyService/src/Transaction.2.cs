@@ -672,14 +672,14 @@ namespace Brarovo.Front.Api.FiskalyService
             }
 
             /// <summary>
-            /// The value is boxed decimal; string.Format uses the culture of the current thread.
+            /// The value is boxed decimal; string.Format uses the invariant culture.
             /// </summary>
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
-                // "{0:.#####}" has no mandatory integer digit and uses the current culture, so
-                // 0.5m is written as ".5", 0m as an empty string, and a culture with a comma
-                // separator writes "1,25" instead of "1.25".
-                writer.WriteValue(string.Format("{0:.#####}", value));
+                // "{0:0.#####}" keeps at least one integer digit and uses the invariant culture,
+                // so 0.5m is written as "0.5", 0m as "0", and the separator is always a dot,
+                // giving "1.25" on every machine.
+                writer.WriteValue(string.Format(CultureInfo.InvariantCulture, "{0:0.#####}", value));
             }
 
             public override bool CanRead
