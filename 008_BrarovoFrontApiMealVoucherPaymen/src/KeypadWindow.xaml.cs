@@ -58,6 +58,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             switch (cmdparam.CommandParameter.ToString())
             {
                 case "ESC":
+                    Result = string.Empty;
                     Close();
                     break;
                 case "X":
