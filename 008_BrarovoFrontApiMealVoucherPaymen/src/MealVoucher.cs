@@ -246,7 +246,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                     _instance.SubmitChanges();
                     PluginContext.Log.Debug("DeleteOldestShifts() Found some old shifts. Delete this one.");
                 }
-                IQueryable<Shifts> queryable = _instance.Shifts.Where((Shifts sh) => sh.Closed != null);
+                IQueryable<Shifts> queryable = _instance.Shifts.Where((Shifts sh) => sh.Closed == null);
                 if (queryable.Any())
                 {
                     queryable.ToList().ForEach(delegate (Shifts sh)
@@ -297,7 +297,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 if (orders != null)
                 {
                     Vouchers vouchers = orders.Vouchers.FirstOrDefault((Vouchers s) => s.CardVoucher.Equals(voucherNumber));
-                    if (enumAuthType.Equals(EnumAuthType.Online))
+                    if (enumAuthType.Equals(EnumAuthType.Online) && vouchers != null)
                     {
                         _instance.Vouchers.DeleteOnSubmit(vouchers);
                         _instance.SubmitChanges();
