@@ -318,6 +318,10 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
           PluginHelpers.DBVoucher.AddChangeToOrder(obj.order.Id, qrCodeObject);
           PluginContext.Log.Info(string.Format(Language.ChangeFromOrder0SuccessfulAddedTo1, qrCodeObject.OrderId, obj.order.Id));
         }
+        catch (JsonException e)
+        {
+          Extensions.Debug(PluginContext.Log, e);
+        }
         catch (Exception e)
         {
           PluginContext.Log.Error("OrderEditBarcodeScanned :: Error description started.");
