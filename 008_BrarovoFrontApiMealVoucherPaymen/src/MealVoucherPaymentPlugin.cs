@@ -78,7 +78,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                         Extensions.Debug(PluginContext.Log, "PaymentScreenUpdatedSubscribe :: TryEditCurrentPaymentScreen started.");
                         var sums = new List<ValueTuple<Guid, decimal>>(); sums.Add(new ValueTuple<Guid, decimal>(selectedGuestInfo.GuestId.Value, selectedGuestInfo.ResultSum + diff));
                         var notChosenGuests = tuple.context.PaymentSplitGuestInfos.Where(x => x.GuestId != selectedGuestInfo.GuestId && !(tuple.context.PaymentSplitGuestInfos.Any(y => y.IsProcessed == true && y.GuestId == x.GuestId.Value))).ToList();
-                        decimal part = decimal.Round(diff / notChosenGuests.Count, 2, MidpointRounding.AwayFromZero);
+                        decimal part = notChosenGuests.Count == 0 ? 0 : decimal.Round(diff / notChosenGuests.Count, 2, MidpointRounding.AwayFromZero);
                         decimal diffRound = diff - notChosenGuests.Count * part;
                         for (int i = 0; i < notChosenGuests.Count; i++) {
                             decimal sum = notChosenGuests.ToList()[i].ResultSum - part;
@@ -282,6 +282,9 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                     PluginContext.Log.Info(string.Format(Resources.Language.ChangeFromOrder0SuccessfulAddedTo1,
                                                  codeClass.OrderId, obj.order.Id));
                 }
+                catch (JsonException ex) {
+                    Extensions.Debug(PluginContext.Log, ex);
+                }
                 catch (Exception ex) {
                     PluginContext.Log.Error("OrderEditBarcodeScanned :: Error description started.");
                     Extensions.Debug(PluginContext.Log, ex);
@@ -317,6 +320,10 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 }
                 else {
                     IRemovalType removalType = operationService.GetActiveRemovalTypes().FirstOrDefault(s => s.WriteoffType == WriteoffType.None);
+                    if (removalType is null) {
+                        Extensions.Debug(PluginContext.Log, $"TryEditCurrentOrder ::  OrderId : {order.Id} no active removal type without write-off.");
+                        continue;
+                    }
                     if (removalType.WriteoffType.Equals(WriteoffType.None)) {
                         editSession.DeletePrintedOrderItems(
                             string.Empty,
