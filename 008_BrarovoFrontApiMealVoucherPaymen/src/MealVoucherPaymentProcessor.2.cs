@@ -286,8 +286,8 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                         }
 
                         // The voucher face value comes from the keypad as text. A closed or
-                        // unavailable keypad gives an empty string, and decimal.Parse then throws
-                        // outside the FormatException fallbacks below.
+                        // unavailable keypad gives an empty string, which the parsing below
+                        // turns into a zero sum.
                         enteredVoucherSum = ShowKeyPad(Language.EnterSumVoucher);
 
                         EnumVoucherState voucherState = EnumVoucherState.PaySent;
@@ -320,8 +320,8 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                                 // Parsing runs under the current culture first. On a
                                 // FormatException it retries with "." swapped for ",", then with
                                 // "," swapped for ".". For example, "7.50" under a comma culture
-                                // parses as 7,50. A third failure is not caught and leaves
-                                // CollectData with the exception.
+                                // parses as 7,50. A third failure leaves the sum at zero, which
+                                // is rejected below.
                                 try
                                 {
                                     voucherSum = decimal.Parse(enteredVoucherSum);
@@ -337,8 +337,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                                     catch (FormatException)
                                     {
                                         // possible that CurrentCulture uses point
-                                        voucherSum =
-                                            decimal.Parse(enteredVoucherSum.Replace(",", "."));
+                                        decimal.TryParse(enteredVoucherSum.Replace(",", "."), out voucherSum);
                                     }
                                 }
 
@@ -730,9 +729,13 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                         else
                         {
                             // FirstOrDefault returns null when there is no removal type without
-                            // write-off, and the next line then throws.
+                            // write-off; a printed item then stays and counts in the sum below.
                             var writeOffType = operationService.GetActiveRemovalTypes().FirstOrDefault(s=>s.WriteoffType==WriteoffType.None);
-                            if (writeOffType.WriteoffType.Equals(WriteoffType.None))
+                            if (writeOffType == null)
+                            {
+                                PluginContext.Log.Error("RecalculateAddons :: No active removal type without write-off found.");
+                            }
+                            else if (writeOffType.WriteoffType.Equals(WriteoffType.None))
                             {
                                 session.DeletePrintedOrderItems(
                                     string.Empty,
@@ -757,9 +760,9 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
 
             decimal otherPayments;
             IOrder order = operationService.GetOrderById(orderId);
-            // Unlike CollectData, the status of other payments is not filtered here, so deleted or
-            // voided items still count.
-            otherPayments = order.Payments?.Where(p => !p.Type.Id.Equals(MealVoucherPaymentPlugin.PaymentType.Id))
+            // As in CollectData, deleted or voided payments of other types are not counted.
+            otherPayments = order.Payments?.Where(p => (p.Status != PaymentStatus.Deleted) && (p.Status != PaymentStatus.Voided) &&
+                    !p.Type.Id.Equals(MealVoucherPaymentPlugin.PaymentType.Id))
                 .Sum(s => s.Sum) ?? 0;
             Extensions.Debug(PluginContext.Log, string.Format("RecalculateAddons :: Sum of other payments {0}", otherPayments));
 
