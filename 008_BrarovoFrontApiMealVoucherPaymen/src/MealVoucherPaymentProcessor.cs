@@ -338,7 +338,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             EnumPagamentoTypology result1Pagamento = EnumPagamentoTypology.VoucherHand;
 
             // A null or zero voucher value stops the payment before anything is stored.
-            if (result1.Number.GetValueOrDefault() == 0)
+            if (result1 == null || result1.Number.GetValueOrDefault() == 0)
             {
                 Extensions.Debug(PluginContext.Log, "OnPaymentAdded ::  Add voucher :: Invalid voucher sum.");
                 throw new PaymentActionFailedException(Language.QSavePaymentProcessor_CollectData_InvalidVoucherSum);
