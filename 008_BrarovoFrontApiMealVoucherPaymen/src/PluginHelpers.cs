@@ -367,6 +367,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                   ?.OfType<IOrderProductItem>()
                   ?.Where(p => p.Product.Type == ProductType.DISH);
 
+            decimal keptAddonSum = 0;
             foreach (var productItem in multiFiscalProducts)
             {
                 if (GetExistAdditionalDishToMealVoucherByGuestId(gCtx.GuestId, productItem))
@@ -378,6 +379,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                     // stops at the first matching dish whether or not it was deleted.
                     if (productItem.Status != OrderItemStatus.NotPrinted)
                     {
+                        keptAddonSum = productItem.ResultSum;
                         break;
                     }
 
@@ -422,7 +424,8 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             // Extra money the vouchers bring beyond what this guest still owes after other
             // payments. For example, the guest owes 30.00, a card already paid 10.00 and vouchers
             // total 25.00: 25.00 - (30.00 - 10.00) = 5.00.
-            var change = voucherCollectionSum - (resultSumOnOrderGuest - otherPaymentsInOrderSum);
+            // A special dish that was kept above already covers part of that extra money.
+            var change = voucherCollectionSum - (resultSumOnOrderGuest - otherPaymentsInOrderSum) - keptAddonSum;
 
             PluginContext.Log.Debug(string.Format("PluginHelpers.RecalculateAddons :: Sums : otherPaymentsInOrderSum = {0} / voucherCollectionSum = {1} / change = {2}", otherPaymentsInOrderSum, voucherCollectionSum, change));
             // Если какой-то платеж лишний - добавляем "специальное блюдо"
