@@ -76,7 +76,9 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                                 // accepted, and FirstOrDefault yields null when none is active.
                                 var removalType = operationService.GetActiveRemovalTypes().FirstOrDefault(s => s.WriteoffType == WriteoffType.None);
 
-                                if (removalType.WriteoffType.Equals(WriteoffType.None))
+                                if (removalType == null)
+                                    PluginContext.Log.Error("TryEditCurrentOrder :: No active removal type without write-off found.");
+                                else if (removalType.WriteoffType.Equals(WriteoffType.None))
                                     editSession.DeletePrintedOrderItems(String.Empty, WriteoffOptions.WithoutWriteoff(removalType), operationService.GetOrderById(order.Id), new List<IOrderRootItem> { product });
                                 else
                                     throw new NotSupportedException($"TryEditCurrentOrder :: Write-off type '{removalType.WriteoffType}' is not supported.");
@@ -110,10 +112,9 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
 
             foreach (var item in vouchersInOrder)
             {
-                // A voucher without a card number stops the whole loop, leaving later vouchers
-                // unrefunded.
+                // A voucher without a card number is skipped; later vouchers are still refunded.
                 if (string.IsNullOrEmpty(item.CardVoucher))
-                    return;
+                    continue;
 
                 var stateChange = EnumVoucherState.RefundSent;
                 // The cashier name falls back to an empty string when the order has no cashier.
