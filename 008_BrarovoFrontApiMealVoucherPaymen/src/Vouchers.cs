@@ -313,6 +313,10 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
 			{
 				if ((this._Id_Orders != value))
 				{
+					if (this._Orders.HasLoadedOrAssignedValue)
+					{
+						throw new System.Data.Linq.ForeignKeyReferenceAlreadyHasValueException();
+					}
                     this.SendPropertyChanging();
 					this._Id_Orders = value;
                     this.SendPropertyChanged("Id_Orders");
@@ -331,6 +335,10 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
 			{
 				if ((this._Id_Guests != value))
 				{
+					if (this._Guests.HasLoadedOrAssignedValue)
+					{
+						throw new System.Data.Linq.ForeignKeyReferenceAlreadyHasValueException();
+					}
                     this.SendPropertyChanging();
 					this._Id_Guests = value;
                     this.SendPropertyChanged("Id_Guests");
