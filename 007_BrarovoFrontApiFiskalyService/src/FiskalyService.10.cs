@@ -173,7 +173,7 @@ namespace Brarovo.Front.Api.FiskalyService
 	    foreach (var t in dCashPointClosing.Transactions)
 	    {
 		if ((t.Head.Type == EnumTransactionHeadsType.AVBelegstorno || t.Head.Type == EnumTransactionHeadsType.AVBelegabbruch) &&
-		    t.Data.Lines[0].BusinessCase.Type != EnumBusinessCasesType.Geldtransit)
+		    t.Data.Lines.FirstOrDefault()?.BusinessCase.Type != EnumBusinessCasesType.Geldtransit)
 		    storno += t.Data.FullAmountInclVat;
 	    }
             yield return new XElement("pair", new XAttribute("left", PluginHelpers.PaymentBIKName),
