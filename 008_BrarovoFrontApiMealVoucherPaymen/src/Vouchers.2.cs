@@ -330,6 +330,10 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             {
                 if ((this._Id_Orders != value))
                 {
+                    if (this._Orders.HasLoadedOrAssignedValue)
+                    {
+                        throw new System.Data.Linq.ForeignKeyReferenceAlreadyHasValueException();
+                    }
                     this.SendPropertyChanging();
                     this._Id_Orders = value;
                     this.SendPropertyChanged("Id_Orders");
