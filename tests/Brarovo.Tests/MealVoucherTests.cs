@@ -111,6 +111,11 @@ namespace Brarovo.Tests
             Pay(shortOrder, "3\n", ("SDX", 2, 8m));
             Assert.Equal(0m, SurchargeOf(shortOrder));
             Assert.Equal(16m, shortOrder.Payments.Single().Sum);
+
+            var voided = NewOrder(20m);
+            voided.Payments.Add(new PaymentItem { Type = cashType, Sum = 5m, Status = PaymentStatus.Voided });
+            Pay(voided, "3\n", ("SDX", 2, 11m));
+            Assert.Equal(2m, SurchargeOf(voided));
         }
 
         [Fact]
@@ -191,6 +196,16 @@ namespace Brarovo.Tests
         }
 
         [Fact]
+        public void AProductBarcodeIsLeftToTheHostWithoutAnErrorPopup()
+        {
+            var order = NewOrder(20m);
+            host.OrderEditBarcodeScanned.OnNext(("8001234567890", host.GetOrderById(order.Id), host, host.ViewManager));
+
+            Assert.Equal(20m, order.ResultSum);
+            Assert.DoesNotContain("[Error popup]", output.ToString());
+        }
+
+        [Fact]
         public void AnExpiredOrZeroQrCodeIsRefused()
         {
             var order = NewOrder(20m);
@@ -216,6 +231,23 @@ namespace Brarovo.Tests
 
             Assert.Equal(0m, SurchargeOf(order));
             Assert.Empty(PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id));
+
+            host.RemovalTypes.Clear();
+            var printed = NewOrder(13m);
+            printed.Items.Add(new OrderProductItem { Product = surcharge, Price = 1m, Status = OrderItemStatus.Printed });
+            PluginHelpers.DBVoucher.AddVoucherInOrder(printed.Id, printed.Number, 1, "Ticket Restaurant", "TCK", 7m, DateTime.Now, EnumVoucherState.PaySent, EnumPagamentoTypology.VoucherHand, "");
+            MealVoucherPaymentPluginDriver.AddPaperVouchers(printed, cashier, "TCK", 2, 7m);
+            host.CurrentOrderId = printed.Id;
+
+            host.ScreenChanged.OnNext(new OrderEditScreen());
+
+            Assert.Equal(1m, SurchargeOf(printed));
+            Assert.Equal("", PluginHelpers.DBVoucher.GetVouchersByOrderId(printed.Id).Single().CardVoucher);
+
+            var paidAgain = NewOrder(13m);
+            paidAgain.Items.Add(new OrderProductItem { Product = surcharge, Price = 1m, Status = OrderItemStatus.Printed });
+            Pay(paidAgain, "3\n", ("TCK", 2, 8m));
+            Assert.Equal(3m, SurchargeOf(paidAgain));
         }
 
         [Fact]
