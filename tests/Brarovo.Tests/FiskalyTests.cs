@@ -125,8 +125,8 @@ namespace Brarovo.Tests
         /// The plug-in's start: it loads its settings, sets up SQL CE and builds its cash register factory, whose
         /// registration the licence refuses. Behind the licence the cash register starts only with one point of sale,
         /// sets up its TSS (created and initialized, so its first session is signed) and client, and registers the
-        /// DSFinV-K cash register once; a start while running sets up nothing twice. Status and driver parameters follow
-        /// the open shift and the host's settings.
+        /// DSFinV-K cash register once; a start while running sets up nothing twice, and a device that did not start takes
+        /// new settings. Status and driver parameters follow the open shift and the host's settings.
         /// </summary>
         [Fact]
         public void PluginStartIsRefusedByTheLicenceAndTheCashRegisterStartSetsUpTssClientAndCashRegister()
@@ -143,8 +143,10 @@ namespace Brarovo.Tests
             Assert.Equal(11, defaults.Settings.Count);
             Assert.Equal("Master", defaults.Settings.OfType<DeviceCustomEnumSetting>().Single().Values.Single(v => v.IsDefault).Label);
 
-            new FiskalyFactory().Create(Guid.NewGuid(), (CashRegisterSettings)defaults).Start();
+            var idle = new FiskalyFactory().Create(Guid.NewGuid(), (CashRegisterSettings)defaults);
+            idle.Start();
             Assert.True(host.ShutdownRequested);
+            idle.Setup(new CashRegisterSettings { Code = defaults.Code, Settings = defaults.Settings.Select(s => s.Name == "PrivateKey" ? new DeviceStringSetting { Name = s.Name, Value = "other-key" } : s).ToList() });
 
             Start();
             Assert.Equal("INITIALIZED", Server.TssState(tssId));
@@ -266,7 +268,7 @@ namespace Brarovo.Tests
 
         /// <summary>
         /// The receipt's VAT amounts are the sales summed per rate, its payments the card sums and the cash less the
-        /// change; a rate the TSE has no category for refuses the cheque.
+        /// change; a discount's VAT is taken out of it; a rate the TSE has no category for refuses the cheque.
         /// </summary>
         [Fact]
         public void ReceiptCarriesVatAndPaymentTotals()
@@ -279,6 +281,12 @@ namespace Brarovo.Tests
             Assert.Equal(5.60m, Amount(receipt, "amounts_per_vat_rate", "vat_rate", "REDUCED_1"));
             Assert.Equal(10m, Amount(receipt, "amounts_per_payment_type", "payment_type", "NON_CASH"));
             Assert.Equal(29.50m, Amount(receipt, "amounts_per_payment_type", "payment_type", "CASH"));
+
+            var discounted = NewOrder(("Menu", 5m, 2, 19));
+            discounted.Items[0].DiscountSum = 1m;
+            Sell(discounted, 9m);
+            var discount = host.Printed.Last().Descendants("ct").SkipWhile(c => c.Value != "Rabatt").Skip(3).Take(2).Select(c => c.Value);
+            Assert.Equal(new[] { "-1.00", "-0.16 A" }, discount);
 
             var odd = NewOrder(("Buch", 10m, 1, 16));
             Assert.Equal(Brarovo.Front.Api.FiskalyService.Resources.Language.ErrorUnknownVat, Assert.ThrowsAny<Exception>(() => Sell(odd, 10m)).Message);
@@ -432,7 +440,7 @@ namespace Brarovo.Tests
         /// <summary>
         /// The Z report sends the closing built from the shift's stored transactions (sales per business case and VAT
         /// id, tips as TrinkgeldAN, cash transit as Geldtransit; the full and the cash amount), polls it to COMPLETED
-        /// and then exports from DSFinV-K and the TSE; the shift is closed.
+        /// and then exports from DSFinV-K and the TSE (also after a tick the server missed); the shift is closed.
         /// </summary>
         [Fact]
         public void ZReportSendsTheClosingBuiltFromTheShiftPollsItToCompletedAndExports()
@@ -464,6 +472,15 @@ namespace Brarovo.Tests
             Assert.NotNull(PluginHelpers.DBContent.Shifts.Single(s => s.ClosingId == closingId).Closed);
 
             var dsfinvk = typeof(FiskalyService).GetField("uploaderDSFinVk", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(register);
+            Server.Dispose();
+            try
+            {
+                ((UploaderDSFinVK)dsfinvk).StartSendingQueue();
+            }
+            finally
+            {
+                Restart();
+            }
             for (var tick = 0; tick < 2; tick++)
                 ((UploaderDSFinVK)dsfinvk).StartSendingQueue();
             Assert.Equal("COMPLETED", PluginHelpers.DBQueue.CashPointClosingsQueue.Single(q => q.ClosingId == closingId).State);
