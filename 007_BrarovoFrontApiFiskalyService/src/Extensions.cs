@@ -331,13 +331,12 @@ namespace Brarovo.Front.Api.FiskalyService
                     {
                         new DAmountsPerVatId
                         {
-                            // The export id is the rate key plus one. Net and VAT are taken as a
-                            // percentage of the gross sum, not extracted from it: a sum of 119 at
-                            // 19 gives a VAT of 22.61 and a net of 96.39.
+                            // The export id is the rate key plus one. Net and VAT are extracted from
+                            // the gross sum: a sum of 119 at 19 gives a VAT of 19 and a net of 100.
                             VatDefinitionExportId = (int)tax + 1,
-                            ExclVat= sign * (chequeTask.Sales[0].Sum.GetValueOrDefault() - chequeTask.Sales[0].Sum.GetValueOrDefault() * chequeTask.Sales[0].Vat.GetValueOrDefault() / 100),
+                            ExclVat= sign * (chequeTask.Sales[0].Sum.GetValueOrDefault() - chequeTask.Sales[0].Sum.GetValueOrDefault() * chequeTask.Sales[0].Vat.GetValueOrDefault() / (100 + chequeTask.Sales[0].Vat.GetValueOrDefault())),
                             InclVat = sign * chequeTask.Sales[0].Sum.GetValueOrDefault(),
-                            Vat = sign * (chequeTask.Sales[0].Sum.GetValueOrDefault() * chequeTask.Sales[0].Vat.GetValueOrDefault() / 100),
+                            Vat = sign * (chequeTask.Sales[0].Sum.GetValueOrDefault() * chequeTask.Sales[0].Vat.GetValueOrDefault() / (100 + chequeTask.Sales[0].Vat.GetValueOrDefault())),
                         }
                     }
                 },
