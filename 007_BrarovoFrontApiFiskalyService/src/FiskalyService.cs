@@ -138,7 +138,7 @@ namespace Brarovo.Front.Api.FiskalyService {
                 // through to the sale or refund path below.
                 if (chequeTask.PrepaymentIds.GetPrepaymentId().HasValue 
                     && !(order is IDeliveryOrder) 
-                    && order.ResultSum != chequeTask.ResultSum)
+                    && order?.ResultSum != chequeTask.ResultSum)
                 {
                     if (chequeTask.IsRefund)
                     {
