@@ -263,7 +263,7 @@ namespace Brarovo.Front.Api.FiskalyService
                     PluginContext.Log.Info("ChequeSaleToLineItem AddItem Calculate Real Price");
                     // Rebuild the unit price from the stored Sum. In the example, 10.00 / 3 =
                     // 3.33, and 3.33 × 3 is still 9.99, so the check below fails again.
-                    var calculatedPrice = Math.Round((sale.Sum ?? 0) / (sale.Amount ?? 0), 2, MidpointRounding.AwayFromZero);
+                    var calculatedPrice = (sale.Amount ?? 0) != 0 ? Math.Round((sale.Sum ?? 0) / (sale.Amount ?? 0), 2, MidpointRounding.AwayFromZero) : 0;
                     var calculatedSum = Math.Round(calculatedPrice * realQuantity, 2, MidpointRounding.AwayFromZero);
                     if (calculatedSum != sale.Sum) {
                         // Last resort: put the whole Sum on a single unit, so the line total
