@@ -426,22 +426,28 @@ namespace Brarovo.Front.Api.FiskalyService.ShiftControl
                     Security = new TransactionSecurity { TssTxId = transactionId, }
                 };
 
-                // If adding or submitting the row fails, the error is dropped here and never
-                // reaches ExecuteDatabaseOperation, so the caller sees no error.
+                var newRow = new Transactions
+                {
+                    OrderId = OrderDataId.ToString(),   //Id Заказа
+                    TransactionId = transactionId.ToString(),
+                    OrderNumber = transRow.Id + 1,
+                    Text = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(transData))
+                };
+
+                // If adding or submitting the row fails, the pending insert is withdrawn from the
+                // shared context and the error reaches ExecuteDatabaseOperation.
                 try
                 {
-                    shiftRow.Transactions.Add(new Transactions
-                    {
-                        OrderId = OrderDataId.ToString(),   //Id Заказа
-                        TransactionId = transactionId.ToString(),
-                        OrderNumber = transRow.Id + 1,
-                        Text = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(transData))
-                    });
+                    shiftRow.Transactions.Add(newRow);
 
                     _instance.SubmitChanges();
                 }
                 catch
                 {
+                    shiftRow.Transactions.Remove(newRow);
+                    if (_instance.GetChangeSet().Inserts.Contains(newRow))
+                        _instance.Transactions.DeleteOnSubmit(newRow);
+                    throw;
                 }
             });
         }
