@@ -35,7 +35,7 @@ public partial class DateTimeSelector : Window, INotifyPropertyChanged
     {
         { global::Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelDate, checkDate },
         { global::Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelYear, checkYear },
-        { global::Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelHour, checkHMS },
+        { global::Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelHour, checkHour },
         { global::Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelMinute, checkHMS },
         { global::Brarovo.Front.Api.FiskalyService.Resources.Language.Window_LabelSecond, checkHMS },
     };
@@ -117,12 +117,18 @@ public partial class DateTimeSelector : Window, INotifyPropertyChanged
                 }
 
                 // For example "05-03-2024 14:30:59". The day was checked against the month when it
-                // was typed; a later month change is caught only here, so 31 with April yields an
-                // empty Result.
+                // was typed; a later month change is caught only here: 31 with April is set to the
+                // checked day and the dialog stays open.
                 var timeToShow = $"{tbDate.Text}-{(int)cbMonth.SelectedValue:00}-{tbYear.Text} {tbHour.Text}:{tbMinute.Text}:{seconds}";
                 if(DateTime.TryParseExact(timeToShow, "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime opTime))
                 {
                     Result = timeToShow;
+                }
+                else if (int.TryParse(tbDate.Text, out int day) && int.TryParse(tbYear.Text, out int year)
+                    && checkDate(day, (int)cbMonth.SelectedValue, year) != tbDate.Text)
+                {
+                    tbDate.Text = checkDate(day, (int)cbMonth.SelectedValue, year);
+                    break;
                 }
                 else
                 {
@@ -208,11 +214,20 @@ public partial class DateTimeSelector : Window, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Values 1 to 60 come back as two digits; 0, negatives and anything above 60 become "00".
+    /// Values 0 to 59 come back as two digits; negatives and anything above 59 become "00".
     /// </summary>
     private static string checkHMS(int arg, int arg1, int arg2)
     {
-        if(arg > 60 || arg < 1)
+        if(arg > 59 || arg < 0)
+        {
+            return "00";
+        }
+        return $"{arg:00}";
+    }
+
+    private static string checkHour(int arg, int arg1, int arg2)
+    {
+        if(arg > 23 || arg < 0)
         {
             return "00";
         }
