@@ -161,6 +161,23 @@ namespace Brarovo.Tests
             Assert.Same(cashRegister, Server.CashRegister(clientId));
             register.Start();
             Assert.Equal(2, output.ToString().Split(new[] { "StartService DebugMode" }, StringSplitOptions.None).Length - 1);
+            register.Stop();
+            var settings = Brarovo.Front.Api.FiskalyService.Properties.Settings.Default;
+            var dsfinvkUrl = settings.DsfinvkApiBaseUrl;
+            settings["DsfinvkApiBaseUrl"] = "http://127.0.0.1:1/api/v1";
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => register.Start());
+            }
+            finally
+            {
+                settings["DsfinvkApiBaseUrl"] = dsfinvkUrl;
+            }
+            Assert.False(host.OrderChanged.HasObservers);
+            Assert.DoesNotContain("Fiskaly", host.PluginsMenuButtons.Keys);
+            register.Start();
+            Assert.True(host.OrderChanged.HasObservers);
+            Assert.Contains("Fiskaly", host.PluginsMenuButtons.Keys);
 
             register.DoOpenSession(cashier, Views());
             var status = register.GetCashRegisterStatus(new[] { CashRegisterStatusField.SessionStatus, CashRegisterStatusField.RestaurantMode });
@@ -334,8 +351,9 @@ namespace Brarovo.Tests
         }
 
         /// <summary>
-        /// A prepayment is signed into its order's receipt and kept; when it turns up among another order's payments it
-        /// moves there, and that order's sale takes it into its final receipt and finishes it.
+        /// A prepayment is signed into its order's receipt and kept, its VAT taken out of its gross sum; when it turns up
+        /// among another order's payments it moves there, and that order's sale takes it into its final receipt and
+        /// finishes it. A prepayment refunded after the host dropped its order is dropped too.
         /// </summary>
         [Fact]
         public void PrepaymentIsKeptMovesToTheOrderThatTakesItAndEndsInItsSale()
@@ -353,6 +371,9 @@ namespace Brarovo.Tests
             register.DoCheque(prepayment, Views());
             Assert.True(storage.HavePrepayment(prepaymentId) && !storage.HaveActivePrepayment(prepaymentId));
             Assert.Equal(20m, Amount(Tx(first.Id)["schema"]["standard_v1"]["receipt"], "amounts_per_payment_type", "payment_type", "CASH"));
+            var vat = Newtonsoft.Json.JsonConvert.DeserializeObject<TransactionDataLine>(System.Text.Encoding.UTF8.GetString(
+                PluginHelpers.DBContent.Prepayments.Single(p => p.PrepaymentId == prepaymentId.ToString()).Text.ToArray())).BusinessCase.AmountsPerVatIds.Single();
+            Assert.Equal((20m, 16.81m, 3.19m), (vat.InclVat, Math.Round(vat.ExclVat, 2), Math.Round(vat.Vat, 2)));
 
             var second = NewOrder(("Menu", 25m, 2, 19));
             Lock(second);
@@ -370,6 +391,30 @@ namespace Brarovo.Tests
             Assert.Equal(50m, Amount(receipt["schema"]["standard_v1"]["receipt"], "amounts_per_payment_type", "payment_type", "CASH"));
             Assert.Equal(50m, Amount(receipt["schema"]["standard_v1"]["receipt"], "amounts_per_vat_rate", "vat_rate", "NORMAL"));
             Assert.False(storage.HaveActivePrepayments(second.Id));
+
+            var third = NewOrder(("Menu", 25m, 2, 19));
+            prepayment.OrderId = third.Id;
+            prepayment.PrepaymentIds = new System.Collections.Generic.List<Guid> { Guid.NewGuid() };
+            register.DoCheque(prepayment, Views());
+            host.Orders.Remove(third);
+            prepayment.IsRefund = true;
+            register.DoCheque(prepayment, Views());
+            Assert.False(storage.HavePrepayment(prepayment.PrepaymentIds[0]));
+        }
+
+        /// <summary>The order's state prices each half of a compound item by its own sum.</summary>
+        [Fact]
+        public void OrderStatePricesEachHalfOfACompoundItemByItsOwnSum()
+        {
+            var order = new Order { Id = Guid.NewGuid() };
+            order.CompoundItems.Add(new OrderCompoundItem
+            {
+                Id = Guid.NewGuid(), Amount = 2,
+                PrimaryComponent = new OrderCompoundItemComponent { Id = Guid.NewGuid(), Product = new Product { Name = "Pizza Salami" }, ResultSum = 6m },
+                SecondaryComponent = new OrderCompoundItemComponent { Id = Guid.NewGuid(), Product = new Product { Name = "Pizza Tonno" }, ResultSum = 4m },
+            });
+            var items = new Brarovo.Front.Api.FiskalyService.OrderDiffParser.FiskalyOrderParser().Convert(order).Items;
+            Assert.Equal(new[] { ("Pizza Salami", 1m, 6m), ("Pizza Tonno", 1m, 4m) }, items.Select(i => (i.Name, i.Quantity, i.Price)));
         }
 
         /// <summary>
