@@ -140,7 +140,7 @@ public partial class DateTimeSelector : Window, INotifyPropertyChanged
                 break;
             case "DMONTH":
                 // Index is Id - 1; January or no selection wraps to December.
-                if ((int)cbMonth.SelectedIndex < 1)
+                if (cbMonth.SelectedIndex < 1)
                 {
                     cbMonth.SelectedValue = 12;
                 }

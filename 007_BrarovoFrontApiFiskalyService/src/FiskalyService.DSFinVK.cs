@@ -71,7 +71,7 @@ namespace Brarovo.Front.Api.FiskalyService
                             int NumTax = DSFinVKGetTaxes(commonModifier.TaxPercent);
                             result3.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, commonModifier.Product.Name, commonModifier.Product.Number, commonModifier.ResultSum, commonModifier.Amount, commonModifier.TaxPercent.GetValueOrDefault(), commonModifier.Product.MeasuringUnitName));
                         }
-                        foreach (IOrderModifierItem modifier in primaryComponent.Modifiers.Where<IOrderModifierItem>((Func<IOrderModifierItem, bool>)(modifierItem => !modifierItem.Deleted)))
+                        foreach (IOrderModifierItem modifier in primaryComponent.Modifiers.Where<IOrderModifierItem>(modifierItem => !modifierItem.Deleted))
                         {
                             int NumTax = DSFinVKGetTaxes(modifier.TaxPercent);
                             result3.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, modifier.Product.Name, modifier.Product.Number, modifier.ResultSum, modifier.Amount, modifier.TaxPercent.GetValueOrDefault(), modifier.Product.MeasuringUnitName));
@@ -82,7 +82,7 @@ namespace Brarovo.Front.Api.FiskalyService
                         {
                             List<TransactionDataLineItemSubItem> result4 = new List<TransactionDataLineItemSubItem>();
                             IOrderCompoundItemComponent secondaryComponent = orderCompoundItem.SecondaryComponent;
-                            foreach (IOrderModifierItem modifier in secondaryComponent.Modifiers.Where<IOrderModifierItem>((Func<IOrderModifierItem, bool>)(modifierItem => !modifierItem.Deleted)))
+                            foreach (IOrderModifierItem modifier in secondaryComponent.Modifiers.Where<IOrderModifierItem>(modifierItem => !modifierItem.Deleted))
                             {
                                 int NumTax = DSFinVKGetTaxes(modifier.TaxPercent);
                                 result4.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, modifier.Product.Name, modifier.Product.Number, modifier.ResultSum, modifier.Amount, modifier.TaxPercent.GetValueOrDefault(), modifier.Product.MeasuringUnitName));
@@ -108,25 +108,25 @@ namespace Brarovo.Front.Api.FiskalyService
         {
             if (!tax.HasValue)
             {
-                PluginContext.Log.Error(string.Format("Wrong VAT :{0}", (object)tax));
+                PluginContext.Log.Error(string.Format("Wrong VAT :{0}", tax));
                 return 5;
             }
             try
             {
-                KeyValuePair<Transaction.VatRate, decimal> keyValuePair = predefinedVatRates.Single<KeyValuePair<Transaction.VatRate, decimal>>((Func<KeyValuePair<Transaction.VatRate, decimal>, bool>)(x =>
+                KeyValuePair<Transaction.VatRate, decimal> keyValuePair = predefinedVatRates.Single<KeyValuePair<Transaction.VatRate, decimal>>(x =>
                 {
                     decimal num = x.Value;
                     decimal? nullable = tax;
                     if (num == nullable.GetValueOrDefault())
                         return nullable.HasValue;
                     return false;
-                }));
-                PluginHelpers.Debug(PluginContext.Log, string.Format("DSFinVKGetTaxes() tax=>{0}  =>{1} {2} {3}", (object)tax, (object)(int)keyValuePair.Key, (object)keyValuePair.Key, (object)keyValuePair.Value));
+                });
+                PluginHelpers.Debug(PluginContext.Log, string.Format("DSFinVKGetTaxes() tax=>{0}  =>{1} {2} {3}", tax, (int)keyValuePair.Key, keyValuePair.Key, keyValuePair.Value));
                 return (int)keyValuePair.Key;
             }
             catch
             {
-                PluginContext.Log.Error(string.Format("Wrong VAT :{0}", (object)tax));
+                PluginContext.Log.Error(string.Format("Wrong VAT :{0}", tax));
                 return 1;
             }
         }
@@ -141,8 +141,8 @@ namespace Brarovo.Front.Api.FiskalyService
           decimal sum,
           Guid orderId)
         {
-            int num1 = paymentType.Equals((object)EnumOperationType.Withdraw) ? -1 : 1;
-            PluginContext.Log.Info(string.Format("{0} Fiskaly Receipt with orderId: {1}", (object)paymentType, (object)orderId));
+            int num1 = paymentType.Equals(EnumOperationType.Withdraw) ? -1 : 1;
+            PluginContext.Log.Info(string.Format("{0} Fiskaly Receipt with orderId: {1}", paymentType, orderId));
             Transaction.RootTransaction rootTransaction = new Transaction.RootTransaction()
             {
                 ClientId = uploader.ClientData.Id,
@@ -156,11 +156,11 @@ namespace Brarovo.Front.Api.FiskalyService
                             Type = Transaction.ReceiptType.Receipt,
                             AmountsPerVatRate = new List<Transaction.AmountPerVat>()
                             {
-                                new Transaction.AmountPerVat(Transaction.VatRate.Null, (decimal)num1 * sum)
+                                new Transaction.AmountPerVat(Transaction.VatRate.Null, num1 * sum)
                             },
                             AmountsPerPaymentType = new List<Transaction.AmountPerPayment>()
                             {
-                                new Transaction.AmountPerPayment(Transaction.PaymentType.Cash, (decimal)num1 * sum, EnumBusinessCasesType.Geldtransit.ToString())
+                                new Transaction.AmountPerPayment(Transaction.PaymentType.Cash, num1 * sum, EnumBusinessCasesType.Geldtransit.ToString())
                             }
                         }
                     }
@@ -187,7 +187,7 @@ namespace Brarovo.Front.Api.FiskalyService
             Guid? stornedOrderId = orderArgs.Entity.StornedOrderId;
             if (stornedOrderId.HasValue)
             {
-                PluginHelpers.Debug(PluginContext.Log, string.Format("TrackLocalOrderChangesInject. New order id {0} / Storned order id : {1}", (object)orderArgs.Entity.Id, (object)orderArgs.Entity.StornedOrderId));
+                PluginHelpers.Debug(PluginContext.Log, string.Format("TrackLocalOrderChangesInject. New order id {0} / Storned order id : {1}", orderArgs.Entity.Id, orderArgs.Entity.StornedOrderId));
                 stornedOrderId = orderArgs.Entity.StornedOrderId;
                 var transactionByOrderId = PluginHelpers.DBContent.GetAllTransactionByOrderId(stornedOrderId.Value);
                 if (transactionByOrderId.Count > 0)
@@ -196,7 +196,7 @@ namespace Brarovo.Front.Api.FiskalyService
                     foreach (KeyValuePair<int, DTransaction> keyValuePair in transactionByOrderId)
                     {
                         List<TransactionDataLine> lines = keyValuePair.Value?.Data?.Lines;
-                        int? nullable1 = lines != null ? lines.RemoveAll((Predicate<TransactionDataLine>)(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG)) : new int?();
+                        int? nullable1 = lines != null ? lines.RemoveAll(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG) : new int?();
                         // A null count, meaning no lines, maps to a negative sentinel, so the
                         // stored transaction is rewritten only when at least one tip line was
                         // actually removed.
@@ -211,7 +211,7 @@ namespace Brarovo.Front.Api.FiskalyService
             // RemoveAll runs as part of this test, so existing tip lines are already gone before
             // new ones are added. Only a missing transaction or line list skips the rewrite; an
             // empty list still gets the rebuild and save.
-            if (!(nullable = lines1 != null ? lines1.RemoveAll((Predicate<TransactionDataLine>)(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG)) : new int?()).HasValue)
+            if (!(nullable = lines1 != null ? lines1.RemoveAll(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG) : new int?()).HasValue)
             {
                 PluginContext.Log.Info("TrackLocalOrderChangesInject. No tips to delete.");
             }
@@ -233,7 +233,7 @@ namespace Brarovo.Front.Api.FiskalyService
                         PaymentTypeKind kind = donation.Type.Kind;
                         // Cash tips are labelled "Bar"; every other kind uses the payment type's
                         // own name.
-                        if (!kind.Equals((object)PaymentTypeKind.Cash))
+                        if (!kind.Equals(PaymentTypeKind.Cash))
                             str = donation.Type.Name;
                         EnumPaymentTypes type1 = EnumPaymentTypes.Keine;
                         kind = donation.Type.Kind;
@@ -285,7 +285,7 @@ namespace Brarovo.Front.Api.FiskalyService
             var source2 = orderData.Payments.Where(s => !s.Type.Kind.Equals(PaymentTypeKind.Cash) && s.Status.Equals(status));
             if (source2.Any())
             {
-                PluginHelpers.Debug(PluginContext.Log, string.Format("Find {0} payment(s) with status {1}", (object)source2.Count(), (object)status));
+                PluginHelpers.Debug(PluginContext.Log, string.Format("Find {0} payment(s) with status {1}", source2.Count(), status));
                 foreach (var payment in source2)
                 {
                     var type = EnumPaymentTypes.Keine;
@@ -329,7 +329,7 @@ namespace Brarovo.Front.Api.FiskalyService
                 }
             }
             else
-                PluginHelpers.Debug(PluginContext.Log, string.Format("Payments with PaymentStatus {0} not found.", (object)status));
+                PluginHelpers.Debug(PluginContext.Log, string.Format("Payments with PaymentStatus {0} not found.", status));
             decimal num1 = orderData.Payments.Where(s => !s.Type.Kind.Equals(PaymentTypeKind.Cash) && s.Status.Equals(status)).Sum(s => s.Sum);
             decimal num2 = orderData.Payments.Where(s1 => s1.Type.Kind.Equals(PaymentTypeKind.Cash) && s1.Status.Equals(status)).Sum(s => s.Sum);
             // Cash change: cash tendered minus what was left after non-cash payments. Example:
@@ -484,7 +484,7 @@ namespace Brarovo.Front.Api.FiskalyService
         {
             if (!this.IsReceiptStarted(orderId))
             {
-                PluginContext.Log.Info(string.Format("Start Fiskaly Receipt orderId: {0}", (object)orderId));
+                PluginContext.Log.Info(string.Format("Start Fiskaly Receipt orderId: {0}", orderId));
                 Transaction.RootTransaction transactionData = new Transaction.RootTransaction()
                 {
                     ClientId = this.uploader.ClientData.Id,
@@ -492,7 +492,7 @@ namespace Brarovo.Front.Api.FiskalyService
                 };
                 return UpdateTransaction(transactionData, orderId, FiskalyTransactionType.Receipt, resultRequired);
             }
-            return (TransactionFinishedResult)null;
+            return null;
         }
 
         /// <summary>
@@ -505,7 +505,7 @@ namespace Brarovo.Front.Api.FiskalyService
         {
             if (!this.IsOrderStarted(orderId))
             {
-                PluginContext.Log.Info(string.Format("Start Fiskaly Order orderId: {0}", (object)orderId));
+                PluginContext.Log.Info(string.Format("Start Fiskaly Order orderId: {0}", orderId));
                 Transaction.RootTransaction transactionData = new Transaction.RootTransaction()
                 {
                     ClientId = this.uploader.ClientData.Id,
@@ -513,7 +513,7 @@ namespace Brarovo.Front.Api.FiskalyService
                 };
                 return UpdateTransaction(transactionData, orderId, FiskalyTransactionType.Order, resultRequired);
             }
-            return (TransactionFinishedResult)null;
+            return null;
         }
 
         /// <summary>
@@ -525,7 +525,7 @@ namespace Brarovo.Front.Api.FiskalyService
           List<Transaction.LineItem> items,
           bool resultRequired)
         {
-            PluginContext.Log.Info(string.Format("UpdateOrder orderId: {0} items count: {1}", (object)orderId, (object)items.Count));
+            PluginContext.Log.Info(string.Format("UpdateOrder orderId: {0} items count: {1}", orderId, items.Count));
             Transaction.RootTransaction transactionData = new Transaction.RootTransaction()
             {
                 ClientId = uploader.ClientData.Id,
@@ -552,7 +552,7 @@ namespace Brarovo.Front.Api.FiskalyService
           List<Transaction.LineItem> items,
           bool resultRequired)
         {
-            PluginContext.Log.Info(string.Format("Finishing Fiskaly Order with orderId: {0}", (object)orderId));
+            PluginContext.Log.Info(string.Format("Finishing Fiskaly Order with orderId: {0}", orderId));
             Transaction.RootTransaction transactionData = new Transaction.RootTransaction()
             {
                 ClientId = this.uploader.ClientData.Id,

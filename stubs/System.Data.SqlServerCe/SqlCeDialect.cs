@@ -86,7 +86,7 @@ namespace System.Data.SqlServerCe
                 return Convert.ToString(raw, Inv);
             }
             if (type == typeof(byte[]))
-                return raw is string text ? Encoding.UTF8.GetBytes(text) : (object)raw;
+                return raw is string text ? Encoding.UTF8.GetBytes(text) : raw;
             if (type == typeof(bool))
             {
                 if (raw is string s)

@@ -210,8 +210,8 @@ namespace Brarovo.Front.Api.Dalsanor
 				{
 					// The unit price is rounded to 2 places, so price times amount can drift from
 					// the line sum. A zero or missing Amount makes this throw.
-					decimal itemSumPrice = (decimal)Math.Round((item.Sum.GetValueOrDefault() / item.Amount.Value), 2, MidpointRounding.ToEven);
-					decimal itemSum = (decimal)Math.Round(itemSumPrice * item.Amount.Value, 2, MidpointRounding.ToEven);
+					decimal itemSumPrice = Math.Round((item.Sum.GetValueOrDefault() / item.Amount.Value), 2, MidpointRounding.ToEven);
+					decimal itemSum = Math.Round(itemSumPrice * item.Amount.Value, 2, MidpointRounding.ToEven);
 					var contractor = new Contractor(item?.Contractor?.Name, item?.Contractor?.TaxpayerId, item?.Contractor?.PhoneNumber);
 
 					// Example: Sum 10.00 for 3 units gives price 3.33 and total 9.99; delta 0.01
@@ -226,7 +226,7 @@ namespace Brarovo.Front.Api.Dalsanor
 						item.Sum = item.Sum - sum;
 						item.Amount = item.Amount - oneToPrintRangeAsDecimal;
 
-						sales.Add(new ChequeSale(item.Name, item.Code, sum, (decimal)oneToPrintRangeAsDecimal, item.GuestName, item.Section, item.Vat, item.DiscountSum, item.IncreaseSum, sum, item.TaxId)
+						sales.Add(new ChequeSale(item.Name, item.Code, sum, oneToPrintRangeAsDecimal, item.GuestName, item.Section, item.Vat, item.DiscountSum, item.IncreaseSum, sum, item.TaxId)
 						{
 							Comment = item.Comment,
 							CommodityCode = item.CommodityCode,
