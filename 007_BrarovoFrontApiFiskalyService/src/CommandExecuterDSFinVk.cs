@@ -112,7 +112,7 @@ namespace Brarovo.Front.Api.FiskalyService
 			var respons = client.PutRequest(cmd.Url, cmd.Payload);
 			var content = System.Text.Encoding.UTF8.GetString(respons.Body);
 			PluginHelpers.Debug(PluginContext.Log, $"CashRegister request content: {content}");
-			var hj = GetResponse<CashRegisterResponse>(content);
+			GetResponse<CashRegisterResponse>(content);
 		}
 		public void SendExportsRequest(Guid exportsId, ExportsRequest reqExp)
         {
@@ -144,9 +144,7 @@ namespace Brarovo.Front.Api.FiskalyService
 
 			PluginHelpers.Debug(PluginContext.Log, $"GetCashPointClosingState request content:\n{content}");
 
-			var hj = GetResponse<ShiftControl.DCashPointClosingResponse>(content);
-
-			return hj;
+			return GetResponse<ShiftControl.DCashPointClosingResponse>(content);
 		}
 
 		/// <summary>

@@ -24,10 +24,9 @@ namespace Brarovo.Front.Api.Dalsanor
                 // providers. Rows changed here alter that list in memory only; the config file is
                 // untouched.
                 DataSet systemData = ConfigurationManager.GetSection("system.data") as DataSet;
-                DataSet ds = systemData;
-                if (ds != null && ds.Tables.Count > 0)
+                if (systemData != null && systemData.Tables.Count > 0)
                 {
-                    DataTable factories = ds.Tables[0];
+                    DataTable factories = systemData.Tables[0];
                     // InvariantName is unique in that table, so a row with the same name is
                     // removed before the new one is added. The break is required because Rows
                     // cannot be enumerated after it has changed.
