@@ -41,62 +41,62 @@ namespace Brarovo.Front.Api.FiskalyService
         /// </summary>
         public List<TransactionDataLine> DSFinVKAddItemWithSubItems(IOrder order, bool isReturnGoods, PaymentStatus paymentStatus, bool inhouse = true)
         {
-            List<TransactionDataLine> result1 = new List<TransactionDataLine>();
-            foreach (IOrderRootItem orderRootItem1 in order.Items)
+            List<TransactionDataLine> lines = new List<TransactionDataLine>();
+            foreach (IOrderRootItem orderRootItem in order.Items)
             {
-                if (!orderRootItem1.Deleted)
+                if (!orderRootItem.Deleted)
                 {
-                    if (orderRootItem1 is IOrderProductItem orderProductItem)
+                    if (orderRootItem is IOrderProductItem orderProductItem)
                     {
-                        List<TransactionDataLineItemSubItem> result2 = new List<TransactionDataLineItemSubItem>();
+                        List<TransactionDataLineItemSubItem> subItems = new List<TransactionDataLineItemSubItem>();
                         foreach (IOrderModifierItem assignedModifier in orderProductItem.AssignedModifiers)
                         {
                             int NumTax = DSFinVKGetTaxes(assignedModifier.TaxPercent);
-                            result2.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, assignedModifier.Product.Name, assignedModifier.Product.Number, assignedModifier.ResultSum, assignedModifier.Amount, assignedModifier.TaxPercent.GetValueOrDefault(), assignedModifier.Product.MeasuringUnitName));
+                            subItems.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, assignedModifier.Product.Name, assignedModifier.Product.Number, assignedModifier.ResultSum, assignedModifier.Amount, assignedModifier.TaxPercent.GetValueOrDefault(), assignedModifier.Product.MeasuringUnitName));
                         }
-                        int NumTax1 = DSFinVKGetTaxes(orderProductItem.TaxPercent);
-                        result1.Add(new TransactionDataLine(EnumBusinessCasesType.Umsatz, NumTax1, "1", isReturnGoods, orderProductItem.Product.Name, orderProductItem.Product.Number, orderProductItem.ResultSum, orderProductItem.Amount, orderProductItem.TaxPercent.GetValueOrDefault(), orderProductItem.Product.MeasuringUnitName, result2, inhouse, EnumPaymentTypes.Keine));
+                        int ItemNumTax = DSFinVKGetTaxes(orderProductItem.TaxPercent);
+                        lines.Add(new TransactionDataLine(EnumBusinessCasesType.Umsatz, ItemNumTax, "1", isReturnGoods, orderProductItem.Product.Name, orderProductItem.Product.Number, orderProductItem.ResultSum, orderProductItem.Amount, orderProductItem.TaxPercent.GetValueOrDefault(), orderProductItem.Product.MeasuringUnitName, subItems, inhouse, EnumPaymentTypes.Keine));
                     }
-                    else if (orderRootItem1 is IOrderCompoundItem orderCompoundItem)
+                    else if (orderRootItem is IOrderCompoundItem orderCompoundItem)
                     {
                         // A compound item with a second component is split into two lines, each
                         // with quantity 0.5; a single-component item gets quantity 1.
-                        decimal ammount = orderCompoundItem.SecondaryComponent != null ? 0.5M : 1M;
-                        List<TransactionDataLineItemSubItem> result3 = new List<TransactionDataLineItemSubItem>();
+                        decimal amount = orderCompoundItem.SecondaryComponent != null ? 0.5M : 1M;
+                        List<TransactionDataLineItemSubItem> primarySubItems = new List<TransactionDataLineItemSubItem>();
                         IOrderCompoundItemComponent primaryComponent = orderCompoundItem.PrimaryComponent;
                         // Common modifiers are attached only to the primary component's line,
                         // never to the second half.
                         foreach (IOrderModifierItem commonModifier in orderCompoundItem.CommonModifiers)
                         {
                             int NumTax = DSFinVKGetTaxes(commonModifier.TaxPercent);
-                            result3.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, commonModifier.Product.Name, commonModifier.Product.Number, commonModifier.ResultSum, commonModifier.Amount, commonModifier.TaxPercent.GetValueOrDefault(), commonModifier.Product.MeasuringUnitName));
+                            primarySubItems.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, commonModifier.Product.Name, commonModifier.Product.Number, commonModifier.ResultSum, commonModifier.Amount, commonModifier.TaxPercent.GetValueOrDefault(), commonModifier.Product.MeasuringUnitName));
                         }
                         foreach (IOrderModifierItem modifier in primaryComponent.Modifiers.Where<IOrderModifierItem>(modifierItem => !modifierItem.Deleted))
                         {
                             int NumTax = DSFinVKGetTaxes(modifier.TaxPercent);
-                            result3.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, modifier.Product.Name, modifier.Product.Number, modifier.ResultSum, modifier.Amount, modifier.TaxPercent.GetValueOrDefault(), modifier.Product.MeasuringUnitName));
+                            primarySubItems.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, modifier.Product.Name, modifier.Product.Number, modifier.ResultSum, modifier.Amount, modifier.TaxPercent.GetValueOrDefault(), modifier.Product.MeasuringUnitName));
                         }
-                        int NumTax1 = DSFinVKGetTaxes(primaryComponent.TaxPercent);
-                        result1.Add(new TransactionDataLine(EnumBusinessCasesType.Umsatz, NumTax1, "1", isReturnGoods, primaryComponent.Product.Name, primaryComponent.Product.Number, primaryComponent.ResultSum, ammount, primaryComponent.TaxPercent.GetValueOrDefault(), primaryComponent.Product.MeasuringUnitName, result3, inhouse, EnumPaymentTypes.Keine));
+                        int ItemNumTax = DSFinVKGetTaxes(primaryComponent.TaxPercent);
+                        lines.Add(new TransactionDataLine(EnumBusinessCasesType.Umsatz, ItemNumTax, "1", isReturnGoods, primaryComponent.Product.Name, primaryComponent.Product.Number, primaryComponent.ResultSum, amount, primaryComponent.TaxPercent.GetValueOrDefault(), primaryComponent.Product.MeasuringUnitName, primarySubItems, inhouse, EnumPaymentTypes.Keine));
                         if (orderCompoundItem.SecondaryComponent != null)
                         {
-                            List<TransactionDataLineItemSubItem> result4 = new List<TransactionDataLineItemSubItem>();
+                            List<TransactionDataLineItemSubItem> secondarySubItems = new List<TransactionDataLineItemSubItem>();
                             IOrderCompoundItemComponent secondaryComponent = orderCompoundItem.SecondaryComponent;
                             foreach (IOrderModifierItem modifier in secondaryComponent.Modifiers.Where<IOrderModifierItem>(modifierItem => !modifierItem.Deleted))
                             {
                                 int NumTax = DSFinVKGetTaxes(modifier.TaxPercent);
-                                result4.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, modifier.Product.Name, modifier.Product.Number, modifier.ResultSum, modifier.Amount, modifier.TaxPercent.GetValueOrDefault(), modifier.Product.MeasuringUnitName));
+                                secondarySubItems.Add(new TransactionDataLineItemSubItem(NumTax, isReturnGoods, modifier.Product.Name, modifier.Product.Number, modifier.ResultSum, modifier.Amount, modifier.TaxPercent.GetValueOrDefault(), modifier.Product.MeasuringUnitName));
                             }
-                            int NumTax2 = DSFinVKGetTaxes(secondaryComponent.TaxPercent);
+                            int SecondaryNumTax = DSFinVKGetTaxes(secondaryComponent.TaxPercent);
                             // The second half takes its number from the primary component, so both
                             // halves share one article number while keeping their own names, sums
                             // and taxes.
-                            result1.Add(new TransactionDataLine(EnumBusinessCasesType.Umsatz, NumTax2, "1", isReturnGoods, secondaryComponent.Product.Name, primaryComponent.Product.Number, secondaryComponent.ResultSum, ammount, secondaryComponent.TaxPercent.GetValueOrDefault(), secondaryComponent.Product.MeasuringUnitName, result4, inhouse, EnumPaymentTypes.Keine));
+                            lines.Add(new TransactionDataLine(EnumBusinessCasesType.Umsatz, SecondaryNumTax, "1", isReturnGoods, secondaryComponent.Product.Name, primaryComponent.Product.Number, secondaryComponent.ResultSum, amount, secondaryComponent.TaxPercent.GetValueOrDefault(), secondaryComponent.Product.MeasuringUnitName, secondarySubItems, inhouse, EnumPaymentTypes.Keine));
                         }
                     }
                 }
             }
-            return result1;
+            return lines;
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Brarovo.Front.Api.FiskalyService
           decimal sum,
           Guid orderId)
         {
-            int num1 = paymentType.Equals(EnumOperationType.Withdraw) ? -1 : 1;
+            int sign = paymentType.Equals(EnumOperationType.Withdraw) ? -1 : 1;
             PluginContext.Log.Info(string.Format("{0} Fiskaly Receipt with orderId: {1}", paymentType, orderId));
             Transaction.RootTransaction rootTransaction = new Transaction.RootTransaction()
             {
@@ -156,11 +156,11 @@ namespace Brarovo.Front.Api.FiskalyService
                             Type = Transaction.ReceiptType.Receipt,
                             AmountsPerVatRate = new List<Transaction.AmountPerVat>()
                             {
-                                new Transaction.AmountPerVat(Transaction.VatRate.Null, num1 * sum)
+                                new Transaction.AmountPerVat(Transaction.VatRate.Null, sign * sum)
                             },
                             AmountsPerPaymentType = new List<Transaction.AmountPerPayment>()
                             {
-                                new Transaction.AmountPerPayment(Transaction.PaymentType.Cash, num1 * sum, EnumBusinessCasesType.Geldtransit.ToString())
+                                new Transaction.AmountPerPayment(Transaction.PaymentType.Cash, sign * sum, EnumBusinessCasesType.Geldtransit.ToString())
                             }
                         }
                     }
@@ -196,29 +196,29 @@ namespace Brarovo.Front.Api.FiskalyService
                     foreach (KeyValuePair<int, DTransaction> keyValuePair in transactionByOrderId)
                     {
                         List<TransactionDataLine> lines = keyValuePair.Value?.Data?.Lines;
-                        int? nullable1 = lines != null ? lines.RemoveAll(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG) : new int?();
+                        int? stornoTipsRemoved = lines != null ? lines.RemoveAll(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG) : new int?();
                         // A null count, meaning no lines, maps to a negative sentinel, so the
                         // stored transaction is rewritten only when at least one tip line was
                         // actually removed.
-                        if ((nullable1.HasValue ? nullable1.GetValueOrDefault() : -12345678) > 0)
+                        if ((stornoTipsRemoved.HasValue ? stornoTipsRemoved.GetValueOrDefault() : -12345678) > 0)
                             PluginHelpers.DBContent.UpdateTransactionByOrderId(keyValuePair.Key, keyValuePair.Value);
                     }
                 }
             }
-            DTransaction transactionByOrderId1 = PluginHelpers.DBContent.GetTransactionByOrderId(orderArgs.Entity.Id);
-            List<TransactionDataLine> lines1 = transactionByOrderId1?.Data?.Lines;
-            int? nullable;
+            DTransaction orderTransaction = PluginHelpers.DBContent.GetTransactionByOrderId(orderArgs.Entity.Id);
+            List<TransactionDataLine> orderLines = orderTransaction?.Data?.Lines;
+            int? tipsRemoved;
             // RemoveAll runs as part of this test, so existing tip lines are already gone before
             // new ones are added. Only a missing transaction or line list skips the rewrite; an
             // empty list still gets the rebuild and save.
-            if (!(nullable = lines1 != null ? lines1.RemoveAll(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG) : new int?()).HasValue)
+            if (!(tipsRemoved = orderLines != null ? orderLines.RemoveAll(t => t.BusinessCase.Type == EnumBusinessCasesType.TrinkgeldAG) : new int?()).HasValue)
             {
                 PluginContext.Log.Info("TrackLocalOrderChangesInject. No tips to delete.");
             }
             else
             {
-                bool flag = transactionByOrderId1.DeliveryType == EnumDeliveryType.InHaus;
-                EnumTransactionHeadsType type = transactionByOrderId1.Head.Type;
+                bool isInHouse = orderTransaction.DeliveryType == EnumDeliveryType.InHaus;
+                EnumTransactionHeadsType type = orderTransaction.Head.Type;
                 // Tips are re-added only for Receipt transactions. For other types the removal
                 // above still takes effect and is saved.
                 if (orderArgs.Entity.Donations.Any<IPaymentItem>() && type == EnumTransactionHeadsType.Beleg)
@@ -228,13 +228,13 @@ namespace Brarovo.Front.Api.FiskalyService
                     {
                         // An unpaid donation is passed in the slot that sale lines use for return
                         // goods.
-                        bool flag1 = donation.Status != PaymentStatus.Paid;
-                        string str = "Bar";
+                        bool notPaid = donation.Status != PaymentStatus.Paid;
+                        string paymentName = "Bar";
                         PaymentTypeKind kind = donation.Type.Kind;
                         // Cash tips are labelled "Bar"; every other kind uses the payment type's
                         // own name.
                         if (!kind.Equals(PaymentTypeKind.Cash))
-                            str = donation.Type.Name;
+                            paymentName = donation.Type.Name;
                         EnumPaymentTypes type1 = EnumPaymentTypes.Keine;
                         kind = donation.Type.Kind;
                         switch (kind)
@@ -263,10 +263,10 @@ namespace Brarovo.Front.Api.FiskalyService
                         }
                         // Tip lines use tax index 5 with 0 % VAT, which is the same index returned
                         // for a missing VAT value.
-                        transactionByOrderId1.Data.Lines.Add(new TransactionDataLine(EnumBusinessCasesType.TrinkgeldAG, 5, "1", flag1, str, "00", donation.Sum, 1M, 0M, string.Empty, null, flag, type1));
+                        orderTransaction.Data.Lines.Add(new TransactionDataLine(EnumBusinessCasesType.TrinkgeldAG, 5, "1", notPaid, paymentName, "00", donation.Sum, 1M, 0M, string.Empty, null, isInHouse, type1));
                     }
                 }
-                PluginHelpers.DBContent.UpdateTransactionByOrderId(orderArgs.Entity.Id, transactionByOrderId1);
+                PluginHelpers.DBContent.UpdateTransactionByOrderId(orderArgs.Entity.Id, orderTransaction);
             }
         }
         #endregion
@@ -279,14 +279,14 @@ namespace Brarovo.Front.Api.FiskalyService
         private List<DPaymentType> RecalculatePayments(IOrder orderData, bool isReturnGoods, int exp)
         {
             PaymentStatus status = isReturnGoods ? PaymentStatus.Refunded : PaymentStatus.Paid;
-            var source1 = new List<DPaymentType>();
+            var paymentTypes = new List<DPaymentType>();
             // Cash payments are excluded here and booked as one combined "Bar" line below, so the
             // Cash case in the switch is never reached through this filter.
-            var source2 = orderData.Payments.Where(s => !s.Type.Kind.Equals(PaymentTypeKind.Cash) && s.Status.Equals(status));
-            if (source2.Any())
+            var nonCashPayments = orderData.Payments.Where(s => !s.Type.Kind.Equals(PaymentTypeKind.Cash) && s.Status.Equals(status));
+            if (nonCashPayments.Any())
             {
-                PluginHelpers.Debug(PluginContext.Log, string.Format("Find {0} payment(s) with status {1}", source2.Count(), status));
-                foreach (var payment in source2)
+                PluginHelpers.Debug(PluginContext.Log, string.Format("Find {0} payment(s) with status {1}", nonCashPayments.Count(), status));
+                foreach (var payment in nonCashPayments)
                 {
                     var type = EnumPaymentTypes.Keine;
                     switch (payment.Type.Kind)
@@ -315,11 +315,11 @@ namespace Brarovo.Front.Api.FiskalyService
                     }
                     // Non-cash payments are merged by payment type and display name, so two card
                     // payments with the same name become one line with the summed amount.
-                    var paymentType = source1.SingleOrDefault(pay => pay.Type.Equals(type) && pay.Name.Equals(payment.Type.Name));
+                    var paymentType = paymentTypes.SingleOrDefault(pay => pay.Type.Equals(type) && pay.Name.Equals(payment.Type.Name));
                     if (paymentType != null)
                         paymentType.Amount += exp * payment.Sum;
                     else
-                        source1.Add(new DPaymentType
+                        paymentTypes.Add(new DPaymentType
                         {
                             Amount = exp * payment.Sum,
                             CurrencyCode = "EUR",
@@ -330,26 +330,26 @@ namespace Brarovo.Front.Api.FiskalyService
             }
             else
                 PluginHelpers.Debug(PluginContext.Log, string.Format("Payments with PaymentStatus {0} not found.", status));
-            decimal num1 = orderData.Payments.Where(s => !s.Type.Kind.Equals(PaymentTypeKind.Cash) && s.Status.Equals(status)).Sum(s => s.Sum);
-            decimal num2 = orderData.Payments.Where(s1 => s1.Type.Kind.Equals(PaymentTypeKind.Cash) && s1.Status.Equals(status)).Sum(s => s.Sum);
+            decimal nonCashSum = orderData.Payments.Where(s => !s.Type.Kind.Equals(PaymentTypeKind.Cash) && s.Status.Equals(status)).Sum(s => s.Sum);
+            decimal cashSum = orderData.Payments.Where(s1 => s1.Type.Kind.Equals(PaymentTypeKind.Cash) && s1.Status.Equals(status)).Sum(s => s.Sum);
             // Cash change: cash tendered minus what was left after non-cash payments. Example:
-            // ResultSum 30, card 20, cash 15 gives num3 = 15 - (30 - 20) = 5, so the cash line
+            // ResultSum 30, card 20, cash 15 gives cashChange = 15 - (30 - 20) = 5, so the cash line
             // books 15 - 5 = 10.
-            decimal num3 = num2 - (orderData.ResultSum - num1);
+            decimal cashChange = cashSum - (orderData.ResultSum - nonCashSum);
             // A cash line is added whenever cash was tendered, and always for a return, even with
             // a zero amount, so a refund always carries a cash entry.
-            if (num2 != 0.0M || isReturnGoods)
+            if (cashSum != 0.0M || isReturnGoods)
             {
-                source1.Add(new DPaymentType
+                paymentTypes.Add(new DPaymentType
                 {
-                    Amount = exp * (num2 - num3),
+                    Amount = exp * (cashSum - cashChange),
                     CurrencyCode = "EUR",
                     Name = "Bar",
                     Type = EnumPaymentTypes.Bar
                 });
             }
 
-            return source1;
+            return paymentTypes;
         }
 
         private void FiskalyButton(IViewManager viewManager, IReceiptPrinter receiptPrinter)
