@@ -46,19 +46,19 @@ namespace Brarovo.Front.Api.FiskalyService
 	    // gross total falls back to 0.
 	    decimal umsatz = dCashPointClosing?.CashStatement.BusinessCases.FirstOrDefault(l=>l.Type==EnumBusinessCasesType.Umsatz)?.AmountsPerVatIds.Sum(a=>a.InclVat) ?? 0;
 	    yield return new XElement("pair", new XAttribute("left", "Umsatz Brutto"),new XAttribute("right", $"{umsatz:F}"));
-	    var mz = new List<ZusatzInfo>();
+	    var zusatzInfos = new List<ZusatzInfo>();
 	    // Groups the sales receipts (Beleg with an Umsatz line, not pay in/out slips) by delivery
-	    // type into mz; this runs before the null check on dCashPointClosing further down, so a
+	    // type into zusatzInfos; this runs before the null check on dCashPointClosing further down, so a
 	    // missing closing fails here.
 	    foreach (var t in dCashPointClosing.Transactions.Where(dta => dta.Head.Type.Equals(EnumTransactionHeadsType.Beleg) && dta.Data.Lines.Any(l => l.BusinessCase.Type == EnumBusinessCasesType.Umsatz)))
 	    {
-		var zf=mz.FirstOrDefault(z=> z.Name == t.DeliveryType.ToString());
+		var zusatzInfo=zusatzInfos.FirstOrDefault(z=> z.Name == t.DeliveryType.ToString());
 		var typ = t.Head.Type;
 		// The filter above admits only Beleg transactions, so each one counts as a single
 		// customer.
 		var anz=typ.Equals(EnumTransactionHeadsType.Beleg) ? 1:-1;
-		if (zf == null)
-		    mz.Add(new ZusatzInfo()
+		if (zusatzInfo == null)
+		    zusatzInfos.Add(new ZusatzInfo()
 		    {
 			Name = t.DeliveryType.ToString() ,
 			    AnzRE=anz,
@@ -66,19 +66,19 @@ namespace Brarovo.Front.Api.FiskalyService
 			    Steuer= t.Data.AmountsPerVatIds.Sum(a=>a.Vat),
 			    Brutto=t.Data.AmountsPerVatIds.Sum(a=>a.InclVat),
 		    }); else {
-		    zf.AnzRE+=anz;
-		    zf.Netto += t.Data.AmountsPerVatIds.Sum(a=>a.ExclVat);
-		    zf.Steuer += t.Data.AmountsPerVatIds.Sum(a=>a.Vat);
-		    zf.Brutto += t.Data.AmountsPerVatIds.Sum(a=>a.InclVat);
+		    zusatzInfo.AnzRE+=anz;
+		    zusatzInfo.Netto += t.Data.AmountsPerVatIds.Sum(a=>a.ExclVat);
+		    zusatzInfo.Steuer += t.Data.AmountsPerVatIds.Sum(a=>a.Vat);
+		    zusatzInfo.Brutto += t.Data.AmountsPerVatIds.Sum(a=>a.InclVat);
 		}
 	    }
-	    yield return new XElement("pair", new XAttribute("left", "Kunden"),new XAttribute("right", $"{  mz?.Sum(z=>z.AnzRE) ?? 0}"));
-	    var u =  mz?.Sum(z=>z.AnzRE);
+	    yield return new XElement("pair", new XAttribute("left", "Kunden"),new XAttribute("right", $"{  zusatzInfos?.Sum(z=>z.AnzRE) ?? 0}"));
+	    var customers =  zusatzInfos?.Sum(z=>z.AnzRE);
 	    // The customer count doubles as the guard against dividing by zero: with no receipts the
 	    // average stays 0.
-	    decimal avg = (decimal) (u==null ? 0:u);
+	    decimal avg = (decimal) (customers==null ? 0:customers);
 	    if (avg !=0)
-		avg = Math.Round( mz.Sum(z=> z.Brutto) / mz.Sum(z=>z.AnzRE),2,MidpointRounding.ToEven);
+		avg = Math.Round( zusatzInfos.Sum(z=> z.Brutto) / zusatzInfos.Sum(z=>z.AnzRE),2,MidpointRounding.ToEven);
 	    yield return new XElement("pair", new XAttribute("left", "Umsatz pro Kunde"),new XAttribute("right", $"{avg.Round2()}"));
 	    if (dCashPointClosing != null) {
 		
@@ -149,10 +149,10 @@ namespace Brarovo.Front.Api.FiskalyService
 			    tr.Sum += amount;
 			else trinkgeldXZs.Add(new TrinkgeldXZ(l.Text, amount));
 		     });
-		decimal na = 0;
+		decimal cashInTill = 0;
 		foreach (var paymentTypes in dCashPointClosing.CashStatement.Payment.PaymentTypesToPrint.OrderBy(x => x.Name))
 			if (paymentTypes.Name.Equals(PluginHelpers.PaymentBIKName) )
-			    { if (paymentTypes.Amount > 0) na=paymentTypes.Amount; }
+			    { if (paymentTypes.Amount > 0) cashInTill=paymentTypes.Amount; }
 			    else {
 		    	    // Payment types with zero or negative amounts are left off the table.
 		    	    if (paymentTypes.Amount > 0)
@@ -208,13 +208,13 @@ namespace Brarovo.Front.Api.FiskalyService
             var parentElement3 = table2.Descendants("cells").LastOrDefault();
             // Same three-column-style layout as the payment table: five cells per delivery type,
             // matching the five columns.
-            foreach (var zi in mz)
+            foreach (var zusatzInfo in zusatzInfos)
             {
-		parentElement3.Add(new XElement("ct",$"{zi.Name}"));
-		parentElement3.Add(new XElement("ct",$"{zi.AnzRE}"));
-		parentElement3.Add(new XElement("ct",$"{zi.Netto.Round2()}"));
-		parentElement3.Add(new XElement("ct",$"{zi.Steuer.Round2()}"));
-		parentElement3.Add(new XElement("ct",$"{zi.Brutto.Round2()}"));
+		parentElement3.Add(new XElement("ct",$"{zusatzInfo.Name}"));
+		parentElement3.Add(new XElement("ct",$"{zusatzInfo.AnzRE}"));
+		parentElement3.Add(new XElement("ct",$"{zusatzInfo.Netto.Round2()}"));
+		parentElement3.Add(new XElement("ct",$"{zusatzInfo.Steuer.Round2()}"));
+		parentElement3.Add(new XElement("ct",$"{zusatzInfo.Brutto.Round2()}"));
             }
             yield return table2;
             yield return new XElement("np");
