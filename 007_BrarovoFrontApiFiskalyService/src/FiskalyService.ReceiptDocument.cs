@@ -197,9 +197,9 @@ namespace Brarovo.Front.Api.FiskalyService
 
 			// Register id "0" card payments count as tendered, register id "1" ones reduce the
 			// amount due. E.g. due 18.50, cash 20.00, no cards or credit: change 1.50.
-			decimal totalPaymanetSum = task.CashPayment + (task.CardPayments?.Where(wh => wh.PaymentRegisterId.Equals(0.ToString())).Sum(cp => cp.Sum) ?? 0);
+			decimal totalPaymentSum = task.CashPayment + (task.CardPayments?.Where(wh => wh.PaymentRegisterId.Equals(0.ToString())).Sum(cp => cp.Sum) ?? 0);
 			decimal considerationSum = task.ResultSum - (task.CardPayments?.Where(wh => wh.PaymentRegisterId.Equals(1.ToString())).Sum(cp => cp.Sum) ?? 0);
-			decimal change = totalPaymanetSum - (considerationSum - task.ConsiderationSum - task.CreditSum);
+			decimal change = totalPaymentSum - (considerationSum - task.ConsiderationSum - task.CreditSum);
 			if (change > 0)
 			{
 				// Not formatted with "F", so the decimal's own scale and the current culture

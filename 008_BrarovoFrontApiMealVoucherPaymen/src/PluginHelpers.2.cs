@@ -285,10 +285,10 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
             var vouchers = DBVoucher.GetVouchersInShiftById(shiftId);
             var currOpenSession = DBVoucher.GetOpenShift();
             var doc = new XElement("doc");
-            var restorant = PluginContext.Operations.GetHostRestaurant();
-            doc.Add(new XElement("center", restorant.CompanyName));
-            doc.Add(new XElement("center", restorant.Name));
-            doc.Add(new XElement("center", restorant.Address));
+            var restaurant = PluginContext.Operations.GetHostRestaurant();
+            doc.Add(new XElement("center", restaurant.CompanyName));
+            doc.Add(new XElement("center", restaurant.Name));
+            doc.Add(new XElement("center", restaurant.Address));
             doc.Add(new XElement("np"));
             if (closeSession)
             {

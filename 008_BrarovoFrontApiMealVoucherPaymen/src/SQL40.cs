@@ -8,7 +8,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin {
     internal static class SQL40 {
         public static void Initialize() {
             try {
-                string invariantName = "Microsoft SQL Server Compact Data Provider 4.0";
+                string name = "Microsoft SQL Server Compact Data Provider 4.0";
                 // The 4.0 factory is registered under the 3.5 invariant name, so lookups by that
                 // name get the 4.0 provider.
                 string fakeInvariantName = "System.Data.SqlServerCe.3.5";
@@ -27,7 +27,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin {
                             break;
                         }
                     }
-                    providers.Rows.Add(invariantName, description, fakeInvariantName, type);
+                    providers.Rows.Add(name, description, fakeInvariantName, type);
                 }
                 PluginContext.Log.Info("Microsoft SQL Server Compact Data Provider 4.0 connected");
             }

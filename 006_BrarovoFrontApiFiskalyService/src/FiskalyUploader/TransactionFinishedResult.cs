@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
         public string ClientId;
         public string QrCode;
 
-        public TransactionFinishedResult(long number, long startTime, long finishTime, string certificateSerial, string signature, string signatureAlgorithm, string timaFormat, string publicKey, string clientId, string qrCode)
+        public TransactionFinishedResult(long number, long startTime, long finishTime, string certificateSerial, string signature, string signatureAlgorithm, string timeFormat, string publicKey, string clientId, string qrCode)
         {
             Number = number;
             StartTime = startTime;
@@ -29,7 +29,7 @@ namespace Brarovo.Front.Api.FiskalyService.FiskalyUploader
             CertificateSerial = certificateSerial;
             Signature = signature;
             SignatureAlgorithm = signatureAlgorithm;
-            TimeFormat = timaFormat;
+            TimeFormat = timeFormat;
             PublicKey = publicKey;
             ClientId = clientId;
             QrCode = qrCode;

@@ -139,10 +139,10 @@ namespace Brarovo.Front.Api.FiskalyService.Fiskaly
             // PluginHelpers.JsonIgnore is global. It is false only for this serialization and then
             // set to true, whatever its previous value was.
             PluginHelpers.JsonIgnore = false;
-            string seriazilizeCashPointClosingsRequest =
+            string serializedCashPointClosingsRequest =
                 Newtonsoft.Json.JsonConvert.SerializeObject(dCashPointClosings);
             PluginHelpers.JsonIgnore = true;
-            return new CommandPair($"cash_point_closings/{closingId}", seriazilizeCashPointClosingsRequest);
+            return new CommandPair($"cash_point_closings/{closingId}", serializedCashPointClosingsRequest);
         }
 
         /// <summary>

@@ -207,27 +207,27 @@ namespace Brarovo.Front.Api.FiskalyService.RestClientV2
 
             FiskalyHttpResponse httpResponse = new FiskalyHttpResponse();
             // Any method name outside the five below is sent as GET.
-            var httpmethodm = Method.GET;
+            var httpMethod = Method.GET;
             switch (method.ToUpper())
             {
                 case "GET":
-                    httpmethodm = Method.GET;
+                    httpMethod = Method.GET;
                     break;
                 case "POST":
-                    httpmethodm = Method.POST;
+                    httpMethod = Method.POST;
                     break;
                 case "PUT":
-                    httpmethodm = Method.PUT;
+                    httpMethod = Method.PUT;
                     break;
                 case "DELETE":
-                    httpmethodm = Method.DELETE;
+                    httpMethod = Method.DELETE;
                     break;
                 case "PATCH":
-                    httpmethodm = Method.PATCH;
+                    httpMethod = Method.PATCH;
                     break;
             }
 
-            var request = new RestRequest(httpmethodm)
+            var request = new RestRequest(httpMethod)
             {
                 RequestFormat = DataFormat.Json,
                 Timeout = Client.Timeout,
@@ -261,7 +261,7 @@ namespace Brarovo.Front.Api.FiskalyService.RestClientV2
             {
                 request.AddParameter("application/json", Encoding.UTF8.GetString(body), ParameterType.RequestBody);
             }
-            else if (httpmethodm != Method.GET)
+            else if (httpMethod != Method.GET)
             {
                 request.AddParameter("application/json", "{}", ParameterType.RequestBody);
             }

@@ -300,7 +300,7 @@ namespace Brarovo.Front.CaterBookPlugin
             string searchRoomId = string.Empty;
             // The full room list is fetched once for every pass through the selector, even for the
             // by-room and by-name searches, which filter it locally.
-            var responce = ExternalRequestSendRooms();
+            var response = ExternalRequestSendRooms();
 
             switch (actionToExecute.Id)
             {
@@ -311,7 +311,7 @@ namespace Brarovo.Front.CaterBookPlugin
                     if (!String.IsNullOrEmpty(searchRoomId))
                     {
                         if (DebugLevel > 1) PluginContext.Log.Info("Creating search by full list with contain " + searchRoomId + " ...");
-                        var resultSearch = responce.item.OrderBy(ord => ord.RoomID).Where(cnts => cnts.RoomID.ToUpper().Contains(searchRoomId.ToUpper())).ToList();
+                        var resultSearch = response.item.OrderBy(ord => ord.RoomID).Where(cnts => cnts.RoomID.ToUpper().Contains(searchRoomId.ToUpper())).ToList();
 
                         var metodCount = resultSearch.Count();
                         if (metodCount == 0)
@@ -334,7 +334,7 @@ namespace Brarovo.Front.CaterBookPlugin
                     break;
 
                 case 2: // Search full request from cloudhook
-                    roomDetail = viewManager.ShowChooserPopup(Language.WindowSelectRoomTitle, responce.item.OrderBy(ord => ord.RoomID).ToList(), item => item.RoomID);
+                    roomDetail = viewManager.ShowChooserPopup(Language.WindowSelectRoomTitle, response.item.OrderBy(ord => ord.RoomID).ToList(), item => item.RoomID);
                     break;
 
                 case 3: // Search by name
@@ -342,7 +342,7 @@ namespace Brarovo.Front.CaterBookPlugin
 
                     if (!String.IsNullOrEmpty(searchByName))
                     {
-                        var resultSearch = responce.item.OrderBy(ord => ord.RoomID).Where(cnts => cnts.GuestName.ToUpper().Contains(searchByName.ToUpper())).ToList();
+                        var resultSearch = response.item.OrderBy(ord => ord.RoomID).Where(cnts => cnts.GuestName.ToUpper().Contains(searchByName.ToUpper())).ToList();
 
                         var metodCount = resultSearch.Count();
                         switch (metodCount)
