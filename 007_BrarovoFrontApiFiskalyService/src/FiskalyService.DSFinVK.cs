@@ -109,7 +109,7 @@ namespace Brarovo.Front.Api.FiskalyService
             if (!tax.HasValue)
             {
                 PluginContext.Log.Error(string.Format("Wrong VAT :{0}", tax));
-                return 5;
+                return (int)Transaction.VatRate.Null;
             }
             try
             {
@@ -263,7 +263,7 @@ namespace Brarovo.Front.Api.FiskalyService
                         }
                         // Tip lines use tax index 5 with 0 % VAT, which is the same index returned
                         // for a missing VAT value.
-                        orderTransaction.Data.Lines.Add(new TransactionDataLine(EnumBusinessCasesType.TrinkgeldAG, 5, "1", notPaid, paymentName, "00", donation.Sum, 1M, 0M, string.Empty, null, isInHouse, type1));
+                        orderTransaction.Data.Lines.Add(new TransactionDataLine(EnumBusinessCasesType.TrinkgeldAG, (int)Transaction.VatRate.Null, "1", notPaid, paymentName, "00", donation.Sum, 1M, 0M, string.Empty, null, isInHouse, type1));
                     }
                 }
                 PluginHelpers.DBContent.UpdateTransactionByOrderId(orderArgs.Entity.Id, orderTransaction);

@@ -432,7 +432,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                             {
                                 // New vouchers always start in state 1000 whatever state is
                                 // passed, because state only chooses which timestamp is filled.
-                                State = 1000,
+                                State = (int)EnumVoucherState.PaySent,
                                 Sum = sum,
                                 CardVoucher = cardNumber,
                                 Emitent = voucherSystem,
@@ -452,7 +452,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 {
                     orders.Vouchers.Add(new Vouchers
                     {
-                        State = 1000,
+                        State = (int)EnumVoucherState.PaySent,
                         Sum = sum,
                         CardVoucher = cardNumber,
                         Emitent = voucherSystem,
@@ -480,7 +480,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 bool result = false;
                 // Vouchers in state 2000 never count as existing. With an emitent code given, the
                 // type, card number and emitent must all match; without it, any emitent matches.
-                if (((voucherEmitent != null) ? _instance.Vouchers.FirstOrDefault((Vouchers v) => v.EmitentCode.Equals(voucherEmitent) && v.Type == (int)enumPagamentoTypology && v.CardVoucher.Equals(voucherNumber) && v.State != 2000) : _instance.Vouchers.FirstOrDefault((Vouchers v) => v.Type == (int)enumPagamentoTypology && v.CardVoucher.Equals(voucherNumber) && v.State != 2000)) != null)
+                if (((voucherEmitent != null) ? _instance.Vouchers.FirstOrDefault((Vouchers v) => v.EmitentCode.Equals(voucherEmitent) && v.Type == (int)enumPagamentoTypology && v.CardVoucher.Equals(voucherNumber) && v.State != (int)EnumVoucherState.RefundSent) : _instance.Vouchers.FirstOrDefault((Vouchers v) => v.Type == (int)enumPagamentoTypology && v.CardVoucher.Equals(voucherNumber) && v.State != (int)EnumVoucherState.RefundSent)) != null)
                 {
                     result = true;
                 }
@@ -497,7 +497,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 Orders orders = GetOpenShift().Orders.FirstOrDefault((Orders o) => o.OrderId == orderId);
                 // The result is null when the order is not in the open shift and an empty list
                 // when it has no matching vouchers, so callers must handle both.
-                List<Vouchers> result = ((orders == null) ? null : orders.Vouchers?.Where((Vouchers st) => st.State == 1001)?.ToList())?.ToList();
+                List<Vouchers> result = ((orders == null) ? null : orders.Vouchers?.Where((Vouchers st) => st.State == (int)EnumVoucherState.PayUnsent)?.ToList())?.ToList();
                 PluginContext.Log.Debug("GetUnsentPayVouchersByOrderId finished.");
                 return result;
             });
@@ -511,7 +511,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 Orders orders = GetOpenShift().Orders.FirstOrDefault((Orders o) => o.OrderId == orderId);
                 // Like the pay variant, this returns null for an order that is not in the open
                 // shift.
-                List<Vouchers> result = ((orders == null) ? null : orders.Vouchers?.Where((Vouchers st) => st.State == 2001)?.ToList())?.ToList();
+                List<Vouchers> result = ((orders == null) ? null : orders.Vouchers?.Where((Vouchers st) => st.State == (int)EnumVoucherState.RefundUnsent)?.ToList())?.ToList();
                 PluginContext.Log.Debug("GetUnsentRefundVouchersByOrderId finished.");
                 return result;
             });
@@ -531,7 +531,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 enumerable.ToList().ForEach(delegate (EntitySet<Vouchers> lv)
                 {
                     // Only vouchers in state 1000 are collected from the shift's orders.
-                    resultList.AddRange(lv.Where((Vouchers st) => st.State == 1000));
+                    resultList.AddRange(lv.Where((Vouchers st) => st.State == (int)EnumVoucherState.PaySent));
                 });
                 PluginContext.Log.Debug("GetVouchersInShiftById finished.");
                 return resultList;
@@ -548,7 +548,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 {
                     // This never returns null. An order that is missing or has no vouchers in
                     // state 1000 or 1001 gives an empty list.
-                    List<Vouchers> vouchers = orders.Vouchers?.Where((Vouchers st) => st.State == 1000 || st.State == 1001)?.ToList();
+                    List<Vouchers> vouchers = orders.Vouchers?.Where((Vouchers st) => st.State == (int)EnumVoucherState.PaySent || st.State == (int)EnumVoucherState.PayUnsent)?.ToList();
                     if (vouchers == null)
                     {
                         vouchers = new List<Vouchers>();

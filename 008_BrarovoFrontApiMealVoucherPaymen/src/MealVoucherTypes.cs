@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
 {
     /// <summary>
-    /// Voucher states as stored in Vouchers.State (the queries use the numbers).
+    /// Voucher states as stored in Vouchers.State.
     /// </summary>
     public enum EnumVoucherState
     {

@@ -1186,7 +1186,7 @@ namespace Brarovo.Front.CaterBookPlugin
                     PropertyId = roomDetail.PropertyID,
                     RoomID = roomDetail.RoomID,
 
-                    State = 1,
+                    State = (int)EnumOrderState.Sale,
                     Products = productL
                 };
 
@@ -1295,7 +1295,7 @@ namespace Brarovo.Front.CaterBookPlugin
             orderReport.Add(new XElement("line", new XAttribute("symbols", " ")));
 
             orderReport.Add(new XElement("line"));
-            orderReport.Add(new XElement("center", (order.State == 1) ? Language.DetailedReportChequePaymentReceipt : ((order.State== 2) ? Language.DetailedReportChequePaymentReceipt :((order.State == 4)? Language.DetailedReportChequeRefundReceipt : "")) ));
+            orderReport.Add(new XElement("center", (order.State == (int)EnumOrderState.Sale) ? Language.DetailedReportChequePaymentReceipt : ((order.State== (int)EnumOrderState.SaleRefund) ? Language.DetailedReportChequePaymentReceipt :((order.State == (int)EnumOrderState.Refund)? Language.DetailedReportChequeRefundReceipt : "")) ));
             orderReport.Add(new XElement("line"));
 
 
@@ -1469,8 +1469,8 @@ namespace Brarovo.Front.CaterBookPlugin
                 // States 1 and 2 count as sales and state 4 as a refund. A refunded order keeps
                 // its sale row (switched to state 2) and gets a new state 4 row, so Total nets it
                 // out: a 50.00 sale and its refund give 50.00 − 50.00 = 0.
-                var actOperation = resultExtractByRoom.Where(st => st.State.Equals(1) || st.State.Equals(2)).Sum(s => s.ResultSum);
-                var reOperation = resultExtractByRoom.Where(st => st.State.Equals(4)).Sum(s => s.ResultSum);
+                var actOperation = resultExtractByRoom.Where(st => st.State.Equals((int)EnumOrderState.Sale) || st.State.Equals((int)EnumOrderState.SaleRefund)).Sum(s => s.ResultSum);
+                var reOperation = resultExtractByRoom.Where(st => st.State.Equals((int)EnumOrderState.Refund)).Sum(s => s.ResultSum);
                 var Total = (actOperation ?? 0) - (reOperation ?? 0);
 
                 result.Doc.Add(new XElement("pair",
@@ -1541,8 +1541,8 @@ namespace Brarovo.Front.CaterBookPlugin
                 report.Doc.Add(new XElement("line", new XAttribute("symbols", " ")));
                 report.Doc.Add(new XElement("line", new XAttribute("symbols", "=")));
 
-                var actOperation = result.Where(st => st.State.Equals(1) || st.State.Equals(2)).Sum(s => s.ResultSum);
-                var reOperation = result.Where(st => st.State.Equals(4)).Sum(s => s.ResultSum);
+                var actOperation = result.Where(st => st.State.Equals((int)EnumOrderState.Sale) || st.State.Equals((int)EnumOrderState.SaleRefund)).Sum(s => s.ResultSum);
+                var reOperation = result.Where(st => st.State.Equals((int)EnumOrderState.Refund)).Sum(s => s.ResultSum);
                 var Total = (actOperation ?? 0) - (reOperation ?? 0);
 
                 report.Doc.Add(new XElement("pair",
@@ -1577,7 +1577,7 @@ namespace Brarovo.Front.CaterBookPlugin
         {
             // Only state 1 rows are summed, so an order that was refunded (sale row moved to state
             // 2) and its refund row (state 4) both drop out of this summary.
-            var result = shift.Orders.OrderBy(ord => ord.OrderId).Where(state => state.State.Equals(1));
+            var result = shift.Orders.OrderBy(ord => ord.OrderId).Where(state => state.State.Equals((int)EnumOrderState.Sale));
 
             if (result.Any())
             {
@@ -2051,7 +2051,7 @@ namespace Brarovo.Front.CaterBookPlugin
                         ResultSum = orderDBUpdate.ResultSum,
                         RoomID = orderDBUpdate.RoomID,
 
-                        State = 4,
+                        State = (int)EnumOrderState.Refund,
                         Products = productL
                     };
 
@@ -2060,7 +2060,7 @@ namespace Brarovo.Front.CaterBookPlugin
 
                     newOrder = cbpContext.Orders.OrderByDescending(id => id.Id).FirstOrDefault(ord => ord.OrderId.Equals(posttransactionsupdateorder.Id));
 
-                    orderDBUpdate.State = 2;
+                    orderDBUpdate.State = (int)EnumOrderState.SaleRefund;
 
                     RefundOrders orderRefDB = cbpContext.RefundOrders.FirstOrDefault(oldO => oldO.OldOrderId.Equals(newOrder.OrderId));
                     if (orderRefDB != null)
@@ -2387,7 +2387,7 @@ namespace Brarovo.Front.CaterBookPlugin
 
                 // This picks the first row in state 1 or 5 from any order in the database, not
                 // necessarily the order that was just printed.
-                var findOrdersinDB = cbpContext.Orders.FirstOrDefault(ord => ord.State.Equals(1) || ord.State.Equals(5));
+                var findOrdersinDB = cbpContext.Orders.FirstOrDefault(ord => ord.State.Equals((int)EnumOrderState.Sale) || ord.State.Equals((int)EnumOrderState.RefundClosed));
 
                 if (findOrdersinDB != null) 
                 {

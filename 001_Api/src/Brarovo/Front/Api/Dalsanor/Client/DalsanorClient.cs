@@ -403,7 +403,7 @@ namespace Brarovo.Front.Api.Dalsanor.Client
                             ItemQuantity = iteml.Amount,
                             ItemSum = iteml.Sum,
                             ItemVatPercent = taxPercent,
-                            State = 20,
+                            State = (int)EnumDalsaNorChequeState.Correction,
                             IikoProductId = iikoProductId,
                         };
 
@@ -904,7 +904,7 @@ namespace Brarovo.Front.Api.Dalsanor.Client
                             ItemQuantity = itema.Amount,
                             ItemSum = itema.Sum,
                             ItemVatPercent = taxPercent,
-                            State = 0,
+                            State = (int)EnumDalsaNorChequeState.Sale,
                             IikoProductId = iikoProductId
                         };
                         // Prepayment items take the Prepayment state, so later prepayment cancels
