@@ -1,3 +1,0 @@
-namespace Brarovo.Front.Api.FiskalyService
-{
-}
