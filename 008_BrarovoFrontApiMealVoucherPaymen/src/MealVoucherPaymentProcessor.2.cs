@@ -397,7 +397,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                         // Only type 2 records are offered for deletion here.
                         // RemoveAllVouchersFromOrder also removes type 3.
                         List<MealVoucherPaymentButtonMenu> voucherInDBToDelete = new List<MealVoucherPaymentButtonMenu>();
-                        PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId).Where(t => t.Type == 2).ToList()
+                        PluginHelpers.DBVoucher.GetVouchersByOrderId(orderId).Where(t => t.Type == (int)EnumPagamentoTypology.VoucherHand).ToList()
                             .ForEach(vchr => voucherInDBToDelete.Add(new MealVoucherPaymentButtonMenu(vchr.Id,
                                 vchr.CardVoucher + " (" + vchr.Emitent + ")")));
 
@@ -504,7 +504,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                     vchrs.Select<Vouchers, string>(
                         (Vouchers v) =>
                         {
-                            if (v.Type == 1) return $"{v.CardVoucher} " + " " + v.CardVoucher;
+                            if (v.Type == (int)EnumPagamentoTypology.Card) return $"{v.CardVoucher} " + " " + v.CardVoucher;
                             else return  string.Empty + " " + v.CardVoucher;
                         
                         }).ToList())));
@@ -570,7 +570,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
         {
             Extensions.Debug(PluginContext.Log, "RemoveAllVouchersFromOrder");
             List<Vouchers> vouchers = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id);
-            var vouchersToRefund = vouchers?.Where(c => c.Type == 2 || c.Type == 3);
+            var vouchersToRefund = vouchers?.Where(c => c.Type == (int)EnumPagamentoTypology.VoucherHand || c.Type == (int)EnumPagamentoTypology.Voucher);
             if (!vouchersToRefund.Any())
             {
                 return;
@@ -909,7 +909,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
 
             // Type 1 vouchers only log and show an error. The voucher slip is still printed and
             // types 2 and 3 are still removed.
-            if (vchTrn.Any(v => v.Type.Value == 1))
+            if (vchTrn.Any(v => v.Type.Value == (int)EnumPagamentoTypology.Card))
             {
                 PluginContext.Log.Error(string.Format("ReturnPayment: in  Order : {0} founded Electronic payment their can't be returned!", orderId));
                 

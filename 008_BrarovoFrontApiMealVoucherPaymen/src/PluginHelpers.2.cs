@@ -344,13 +344,13 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                     {
                         // Type 1 is printed as electronic. Every other type value is printed as
                         // paper.
-                        printData.Add(new XElement("left", "  " + (itemVoucher.Key.Type == 1 ? Resources.Language.PrintElettronico : Resources.Language.PrintCartaceo)));
-                        if (itemVoucher.Key.Type == 2 && printDetail)
+                        printData.Add(new XElement("left", "  " + (itemVoucher.Key.Type == (int)EnumPagamentoTypology.Card ? Resources.Language.PrintElettronico : Resources.Language.PrintCartaceo)));
+                        if (itemVoucher.Key.Type == (int)EnumPagamentoTypology.VoucherHand && printDetail)
                         {
                             // Paper voucher codes are listed once for each paper type group of the
                             // issuer. They are filtered only by issuer and type 2, not by face
                             // value.
-                            var printListVouchers = vouchers.Where(s1 => s1.Type == 2 && s1.Emitent.Equals(system.Key))?.ToList();
+                            var printListVouchers = vouchers.Where(s1 => s1.Type == (int)EnumPagamentoTypology.VoucherHand && s1.Emitent.Equals(system.Key))?.ToList();
                             foreach (var printVoucher in printListVouchers)
                             {
                                 printData.Add(new XElement("left", printVoucher.CardVoucher));
@@ -374,7 +374,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
                 printData.Add(new XElement("np"));
                 printData.Add(new XElement("left", Resources.Language.TotalByVouchers));
 
-                var selectedSimple = vouchers?.Where(p => p.Type == 1)?.Select(ps => ps);
+                var selectedSimple = vouchers?.Where(p => p.Type == (int)EnumPagamentoTypology.Card)?.Select(ps => ps);
                 // Everything that is not type 1 is counted as paper, so the two totals together
                 // always cover every voucher in the list.
                 var selectedPaper = vouchers?.Except(selectedSimple)?.Select(pe => pe);

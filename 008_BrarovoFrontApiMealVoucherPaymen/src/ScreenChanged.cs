@@ -105,7 +105,7 @@ namespace Brarovo.Front.Api.MealVoucherPaymentPlugin
         {
             // Only vouchers of type 2 are refunded; other types recorded for the order are left as
             // they are.
-            var vouchersInOrder = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id)?.Where(c => c.Type == 2);
+            var vouchersInOrder = PluginHelpers.DBVoucher.GetVouchersByOrderId(order.Id)?.Where(c => c.Type == (int)EnumPagamentoTypology.VoucherHand);
             
             if (!vouchersInOrder.Any())
                 return;
