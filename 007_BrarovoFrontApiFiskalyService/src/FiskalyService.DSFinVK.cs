@@ -115,10 +115,8 @@ namespace Brarovo.Front.Api.FiskalyService
             {
                 KeyValuePair<Transaction.VatRate, decimal> keyValuePair = predefinedVatRates.Single<KeyValuePair<Transaction.VatRate, decimal>>(x =>
                 {
-                    decimal num = x.Value;
-                    decimal? nullable = tax;
-                    if (num == nullable.GetValueOrDefault())
-                        return nullable.HasValue;
+                    if (x.Value == tax.GetValueOrDefault())
+                        return tax.HasValue;
                     return false;
                 });
                 PluginHelpers.Debug(PluginContext.Log, string.Format("DSFinVKGetTaxes() tax=>{0}  =>{1} {2} {3}", tax, (int)keyValuePair.Key, keyValuePair.Key, keyValuePair.Value));
