@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api.Dalsanor
             try
             {
                 string name = "Microsoft SQL Server Compact Data Provider 4.0";
-                string ivariantName = "System.Data.SqlServerCe.3.5";
+                string invariantName = "System.Data.SqlServerCe.3.5";
                 string description = ".NET Framework Data Provider for Microsoft SQL Server Compact";
                 string type = "System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe, Version=4.0.0.0, Culture=neutral, PublicKeyToken=89845dcd8080cc91";
                 // The system.data section comes back as a DataSet whose first table lists the data
@@ -32,7 +32,7 @@ namespace Brarovo.Front.Api.Dalsanor
                     // cannot be enumerated after it has changed.
                     foreach (DataRow row in factories.Rows)
                     {
-                        if (row["InvariantName"] as string == ivariantName)
+                        if (row["InvariantName"] as string == invariantName)
                         {
                             factories.Rows.Remove(row);
                             break;
@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.Dalsanor
 
                     // Arguments follow the table's column order: name, description, invariant
                     // name, type.
-                    factories.Rows.Add(name, description, ivariantName, type);
+                    factories.Rows.Add(name, description, invariantName, type);
                 }
 
                 PluginContext.Log.Info("Microsoft SQL Server Compact Data Provider 4.0 connected");
