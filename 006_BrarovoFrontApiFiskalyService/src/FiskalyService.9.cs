@@ -258,11 +258,10 @@ namespace Brarovo.Front.Api.FiskalyService
                 foreach (var transaction in dCashPointClosing.Transactions)
                 {
                     // Voids cover cancelled and aborted receipts. A transaction counts only if its
-                    // first line is not a cash transit, so each such transaction needs at least
-                    // one line.
+                    // first line, if any, is not a cash transit.
                     if (transaction.Head.Type == EnumTransactionHeadsType.AVBelegstorno || transaction.Head.Type == EnumTransactionHeadsType.AVBelegabbruch)
                     {
-                        if (transaction.Data.Lines[0].BusinessCase.Type != EnumBusinessCasesType.Geldtransit)
+                        if (transaction.Data.Lines.FirstOrDefault()?.BusinessCase.Type != EnumBusinessCasesType.Geldtransit)
                         {
                             sum += transaction.Data.FullAmountInclVat;
                         }
