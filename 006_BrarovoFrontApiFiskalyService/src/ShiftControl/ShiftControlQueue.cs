@@ -428,7 +428,6 @@ namespace Brarovo.Front.Api.FiskalyService.ShiftControl
             }
         }
 
-        private object lockShiftControlDBContext1 = new object();
         private static readonly object _lock = new object();
 
         public ShiftControlQueue(string connection) : base(connection, mappingSource)

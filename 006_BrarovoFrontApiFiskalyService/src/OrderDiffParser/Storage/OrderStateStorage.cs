@@ -25,7 +25,6 @@ namespace Brarovo.Front.Api.FiskalyService.OrderDiffParser.Storage
         /// This is static, so SetDebug switches logging for every caller.
         /// </summary>
         private static bool debugMode = false;
-        private object lockShiftControlDBContext = new object();
         private static object lockShiftControlDBContext1 = new object();
         private static volatile OrderStateStorage _instance;
         private static readonly object _lock = new object();
