@@ -190,6 +190,10 @@ namespace Brarovo.Tests
             var copy = Charge(NewOrder(Item("Soup", 1, 6, 6)), "\ny\n");
 
             Assert.Equal(OrderStatus.Closed, copy.Status);
+            // The room is offered to that one payment only: a later order with the selector cancelled has none.
+            var later = NewOrder(Item("Tea", 1, 3, 3));
+            Answer("\ny\n").AddExternalPayment(Processor(), later, caterBook);
+            Assert.Throws<PaymentActionFailedException>(() => host.CloseOrder(Processor(), later));
             Assert.Equal(new[] { 600, -600, 600 }, Values(pms.Folio("BK1002")));
         }
 

@@ -195,11 +195,13 @@ namespace Brarovo.Front.CaterBookPlugin
             RefundOrders oldOrderDB = cbpContext.RefundOrders.OrderByDescending(order => order.CreatedDate).FirstOrDefault(emptyNewOrder => emptyNewOrder.NewOrderId.Equals(null));
 
             // oldOrder is checked first because its payment already holds the room record that was
-            // serialized at payment time, so no service call is needed.
+            // serialized at payment time, so no service call is needed. It serves the next payment
+            // only, so later orders are not offered the stornoed order's room.
             if (this.oldOrder != null)
             {
                 PluginContext.Log.Info("CollectData:: Found old order.");
                 roomDetail = (this.oldOrder.Payments.FirstOrDefault(i => i.AdditionalData is ExternalPaymentItemAdditionalData)?.AdditionalData as ExternalPaymentItemAdditionalData).CustomData.XmlToObject<CloudHookEPOSAPIResponse.rootItem>();
+                this.oldOrder = null;
                 PluginContext.Log.Info("CollectData:: Fulfill roomDetail.");
             }
             else if (oldOrderDB != null)
