@@ -225,6 +225,14 @@ namespace Brarovo.Tests
                 Assert.Throws<DeviceException>(() => rig.Cheque(Guid.NewGuid(), 999, 1, 0, cancel: true));
                 rig.Register.DoPayIn(1, rig.Cashier, rig.Views);
                 Assert.Equal(6, rig.Journal.Cheques.OrderByDescending(c => c.Id).First().OmniDocumentNumber);
+
+                // A cheque journalled without a short id, as a correction is, is refunded as well.
+                rig.Cheque(null, 110, 3, 0, sales: Line(Juice, 1, 3));
+                var journal = DalsanorDBContext.GetInstance(null);
+                journal.Cheques.Single(c => c.IikoOrderNumber == 110).ShortId = null;
+                journal.SubmitChanges();
+                rig.Cheque(null, 110, 3, 0, refund: true);
+                Assert.Equal("money_back", rig.Journal.Cheques.Single(c => c.IikoOrderNumber == 110).DocType);
             }
         }
 

@@ -519,8 +519,8 @@ namespace Brarovo.Front.Api.Dalsanor.Client
             var vatAmounts = new List<VatAmount>();
 
             // When the stored ShortId is "WRONG", no item lines or VAT groups are sent, only the
-            // payment totals. A null ShortId throws NullReferenceException here, outside any try.
-            if (!oldCheque.ShortId.Equals("WRONG"))
+            // payment totals. A cheque stored without a ShortId, as a correction is, is not "WRONG".
+            if (oldCheque.ShortId != "WRONG")
             {
                 // Only items still in Sale or Prepayment state are refunded. Lines already rolled
                 // back, already refunded or stored with state 20 are left out.
