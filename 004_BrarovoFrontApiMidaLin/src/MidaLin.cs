@@ -348,9 +348,9 @@ public Guid OrigTransId;
                     throw new PaymentActionFailedException("Не введен ПИН код.");
                 }
 
-                // Converting the number to a string drops leading zeros. A typed "0123" becomes
-                // "123".
-                payInfo.Pin = result.Number.ToString();
+                // The dialog gives the PIN as a number, which drops leading zeros; PINs have four
+                // digits (as the test cards' "0000"), so a typed "0123" is sent as "0123".
+                payInfo.Pin = result.Number.ToString("0000");
             }
 
             return payInfo;
