@@ -104,7 +104,7 @@ namespace Brarovo.Front.Api.FiskalyService
             {
                 PluginContext.Log.Info($"{nameof(InitTss)}() Creating Tss ...");
                 // res is null when retrieval threw, so CreateTss gets Uninitialized and reuses the
-                // current non-empty id. Only a Deleted state forces a fresh id.
+                // current non-empty id. Only a Deleted, Defective or Disabled state forces a fresh id.
                 var tssData = CreateTss(res?.State ?? TssState.Uninitialized);
                 tssId = tssData.Id;
 
@@ -185,9 +185,9 @@ namespace Brarovo.Front.Api.FiskalyService
         {
             PluginHelpers.Debug(PluginContext.Log, nameof(CreateTss));
             var newTssId = Guid.NewGuid();
-            // Reuses the current id unless it is empty or the TSS was reported Deleted. For
-            // example, a stored id whose retrieve failed is sent again in the PUT.
-            if(!tssId.Equals(Guid.Empty) && stateTss != TssState.Deleted)
+            // Reuses the current id unless it is empty or the TSS was reported Deleted, Defective
+            // or Disabled. For example, a stored id whose retrieve failed is sent again in the PUT.
+            if(!tssId.Equals(Guid.Empty) && stateTss != TssState.Deleted && stateTss != TssState.Defective && stateTss != TssState.Disabled)
             {
                 newTssId = tssId;
             }

@@ -24,8 +24,8 @@ internal class DocuCommand : INotifyPropertyChanged
         }
         set
         {
-            OnPropertyChanged("IsSelected");
             this.isSelected = value;
+            OnPropertyChanged("IsSelected");
         }
     }
 
@@ -37,8 +37,8 @@ internal class DocuCommand : INotifyPropertyChanged
         }
         set
         {
-            OnPropertyChanged("Command");
             this.command = value;
+            OnPropertyChanged("Command");
         }
     }
 
@@ -50,8 +50,8 @@ internal class DocuCommand : INotifyPropertyChanged
         }
         set
         {
-            OnPropertyChanged("DisplayName");
             this.displayName = value;
+            OnPropertyChanged("DisplayName");
         }
     }
 

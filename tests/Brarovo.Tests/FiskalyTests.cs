@@ -191,6 +191,29 @@ namespace Brarovo.Tests
             Assert.Equal(clientId, register.GetCashRegisterData().SerialNumber);
         }
 
+        /// <summary>A stored TSS that was disabled is not used again: a new one is created and initialized.</summary>
+        [Fact]
+        public void AStoredTssThatIsDisabledIsReplacedByANewOne()
+        {
+            Start().Stop();
+            var executer = new CommandExecuter(new FiskalyHttpClient("key", "secret", Server.BaseUrl + "/api/v2"), Guid.Parse(tssId), Guid.Empty);
+            typeof(CommandExecuter).GetMethod("InitTss", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(executer, new object[] { Guid.Parse(tssId), Brarovo.Front.Api.FiskalyService.Transaction.TssState.Disabled });
+            var newTssId = executer.InitTss().ToString();
+            Assert.Equal(("DISABLED", "INITIALIZED"), (Server.TssState(tssId), Server.TssState(newTssId)));
+        }
+
+        /// <summary>A document command of the archive window announces a change once it holds the new value.</summary>
+        [Fact]
+        public void ADocumentCommandAnnouncesItsChangeWithTheNewValue()
+        {
+            var command = new DocuCommand("receipt", "Receipt");
+            var seen = new System.Collections.Generic.List<object>();
+            command.PropertyChanged += (sender, e) => seen.Add(typeof(DocuCommand).GetProperty(e.PropertyName).GetValue(command));
+            (command.IsSelected, command.Command, command.DisplayName) = (false, "invoice", "Invoice");
+            Assert.Equal(new object[] { false, "invoice", "Invoice" }, seen);
+        }
+
         /// <summary>
         /// Order changes are signed only once the order is locked to this terminal (by the service cheque): the first
         /// change sends all items, later ones the difference. The bill starts the receipt and the bill printer is this
