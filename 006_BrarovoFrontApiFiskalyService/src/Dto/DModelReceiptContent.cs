@@ -129,6 +129,12 @@ namespace Brarovo.Front.Api.FiskalyService.Dto
         public string QrCodeData { get; set; }
 
         /// <summary>
+        /// object (Signature) required
+        /// </summary>
+        [JsonProperty("signature")]
+        public EReceiptRequestSecurityTseSignature Signature { get; set; }
+
+        /// <summary>
         /// @time of the finish status
         /// integer (int64) required
         /// </summary>
@@ -169,6 +175,7 @@ namespace Brarovo.Front.Api.FiskalyService.Dto
             ClientSerialNumber = result.ClientId;
             Number = result.Number;
             QrCodeData = result.QrCode;
+            Signature = new EReceiptRequestSecurityTseSignature { PublicKey = publicKey, Value = result.Signature };
         }
     }
 
