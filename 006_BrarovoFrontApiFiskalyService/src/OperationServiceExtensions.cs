@@ -11,7 +11,7 @@ namespace Brarovo.Front.Api.FiskalyService
     /// </summary>
     internal static class OperationServiceExtensions
     {
-        private const string Pin = "12344321";
+        private static string Pin => Properties.Settings.Default.PluginUserPin;
 
         /// <summary>
         /// Запрашивает у пользователя <see cref="ICredentials"/>.
@@ -29,8 +29,8 @@ namespace Brarovo.Front.Api.FiskalyService
 
             try
             {
-                // The plugin signs in with a fixed PIN, so the plugin user in the point-of-sale
-                // system must have exactly this PIN.
+                // The plugin signs in with the PluginUserPin setting, so the plugin user in the
+                // point-of-sale system must have exactly this PIN.
                 return operationService.AuthenticateByPin(Pin);
             }
             catch (AuthenticationException)

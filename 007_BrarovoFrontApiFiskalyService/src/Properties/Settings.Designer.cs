@@ -16,6 +16,11 @@ namespace Brarovo.Front.Api.FiskalyService.Properties
         [global::System.Configuration.DefaultSettingValueAttribute("123456")]
         public string FiskalyAdminPin => ((string)(this["FiskalyAdminPin"]));
 
+        /// <summary>PIN of the plug-in's own user in the point-of-sale system.</summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("12344321")]
+        public string PluginUserPin => ((string)(this["PluginUserPin"]));
+
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("0")]
         public int LastCafeSession => ((int)(this["LastCafeSession"]));
