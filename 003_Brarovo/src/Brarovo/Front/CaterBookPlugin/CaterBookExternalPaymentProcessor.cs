@@ -1145,8 +1145,8 @@ namespace Brarovo.Front.CaterBookPlugin
             #region Send data to provider 
             try
             {
-                // The post is only checked for throwing; its response content is not examined
-                // before the order is written locally.
+                // RequestXml throws on a bad status or an answer with errors, so a refused post
+                // is not written locally.
                 oRequest.ObjectToXml().RequestXml();
             }
             catch (Exception e1)
